@@ -1,0 +1,33 @@
+namespace Priderel.Core;
+
+/// <summary>
+/// The checks run in this order: the starting flag wins even when the state already says Recording.
+/// </summary>
+public static class QuitPolicy
+{
+    /// <param name="busyRepairing">Whether the last take is still being assembled.</param>
+    public static QuitDecision Decide(PanelState state, bool starting, bool busyRepairing, QuitReason reason)
+    {
+        // A start in progress is cancelled before quitting.
+        if (starting)
+        {
+            return QuitDecision.CancelStartThenQuit;
+        }
+        if (state is PanelState.Starting or PanelState.Recording)
+        {
+            // A sign-out finishes the recording instead of asking.
+            return reason == QuitReason.Logout ? QuitDecision.FinishThenQuit : QuitDecision.AskRecording;
+        }
+        if (state == PanelState.Saving)
+        {
+            // A logout never asks the user; it waits for assembly to finish.
+            return reason == QuitReason.Logout ? QuitDecision.WaitThenQuit : QuitDecision.AskAssembling;
+        }
+        // The repair is only considered when the panel is idle.
+        if (busyRepairing)
+        {
+            return reason == QuitReason.Logout ? QuitDecision.WaitThenQuit : QuitDecision.AskAssembling;
+        }
+        return QuitDecision.QuitNow;
+    }
+}
