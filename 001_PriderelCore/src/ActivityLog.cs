@@ -561,3 +561,19 @@ public static class ActivityLog
 	/// </summary>
 	public static bool Wanted(bool enabled, string mode) => enabled && mode is "display" or "area" or "window";
 }
+
+/// <summary>A rectangle in global desktop pixels.</summary>
+public readonly record struct ActivityRect(double X, double Y, double W, double H)
+{
+	public static readonly ActivityRect Zero = new(0, 0, 0, 0);
+
+	/// <summary>True for a rect that holds no pixel.</summary>
+	public bool IsEmpty => W <= 0 || H <= 0;
+
+	/// <summary>[X, Y, W, H], as the log writes it.</summary>
+	public double[] ToArray() => [X, Y, W, H];
+
+	/// <summary>The inverse of ToArray; anything but four numbers is a FormatException.</summary>
+	public static ActivityRect From(double[]? a) =>
+		a is [var x, var y, var w, var h] ? new(x, y, w, h) : throw new FormatException("a rect is four numbers");
+}

@@ -2,6 +2,8 @@ using System.Globalization;
 
 namespace Priderel.Core
 {
+    public enum TrackKind { Video, Audio }
+
     public sealed record TrackLength(TrackKind Kind, double Seconds);
     public sealed record DurationFinding(TrackKind Kind, int DeltaMs);
     public sealed record DurationText(string Key, string Arg = "");

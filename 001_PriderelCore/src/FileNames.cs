@@ -2,6 +2,8 @@ using System.IO;
 
 namespace Priderel.Core
 {
+    public enum PictureFormat { Png, Jpg }
+
     public static class FileNames
     {
         /// <summary>

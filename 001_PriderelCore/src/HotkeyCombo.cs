@@ -3,6 +3,10 @@ using System.Text;
 
 namespace Priderel.Core;
 
+/// <summary>Modifiers as Win32's MOD_ bits, which RegisterHotKey takes as they are.</summary>
+[Flags]
+public enum HotkeyMods : uint { None = 0, Alt = 1, Control = 2, Shift = 4, Win = 8 }
+
 /// <summary>
 /// Valitud klahvikombinatsioon siseselt püsival kujul (Win32 virtuaalklahv ja
 /// modifikaatorid – sama, mida RegisterHotKey ja GetAsyncKeyState kasutavad)

@@ -2,7 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+using KeyMods = Priderel.Core.ActivityLog.Modifiers;
+
 namespace Priderel.Core;
+
+/// <summary>One key press: its virtual key, the modifiers held, the text it typed and the
+/// character of the key without modifiers.</summary>
+public sealed record KeyStroke(int Vk, KeyMods Mods, string Typed, string Base);
 
 /// <summary>
 /// Noterib ekraanile vajutatud klahvid, et salvestuse järele näha oleks,

@@ -687,4 +687,7 @@ public static class ShareChoice
             .Where(i => i.Kind is LibraryKind.Whole or LibraryKind.Snippet)
             .OrderByDescending(i => i.Date)
             .FirstOrDefault(i => opens(i.Path))?.Path;
+
+    /// <summary>The file still opens as a movie with a length.</summary>
+    public static bool Opens(string path) => Mp4Reader.Read(path).LengthSeconds is not null;
 }

@@ -1,5 +1,10 @@
 namespace Priderel.Core;
 
+public enum MarkupTool { Arrow, Box, Text }
+
+/// <summary>A colour of a mark.</summary>
+public readonly record struct Rgb(byte R, byte G, byte B);
+
 /// <summary>A rectangle with a top left corner.</summary>
 public readonly record struct MRect(double X, double Y, double W, double H)
 {

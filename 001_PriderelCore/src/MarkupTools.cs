@@ -32,3 +32,6 @@ public static class MarkupTools
     MarkupTool.Text,
   ];
 }
+
+/// <summary>The drawing tools of the on-screen drawing bar.</summary>
+public enum DrawTool { Pen, Arrow, Rect, Text }

@@ -1,5 +1,22 @@
 namespace Priderel.Core;
 
+/// <summary>What the microphone feed says about its samples: Analog when it cannot tell, NonZero
+/// when buffers carry sound values, DigitalSilence when they are all zeros.</summary>
+public enum MicSignal { Analog, NonZero, DigitalSilence }
+
+/// <summary>How a feed's level is read for the stalled-feed check.</summary>
+public static class Feed
+{
+    /// <summary>Digital silence carries no level to compare.</summary>
+    public static float Interpret(float level, MicSignal signal) => signal == MicSignal.DigitalSilence ? 0 : level;
+}
+
+public static class MicLevelDelta
+{
+    /// <summary>Below this, a repeated level is ordinary silence rather than a stalled feed.</summary>
+    public const float MinChangedPeak = LevelMeter.SilenceFloor;
+}
+
 /// <summary>Heliriba ühine loogika.</summary>
 public static class LevelMeter
 {

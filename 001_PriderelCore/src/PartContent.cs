@@ -11,3 +11,10 @@ public sealed record PartContent(
     string File,
     double StartSeconds,
     IReadOnlyList<PartTrack> Tracks);
+
+/// <summary>One track of a part: key 0 is the video, 1 and up the audio tracks in file order;
+/// Mono marks the microphone.</summary>
+public sealed record PartTrack(int Key, IReadOnlyList<TrackSegment> Segments, bool Mono);
+
+/// <summary>A stretch of a track in seconds; an empty one holds no media.</summary>
+public sealed record TrackSegment(double Start, double Duration, bool Empty);

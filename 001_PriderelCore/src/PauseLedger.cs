@@ -20,6 +20,8 @@ public sealed class PauseLedger
     /// <summary>Start-of-recording tick; <see cref="Start"/> sets it.</summary>
     public long? Origin { get; private set; }
 
+    public bool IsStarted => Origin is not null;
+
     private readonly List<Interval> intervals = new List<Interval>();
 
     /// <summary>Pauses in order; a pause in progress has no end yet.</summary>

@@ -58,6 +58,8 @@ public sealed class PictureCountdown
     /// <summary>Whole seconds still to go, or null when idle.</summary>
     public Int32? Remaining { get; private set; }
 
+    public Boolean IsRunning => this.Remaining is not null;
+
     private Action? fire;
 
     /// <summary>No second countdown while one is running; false means ignored. Zero or fewer seconds fire at once.</summary>

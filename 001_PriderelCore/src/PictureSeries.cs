@@ -9,6 +9,14 @@ using System.Threading.Tasks;
 
 namespace Priderel.Core;
 
+/// <summary>When a series stops by itself; the panel's list is in this order.</summary>
+public enum SeriesStop { Never, Count, Minutes }
+
+/// <summary>Why a series ended; the series file stores it (SeriesRecord.RawValue).</summary>
+public enum SeriesEnd { User, DiskFull, WindowGone, NoPermission, FolderGone, Minutes, Failures, Count }
+
+public enum SeriesCaptureFailure { WindowGone, NoPermission, ScreenLocked }
+
 public sealed record SeriesPlan
 {
     public static Int32 ClampInterval(Int32 s) => Math.Min(IntervalMax, Math.Max(1, s));

@@ -1,5 +1,7 @@
 namespace Priderel.Core;
 
+public enum PanelState { Starting, Recording, Saving }
+
 /// <summary>
 /// The checks run in this order: the starting flag wins even when the state already says Recording.
 /// </summary>
@@ -31,3 +33,7 @@ public static class QuitPolicy
         return QuitDecision.QuitNow;
     }
 }
+
+public enum QuitDecision { CancelStartThenQuit, FinishThenQuit, AskRecording, WaitThenQuit, AskAssembling, QuitNow }
+
+public enum QuitReason { UserQuit, Logout }

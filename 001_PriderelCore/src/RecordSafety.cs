@@ -172,3 +172,5 @@ public static class AppSoundCheck
         "Salvesta edaspidi kõigi rakenduste heli",
     };
 }
+
+public enum AppSoundIssueKind { NotRunning, OtherAppRecorded }

@@ -643,6 +643,9 @@ public sealed class RecordingSession
     }
 }
 
+/// <summary>The record modes; their values are the panel's list positions (RecordModes.FromIndex).</summary>
+public enum RecordMode { Screen, Window, Area, Camera, Sound }
+
 /// <summary>Record mode choice: labels, order, file extension and start checks.</summary>
 public static class RecordModes
 {
@@ -749,6 +752,8 @@ public static class RecordCountdown
         return steps;
     }
 }
+
+public enum AutoStopProblem { None, NotNumbers, MinutesRange, NegativeHours, Zero, TooLong }
 
 /// <summary>Auto-stop after a set recording time in minutes, at most 24 hours.</summary>
 public static class AutoStop

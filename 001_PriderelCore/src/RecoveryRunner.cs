@@ -111,3 +111,18 @@ public sealed class RecoveryRunner(IPartProbe probe, ISessionAssembler assembler
         return lengths.Count == 0 ? null : lengths.Max();
     }
 }
+
+/// <summary>Reads what a part file holds and how long a finished file plays.</summary>
+public interface IPartProbe
+{
+    /// <summary>No tracks, not an exception, for an empty, missing or unreadable part.</summary>
+    PartContent Probe(string sessionDir, ManifestPart part);
+    /// <summary>Null when the file does not open.</summary>
+    double? DurationSeconds(string path);
+}
+
+/// <summary>Writes one file from a timeline's pieces; false on failure.</summary>
+public interface ISessionAssembler
+{
+    bool Assemble(string sessionDir, Timeline timeline, string outPath);
+}

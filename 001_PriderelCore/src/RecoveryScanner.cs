@@ -123,3 +123,5 @@ public static class RecoveryScanner
         return ManifestStore.Save(dir, m);
     }
 }
+
+public enum RecoveryAction { NotListed, Assemble, RebuildManifest, RemoveEmptyFolder }

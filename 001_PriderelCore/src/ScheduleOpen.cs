@@ -9,6 +9,8 @@ using System.Text.RegularExpressions;
 
 namespace Priderel.Core;
 
+public enum ScheduleKind { App, File, Zoom, Teams, Meet, YouTube, Web }
+
 /// <summary>A note from the meeting watcher for the log: a key the app words in its own language.</summary>
 public sealed record ScheduleNote(string Key, params object[] Args);
 

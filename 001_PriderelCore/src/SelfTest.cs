@@ -166,7 +166,7 @@ public sealed class SelfTestReport
     /// Bulk add from a sub-test
     /// that created its checks directly.
     /// </summary>
-    public void AddChecks(IEnumerable<SelfTestCheck> checks)
+    public void AddChecks(params IEnumerable<SelfTestCheck> checks)
     {
         lock (gate)
         {

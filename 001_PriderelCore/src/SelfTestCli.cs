@@ -78,3 +78,5 @@ public static class SelfTestCli
         return new Request(mode.Value, args[1]);
     }
 }
+
+public enum SelfTestMode { Record, Crash, Recover }

@@ -8,3 +8,5 @@ public sealed record SensitiveHit(string Id, SensitiveKind Kind, string Text, do
     public static SensitiveHit Make(SensitiveKind kind, string text, double x, double y, double w, double h, double start, double end)
         => new(Guid.NewGuid().ToString(), kind, text, x, y, w, h, start, end);
 }
+
+public enum SensitiveKind { Email, Number, Keyword }

@@ -121,3 +121,9 @@ public static class SeparateTracks
         return t;
     }
 }
+
+/// <summary>Encodes a raw PCM stem to an AAC .m4a; false when it could not.</summary>
+public interface IStemEncoder
+{
+    bool Encode(string pcmPath, string m4aPath, int sampleRate, int channels);
+}

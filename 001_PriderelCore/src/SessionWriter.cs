@@ -146,3 +146,20 @@ public sealed class SessionWriter
         ManifestStore.Save(Dir, Manifest);
     }
 }
+
+/// <summary>Opens the writer of one part file.</summary>
+public interface IPartWriterFactory
+{
+    IPartWriter Open(string path);
+}
+
+/// <summary>
+/// Writes one part. Times are in 100 ns from the part's start; audio is interleaved 16-bit PCM.
+/// Finish pads the video to <c>end100ns</c> when it is given.
+/// </summary>
+public interface IPartWriter : IDisposable
+{
+    void WriteVideo(IVideoFrame frame, long time100ns);
+    void WriteAudio(ReadOnlySpan<short> pcm, long time100ns);
+    void Finish(long? end100ns);
+}

@@ -7,6 +7,9 @@ using System.Text;
 
 namespace Priderel.Core
 {
+    /// <summary>One subtitle: its time span in seconds and its text.</summary>
+    public sealed record SubtitleCue(double Start, double End, string Text);
+
     /// <summary>
     /// Subtitle engine: timed cues from aligned words with line/duration rendering rules,
     /// SRT/VTT/plain-text writers, shown-text normalization + WER, and energy-onset

@@ -227,3 +227,5 @@ public static class PanelShell
     /// only when there is no taskbar button to go to.</summary>
     public static bool MinimiseHides(bool showInTaskbar) => !showInTaskbar;
 }
+
+public enum TrayMark { Ready, Recording, Paused, Busy, Scheduled }

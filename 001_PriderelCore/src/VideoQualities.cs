@@ -1,5 +1,7 @@
 namespace Priderel.Core;
 
+public enum VideoQuality { Tiny, Small, Normal, High }
+
 /// <summary>
 /// Maps the advanced screen-recording quality choice to an H.264 bitrate.
 ///

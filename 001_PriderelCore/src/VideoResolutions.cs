@@ -1,5 +1,8 @@
 namespace Priderel.Core;
 
+/// <summary>In the order of their height caps; NeedsPro relies on it.</summary>
+public enum VideoResolution { P720, P1080, P1440, Full }
+
 /// <summary>
 /// The screen-recording resolution choice: a cap on the video output's height (and a wide
 /// cap on its width) while aspect stays — never a target, so "1080p" on a 1512×982 display

@@ -169,3 +169,6 @@ public static class WhisperWords
         return cuts;
     }
 }
+
+/// <summary>One recognised word and its time span in seconds.</summary>
+public sealed record TimedWord(string Text, double Start, double End);

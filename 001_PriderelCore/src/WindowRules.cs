@@ -27,3 +27,5 @@ public static class WindowRules
         return minimised ? WindowProblem.Minimised : WindowProblem.None;
     }
 }
+
+public enum WindowProblem { None, NoWindow, Gone, Minimised }

@@ -13,6 +13,9 @@ public sealed class WindowWatch
     /// </summary>
     private double? hiddenSince;
 
+    /// <summary>A hidden stretch is open.</summary>
+    public bool HiddenNow => hiddenSince != null;
+
     /// <summary>All observed stretches the window spent not on screen — minimised or cloaked
     /// alike — MERGED: a window toggling between the two stays ONE hidden stretch, its clock
     /// running across both.</summary>

@@ -202,7 +202,7 @@ public static class ZoomPlanner {
 					break;
 				}
 				case ActivityLog.Key key: {
-					if (key.Class is ActivityLog.KeyClass.Text or ActivityLog.KeyClass.Enter or ActivityLog.KeyClass.Back
+					if (key.Class is ActivityLog.KeyClass.Char or ActivityLog.KeyClass.Ret or ActivityLog.KeyClass.Back
 						&& File(key.T) is { } t) {
 						input.Keys.Add(t);
 					}
