@@ -107,7 +107,7 @@ public static partial class ForeignRepair
         if (asIs == null) return null;
         // If the decoder reports the untouched headers unusable on the key frame, no search is
         // made.
-        DecodePictures(decoder, source, asIs, [key], true, 3, null, out var unusable);
+        DecodePictures(decoder, source, asIs, [key], false, 3, null, out var unusable);
         if (unusable) return null;
 
         bool OutOfTime() => t0.Elapsed.TotalSeconds >= budget;
@@ -117,7 +117,7 @@ public static partial class ForeignRepair
             Interlocked.Increment(ref tally);
             if (Resized(ps, codec, cols, rows, unit, default) is not { } resized || VideoEntry(resized, codec) is not { } probe)
                 return false;
-            var ok = DecodePictures(decoder, source, probe, [key], true, 3, null, out var rejected);
+            var ok = DecodePictures(decoder, source, probe, [key], false, 3, null, out var rejected);
             // After any rejected probe, the later row extension is skipped.
             if (rejected) Volatile.Write(ref noExact, true);
             return ok;
@@ -295,7 +295,7 @@ public static partial class ForeignRepair
         }
 
         int cw = p.CWidth, ch = p.CHeight;
-        bool SameChroma(int x0, int y0, int x1, int y1) => p.U(x0, y0) == p.U(x1, y1) && p.V(x0, y0) == p.V(x1, y1);
+        bool SameChroma(int x0, int y0, int x1, int y1) => p.Cb(x0, y0) == p.Cb(x1, y1) && p.Cr(x0, y0) == p.Cr(x1, y1);
         bool ColumnPads(int x) => x + 1 < 2 * cw && Mostly(2 * ch, y => p.Luma(x, y) == p.Luma(x + 1, y));
         bool RowPads(int y) => y + 1 < 2 * ch && Mostly(2 * cw, x => p.Luma(x, y) == p.Luma(x, y + 1));
 
@@ -325,18 +325,34 @@ public static partial class ForeignRepair
         {
             var x = cw - 1 - kr;
             var h = ch - kb;
-            right = Range(h, y => p.U(x, y)) <= 6 && Range(h, y => p.V(x, y)) <= 6
+            right = Range(h, y => p.Cb(x, y)) <= 6 && Range(h, y => p.Cr(x, y)) <= 6
                 && Math.Max(Range(h, y => p.Luma(2 * x, 2 * y)), Range(h, y => p.Luma(2 * x, 2 * y + 1))) >= 32;
         }
         if (!bottom && kb >= 1 && kb < maxCrop / 2 && ch - 2 - kb >= 0)
         {
             var y = ch - 1 - kb;
             var w = cw - kr;
-            bottom = Range(w, x => p.U(x, y)) <= 6 && Range(w, x => p.V(x, y)) <= 6
+            bottom = Range(w, x => p.Cb(x, y)) <= 6 && Range(w, x => p.Cr(x, y)) <= 6
                 && Math.Max(Range(w, x => p.Luma(2 * x, 2 * y)), Range(w, x => p.Luma(2 * x + 1, 2 * y))) >= 32;
         }
         // With kr = 4 and a seam, this gives 2 * 4 + 2 = 10 luma pixels.
         return (2 * kr + (kr > 0 && right ? 2 : 0), 2 * kb + (kb > 0 && bottom ? 2 : 0));
+    }
+
+    /// <summary>
+    /// Whether a seam is a blend of its neighbours: for all but 3% of the n (left, seam, right)
+    /// triples, the seam lies between the other two.
+    /// </summary>
+    internal static bool BlendSeam(Func<int, (byte, byte, byte)> triple, int n)
+    {
+        var misses = 0;
+        for (var q = 0; q < n; q++)
+        {
+            var (a, b, c) = triple(q);
+            if (b < Math.Min(a, c) || b > Math.Max(a, c))
+                if (++misses > n * 3 / 100) return false;
+        }
+        return true;
     }
 
     internal static H264Geometry? H264GeometryOf(byte[] sps)

@@ -259,7 +259,7 @@ public static partial class ForeignRepair
     internal static Mp4MediaTrack VideoTemplate(int width, int height, uint timescale = 90000)
     {
         var tkhdTail = new List<byte>();
-        tkhdTail.AddRange(new byte[8]);
+        tkhdTail.AddRange(new byte[16]);
         foreach (var m in new uint[] { 0x00010000, 0, 0, 0, 0x00010000, 0, 0, 0, 0x40000000 })
             Be32(tkhdTail, m);
         Be32(tkhdTail, (uint)(width << 16));

@@ -16,8 +16,8 @@ public static partial class ForeignRepair
     /// of the same material, in any order, any number of them.
     /// </summary>
     public static unsafe Outcome Repair(string broken, IReadOnlyList<string> references, Verifier verify,
-        string suffix = "(päästetud)", Action<double>? progress = null, FrameDecoder? decoder = null,
-        AudioMixer? mixer = null)
+        string nameSuffix = "(päästetud)", Action<double>? onProgress = null, FrameDecoder? decode = null,
+        AudioMixer? mixAudio = null)
     {
         // The file is mapped rather than loaded: a recording can weigh gigabytes.
         var lay = LayoutOf(broken) ??
@@ -26,13 +26,13 @@ public static partial class ForeignRepair
         // chunk table.
         if (!lay.Repairable)
             throw new Failure(lay.HasMoov || lay.HasFragments
-                ? FailureKind.FragmentedFile : FailureKind.NoChunkTable, "", 0);
+                ? FailureKind.HasIndex : FailureKind.NoMedia, "", 0);
 
         var dir = Path.GetDirectoryName(Path.GetFullPath(broken)) ?? ".";
         // The free-space margin is the media size plus a fifth, or plus six fifths when a decoder
         // or mixer may add work files, and 50 MB on top. For 1,000,000,000 media bytes that is
         // 1,250,000,000 bytes, or 2,250,000,000.
-        var margin = (long)(lay.MediaBytes * (decoder == null && mixer == null ? 1.2 : 2.2)) + 50_000_000;
+        var margin = (long)(lay.MediaBytes * (decode == null && mixAudio == null ? 1.2 : 2.2)) + 50_000_000;
         try
         {
             // When the drive cannot be queried, the space check is skipped and the repair goes
@@ -86,8 +86,8 @@ public static partial class ForeignRepair
         try
         {
             // The pointer is the start of the mapped region; the view begins PointerOffset bytes into it.
-            return RepairMapped(d + view.PointerOffset, broken, dir, lay, refs, notes, verify, suffix,
-                progress, decoder, mixer);
+            return RepairMapped(d + view.PointerOffset, broken, dir, lay, refs, notes, verify, nameSuffix,
+                onProgress, decode, mixAudio);
         }
         finally { view.SafeMemoryMappedViewHandle.ReleasePointer(); }
     }
@@ -98,7 +98,7 @@ public static partial class ForeignRepair
     {
         // Only the first 64 MiB of the first payload are probed.
         var probe = new[] { lay.Payloads[0] };
-        probe = new[] { (probe[0].Offset, Math.Min(probe[0].Length, probe[0].Offset + (64 << 20))) };
+        probe = new[] { (probe[0].Start, Math.Min(probe[0].End, probe[0].Start + (64 << 20))) };
 
         // The codecs in the order worth trying.
         var codecs = SniffOrder(refs);
@@ -264,7 +264,7 @@ public static partial class ForeignRepair
                 // too.
                 work.Add(source);
                 Mp4Writer.Write(source, new[] { broken },
-                    audio.Select(a => AudioTrack(a.Track, a.Packets)).ToList());
+                    audio.Select(a => AudioTrack((a.Track, a.Packets))).ToList());
                 encoders.Add(source);
             }
             for (int i = 0; i < pcm.Count; i++)

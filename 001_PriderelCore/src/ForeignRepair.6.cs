@@ -48,10 +48,10 @@ public static partial class ForeignRepair
 
         (long Pos, long Len)? Vcl(VideoFrame f)
         {
-            long po = f.FrameOffset;
+            long po = f.Offset;
             // Only the first 64 bytes are scanned, so the wanted NAL's length prefix must start
             // within them.
-            int end = (int)Math.Min((long)f.FrameLen, 64);
+            int end = (int)Math.Min((long)f.Length, 64);
             for (int ns = 0; ns + ps.NalLengthSize <= end;)
             {
                 int ln = 0;
@@ -61,12 +61,12 @@ public static partial class ForeignRepair
                 }
                 ns += ps.NalLengthSize;
                 // ln <= 0 also catches a 4-byte length whose top bit wraps the int negative.
-                if (ln <= 0 || ns + ln > f.FrameLen)
+                if (ln <= 0 || ns + ln > f.Length)
                 {
                     return null;
                 }
                 long nh = po + ns;
-                if (codec == Codec.H264 ? (d[nh] & 0x1F) == 5 : (d[nh] >> 1 & 0x3F) is >= 16 and <= 21)
+                if (codec == Codec.H264 ? (d[nh] & 0x1F) is 1 or 5 : (d[nh] >> 1 & 0x3F) is <= 9 or (>= 16 and <= 21))
                 {
                     return (nh, ln);
                 }
@@ -183,7 +183,7 @@ public static partial class ForeignRepair
             }
             // For H.264 the reset points come from the frames' closed-GOP flags, not from the
             // slice NAL type.
-            idrs = frames.Select(static f => f.IsClosedGop).ToList();
+            idrs = frames.Select(static f => f.Key).ToList();
         }
         else
         {
@@ -358,7 +358,7 @@ public static partial class ForeignRepair
         if (constant is > 0)
         {
             var cfr = constant.Value;
-            return Enumerable.Range(0, total).Select(i => i / cfr).ToArray();
+            return Enumerable.Range(0, total).Select(i => i * cfr).ToArray();
         }
         if (chunkDuration is > 0 && s.Chunks.Count >= 2)
         {
@@ -423,6 +423,19 @@ public static partial class ForeignRepair
     /// <summary>
     /// h must hold at least 16 bytes. The returned size is not checked against the file size.
     /// </summary>
+    private struct RunState
+    {
+        public long size;
+        public Stream fs;
+    }
+
+    private struct Track
+    {
+        public byte[] entry;
+        public byte[]? esds;
+        public int p;
+    }
+
     private static (long Pos, string Type, int Header, byte[] Box)? Outer(long off, ref RunState s, ref byte[] h)
     {
         if (off + 8 > s.size)
@@ -556,6 +569,9 @@ public static partial class ForeignRepair
         return deltas[deltas.Count / 2] >= 0.1;
     }
 
+    /// <summary>Miks parandamine ebaõnnestus.</summary>
+    public enum FailureKind { NotMediaFile, HasIndex, NoMedia, UnsupportedCodec, NoReference, ReferenceMismatch, NoSpace, WriteFailed, VerifyFailed }
+
     /// <summary>Parandamine ebaõnnestus.</summary>
     public sealed class Failure : Exception
     {
@@ -564,6 +580,13 @@ public static partial class ForeignRepair
 
         /// <summary>Kui palju vaba ruumi vaja oleks (<see cref="FailureKind.NoSpace"/> korral).</summary>
         public long Needed { get; }
+
+        public Failure(FailureKind kind, string detail, long needed) : base(Describe(kind, detail, needed))
+        {
+            Kind = kind;
+            Detail = detail;
+            Needed = needed;
+        }
 
         /// <summary>
         /// Kinds without their own case get the failed-check message.
@@ -574,7 +597,7 @@ public static partial class ForeignRepair
             FailureKind.HasIndex => "Failil on sisukord olemas, viga on mujal – seda tüüpi viga ei oska Solvetra parandada.",
             FailureKind.NoMedia => "Failis ei ole salvestatud pilti ega heli – päästa ei ole midagi.",
             FailureKind.UnsupportedCodec => "Failist ei leidnud H.264- ega HEVC-pilti – seda vormingut Solvetra ei päästa.",
-            FailureKind.NeedsReference => "Parandamiseks on vaja sama rakenduse tervet salvestust näidiseks.",
+            FailureKind.NoReference => "Parandamiseks on vaja sama rakenduse tervet salvestust näidiseks.",
             FailureKind.ReferenceMismatch => "Näidisfail ei sobi: selle video on tehtud teise rakenduse või teiste seadetega. Vali sama rakendusega tehtud salvestus.",
             FailureKind.NoSpace => $"Kettal pole ruumi: päästmiseks on vaja umbes {needed} baiti vaba ruumi.",
             FailureKind.WriteFailed => "Päästetud faili kirjutamine ebaõnnestus (" + detail + ").",

@@ -8,20 +8,6 @@ namespace Priderel.Core;
 
 public static partial class ForeignRepair
 {
-    public sealed record Outcome(
-        string Output,          // file written
-        double Seconds,         // duration given to the file
-        int VideoFrames,        // frames written to it
-        int DroppedFrames,      // frames that could not be read, among them
-        int AudioTracksFound,   // audio tracks of the recording
-        int AudioTracksDelivered, // audio tracks given to the file
-        double AudioSeconds,    // length of the longest audio track
-        bool AudioMixed,        // the tracks were mixed into one track
-        string Reference,       // the sound clip it was checked against
-        bool VideoFromStream,   // the video was taken from the stream
-        double UnreadShare,     // share of the data that could not be read
-        IReadOnlyList<string> Notes);
-
     /// <summary>
     /// The layout of one stream, as far as it can be read: where the video or
     /// audio data lies in byte order, whether the index follows it, and whether
@@ -189,7 +175,7 @@ public static partial class ForeignRepair
         public int Timescale;
         public List<int> SampleSizes = [];
         public List<int> Deltas = [];
-        public List<(long chunkOffset, long firstSample, int samplesPerChunk)> Chunks = [];
+        public List<(long Offset, long Length, int Samples)> Chunks = [];
         public byte[] Entry = [];
         public int PcmBytesPerFrame;
         public double SampleRate;
@@ -198,6 +184,7 @@ public static partial class ForeignRepair
     internal sealed class BlockKind
     {
         public int? PcmTrack;
+        public Scanner.Layout Layout;
         public string Format = "";
         public byte[] Prefix = [];
         public List<long> Lengths = [];
@@ -267,7 +254,7 @@ public static partial class ForeignRepair
         public bool Wavefront;
     }
 
-    internal sealed record SizeFound(
+    internal sealed partial record SizeFound(
         ParamSets Params, byte[] Entry, int Width, int Height, double Seconds,
         int Decodes, bool CropKnown);
 }

@@ -5,6 +5,9 @@ namespace Priderel.Core;
 
 public static partial class ForeignRepair
 {
+    /// <summary>The video codecs a broken file is repaired in.</summary>
+    public enum Codec { H264, Hevc }
+
     /// <summary>A PCM audio format: channel count, sample rate, bytes per sample and encoding.</summary>
     internal sealed record PcmFormat(int Channels, double Rate, int BytesPerSample, bool Float, bool BigEndian, bool Unsigned8);
 
@@ -21,8 +24,5 @@ public static partial class ForeignRepair
 
     /// <summary>One video sample: its offset and length in the file, and whether it is a key
     /// frame.</summary>
-    internal readonly record struct VideoFrame(long Offset, long Length, bool Key);
-
-    /// <summary>One MP4 audio sample's span in 100 ns units.</summary>
-    internal readonly partial record struct AudioPacket(long StartNs, long EndNs);
+    internal readonly record struct VideoFrame(long Offset, long Length, bool Key, bool SizeKnown = false);
 }

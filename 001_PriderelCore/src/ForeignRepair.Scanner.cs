@@ -9,6 +9,18 @@ public static partial class ForeignRepair
     internal readonly partial record struct AudioPacket(long Offset, long Length);
     internal readonly record struct VideoChunk(int First, int Count, int[] AudioBefore);
 
+    /// <summary>One NAL unit as the scanner reads its header; Total counts its length prefix too.</summary>
+    internal sealed class Nal
+    {
+        public int Type, FirstMb;
+        public bool Vcl, Key, FirstInPic, StartsAU, ParamSet;
+        public long Total;
+    }
+
+    /// <summary>Consecutive access units: the frames, where the run ends, how many NAL units it
+    /// holds and the parameter sets among them.</summary>
+    internal sealed record Run(List<VideoFrame> Frames, long End, int Nals, List<(int Type, long Pos, long Len)> Params);
+
     internal sealed unsafe partial class Scanner
     {
         private readonly byte* d;
@@ -28,6 +40,13 @@ public static partial class ForeignRepair
         public long Skipped;
         private readonly LayoutModel? model;
         public long MetadataBytes;
+        private long accounted;
+        /// <summary>The longest stretch between two read items that nothing was read from.</summary>
+        public (long Pos, long Length) LongestGap;
+
+        /// <summary>Where the reference's sound of a block kind lies: in chunks of its own, or within
+        /// the video stream.</summary>
+        public enum Layout { Chunks, Embedded }
         /// <summary>
         /// Cap on a single NAL's length: eight times the largest committed frame, held between 4
         /// MiB and 12 MiB. For example, a 100 KiB largest frame gives 4 MiB, 1 MiB gives 8 MiB, and
@@ -182,6 +201,53 @@ public static partial class ForeignRepair
             if (p + 8 > end || d[p] != 'D' || d[p + 1] != 'E' || d[p + 2] != 'V' || d[p + 3] != 'C') return null;
             long l = (d[p + 5] * ((d[p + 6] << 8) | d[p + 7]) + 3) & ~3L;
             return p + 8 + l > end ? null : 8 + l;
+        }
+
+        /// <summary>
+        /// A chunk of one of the reference's other tracks (uncompressed sound, metadata) at p: the
+        /// index of its kind and its length. The kind's prefix must match, and the length is one the
+        /// reference uses (a GoPro metadata chunk states its own). Strict also wants something
+        /// recognisable after it, and only then is a kind without a prefix taken.
+        /// </summary>
+        public (int Kind, long Length)? Block(long p, long end, bool strict)
+        {
+            if (model == null) return null;
+            for (int k = 0; k < model.Blocks.Count; k++)
+            {
+                var b = model.Blocks[k];
+                if (b.Prefix.Length == 0 && !strict || p + b.Prefix.Length > end) continue;
+                int i = 0;
+                while (i < b.Prefix.Length && d[p + i] == b.Prefix[i]) i++;
+                if (i < b.Prefix.Length) continue;
+                IEnumerable<long> lengths = b.Format == "gpmd" && GpmfLength(p, end) is { } g ? [g] : b.Lengths;
+                foreach (var len in lengths)
+                    if (len > 0 && p + len <= end && (!strict || LandsWell(p + len, end)))
+                        return (k, len);
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Settles the bytes skipped since the last read item, which end at pos. A stretch at the end
+        /// of a range (final) is the cut-off tail and is not taken as a gap.
+        /// </summary>
+        public void Account(long pos, bool final)
+        {
+            long gap = Skipped - accounted;
+            accounted = Skipped;
+            if (!final && gap > LongestGap.Length) LongestGap = (pos - gap, gap);
+        }
+
+        /// <summary>
+        /// When video chunk <paramref name="chunk"/> starts (Chunks.Count: where the last one ends),
+        /// in seconds of the sound of track <paramref name="anchor"/> read before it; null without
+        /// an anchor.
+        /// </summary>
+        public double? ChunkTimes(int chunk, int? anchor)
+        {
+            if (anchor is not { } a) return null;
+            int before = chunk < Chunks.Count ? Chunks[chunk].AudioBefore[a] : Packets[a].Count;
+            return (double)before * AudioRefs[a].FramesPerPacket / AudioRefs[a].SampleRate;
         }
 
         private bool LandsWell(long p, long end, bool audio = true) =>
