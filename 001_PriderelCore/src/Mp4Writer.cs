@@ -23,13 +23,76 @@ public static partial class Mp4Writer
   /// <summary>The time a sample starts, in seconds from the beginning of the movie.</summary>
   private static double Seconds(Laid t, int sample) => (double)(t.First + t.Ticks[sample]) / t.Track.Timescale;
 
+  /// <summary>
+  /// Writes the tracks to path, each sample's bytes copied from its source file. A chunk is a run of
+  /// one track's samples from one source under one description, at most ChunkSeconds long; the
+  /// chunks of all tracks follow each other in time order.
+  /// </summary>
+  public static void Write(string path, IReadOnlyList<string> sources, IReadOnlyList<Mp4OutTrack> tracks)
+  {
+    var laid = tracks.Where(t => t.Samples.Count > 0).Select(Lay).ToList();
+    if (laid.Count == 0) throw new InvalidDataException("no samples to write");
+    var chunks = new List<(double At, Laid Track, int First, int Count)>();
+    foreach (var t in laid)
+    {
+      var s = t.Track.Samples;
+      for (int i = 1, first = 0; i <= s.Count; i++)
+        if (i == s.Count || s[i].Source != s[first].Source || s[i].Description != s[first].Description
+            || Seconds(t, i) - Seconds(t, first) >= ChunkSeconds)
+        {
+          chunks.Add((Seconds(t, first), t, first, i - first));
+          first = i;
+        }
+    }
+    // OrderBy is stable, so chunks at the same time keep the order of the tracks.
+    chunks = chunks.OrderBy(c => c.At).ToList();
+    long data = 0;
+    foreach (var (_, t, first, count) in chunks)
+    {
+      t.Chunks.Add((first, count, data, t.Track.Samples[first].Description));
+      for (var i = first; i < first + count; i++) data += t.Track.Samples[i].Size;
+    }
+
+    // The header's size depends on whether the offsets need 64 bits, and they on the header's size.
+    var ftyp = Ftyp();
+    var mdatHead = data + 8 > uint.MaxValue ? 16 : 8;
+    var wide = ftyp.Length + Moov(laid, 0, false).Length + mdatHead + data > uint.MaxValue;
+    long dataStart = ftyp.Length + Moov(laid, 0, wide).Length + mdatHead;
+    var files = new FileStream?[sources.Count];
+    try
+    {
+      using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 16);
+      output.Write(ftyp);
+      output.Write(Moov(laid, dataStart, wide));
+      var head = new Boxes();
+      if (mdatHead == 16) head.U32(1).Ascii("mdat").U64((ulong)(data + 16));
+      else head.U32((uint)(data + 8)).Ascii("mdat");
+      output.Write(head.ToArray());
+      var buffer = new byte[laid.Max(t => t.Track.Samples.Max(s => s.Size))];
+      foreach (var (_, t, first, count) in chunks)
+        for (var i = first; i < first + count; i++)
+        {
+          var s = t.Track.Samples[i];
+          var from = files[s.Source] ??= new FileStream(sources[s.Source], FileMode.Open, FileAccess.Read,
+            FileShare.ReadWrite | FileShare.Delete);
+          from.Position = s.Offset;
+          from.ReadExactly(buffer, 0, s.Size);
+          output.Write(buffer, 0, s.Size);
+        }
+    }
+    finally
+    {
+      foreach (var f in files) f?.Dispose();
+    }
+  }
+
   private sealed class Laid(Mp4OutTrack track)
   {
     public Mp4OutTrack Track = track;
     public long First;
     public long[] Ticks = [];
     public uint[] Durations = [];
-    public List<(int First, int Count, long Offset, int Source)> Chunks = [];
+    public List<(int First, int Count, long Offset, int Description)> Chunks = [];
     public long MediaDuration;
   }
 
@@ -207,7 +270,7 @@ public static partial class Mp4Writer
     for (var i = 0; i < t.Chunks.Count; i++)
     {
       var per = (uint)t.Chunks[i].Count;
-      var desc = (uint)(t.Chunks[i].Source + 1);
+      var desc = (uint)(t.Chunks[i].Description + 1);
       // An entry starts only where the samples per chunk or the description changes. Chunk numbers
       // count from 1.
       if (map.Count == 0 || map[^1].Per != per || map[^1].Description != desc) map.Add(((uint)(i + 1), per, desc));
