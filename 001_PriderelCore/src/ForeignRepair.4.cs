@@ -513,7 +513,7 @@ public static partial class ForeignRepair
     /// sample count and span, the audio tracks' count and longest span, and the reader's problems as the note.
     /// It proves the head survived and the sizes read, not that the frames decode.
     /// </summary>
-    public static Verification StructureOnly(string path, Action<double> progress)
+    public static Verification StructureOnly(string path, Action<double>? progress)
     {
         var media = Mp4Reader.Read(path);
         var video = media.Video;

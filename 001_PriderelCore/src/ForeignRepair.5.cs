@@ -229,6 +229,104 @@ public static partial class ForeignRepair
     }
 
     /// <summary>
+    /// The repair with one choice: the whole file scanned with its parameter sets and the
+    /// reference's sound, frames that do not decode left out, timed, written beside the original
+    /// and verified. Several sound tracks are mixed into one when a mixer is given and the mix
+    /// passes. Work files are removed, and the result too when it fails.
+    /// </summary>
+    private static unsafe Outcome RepairWith(byte* d, string broken, string dir, Layout lay, Choice choice,
+        List<string> notes, Verifier verify, string suffix, Action<double>? progress, bool anotherChoiceLeft,
+        FrameDecoder? decoder, AudioMixer? mixer)
+    {
+        var model = choice.Ref == null ? null : LayoutModelOf(choice.Ref.Path);
+        var scanner = new Scanner(d, choice.Codec, choice.Params.NalLengthSize, choice.Params.PpsIds,
+            choice.Ref?.Audio ?? [], model);
+        scanner.Scan(lay.Payloads, false, null, x => progress?.Invoke(0.02 + 0.48 * x));
+        var frames = scanner.Frames;
+        if (scanner.LongestGap.Length > 0)
+            notes.Add($"{scanner.Skipped} bytes unread, the longest stretch {scanner.LongestGap.Length} bytes at {scanner.LongestGap.Pos}");
+
+        bool[]? mask = null;
+        if (decoder != null)
+            try
+            {
+                mask = decoder(broken, choice.Entry, Refs(frames),
+                    new DecodeOptions(false, 0, null, x => progress?.Invoke(0.5 + 0.3 * x)));
+            }
+            catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException) { }
+        var keep = Enumerable.Range(0, frames.Count).Where(i => mask?.Length != frames.Count || mask[i]).ToList();
+        // Unless nine in ten frames decode, the next choice may fit better.
+        if (keep.Count < 2 || anotherChoiceLeft && keep.Count < 0.9 * frames.Count)
+            throw new Failure(FailureKind.ReferenceMismatch, $"{keep.Count} of {frames.Count} frames decode", 0);
+
+        var times = FrameTimes(scanner, choice.Ref?.Fps ?? 0, model?.ConstantFrameDuration, model?.VideoChunkDuration);
+        double[]? pts = null;
+        double delay = 0;
+        // Pictures shown out of decode order take the decode times in the order they are shown.
+        if (PictureOrder(d, frames, choice.Params, choice.Codec) is { } poc && poc.Length == times.Length)
+        {
+            var shown = Enumerable.Range(0, poc.Length).OrderBy(i => poc[i]).ThenBy(i => i).ToList();
+            var at = new double[poc.Length];
+            for (int r = 0; r < shown.Count; r++) at[shown[r]] = times[r];
+            pts = keep.Select(i => at[i]).ToArray();
+            delay = keep.Max(i => times[i] - at[i]);
+        }
+        var video = keep.Select(i => (frames[i], times[i])).ToList();
+        var audio = Enumerable.Range(0, scanner.Packets.Length).Where(i => scanner.Packets[i].Count > 0)
+            .Select(i => (scanner.AudioRefs[i], scanner.Packets[i])).ToList();
+        var pcm = scanner.Pcm.Select(p => (model!.Tracks[model.Blocks[p.Key].PcmTrack!.Value], p.Value)).ToList();
+        var found = audio.Count + pcm.Count;
+
+        var output = OutputPath(broken, suffix);
+        var work = new List<string>();
+        var kept = false;
+        try
+        {
+            Verification Attempt()
+            {
+                try { Write(broken, output, choice, video, pts, delay, audio); }
+                catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
+                {
+                    throw new Failure(FailureKind.WriteFailed, ex.Message, 0);
+                }
+                return verify(output, x => progress?.Invoke(0.8 + 0.1 * x));
+            }
+            var report = Attempt();
+            // Sound that does not play is left out, and the picture written on its own.
+            if (report.VideoError == null && report.AudioError != null && audio.Count > 0)
+            {
+                notes.Add("sound rejected: " + report.AudioError);
+                audio.Clear();
+                report = Attempt();
+            }
+            if (report.VideoError != null || report.VideoFrames == 0)
+                throw new Failure(FailureKind.VerifyFailed, report.VideoError ?? "no frames", 0);
+            var delivered = audio.Count;
+            var mix = mixer != null && (audio.Count > 1 || pcm.Count > 0)
+                ? MixInto(d, broken, dir, choice, video, pts, delay, audio, pcm, mixer, verify, work, notes, progress)
+                : null;
+            if (mix != null)
+            {
+                // The mix that passed is the last work file.
+                File.Move(work[^1], output, true);
+                work.RemoveAt(work.Count - 1);
+                report = mix;
+                delivered = audio.Count + pcm.Count;
+            }
+            progress?.Invoke(1.0);
+            kept = true;
+            return new Outcome(output, report.Duration, video.Count, frames.Count - keep.Count, found, delivered,
+                report.AudioSeconds, mix != null, choice.Ref?.Path, choice.FromStream,
+                lay.MediaBytes > 0 ? (double)scanner.Skipped / lay.MediaBytes : 0, notes);
+        }
+        finally
+        {
+            foreach (var w in work) TryDelete(w);
+            if (!kept) TryDelete(output);
+        }
+    }
+
+    /// <summary>
     /// Whether a scan with the reference's parameter sets finds at least two frames and at least
     /// nine tenths of what the quick scan found.
     /// </summary>

@@ -4,7 +4,7 @@ public static partial class ForeignRepair
 {
     /// <summary>Result of verifying a rebuilt file: its duration, and for video and audio what was
     /// decoded and any error.</summary>
-    public sealed record Verification(double Duration, int VideoFrames, double VideoSeconds, string VideoError, int AudioTracks, double AudioSeconds, string AudioError);
+    public sealed record Verification(double Duration, int VideoFrames, double VideoSeconds, string? VideoError, int AudioTracks, double AudioSeconds, string? AudioError);
 
     /// <summary>Reads a rebuilt file through to its end and tells what played.</summary>
     public delegate Verification Verifier(string path, Action<double>? progress);
