@@ -22,8 +22,8 @@ public static partial class ForeignRepair
         // The file is mapped rather than loaded: a recording can weigh gigabytes.
         var lay = LayoutOf(broken) ??
                   throw new Failure(FailureKind.NotMediaFile, "", 0);
-        // A file with a movie box or fragments is reported as fragmented. Otherwise it has no
-        // chunk table.
+        // A file with a movie box or fragments is reported as having its index. Otherwise it holds
+        // no media.
         if (!lay.Repairable)
             throw new Failure(lay.HasMoov || lay.HasFragments
                 ? FailureKind.HasIndex : FailureKind.NoMedia, "", 0);

@@ -420,9 +420,6 @@ public static partial class ForeignRepair
         return arr;
     }
 
-    /// <summary>
-    /// h must hold at least 16 bytes. The returned size is not checked against the file size.
-    /// </summary>
     private struct RunState
     {
         public long size;
@@ -436,6 +433,9 @@ public static partial class ForeignRepair
         public int p;
     }
 
+    /// <summary>
+    /// h must hold at least 16 bytes. The returned size is not checked against the file size.
+    /// </summary>
     private static (long Pos, string Type, int Header, byte[] Box)? Outer(long off, ref RunState s, ref byte[] h)
     {
         if (off + 8 > s.size)

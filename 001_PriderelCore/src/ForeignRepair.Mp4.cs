@@ -22,7 +22,7 @@ public static partial class ForeignRepair
         public static Choice Of(Reference r) => new(r.Codec, r.VideoEntry, r.Params, r.Video, r, false);
     }
 
-    /// <summary>One video sample: its offset and length in the file, and whether it is a key
-    /// frame.</summary>
+    /// <summary>One video sample: its offset and length in the file, whether it is a key frame, and
+    /// whether its picture size is proven (a scan never proves it).</summary>
     internal readonly record struct VideoFrame(long Offset, long Length, bool Key, bool SizeKnown = false);
 }

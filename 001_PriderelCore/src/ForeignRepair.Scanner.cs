@@ -47,6 +47,7 @@ public static partial class ForeignRepair
         /// <summary>Where the reference's sound of a block kind lies: in chunks of its own, or within
         /// the video stream.</summary>
         public enum Layout { Chunks, Embedded }
+
         /// <summary>
         /// Cap on a single NAL's length: eight times the largest committed frame, held between 4
         /// MiB and 12 MiB. For example, a 100 KiB largest frame gives 4 MiB, 1 MiB gives 8 MiB, and
@@ -206,7 +207,7 @@ public static partial class ForeignRepair
         /// <summary>
         /// A chunk of one of the reference's other tracks (uncompressed sound, metadata) at p: the
         /// index of its kind and its length. The kind's prefix must match, and the length is one the
-        /// reference uses (a GoPro metadata chunk states its own). Strict also wants something
+        /// reference uses (a GPMF metadata chunk states its own). Strict also wants something
         /// recognisable after it, and only then is a kind without a prefix taken.
         /// </summary>
         public (int Kind, long Length)? Block(long p, long end, bool strict)
