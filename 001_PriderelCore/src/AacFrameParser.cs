@@ -15,7 +15,7 @@ namespace Priderel.Core;
 /// </summary>
 internal sealed class AacFrameParser
 {
-    // {MaxCodeLength, SymCount} per codebook for HCB 1-11; HCB 1-2 are signed quads (4 each),
+    // The books for HCB 1-11 are in AacHuffmanTables: HCB 1-2 are signed quads (4 each),
     // 3-4 unsigned quads, 5-6 signed pairs, 7-8 unsigned pairs, 9-10 unsigned pairs 0-12 and
     // 11 unsigned 0-16 with escape. Scale factors carry a 121-symbol book, -60..60.
     private readonly short[] longBands;
