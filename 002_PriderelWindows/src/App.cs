@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace Priderel.Windows;
+
+/// <summary>The program's start.</summary>
+public static class App
+{
+    [STAThread]
+    public static int Main(string[] args) => new Application().Run();
+}
