@@ -22,15 +22,22 @@ public sealed class RecoveryRunner(IPartProbe probe, ISessionAssembler assembler
         using var busy = SessionBusy.Scope(dir);
         if (decision.Action == RecoveryAction.NotListed)
             return new RecoveryResult(dir, null, 0, false, false, $"not listed: {decision.Reason}", false);
+        // The lease is waited for first, also when the decision carried it (WaitForLease): a
+        // recording that has only just started holds no byte yet, and its folder must stay.
+        if (!await SessionLease.WaitUntilFreeAsync(dir, LeaseWait, ct).ConfigureAwait(false))
+            return new RecoveryResult(dir, null, 0, false, false, "a recorder still holds this session", false);
         // Bytes are counted again here, so a folder that emptied after the scan is deleted even
         // when the decision said Assemble.
         if (decision.Action == RecoveryAction.RemoveEmptyFolder || PartNames.TotalBytes(dir) == 0)
         {
-            Directory.Delete(dir, true);
+            // A failed delete is this folder's result; the sessions after it are still recovered.
+            try { Directory.Delete(dir, true); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                return new RecoveryResult(dir, null, 0, false, false, e.Message, false);
+            }
             return new RecoveryResult(dir, null, 0, false, true, null, false);
         }
-        if (!await SessionLease.WaitUntilFreeAsync(dir, LeaseWait, ct).ConfigureAwait(false))
-            return new RecoveryResult(dir, null, 0, false, false, "a recorder still holds this session", false);
 
         // A stored manifest wins. The parts are probed to rebuild one only when none loads.
         var m = ManifestStore.Load(dir) ?? ManifestRebuild.Rebuild(dir, PartSeconds, Clock());
