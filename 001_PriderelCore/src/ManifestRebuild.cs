@@ -20,18 +20,12 @@ public static partial class ManifestRebuild
   public const string KeptPrefix = "manifest.json.unreadable";
 
   /// <summary>
-  /// The counter after the stamp has one to six digits and no leading zero. The digits of the date
-  /// and time are not range-checked here, so StampDate can still reject a name that matches.
+  /// The counter after the stamp has one to six digits and no leading zero; a camera file's session
+  /// ends in " (camera)". The digits of the date and time are not range-checked here, so StampDate
+  /// can still reject a name that matches.
   /// </summary>
-  [GeneratedRegex("^[0-9]{4}-[0-9]{2}-[0-9]{2} [0-9]{2}\\.[0-9]{2}\\.[0-9]{2}( [1-9][0-9]{0,5})?$", RegexOptions.CultureInvariant)]
+  [GeneratedRegex("^[0-9]{4}-[0-9]{2}-[0-9]{2} [0-9]{2}\\.[0-9]{2}\\.[0-9]{2}( [1-9][0-9]{0,5})?( \\(camera\\))?$", RegexOptions.CultureInvariant)]
   private static partial Regex FolderName();
-
-  /// <summary>
-  /// Four to nine digits, so the largest number, 999999999, still fits an int and PartNumber's
-  /// parse cannot overflow. The extension must be lowercase.
-  /// </summary>
-  [GeneratedRegex("^part-([0-9]{4,9})\\.(mov|mp4)$", RegexOptions.CultureInvariant)]
-  private static partial Regex PartName();
 
   /// <summary>
   /// The closing quote must follow the allowed characters directly. A stamp with a fractional
@@ -85,10 +79,9 @@ public static partial class ManifestRebuild
   /// numbers, never the strings.</summary>
   public static int? PartNumber(string name)
   {
-    // Leading zeros collapse: "part-0001.mov" and "part-00001.mov" both give 1.
-    var match = PartName().Match(name);
-    return match.Success && int.TryParse(match.Groups[1].Value,
-      NumberStyles.None, CultureInfo.InvariantCulture, out var number) ? number : null;
+    // Leading zeros collapse: "part-0001.mov" and "part-00001.mov" both give 1. PartNames holds the
+    // one naming rule.
+    return PartNames.Number(name);
   }
 
   /// <summary>A name this app creates or claims inside a session folder. An
@@ -110,17 +103,18 @@ public static partial class ManifestRebuild
       return true;
     }
     if (name is "final.mp4" or "mix.mp4" or "delivered.json" or "activity.jsonl"
-        or "zoom-edits.json")
+        or "zoom-edits.json" or SessionPaths.SoundFileName)
     {
       return true;
     }
-    return name.StartsWith("mix.mp4.sb-", StringComparison.Ordinal)
+    // Kept stems, raw and encoded, are the session's own too.
+    return StemWriter.IsStem(name) || name.StartsWith("mix.mp4.sb-", StringComparison.Ordinal)
       || name.StartsWith("final.mp4.sb-", StringComparison.Ordinal);
   }
 
   /// <summary>Whether the file starts like a part our recorder writes: the
-  /// 'ftyp' box with the brand 'qt  ' for .mov and 'mp42' otherwise. False when
-  /// the file is shorter or cannot be read.</summary>
+  /// 'ftyp' box with the brand 'qt  ' for .mov and a brand of the MP4 family
+  /// otherwise. False when the file is shorter or cannot be read.</summary>
   public static bool HasOurPartHeader(string path)
   {
     try
@@ -136,11 +130,14 @@ public static partial class ManifestRebuild
       }
 
       // Bytes 0 to 3 are the box size and are not checked. Bytes 4 to 11 must be 'ftyp' plus the
-      // four-byte brand.
-      ReadOnlySpan<byte> brand = Path.GetExtension(path) == ".mov"
-        ? "ftypqt  "u8
-        : "ftypmp42"u8;
-      return head[4..].SequenceEqual(brand);
+      // four-byte brand. Media Foundation's fragmented sink, which writes the .mp4 parts, documents
+      // no brand, so the major brands of the MP4 and ISO base media family all pass.
+      if (Path.GetExtension(path) == ".mov")
+      {
+        return head[4..].SequenceEqual("ftypqt  "u8);
+      }
+      return head[4..8].SequenceEqual("ftyp"u8) && Encoding.Latin1.GetString(head[8..])
+        is "mp42" or "mp41" or "isom" or "iso2" or "iso3" or "iso4" or "iso5" or "iso6" or "dash";
     }
     catch (Exception e) when (e is IOException or UnauthorizedAccessException)
     {

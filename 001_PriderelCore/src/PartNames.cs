@@ -13,10 +13,10 @@ public static partial class PartNames
     public const string WindowsExtension = ".mp4";
 
     /// <summary>
-    /// Anchored and case-sensitive, with any count of digits, so part-12345.mp4 matches and
-    /// PART-0001.MP4 does not.
+    /// Anchored and case-sensitive, with four to nine digits, so part-12345.mp4 matches and
+    /// PART-0001.MP4 and part-1.mp4 do not; the largest number, 999999999, still fits an int.
     /// </summary>
-    [GeneratedRegex(@"^part-(\d+)\.(mov|mp4)$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^part-([0-9]{4,9})\.(mov|mp4)$", RegexOptions.CultureInvariant)]
     private static partial Regex PartRegex();
 
     /// <summary>
