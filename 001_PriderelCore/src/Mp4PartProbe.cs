@@ -29,8 +29,10 @@ public sealed class Mp4PartProbe : IPartProbe
   {
     var start = t.StartSeconds;
     var duration = t.EndSeconds - start;
-    // A track that ends at or before its start adds nothing.
-    if (duration > 0) tracks.Add(new PartTrack(key, [new TrackSegment(start, duration, false)], false));
+    // A track that ends at or before its start adds nothing. An audio track whose AAC configuration
+    // names one channel is the microphone's.
+    var mono = t.IsAudio && t.Descriptions.FirstOrDefault() is { Length: >= 36 } entry && ForeignRepair.AudioConfig(entry)?.Channels == 1;
+    if (duration > 0) tracks.Add(new PartTrack(key, [new TrackSegment(start, duration, false)], mono));
   }
 
   /// <summary>
