@@ -15,7 +15,7 @@ public enum SeriesStop { Never, Count, Minutes }
 /// <summary>Why a series ended; the series file stores it (SeriesRecord.RawValue).</summary>
 public enum SeriesEnd { User, DiskFull, WindowGone, NoPermission, FolderGone, Minutes, Failures, Count }
 
-public enum SeriesCaptureFailure { WindowGone, NoPermission, ScreenLocked }
+public enum SeriesCaptureFailure { WindowGone, NoPermission, ScreenLocked, WindowMinimised }
 
 public sealed record SeriesPlan
 {

@@ -15,6 +15,7 @@ public class IMFAttributes : ComObject
     public Result Set(Guid key, Guid value) => Keep(key, value);
     public Result Set(Guid key, ComObject value) => Keep(key, value);
     public Result SetBlob(Guid key, byte[] value) => Keep(key, value);
+    public Result SetString(Guid key, string value) => Keep(key, value);
     public uint GetUInt32(Guid key) => Get<uint>(key);
     public ulong GetUInt64(Guid key) => Get<ulong>(key);
     public void GetGUID(Guid key, ref Guid value) => value = Get<Guid>(key);

@@ -13,6 +13,9 @@ public static class MediaFactory
     public static IMFSample MFCreateSample() => new();
     public static IMFMediaBuffer MFCreateMemoryBuffer(int maxLength) => new(maxLength);
     public static IMFSourceReader MFCreateSourceReaderFromURL(string url, IMFAttributes? attributes = null) => throw NotHere();
+    public static IMFSourceReader MFCreateSourceReaderFromMediaSource(IMFMediaSource source, IMFAttributes? attributes) => throw NotHere();
+    public static IMFActivateCollection MFEnumVideoDeviceSources() => throw NotHere();
+    public static IMFMediaSource MFCreateDeviceSource(IMFAttributes attributes) => throw NotHere();
     public static IMFSinkWriter MFCreateSinkWriterFromURL(string url, ComObject? byteStream, IMFAttributes? attributes) => throw NotHere();
     public static IMFMediaBuffer MFCreateDXGISurfaceBuffer(Guid riid, ComObject surface, int subresourceIndex, bool bottomUpWhenLinear) => throw NotHere();
     public static IMFDXGIDeviceManager MFCreateDXGIDeviceManager() => throw NotHere();

@@ -24,3 +24,6 @@ public class IMFSourceReader : ComObject
         out SourceReaderFlag streamFlags, out long timestamp) =>
         ReadSample((int)index, controlFlags, out actualStreamIndex, out streamFlags, out timestamp);
 }
+
+/// <summary>A camera or other device; it is Windows' own.</summary>
+public class IMFMediaSource : ComObject;

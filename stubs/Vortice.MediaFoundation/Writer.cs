@@ -24,6 +24,8 @@ public class IMFSinkWriterEx : IMFSinkWriter
 
 public struct SinkWriterStatistics
 {
+    public long LastTimestampProcessed;
     public ulong NumSamplesReceived;
+    public ulong NumSamplesEncoded;
     public ulong NumSamplesProcessed;
 }

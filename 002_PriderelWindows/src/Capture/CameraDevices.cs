@@ -19,3 +19,6 @@ public sealed class CameraException(CameraProblem problem, string detail) : Exce
     /// </summary>
     public CameraProblem Problem { get; } = problem;
 }
+
+/// <summary>Why a camera did not open; anything else is OpenFailed.</summary>
+public enum CameraProblem { NoPermission, Busy, NoPicture, OpenFailed }

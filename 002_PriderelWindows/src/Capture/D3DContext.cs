@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
@@ -23,6 +24,30 @@ public sealed class D3DContext : IDisposable
     public IMFDXGIDeviceManager DeviceManager { get; }
     public string AdapterName { get; }
     public bool VideoSupport { get; }
+
+    /// <summary>A hardware device with BGRA support, with video support where the driver gives it, shared with
+    /// Windows capture (WinRtDevice) and Media Foundation (DeviceManager).</summary>
+    public D3DContext()
+    {
+        VideoSupport = D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
+            null, out Device device, out DeviceContext immediate).Success;
+        if (!VideoSupport)
+            D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, null, out device, out immediate).CheckError();
+        Device = device;
+        Immediate = immediate;
+        // Capture, still pictures and the encoder use the one immediate context from their own threads.
+        using (var multithread = Device.QueryInterface<ID3D11Multithread>()) multithread.SetMultithreadProtected(true);
+        using var dxgi = Device.QueryInterface<IDXGIDevice>();
+        using (var adapter = dxgi.GetAdapter()) AdapterName = adapter.Description.Description;
+        Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out var inspectable));
+        try { WinRtDevice = MarshalInterface<IDirect3DDevice>.FromAbi(inspectable); }
+        finally { Marshal.Release(inspectable); }
+        DeviceManager = MediaFactory.MFCreateDXGIDeviceManager();
+        DeviceManager.ResetDevice(Device).CheckError();
+    }
+
+    [DllImport("d3d11.dll")]
+    private static extern int CreateDirect3D11DeviceFromDXGIDevice(nint dxgiDevice, out nint graphicsDevice);
 
     /// <summary>BGRA textures, usable as render target and shader resource.</summary>
     public ID3D11Texture2D CreateFrameTexture(int width, int height)

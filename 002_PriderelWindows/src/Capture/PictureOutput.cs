@@ -197,7 +197,7 @@ public sealed class ScreenCapture : IVideoFeed
         using var captured = sender.TryGetNextFrame();
         if (captured is null) return; // moments of shutdown
         var arrived = captured.SystemRelativeTime.Ticks; // host timebase
-        var access = captured.Surface.As<IDirect3DDxgiInterfaceAccess>();
+        var access = captured.Surface.As<Native.IDirect3DDxgiInterfaceAccess>();
         var iid = typeof(ID3D11Texture2D).GUID;
         var source = new ID3D11Texture2D(access.GetInterface(ref iid));
         try
@@ -273,7 +273,7 @@ public static class StillCapture
         // The window may have closed or been minimised between choice and click: said at once, named for what happened.
         if (target.Window != 0)
         {
-            if (!WindowsShell.Exists(target.Window)) throw new Core.SeriesCaptureException(Core.SeriesCaptureFailure.WindowMissing, "window closed");
+            if (!WindowsShell.Exists(target.Window)) throw new Core.SeriesCaptureException(Core.SeriesCaptureFailure.WindowGone, "window closed");
             if (WindowsShell.Minimised(target.Window)) throw new Core.SeriesCaptureException(Core.SeriesCaptureFailure.WindowMinimised, "window minimised");
         }
         MediaFoundationRuntime.Start();
@@ -294,7 +294,7 @@ public static class StillCapture
                 got.TrySetCanceled();
                 // No picture in time: the window gone, or else taken as minimised.
                 var slept = target.Window != 0 && !WindowsShell.Exists(target.Window)
-                    ? Core.SeriesCaptureFailure.WindowMissing: Core.SeriesCaptureFailure.WindowMinimised;
+                    ? Core.SeriesCaptureFailure.WindowGone: Core.SeriesCaptureFailure.WindowMinimised;
                 throw new Core.SeriesCaptureException(slept, "no picture within " + timeoutMs + " ms");
             }
         }

@@ -184,3 +184,7 @@ public static class EncoderProbe
             string.Join(" → ", trail));
     }
 }
+
+/// <summary>The encoder the sink writer chose: its name, whether it is hardware, its CLSID ("" when unknown) and the
+/// stream's transforms in order.</summary>
+public sealed record EncoderInfo(string Name, bool Hardware, string Clsid, string Chain);

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using Vortice.MediaFoundation;
 
@@ -336,7 +337,7 @@ public static class HevcSupport
 
     t.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
     t.Set(MediaTypeAttributeKeys.Subtype, subtype).CheckError();
-    t.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)MFVideoInterlaceMode.Progressive).CheckError();
+    t.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive).CheckError();
     t.Set(MediaTypeAttributeKeys.FrameSize, MfGuids.Pack((uint)width, (uint)height)).CheckError();
     t.Set(MediaTypeAttributeKeys.FrameRate, MfGuids.Pack((uint)Math.Max(1, fps), 1)).CheckError();
     t.Set(MediaTypeAttributeKeys.PixelAspectRatio, MfGuids.Pack(1, 1)).CheckError();

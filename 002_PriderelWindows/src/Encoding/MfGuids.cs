@@ -19,7 +19,7 @@ internal static class MfGuids
 
   public	const uint PeakConstrainedVbr  = 2;
   public	const uint H264ProfileHigh     = 100;
-  public	const uint ProgressiveInterlace = (uint)MFVideoInterlaceMode.Progressive;
+  public	const uint ProgressiveInterlace = (uint)VideoInterlaceMode.Progressive;
 
   /// <summary>
   /// High word is first. Pack(1920, 1080) = 1920 &lt;&lt; 32 | 1080, which is how the frame size,

@@ -208,6 +208,17 @@ public sealed class MfPartWriter : IPartWriter
         }
     }
 
+    /// <summary>The sink writer's counters for the video stream; null when it gives none.</summary>
+    public VideoStatistics? Statistics()
+    {
+        try
+        {
+            var s = writer.GetStatistics(videoStream);
+            return new VideoStatistics(s.NumSamplesReceived, s.NumSamplesEncoded, s.NumSamplesProcessed, s.LastTimestampProcessed / 10_000_000.0);
+        }
+        catch (SharpGen.Runtime.SharpGenException) { return null; }
+    }
+
     public void Finish(long? end100ns)
     {
         // Repeating the last frame up to the part length trues the duration.
