@@ -1,5 +1,6 @@
 using System.IO;
 using Priderel.Core;
+using Priderel.Windows.Encoding;
 using Vortice.MediaFoundation;
 
 namespace Priderel.Windows.Rescue;

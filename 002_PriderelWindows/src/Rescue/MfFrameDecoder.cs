@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using Priderel.Core;
 using static Priderel.Core.ForeignRepair;

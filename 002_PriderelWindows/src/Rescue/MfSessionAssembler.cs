@@ -79,7 +79,7 @@ public sealed class MfSessionAssembler : ISessionAssembler
         // the same way.
         int audio = 1;   // keys: video = 0, audio streams = 1, 2, … in order
         return MfPartProbe.Streams(reader)
-            .Select(s => (si: s.index, key: s.isVideo ? 0 : audio++))
+            .Select(s => (si: s.Index, key: s.Video ? 0 : audio++))
             .ToList();
     }
 

@@ -20,7 +20,7 @@ public sealed class MfSoundExporter : ISoundExporter
             using var reader = MediaFactory.MFCreateSourceReaderFromURL(assembledMp4);
             int audio = -1;
             // Only the first non-video stream is exported; any further audio streams are ignored.
-            foreach (var s in MfPartProbe.Streams(reader)) if (!s.isVideo) { audio = s.index; break; }
+            foreach (var s in MfPartProbe.Streams(reader)) if (!s.Video) { audio = s.Index; break; }
             // Returns before the writer exists, so no .m4a is created.
             if (audio < 0) { AppLog.Write("sound export: the recording has no audio track"); return false; }
             using var attrs = MediaFactory.MFCreateAttributes(2);

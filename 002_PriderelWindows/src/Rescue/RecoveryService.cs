@@ -8,7 +8,7 @@ namespace Priderel.Windows.Rescue;
 /// <summary>Recovers every unfinished take under the save roots, or a single take.</summary>
 public sealed class RecoveryService
 {
-    public async Task<IReadOnlyList<RecoveryResult>> RecoverAllAsync(string liveSessionDir, bool english,
+    public async Task<IReadOnlyList<RecoveryResult>> RecoverAllAsync(string? liveSessionDir = null, bool english = false,
         CancellationToken ct = default)
     {
         // One runner serves every session.
