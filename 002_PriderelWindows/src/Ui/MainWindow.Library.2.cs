@@ -25,13 +25,13 @@ public partial class MainWindow : Window, IScheduleHost
 {
     private static string RepairFailure(ForeignRepair.Failure f) => f.Kind switch
     {
-        ForeignRepair.FailureKind.NotMp4 => Strings.L("See ei ole MP4/MOV-video – seda ei saa siin parandada."),
-        ForeignRepair.FailureKind.IndexPresent => Strings.Lf("Failil on sisukord olemas, viga on mujal – seda tüüpi viga ei oska %@ parandada.", "Wholetake"),
+        ForeignRepair.FailureKind.NotMediaFile => Strings.L("See ei ole MP4/MOV-video – seda ei saa siin parandada."),
+        ForeignRepair.FailureKind.HasIndex => Strings.Lf("Failil on sisukord olemas, viga on mujal – seda tüüpi viga ei oska %@ parandada.", "Wholetake"),
         ForeignRepair.FailureKind.NoMedia => Strings.L("Failis ei ole salvestatud pilti ega heli – päästa ei ole midagi."),
-        ForeignRepair.FailureKind.NoVideo => Strings.Lf("Failist ei leidnud H.264- ega HEVC-pilti – seda vormingut %@ ei päästa.", "Wholetake"),
-        ForeignRepair.FailureKind.ReferenceNeeded => Strings.L("Parandamiseks on vaja sama rakenduse tervet salvestust näidiseks."),
+        ForeignRepair.FailureKind.UnsupportedCodec => Strings.Lf("Failist ei leidnud H.264- ega HEVC-pilti – seda vormingut %@ ei päästa.", "Wholetake"),
+        ForeignRepair.FailureKind.NoReference => Strings.L("Parandamiseks on vaja sama rakenduse tervet salvestust näidiseks."),
         ForeignRepair.FailureKind.ReferenceMismatch => Strings.L("Näidisfail ei sobi: selle video on tehtud teise rakenduse või teiste seadetega. Vali sama rakendusega tehtud salvestus."),
-        ForeignRepair.FailureKind.DiskFull => Strings.Lf("Kettal pole ruumi: päästmiseks on vaja umbes %@ vaba ruumi.", LibrarySize(f.Needed)),
+        ForeignRepair.FailureKind.NoSpace => Strings.Lf("Kettal pole ruumi: päästmiseks on vaja umbes %@ vaba ruumi.", LibrarySize(f.Needed)),
         ForeignRepair.FailureKind.WriteFailed => Strings.Lf("Päästetud faili kirjutamine ebaõnnestus (%@).", f.Detail),
         _ => Strings.Lf("Päästetud fail ei läbinud kontrolli (%@), seda ei jäetud alles.", f.Detail)
     };

@@ -481,10 +481,10 @@ public partial class MainWindow
             LibraryNote(RepairSummary(outcome));
         }
         else if (error is ForeignRepair.Failure f &&
-            (f.Kind is ForeignRepair.FailureKind.NoReference or ForeignRepair.FailureKind.Mismatch) &&
+            (f.Kind is ForeignRepair.FailureKind.NoReference or ForeignRepair.FailureKind.ReferenceMismatch) &&
             references == null)
         {
-            var picked = AskReference(path, f.Kind == ForeignRepair.FailureKind.Mismatch);
+            var picked = AskReference(path, f.Kind == ForeignRepair.FailureKind.ReferenceMismatch);
             if (picked is not null)
             {
                 RescueForeign(item, [picked]);
