@@ -49,13 +49,13 @@ public static class FrameMatch
     private static string Around(double[] t, int i)
         => string.Join(" ", t.Skip(Math.Max(0, i - 3)).Take(7).Select(x => x.ToString("F4", System.Globalization.CultureInfo.InvariantCulture)));
 
-    /// <summary>Presentation times of a track's frames, seconds from its first.</summary>
+    /// <summary>Presentation times of a track's frames, seconds from its first, in presentation order.</summary>
     public static IReadOnlyList<double> Times(Mp4MediaTrack t)
     {
         if (t.Timescale == 0 || t.Samples.Count == 0) return Array.Empty<double>();
         // Presentation time is decode time plus composition offset. Times count from the earliest,
-        // not from the first in decode order.
-        var starts = t.Samples.Select(x => x.DecodeTicks + x.CompositionOffset).ToArray();
+        // not from the first in decode order, and are sorted, since FramePlan.For needs them ascending.
+        var starts = t.Samples.Select(x => x.DecodeTicks + x.CompositionOffset).Order().ToArray();
         long first = starts.Min();
         return starts.Select(x => (double)(x - first) / t.Timescale).ToArray();
     }

@@ -149,7 +149,7 @@ public static class Redactor
     /// </summary>
     public static int Apply(
         Span<byte> bgra, int width, int height, int stride,
-        IEnumerable<RedactRegion> regions, double? t)
+        IEnumerable<RedactRegion> regions, double? t = null)
     {
         var drawn = 0;
         foreach (var region in regions)
