@@ -27,4 +27,22 @@ public class SubtitleTests
         Assert.Equal([0, null, 1, null], new[] { 1.0, 2.0, 3.2, 3.6 }.Select(t => SubtitleEmbed.CueAt(timeline, t)));
         Assert.Equal(Path.ChangeExtension(media, null) + " (subtiitritega).mp4", SubtitleEmbed.Destination(media, "(subtiitritega)"));
     }
+
+    [Fact]
+    public void Whisper_hears_only_the_spans_with_sound_and_its_words_map_back_to_source_time()
+    {
+        var tone = Enumerable.Range(0, 16000).Select(i => (float)Math.Sin(i * 0.2)).ToArray();
+        float[] samples = [.. tone, .. new float[48000], .. tone];
+        var envelope = new LevelEnvelope(0.01, 16000);
+        envelope.Add(samples);
+        envelope.Finish();
+
+        var spans = SpeechSpans.Plan(envelope, 5, 1.5, 0.3);
+        Assert.False(spans.Identity);
+        Assert.Equal(2.6, spans.Length, 6);
+        Assert.Equal(41600, spans.Cut(samples, 16000).Length);
+        var word = spans.ToSource(new TimedWord("kohe", 1.5, 1.6));
+        Assert.Equal((3.9, 4.0), (Math.Round(word.Start, 6), Math.Round(word.End, 6)));
+        Assert.True(SpeechSpans.Plan(envelope, 5, 3.5, 0.3).Identity);
+    }
 }
