@@ -122,7 +122,7 @@ public static class BlurExport
                                 throw new InvalidOperationException("audio read error");
                             if (sample is not null && map.TryGetValue(got, out int output))
                             { writer.WriteSample(output, sample); audioSamples++; }
-                            if ((flags & SourceReaderFlag.Endofstream) != 0) ended.Add(got);
+                            if ((flags & SourceReaderFlag.EndOfStream) != 0) ended.Add(got);
                         }
                     }
 

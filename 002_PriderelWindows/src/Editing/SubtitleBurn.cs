@@ -72,7 +72,7 @@ public static class SubtitleBurn
                 var plan = FramePlan.For(Enumerable.Range(0, grid.Count).Select(k => frames.Time100ns(k) / 1e7).ToList(),
                     frames.FrameRate);
                 if (plan.Resampled)
-                    Say($"variable frame rate: written at {plan.Rate.Num} fps, {plan.SlotTimes.Count} pictures for {grid.Count}, {plan.Skipped} shorter than a slot left out");
+                    Say($"variable frame rate: written at {plan.Rate.timescale} fps, {plan.SlotTimes.Count} pictures for {grid.Count}, {plan.Skipped} shorter than a slot left out");
 
                 // A leftover partial file from an earlier run is removed before the writer opens
                 // the name.
@@ -109,7 +109,7 @@ public static class SubtitleBurn
                         // second: 30000/1001 gives 29.97, which rounds to 30. The inner Max guards
                         // a zero denominator, and the outer one keeps the GOP at least 1 below 0.5
                         // fps.
-                        enc.Set(MfGuids.GopSize, (uint)Math.Max(1, Math.Round((double)plan.Rate.Num / Math.Max(1u, plan.Rate.Den)))).CheckError();
+                        enc.Set(MfGuids.GopSize, (uint)Math.Max(1, Math.Round((double)plan.Rate.timescale / Math.Max(1u, plan.Rate.delta)))).CheckError();
                         writer.SetInputMediaType(videoStream, inType, enc);
                     }
 

@@ -256,14 +256,14 @@ public static class ZoomExport
                 if (!reader.AdvanceTo(t))
                     throw new InvalidOperationException($"no source picture for {t:F3} s");
                 var state = camera.State(t);
-                var rect = ZoomCamera.RectFor(state.Scale, state.Center, reader.Width, reader.Height);
-                resampler.Render(reader.Current, reader.Width, reader.Height, rect, state.Sharp, canvas,
+                var rect = ZoomCamera.RectFor(state.Factor, state.Point, reader.Width, reader.Height);
+                resampler.Render(reader.Current, reader.Width, reader.Height, rect, state.AtTarget, canvas,
                     outW, outH);
                 // The small tolerance keeps floating error at scale 1 from counting as zoomed.
                 // These counts only feed the note.
-                if (state.Scale > 1.000000001)
+                if (state.Factor > 1.000000001)
                 {
-                    if (state.Sharp) zoomedOut++; else rampFrames++;
+                    if (state.AtTarget) zoomedOut++; else rampFrames++;
                 }
 
                 // Each timestamp is worked out from the frame index rather than by adding

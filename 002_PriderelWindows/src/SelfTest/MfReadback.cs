@@ -49,9 +49,9 @@ internal static class MfReadback
             // Decode to NV12 for video and PCM for audio.
             using (var want = MediaFactory.MFCreateMediaType())
             {
-                _ = ((IMFAttributes)want).Set(MediaTypeAttributeKeys.MajorType,
+                ((IMFAttributes)want).Set(MediaTypeAttributeKeys.MajorType,
                     isVideo ? MediaTypeGuids.Video : MediaTypeGuids.Audio).CheckError();
-                _ = ((IMFAttributes)want).Set(MediaTypeAttributeKeys.Subtype,
+                ((IMFAttributes)want).Set(MediaTypeAttributeKeys.Subtype,
                     isVideo ? VideoFormatGuids.NV12 : AudioFormatGuids.Pcm).CheckError();
                 reader.SetCurrentMediaType(index, want);
             }

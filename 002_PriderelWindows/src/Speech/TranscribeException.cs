@@ -10,7 +10,13 @@ public enum TranscribeProblem
     FFmpegFailed,
     NoSpeech,
     Timeout,
-    CantPostprocess
+    CantPostprocess,
+    LibraryMissing,
+    ModelDamaged,
+    Failed,
+    ReadFailed,
+    NoAudio,
+    Cancelled
 }
 
 public sealed class TranscribeException : Exception

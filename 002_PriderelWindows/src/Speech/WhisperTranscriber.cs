@@ -214,7 +214,7 @@ public static class WhisperTranscriber
             double? duration = MfPartProbe.Duration(reader);
             total = duration ?? 0;
             var selected = MfPartProbe.Streams(reader)
-                .Where(s => !s.Unknown)
+                .Where(s => !s.Video)
                 .Select(s => s.Index)
                 .ToList();
             if (selected.Count == 0) throw new TranscribeException(TranscribeProblem.NoAudio, "");
@@ -303,7 +303,7 @@ public static class WhisperTranscriber
                 // End of stream can come with or without a last sample. The resampler's tail goes
                 // right after what the track has emitted, or at 0 if the track never delivered a
                 // sample.
-                if ((flags & SourceReaderFlag.Endofstream) is not 0 && tracks.TryGetValue(index, out track))
+                if ((flags & SourceReaderFlag.EndOfStream) is not 0 && tracks.TryGetValue(index, out track))
                 {
                     track.Resampler.Flush();
                     float[] tail = track.Resampler.Drain();
@@ -312,7 +312,7 @@ public static class WhisperTranscriber
                     tracks[index] = track;
                     finished.Remove(index);
                 }
-                else if ((flags & SourceReaderFlag.Endofstream) is not 0)
+                else if ((flags & SourceReaderFlag.EndOfStream) is not 0)
                 {
                     finished.Remove(index);
                 }
