@@ -4,6 +4,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Priderel.Core;
 using Priderel.Windows.Encoding;
+using Priderel.Windows.Licensing;
 using Priderel.Windows.SelfTest;
 using Vortice.MediaFoundation;
 
@@ -17,11 +18,13 @@ public static class BlurExport
 
     /// <summary>Rewrites a video frame by frame and checks the copy.</summary>
     public static BlurOutcome Video(string source, string destination,
-        IReadOnlyList<RedactRegion> regions, bool dropAudio,
-        Action<double>? progress, CancellationToken cancel, Action<string>? log = null)
+        IReadOnlyList<RedactRegion> regions, bool share,
+        Action<double>? onProgress = null, CancellationToken cancel = default, Action<string>? log = null)
     {
         var report = new List<string>();
         void Log(string s) { report.Add(s); log?.Invoke(s); }
+        // Blur and pixelate are Pro; without it every area is written as a box.
+        regions = RedactPolicy.Allowed(regions, ProAccess.Allows(ProFeature.Redaction));
         // Everything is written to the partial path and moved to the destination only after the
         // checks pass. A failed or cancelled run deletes it, so a half-written copy never reaches
         // the destination.
@@ -80,7 +83,7 @@ public static class BlurExport
                 writer.SetInputMediaType(videoIndex, inputType, encoderAttributes);
 
                 // sound passes through as compressed samples
-                IMFSourceReader? reader = !dropAudio && audio.Count > 0
+                IMFSourceReader? reader = !share && audio.Count > 0
                     ? MediaFactory.MFCreateSourceReaderFromURL(source, null)! : null;
                 try
                 {
@@ -149,7 +152,7 @@ public static class BlurExport
                         WriteFrame(writer, videoIndex, bgra, at, Math.Max(1, length));
                         // Encoding takes progress from 0 to 0.9. Checking and delivery use the
                         // rest.
-                        progress?.Invoke((slot + 1) / (double)plan.SlotTimes.Count * 0.9);
+                        onProgress?.Invoke((slot + 1) / (double)plan.SlotTimes.Count * 0.9);
                     }
                     writer.Finalize();
                     Log($"written: {plan.SlotTimes.Count} frames ({done} with a hidden area), {audioSamples} audio samples passed through");
@@ -158,9 +161,9 @@ public static class BlurExport
             }
             finally { attributes.Dispose(); }
 
-            progress?.Invoke(0.92);
+            onProgress?.Invoke(0.92);
             // No sound is expected when it was dropped or when the source had none.
-            string? problem = Check(source, partial, regions, dropAudio || audio.Count == 0, Log, cancel);
+            string? problem = Check(source, partial, regions, share || audio.Count == 0, Log, cancel);
             if (problem is not null)
             {
                 TryDelete(partial);
@@ -170,7 +173,7 @@ public static class BlurExport
             // File.Move without overwrite throws IOException if the destination already exists.
             // The handler below then deletes the partial copy.
             File.Move(partial, destination);
-            progress?.Invoke(1.0);
+            onProgress?.Invoke(1.0);
             Log($"delivered {destination}");
             return new BlurOutcome(destination, null, false, report);
         }
@@ -344,6 +347,7 @@ public static class BlurExport
     {
         var report = new List<string>();
         void Note(string s) { report.Add(s); log?.Invoke(s); }
+        regions = RedactPolicy.Allowed(regions, ProAccess.Allows(ProFeature.Redaction));
         var partial = RedactNames.PartialPath(destination);
         try
         {

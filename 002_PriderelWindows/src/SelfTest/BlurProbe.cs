@@ -84,7 +84,7 @@ public static partial class BlurProbe
         var corner = grid.WholeVideo(R(new PixelRect(16, 16, 96, 64), RedactStyle.Blur));
         // Frames 0..30 cover the first second. The rectangle ends at 620×340, which is inside the
         // 640×360 frame.
-        var last = grid.SetEnd(grid.SetStart(grid.WholeVideo(R(new PixelRect(520, 260, 100, 80), RedactStyle.Solid)), 0), Fps);
+        var last = grid.SetEnd(grid.SetStart(grid.WholeVideo(R(new PixelRect(520, 260, 100, 80), RedactStyle.Box)), 0), Fps);
         var regions = new List<RedactRegion> { first, corner, last };
 
         log.Line($"blur region {FrameGrid.Clock(first.Start, ",")}–{FrameGrid.Clock(first.End, ",")} = frames {string.Join(",", grid.FramesOf(first).Take(1))}…{grid.FramesOf(first).Last()}");
@@ -254,7 +254,7 @@ public static partial class BlurProbe
         var regions = new List<RedactRegion>
         {
             grid.SetEnd(grid.SetStart(grid.WholeVideo(RedactRegion.Make(0.05, 0.05, 0.4, 0.3, 0, double.MaxValue, RedactStyle.Pixelate)), f), l),
-            grid.WholeVideo(RedactRegion.Make(0.55, 0.6, 0.3, 0.2, 0, double.MaxValue, RedactStyle.Solid)),
+            grid.WholeVideo(RedactRegion.Make(0.55, 0.6, 0.3, 0.2, 0, double.MaxValue, RedactStyle.Box)),
         };
 
         var output = RedactNames.Destination(copy, " (blurred)");
