@@ -17,6 +17,7 @@ public static class BlurExport
     public const double OutsideLimit = 6.0;
 
     /// <summary>Rewrites a video frame by frame and checks the copy.</summary>
+    /// <param name="share">A copy for sharing: without its sound.</param>
     public static BlurOutcome Video(string source, string destination,
         IReadOnlyList<RedactRegion> regions, bool share,
         Action<double>? onProgress = null, CancellationToken cancel = default, Action<string>? log = null)
