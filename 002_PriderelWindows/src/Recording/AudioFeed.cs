@@ -136,7 +136,7 @@ public sealed class AudioFeed : IDisposable
                 // A loopback that leaves out the named process's own audio:
                 // the global mix minus that app is the rest.
                 await Try(() => WasapiSource.AppAudioAsync(
-                    plan.ExcludePid, strict: false), $"loopback-except-{plan.ExcludePid}").ConfigureAwait(false);
+                    plan.ExcludePid, includeTree: false), $"loopback-except-{plan.ExcludePid}").ConfigureAwait(false);
             else
                 await Try(() => Task.FromResult(WasapiSource.SystemAudio()), "loopback-all").ConfigureAwait(false);
         }
@@ -144,8 +144,8 @@ public sealed class AudioFeed : IDisposable
         // A pid listed twice gets one track.
         foreach (var pid in plan.IncludePids.Distinct())
         {
-            // Each named process gets a source of its own, opened strictly.
-            await Try(() => WasapiSource.AppAudioAsync(pid, strict: true), $"app-{pid}").ConfigureAwait(false);
+            // Each named process, with the processes it started, gets a source of its own.
+            await Try(() => WasapiSource.AppAudioAsync(pid, includeTree: true), $"app-{pid}").ConfigureAwait(false);
         }
 
         // Gives the recording an app track even with no app chosen; its label stays "app-none".
@@ -222,9 +222,10 @@ public sealed class AudioFeed : IDisposable
     }
 
     /// <summary>
-    /// The recent peak levels of the sources heard within the last
-    /// RecentMs: the first from the microphone-kind sources, the second
-    /// from every other source.
+    /// The recent peak levels: the first from the microphone-kind sources, the second
+    /// from every other source heard within the last RecentMs. A loopback sends nothing
+    /// while nothing plays; a microphone always sends, so one that stops keeps its last
+    /// level, and the level that no longer changes is what tells a stalled feed.
     /// </summary>
     public (float System, float Apps) Levels()
     {
@@ -236,8 +237,8 @@ public sealed class AudioFeed : IDisposable
         foreach (var (kind, r) in sample)
         {
             // For example, At = 1000 and now = 1350 is 350 ms, more than 300 ms, so the source is
-            // skipped.
-            if (now - System.Threading.Interlocked.Read(ref r.At) > RecentMs) continue;
+            // skipped unless it is a microphone.
+            if (kind != AudioSourceKind.Microphone && now - System.Threading.Interlocked.Read(ref r.At) > RecentMs) continue;
             if (kind == AudioSourceKind.Microphone) sys = Math.Max(sys, r.Peak);
             else apps = Math.Max(apps, r.Peak);
         }
@@ -254,12 +255,13 @@ public sealed class AudioFeed : IDisposable
         {
             if (kind != AudioSourceKind.Microphone) continue;
             // The first microphone entry decides, with a 500 ms window instead of RecentMs. For
-            // example, 600 ms since the last block gives Stale.
-            if (now - System.Threading.Interlocked.Read(ref r.At) > 500) return Priderel.Core.MicSignal.Stale;
-            return r.Zeros ? Priderel.Core.MicSignal.Zeros : Priderel.Core.MicSignal.Live;
+            // example, 600 ms since the last block gives NonZero with a level that stays put,
+            // which the microphone watch reads as a feed that stopped.
+            if (now - System.Threading.Interlocked.Read(ref r.At) > 500) return Priderel.Core.MicSignal.NonZero;
+            return r.Zeros ? Priderel.Core.MicSignal.DigitalSilence : Priderel.Core.MicSignal.NonZero;
         }
         // No microphone source was wired.
-        return Priderel.Core.MicSignal.Unknown;
+        return Priderel.Core.MicSignal.Analog;
     }
 
     public void Stop()

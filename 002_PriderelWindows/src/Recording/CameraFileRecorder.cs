@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading.Tasks;
 using Priderel.Core;
 using Priderel.Windows.Audio;
@@ -40,7 +41,7 @@ public sealed class CameraFileRecorder : IDisposable
         this.camera = camera;
         string dir = DirectoryFor(screenSessionDir, suffix);
         Directory.CreateDirectory(dir);
-        lease = SessionLease.Acquire(dir);
+        lease = SessionLease.Acquire(dir) ?? throw new IOException("the session folder is held by another recorder: " + dir);
         // For example, a camera reporting 0 fps records at 5, and one reporting 120 fps records at
         // 60.
         int width = camera.Width, height = camera.Height, fps = Math.Clamp(camera.Fps, 5, 60);

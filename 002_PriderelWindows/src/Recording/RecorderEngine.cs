@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.InteropServices;
 using Priderel.Core;
 using Priderel.Windows.Rescue;
@@ -115,7 +116,7 @@ public sealed class RecorderEngine : IDisposable
         }
         // d3d is already assigned, because StartAsync creates it before it opens any part.
         var rec = new ScreenFileRecorder(xdir, d3d!, m.Target, audio, o.Fps, o.Quality, o.ShowCursor,
-            keepSystemAudioTrack: keep, resolution: o.Resolution);
+            keepTracks: keep, resolution: o.Resolution);
         try { await rec.OpenAudioAsync(false).ConfigureAwait(false); }
         catch { rec.Dispose(); throw; }
         return rec;
@@ -133,7 +134,7 @@ public sealed class RecorderEngine : IDisposable
     public IReadOnlyList<int> HelperProcessIds =>
         extras.Select(x => x.rec).OfType<TakeHelperClient>().Select(c => c.ProcessId).ToList();
 
-    public MicSignal MicSignal() => primary?.MicSignal() ?? Core.MicSignal.None;
+    public MicSignal MicSignal() => primary?.MicSignal() ?? Core.MicSignal.Analog;
     /// <summary>A part of a take whose helper process was lost: its number, its label and the moment, counted
     /// from the moment recording began.</summary>
     public event Action<int?, string, double>? FileLost;
@@ -181,11 +182,11 @@ public sealed class RecorderEngine : IDisposable
         D3DContext ctx = d3d;
         if (o.SoundOnly)
         {
-            // Sound only always uses 30 fps, Medium quality and Native resolution, whatever the
+            // Sound only always uses 30 fps, Normal quality and the 1080p cap, whatever the
             // options say.
             fps = 30;
             primary = new ScreenFileRecorder(dir, ctx, () => new BlankFeed(ctx, 128, 30), plan, fps,
-                VideoQuality.Medium, false, VideoResolution.Native);
+                VideoQuality.Normal, false, VideoResolution.P1080);
         }
         else if (o.CameraPicture is { } cp)
         {
@@ -196,7 +197,7 @@ public sealed class RecorderEngine : IDisposable
                 keep, o.Resolution);
         }
         else primary = new ScreenFileRecorder(dir, d3d, o.Target, plan, o.Fps, o.Quality, o.ShowCursor,
-            keepSystemAudioTrack: keep, resolution: o.Resolution);
+            keepTracks: keep, resolution: o.Resolution);
         primary.Problem += text => Problem?.Invoke(text);
         // File one's plan is written into the session folder before any audio is opened.
         take?.FileOne.Write(dir);
@@ -259,7 +260,7 @@ public sealed class RecorderEngine : IDisposable
         // camera-picture mode.
         if (o.ActivityMode is not null && !o.SoundOnly && o.CameraPicture is null)
         {
-            var hooks = new ActivityHooks(o.Target, o.ActivityMode, primary.Note, o.ClicksBaked);
+            var hooks = new ActivityHooks(o.Target, o.ActivityMode, primary.Note, o.ClicksBaked, o.ShowCursor);
             try
             {
                 string version = typeof(RecorderEngine).Assembly.GetName().Version?.ToString(3) ?? "";

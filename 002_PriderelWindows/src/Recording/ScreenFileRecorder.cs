@@ -1,3 +1,4 @@
+using System.IO;
 using Priderel.Windows.Audio;
 using Priderel.Windows.Capture;
 using Priderel.Windows.Encoding;

@@ -1,6 +1,6 @@
 namespace Priderel.Windows.Recording;
 
-using Priderel.Core.StopDelivery;
+using static Priderel.Core.StopDelivery;
 
 /// <summary>
 /// Result of appending one take transcript to the session transcript file. <paramref name="Number"/>
