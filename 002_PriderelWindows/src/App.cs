@@ -6,5 +6,9 @@ namespace Priderel.Windows;
 public static class App
 {
     [STAThread]
-    public static int Main(string[] args) => new Application().Run();
+    public static int Main(string[] args)
+    {
+        if (Recording.TakeHelper.Is(args)) return Recording.TakeHelper.Run(args);
+        return new Application().Run();
+    }
 }
