@@ -1,6 +1,6 @@
 namespace Priderel.Core;
 
-public enum PanelState { Starting, Recording, Saving }
+public enum PanelState { Ready, Starting, Recording, Paused, Saving, Done }
 
 /// <summary>
 /// The checks run in this order: the starting flag wins even when the state already says Recording.
@@ -15,7 +15,7 @@ public static class QuitPolicy
         {
             return QuitDecision.CancelStartThenQuit;
         }
-        if (state is PanelState.Starting or PanelState.Recording)
+        if (state is PanelState.Starting or PanelState.Recording or PanelState.Paused)
         {
             // A sign-out finishes the recording instead of asking.
             return reason == QuitReason.Logout ? QuitDecision.FinishThenQuit : QuitDecision.AskRecording;
