@@ -41,4 +41,30 @@ public class PanelTests
     [InlineData(PanelState.Done, QuitReason.UserQuit, QuitDecision.QuitNow)]
     public void Quitting_asks_or_finishes_while_a_take_is_paused_or_saving(PanelState state, QuitReason reason, QuitDecision expected) =>
         Assert.Equal(expected, QuitPolicy.Decide(state, false, false, reason));
+
+    static readonly PanelScreen Laptop = new("1", new(0, 0, 1920, 1080));
+    static readonly PanelScreen Wide = new("2", new(1920, 0, 4480, 1440));
+
+    [Fact]
+    public void A_dragged_place_comes_back_for_its_arrangement_or_while_its_display_is_there_and_inside_it()
+    {
+        var store = PanelPlacement.Remember(100, 100, 300, 200, [Laptop], new PanelPlacementStore());
+        PanelPlacement.Remember(4000, 100, 300, 200, [Laptop, Wide], store);
+        Assert.Equal((100, 100), PanelPlacement.Restore(store, 300, 200, [Laptop]));
+        Assert.Equal((4000, 100), PanelPlacement.Restore(store, 300, 200, [Laptop, Wide]));
+        Assert.Equal((4000, 100), PanelPlacement.Restore(store, 300, 200, [Wide, Laptop]));
+        Assert.Equal((3540, 100), PanelPlacement.Restore(store, 300, 200, [Laptop, Wide with { Bounds = new(1920, 0, 3840, 1080) }]));
+        Assert.Null(PanelPlacement.Restore(store, 300, 200, [Laptop with { Bounds = new(0, 0, 1280, 720) }]));
+        Assert.Same(store, PanelPlacement.Remember(-900, 100, 300, 200, [Laptop], store));
+        Assert.Equal(2, store.ByArrangement.Count);
+    }
+
+    [Fact]
+    public void After_a_display_change_a_panel_left_off_screen_goes_into_the_work_area_and_one_on_screen_stays()
+    {
+        var none = new PanelPlacementStore();
+        AreaBarMath.Rect work = new(0, 0, 1920, 1040);
+        Assert.Equal((1620, 100), PanelPlacement.AfterDisplayChange(none, 4000, 100, 300, 200, [Laptop], work));
+        Assert.Null(PanelPlacement.AfterDisplayChange(none, 100, 100, 300, 200, [Laptop], work));
+    }
 }
