@@ -1,0 +1,25 @@
+using Microsoft.Win32;
+using Priderel.Core;
+using Priderel.Windows.Rescue;
+
+namespace Priderel.Windows.Ui;
+
+/// <summary>Starting at login: the app's value under the user's Run key.</summary>
+public static class LoginStart
+{
+    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+
+    /// <summary>
+    /// An entry that starts the exe by its old name from this exe's folder is carried over to
+    /// this exe, under the app's current name.
+    /// </summary>
+    public static void MigrateLegacyExe()
+    {
+        using var run = Registry.CurrentUser.OpenSubKey(RunKey, true);
+        if (run is null || Environment.ProcessPath is not { } exe
+            || LegacyName.MigratedLoginCommand(run.GetValue(LegacyName.Legacy) as string, exe) is not { } command) return;
+        run.SetValue(LegacyName.Product, command);
+        run.DeleteValue(LegacyName.Legacy, false);
+        AppLog.Write("start at login moved to " + command);
+    }
+}
