@@ -168,11 +168,11 @@ public partial class MainWindow : Window, IScheduleHost
     /// still offered.
     /// </summary>
     private bool CanSubtitle(LibraryItem i) =>
-        (i.Kind is LibraryKind.Video or LibraryKind.Audio)
+        (i.Kind is LibraryKind.Whole or LibraryKind.Snippet)
         && (!libraryLengths.TryGetValue(LengthKey(i), out var length) || length.HasValue);
 
     private bool CanEmbedSubtitles(LibraryItem i) =>
-        i.Kind == LibraryKind.Video
+        i.Kind == LibraryKind.Whole
         && !NeedsRepair(i)
         && !SubtitleCenter.EmbedJobs.ContainsKey(i.Path)
         && SubtitleEmbed.CanEmbed(i.Path);
@@ -358,7 +358,7 @@ public partial class MainWindow : Window, IScheduleHost
             {
                 // With no window picked the source is Empty, but the sound and mic choices are
                 // kept.
-                return new TakeSource(FileOneId, TakeKind.Empty, 0, null, "", null,
+                return new TakeSource(FileOneId, TakeKind.Pick, 0, null, "", null,
                     SystemBox.IsChecked == true ? TakeAudio.Automatic : TakeAudio.None, mic);
             }
 
@@ -385,7 +385,7 @@ public partial class MainWindow : Window, IScheduleHost
         }
 
         nint monitor = SelectedMonitor?.Handle ?? IntPtr.Zero;
-        return new TakeSource(FileOneId, TakeKind.Display, monitor.ToInt64(), null, "", null, sound, mic);
+        return new TakeSource(FileOneId, TakeKind.Screen, monitor.ToInt64(), null, "", null, sound, mic);
     }
 
     private List<TakeSource> TakeSources()
@@ -409,7 +409,7 @@ public partial class MainWindow : Window, IScheduleHost
     private void OnAddTake(object sender, RoutedEventArgs e)
     {
         if (!CanAddCard || !ProAccess.Allows(ProFeature.MultiSource)) return;
-        extraCards.Add(TakeSource.New(TakeKind.Empty));
+        extraCards.Add(TakeSource.New(TakeKind.Pick));
         Error(null);
         RefreshTakes();
     }
@@ -443,7 +443,7 @@ public partial class MainWindow : Window, IScheduleHost
         // display.
         ReplaceCard(id, c => c with
         {
-            Kind = TakeKind.Display,
+            Kind = TakeKind.Screen,
             Handle = m.Handle.ToInt64(),
             Area = null,
             App = "",

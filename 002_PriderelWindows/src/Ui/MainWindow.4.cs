@@ -60,13 +60,13 @@ public partial class MainWindow
     }
 
     // Something other than a recording holds the capture, or a repair is running.
-    private bool Busy => !(panel.State == PanelState.RecordingVideo || panel.State == PanelState.Paused)
+    private bool Busy => !(panel.State == PanelState.Recording || panel.State == PanelState.Paused)
         && (!CanRecordNow || recovering);
 
     /// <summary>
     /// Paused counts as recording, so the tray and menu treat a paused take as still running.
     /// </summary>
-    private bool RecordingNow => panel.State == PanelState.RecordingVideo || panel.State == PanelState.Paused;
+    private bool RecordingNow => panel.State == PanelState.Recording || panel.State == PanelState.Paused;
 
     // Visible and not minimised.
     private bool PanelShown => IsVisible && WindowState != WindowState.Minimized;
@@ -319,7 +319,7 @@ public partial class MainWindow
             return;
         }
         // Any state other than Idle or Done does nothing.
-        if (panel.State == PanelState.Idle || panel.State == PanelState.Done)
+        if (panel.State == PanelState.Ready || panel.State == PanelState.Done)
         {
             OnRecord(this, new RoutedEventArgs());
         }

@@ -155,7 +155,7 @@ public partial class MainWindow : Window, IScheduleHost, System.Windows.Markup.I
         // While a series runs, the hotkey only brings the window forward. In any state other than
         // Choose, Recording or Paused it does nothing.
         if (series.IsRunning) { Activate(); }
-        else if (panel.State == PanelState.Choose) { OnRecord(this, new System.Windows.RoutedEventArgs()); }
+        else if (panel.State == PanelState.Ready) { OnRecord(this, new System.Windows.RoutedEventArgs()); }
         else if (panel.State is PanelState.Recording or PanelState.Paused) { OnStop(this, new System.Windows.RoutedEventArgs()); }
     }
 

@@ -380,7 +380,7 @@ public partial class MainWindow : Window, IScheduleHost
     // engine is idle, and no countdown is running. Pick button, settings changes, begin and
     // stop all end in Show, so the button follows the panel state — but a countdown runs in
     // place, with no panel change — so it re-checks here.
-    bool CanRecordNow => panel.Can(PanelCommand.Record) && engine == null && !series.IsRunning && !countdown.IsRunning && recordCountdownLeft == null;
+    bool CanRecordNow => panel.Can(PanelCommand.Start) && engine == null && !series.IsRunning && !countdown.IsRunning && recordCountdownLeft == null;
 
     // Lists the visible application windows, keeping the chosen one.
     void LoadWindows(IntPtr keep)

@@ -96,7 +96,7 @@ public partial class MainWindow : Window, IScheduleHost
         else
             tile.Child = new TextBlock
             {
-                Text = kind == null ? "✚" : kind == LibraryKind.Audio ? "♪" : "▶",
+                Text = kind == null ? "✚" : kind == LibraryKind.Snippet ? "♪" : "▶",
                 FontSize = 15, Foreground = Brushes.White,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
             };
@@ -284,13 +284,13 @@ public partial class MainWindow : Window, IScheduleHost
 
     private bool CanBlur(LibraryItem i)
         => i.Kind == LibraryKind.Image
-           || (i.Kind == LibraryKind.Video && (!libraryLengths.TryGetValue(LengthKey(i), out var len) || len != null));
+           || (i.Kind == LibraryKind.Whole && (!libraryLengths.TryGetValue(LengthKey(i), out var len) || len != null));
 
     /// <summary>
     /// Same length rule as CanBlur, but only for video. Images cannot be zoomed.
     /// </summary>
     private bool CanZoom(LibraryItem i)
-        => i.Kind == LibraryKind.Video
+        => i.Kind == LibraryKind.Whole
            && (!libraryLengths.TryGetValue(LengthKey(i), out var len) || len != null);
 
     private void OpenLibraryItem(LibraryItem item)

@@ -32,17 +32,17 @@ public partial class MainWindow : Window, IScheduleHost
         AppLog.Write($"quit asked: {what} (state {panel.State})");
         switch (what)
         {
-            case QuitDecision.NoRecording:
+            case QuitDecision.QuitNow:
                 // A pending countdown is put away so no recording starts after the window is gone.
                 CancelRecordCountdown();
                 return;  // nothing is made: close normally
-            case QuitDecision.Countdown:
+            case QuitDecision.CancelStartThenQuit:
                 e.Cancel = true;
                 // The close is cancelled now; QuitIfAskedDuringStart closes once the start has
                 // finished.
                 quitAfterStart = true;  // the countdown holds a recording start: the start must not
                 return;                 // be able to win and record behind a closed window
-            case QuitDecision.AskBackground:
+            case QuitDecision.AskAssembling:
                 e.Cancel = true;
                 // The file is still being put together: ask whether to close once it is ready.
                 Dispatcher.BeginInvoke(new Action(() =>
@@ -59,7 +59,7 @@ public partial class MainWindow : Window, IScheduleHost
                         AppLog.Write("quit: not now");
                 }));
                 return;
-            case QuitDecision.AskNow:
+            case QuitDecision.AskRecording:
                 e.Cancel = true;  // the close waits for the answer
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -98,7 +98,7 @@ public partial class MainWindow : Window, IScheduleHost
                 await StopRecordingAsync();
             // Leftover chunks from an earlier break are put together, too: closing must leave
             // no chunk behind.
-            while (panel.State == PanelState.Stopping || recovering || startingRecording)
+            while (panel.State == PanelState.Saving || recovering || startingRecording)
                 await System.Threading.Tasks.Task.Delay(100); // let the recording and the file finish first
         }
         finally
@@ -139,11 +139,11 @@ public partial class MainWindow : Window, IScheduleHost
     {
         if (msg == WM_QUERYENDSESSION)
         {
-            var what = QuitDecisionFor(QuitReason.SessionEnding);
+            var what = QuitDecisionFor(QuitReason.Logout);
             AppLog.Write($"session ending (lParam 0x{lParam.ToInt64():X}): {what} (state {panel.State})");
             // A shutdown that arrives while a user quit is already finishing is held back too;
             // otherwise Windows could end the session halfway through putting the file together.
-            if (what is QuitDecision.FinishNow or QuitDecision.FinishBackground || finishingForQuit)
+            if (what is QuitDecision.FinishThenQuit or QuitDecision.WaitThenQuit || finishingForQuit)
             {
                 // Ask Windows not to shut down yet, and run the finish.
                 if (shutdownBlockedOn == IntPtr.Zero &&
@@ -152,7 +152,7 @@ public partial class MainWindow : Window, IScheduleHost
                 // The finish is posted rather than awaited so the hook returns at once; a finish
                 // already running is not started a second time.
                 if (!finishingForQuit)
-                    Dispatcher.BeginInvoke(() => FinishThenCloseAsync(QuitReason.SessionEnding));
+                    Dispatcher.BeginInvoke(() => FinishThenCloseAsync(QuitReason.Logout));
                 handled = true;
                 // Answering with handled set and zero tells Windows this window is not ready to
                 // end the session, so the shutdown waits; an unhandled message leaves the answer
@@ -161,7 +161,7 @@ public partial class MainWindow : Window, IScheduleHost
             }
             // A countdown does not hold up the shutdown, but if its start still wins, the
             // recording is stopped and the program closes.
-            if (what == QuitDecision.Countdown)
+            if (what == QuitDecision.CancelStartThenQuit)
                 quitAfterStart = true; // the countdown holds a start: see QuitIfAskedDuringStart
             // Nothing being made: allow the shutdown to carry on.
         }

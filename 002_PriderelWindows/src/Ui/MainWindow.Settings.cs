@@ -39,7 +39,7 @@ namespace Priderel.Windows.Ui
             }
             foreach (MonitorInfo m in monitors)
             {
-                if (s.Kind == TakeKind.Monitor && m.Handle.ToInt64() == s.Handle) sel = items.Count;
+                if (s.Kind == TakeKind.Screen && m.Handle.ToInt64() == s.Handle) sel = items.Count;
                 MonitorInfo monitor = m;
                 items.Add(new Choice(Strings.Lf("Ekraan %@", m.Number) + $" · {m.Width} × {m.Height}", () => ChooseCardDisplay(s.Id, monitor)));
             }
@@ -150,7 +150,7 @@ namespace Priderel.Windows.Ui
         {
             switch (s.Kind)
             {
-                case TakeKind.Monitor:
+                case TakeKind.Screen:
                     // A handle of 0 means the primary monitor.
                     return (s.Handle != 0 ? CaptureTarget.ForMonitor(new IntPtr(s.Handle)) : CaptureTarget.PrimaryMonitor(), null);
                 // An area source without an area falls through to the default error.
@@ -189,7 +189,7 @@ namespace Priderel.Windows.Ui
             // The stamp is taken once, so the folder and every file name share it.
             string stamp = RecordingName(SessionPaths.Stamp(DateTime.Now));
             string folder = MultiTake.FolderName(folders.SaveRoot, stamp);
-            IReadOnlyList<string> names = MultiTake.FileNames(stamp, sources, KindLabel, Strings.L("kaamera"));
+            IReadOnlyList<string> names = MultiTake.FileNames(folder, sources, KindLabel, Strings.L("kaamera"));
             IReadOnlyList<int?> numbers = MultiTake.FileNumbers(sources);
             // One identifier is shared by every file of this take.
             string take = Guid.NewGuid().ToString().ToUpperInvariant();

@@ -139,7 +139,7 @@ public partial class MainWindow
 	{
 		if (!IsInitialized) return;
 		string? warning = null;
-		if (panel.State == PanelState.Idle && !series.IsRunning)
+		if (panel.State == PanelState.Ready && !series.IsRunning)
 		{
 			// Without an auto-stop the check assumes three hours.
 			double seconds = settings.AutoStopMinutes is > 0 ? settings.AutoStopMinutes.Value * 60.0 : 3.0 * 3600;
@@ -481,7 +481,7 @@ public partial class MainWindow
 
 	/// <summary>A language change replaces the panel, so it is allowed only when nothing is recording, running,
 	/// scheduled or counting down.</summary>
-	private bool CanSwitchLanguage => panel.State == PanelState.Idle
+	private bool CanSwitchLanguage => panel.State == PanelState.Ready
 		&& !series.IsRunning
 		&& schedule?.IsScheduled != true
 		&& recordCountdownLeft == null;

@@ -141,7 +141,7 @@ public partial class MainWindow
         // Screenshots have no length. Entries already in the cache are skipped, so each file is
         // measured once per key.
         var missing = libraryItems
-            .Where(i => i.Kind != LibraryKind.Screenshots && !libraryLengths.ContainsKey(LengthKey(i)))
+            .Where(i => i.Kind != LibraryKind.Image && !libraryLengths.ContainsKey(LengthKey(i)))
             .ToList();
         if (missing.Count == 0)
         {
@@ -180,7 +180,7 @@ public partial class MainWindow
 
     private string LibraryLength(LibraryItem i)
     {
-        if (i.Kind == LibraryKind.Screenshots)
+        if (i.Kind == LibraryKind.Image)
         {
             return Strings.L("kuvatõmmis");
         }
@@ -376,7 +376,7 @@ public partial class MainWindow
     /// offer repair.
     /// </summary>
     private bool NeedsRepair(LibraryItem i) =>
-        i.Kind != LibraryKind.Screenshots && libraryLengths.TryGetValue(LengthKey(i), out var len) && len is null;
+        i.Kind != LibraryKind.Image && libraryLengths.TryGetValue(LengthKey(i), out var len) && len is null;
 
     private FrameworkElement RescueControl(LibraryItem item, int n)
     {

@@ -322,7 +322,7 @@ public partial class MainWindow
 
             // Screen and area sources have no app to follow, so Auto mode gets a hint to choose
             // apps by hand.
-            if ((s.Kind is TakeKind.Screen or TakeKind.Area) && s.Sound.Mode == TakeAudioMode.Auto)
+            if ((s.Kind is TakeKind.Screen or TakeKind.Area) && s.Sound.Mode == TakeAudioMode.Automatic)
             {
                 body.Children.Add(new TextBlock
                 {

@@ -226,7 +226,7 @@ public partial class MainWindow : Window, IScheduleHost
 
         AppSoundIssue? issue = null;
         // Only on the main panel, while nothing records.
-        if (panel.State == PanelState.Main && engine is null && series.IsRunning is false)
+        if (panel.State == PanelState.Ready && engine is null && series.IsRunning is false)
         {
             var chosen = FileOneApps;
             if (chosen.Count > 0)
