@@ -236,7 +236,7 @@ public sealed class MarkupDocument
 }
 
 /// <summary>What a key in the editor window means, decided where Windows is not watching.</summary>
-public enum MarkupKey { Pass, Delete, Undo, EditSelectedText, Deselect }
+public enum MarkupKey { Pass, Delete, Undo, EditSelectedText, Deselect, Nothing }
 
 public static class MarkupKeys
 {

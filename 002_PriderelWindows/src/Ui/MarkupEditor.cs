@@ -80,4 +80,64 @@ public sealed partial class MarkupEditor : Window
     /// colour here.
     /// </summary>
     private (Guid? Id, MPoint Origin, Rgb Colour)? editing;
+
+    /// <param name="scale">The picture's pixels per point on its monitor.</param>
+    /// <param name="screen">The monitor the picture was taken on; the window opens centred on it.</param>
+    public MarkupEditor(BitmapSource image, double scale, string name, int colorIndex, MonitorInfo? screen)
+    {
+        Doc = new MarkupDocument();
+        this.image = image;
+        pw = image.PixelWidth;
+        ph = image.PixelHeight;
+        this.scale = scale;
+        this.colorIndex = DrawPalette.Clamp(colorIndex);
+        Title = Localization.Strings.Lf(MarkupTexts.Title, name);
+        Background = CanvasFill;
+        var work = WorkArea(screen);
+        (Width, Height) = MarkupLook.WindowSize(pw, ph, work.W, work.H);
+        MinWidth = MarkupLook.MinWidth;
+        MinHeight = MarkupLook.MinHeight;
+
+        leftTools = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+        hint = new TextBlock
+        {
+            Text = Localization.Strings.L(MarkupTexts.DragHint), Foreground = Fore, Opacity = 0.6, FontSize = 12,
+            VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0),
+        };
+        var right = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
+        right.Children.Add(Pill(Localization.Strings.L(MarkupTexts.Cancel), Localization.Strings.L(MarkupTexts.CancelHelp), "markup.cancel",
+            Frozen(System.Windows.Media.Color.FromArgb(0x26, 255, 255, 255)), FontWeights.Normal, FinishCancel));
+        right.Children.Add(Pill(Localization.Strings.L(MarkupTexts.Done), Localization.Strings.L(MarkupTexts.DoneHelp), "markup.done", Blue, FontWeights.SemiBold, FinishDone, left: 8));
+        var toolbar = new DockPanel { Height = MarkupLook.Toolbar, Background = ToolbarFill, LastChildFill = false };
+        DockPanel.SetDock(right, Dock.Right);
+        toolbar.Children.Add(right);
+        toolbar.Children.Add(leftTools);
+        toolbar.Children.Add(hint);
+
+        pictureLayer = new PictureLayer(this);
+        marksLayer = new MarksLayer(this);
+        selectionLayer = new SelectionLayer(this);
+        fieldLayer = new Canvas();
+        stage = new Grid { Focusable = true, FocusVisualStyle = null, Children = { pictureLayer, marksLayer, selectionLayer, fieldLayer } };
+        var root = new DockPanel();
+        DockPanel.SetDock(toolbar, Dock.Top);
+        root.Children.Add(toolbar);
+        root.Children.Add(stage);
+        Content = root;
+
+        KeyDown += OnKey;
+        stage.SizeChanged += OnStageSizeChanged;
+        Loaded += OnLoadedEditor;
+        Closing += OnClosingEditor;
+        Closed += OnSourceClosed;
+        // Clicks on the stage are read from the window's messages, so the hook goes on with the handle.
+        SourceInitialized += (_, _) =>
+        {
+            source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
+            source.AddHook(Hook);
+            DarkTitleBar();
+            Centre(work.Px);
+        };
+        BuildTools();
+    }
 }

@@ -80,6 +80,36 @@ public sealed partial class MarkupEditor
         return b;
     }
 
+    // The left of the toolbar, rebuilt after every change, since each button takes its state when built:
+    // the tools, the colours, undo and delete, and the drag hint while a mark is selected.
+    private void BuildTools()
+    {
+        leftTools.Children.Clear();
+        foreach (var t in MarkupTools.All)
+        {
+            var bar = MarkupTools.ForBar(t);
+            leftTools.Children.Add(Icon(DrawTools.Glyph(bar), Strings.L(DrawTools.LabelKey(bar)), "markup." + MarkupTools.Raw(t), tool == t, true,
+                () => { tool = t; BuildTools(); Refresh(); }));
+        }
+        leftTools.Children.Add(Sep());
+        for (var i = 0; i < DrawPalette.Colors.Length; i++)
+        {
+            var k = i;
+            var on = colorIndex == i;
+            var swatch = new Grid { Width = 26, Height = 28 };
+            swatch.Children.Add(new System.Windows.Shapes.Ellipse { Width = 22, Height = 22, StrokeThickness = on ? 2 : 1,
+                Stroke = Frozen(Color.FromArgb(on ? (byte)242 : (byte)63, 255, 255, 255)) });
+            swatch.Children.Add(new System.Windows.Shapes.Ellipse { Width = 16, Height = 16, Fill = Frozen(ToColor(DrawPalette.Colors[i].Color)) });
+            var b = Plain(swatch, Strings.L(DrawPalette.Colors[i].Name), "markup.color." + i, () => PickColor(k));
+            AutomationProperties.SetItemStatus(b, on ? "selected" : "");
+            leftTools.Children.Add(b);
+        }
+        leftTools.Children.Add(Sep());
+        leftTools.Children.Add(Icon(UndoGlyph, Strings.L(MarkupTexts.Undo), "markup.undo", false, Doc.CanUndo, Undo));
+        leftTools.Children.Add(Icon(DeleteGlyph, Strings.L(MarkupTexts.Delete), "markup.delete", false, Doc.Selected != null, DeleteSelected));
+        hint.Visibility = Doc.Selected != null ? Visibility.Visible : Visibility.Collapsed;
+    }
+
     private void PickColor(int i)
     {
         colorIndex = DrawPalette.Clamp(i);
@@ -304,7 +334,7 @@ public sealed partial class MarkupEditor
             // A key that maps to no action in the current state beeps and is still marked handled.
             case MarkupKey.Nothing: System.Media.SystemSounds.Beep.Play(); break;
             case MarkupKey.Deselect: Doc.Selected = null; BuildTools(); Refresh(); break;
-            case MarkupKey.EditText: BeginEditing(selected!, selected!.Start); break;
+            case MarkupKey.EditSelectedText: BeginEditing(selected!, selected!.Start); break;
             case MarkupKey.Undo: Undo(); break;
             default: return;
         }
@@ -443,7 +473,7 @@ public sealed partial class MarkupEditor
     internal void FinishDone()
     {
         CommitText(discard: false);
-        if (MarkupFlow.OnDone(Doc.Items.Count) == MarkupEnd.Cancel)
+        if (MarkupFlow.OnDone(Doc.Items.Count) == MarkupEnd.KeepOriginal)
         {
             FinishCancel();
             return;
@@ -492,7 +522,7 @@ public sealed partial class MarkupEditor
         CommitText(discard: false);
         // Any note still in the field is committed first, so it counts toward what the question is
         // about.
-        if (MarkupFlow.OnClose(Doc.Items.Count, finished) != MarkupEnd.Ask) return;
+        if (MarkupFlow.OnClose(Doc.Items.Count, finished) != MarkupEnd.AskFirst) return;
         if (Dispatcher.HasShutdownStarted) return;      // nothing to ask with: let the close through
 
         switch (MarkupAskDialog.Ask(this))
