@@ -193,7 +193,7 @@ public sealed class DrawBar : Window
         else
         {
             var label = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(10, 5, 10, 5) };
-            label.Children.Add(new TextBlock { Text = DrawTools.Glyph(DrawTool.Rectangle), FontFamily = Icons, FontSize = 13, Foreground = Fore, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
+            label.Children.Add(new TextBlock { Text = DrawTools.Glyph(DrawTool.Rect), FontFamily = Icons, FontSize = 13, Foreground = Fore, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
             label.Children.Add(new TextBlock { Text = Priderel.Windows.Localization.Strings.L("Joonista"), FontSize = 12.5, FontWeight = FontWeights.Medium, Foreground = Fore, VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(Plain(label, Priderel.Windows.Localization.Strings.L("Joonista ekraanile – joonistus tuleb salvestusse. Esc lõpetab."), "draw.start", () => center.SetDrawing(true), name: Priderel.Windows.Localization.Strings.L("Joonista")));
 
