@@ -29,6 +29,29 @@ public sealed class CameraBubble : Window
     private WriteableBitmap? bitmap;
     private bool excluded;
 
+    /// <summary>A borderless, topmost window with no taskbar button; it starts in the bottom right
+    /// corner of the work area, where <see cref="Apply"/> puts it.</summary>
+    public CameraBubble(BubbleShape shape, BubbleSize size, bool mirror)
+    {
+        // The mirror flips round the picture's middle, so the picture stays in the clip.
+        image = new Image { Stretch = Stretch.UniformToFill, RenderTransformOrigin = new Point(0.5, 0.5) };
+        frame = new Grid { Children = { image } };
+        border = new Rectangle { Stroke = new SolidColorBrush(Color.FromArgb(0x59, 255, 255, 255)), StrokeThickness = 2 };
+        Content = new Grid { Children = { frame, border } };
+        WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
+        Background = Brushes.Transparent;
+        ResizeMode = ResizeMode.NoResize;
+        Topmost = true;
+        ShowInTaskbar = false;
+        ShowActivated = false;
+        Left = SystemParameters.WorkArea.Right;
+        Top = SystemParameters.WorkArea.Bottom;
+        Apply(shape, size, mirror);
+        MouseLeftButtonDown += Drag;
+        SourceInitialized += Reexclude;
+    }
+
     public BubbleShape Shape { get; private set; }
     public BubbleSize SizeChoice { get; private set; }
     public bool Mirrored { get; private set; }

@@ -24,6 +24,41 @@ public sealed class FileNameRow : StackPanel
     /// </summary>
     bool loading;
 
+    /// <param name="picture">The row names pictures rather than videos: its wording says so.</param>
+    public FileNameRow(bool picture)
+    {
+        this.picture = picture;
+        label = new TextBlock { Margin = new Thickness(0, 0, 0, 4) };
+        box = new TextBox { Padding = new Thickness(4, 3, 26, 3) };
+        placeholder = new TextBlock { IsHitTestVisible = false, Opacity = 0.5, Margin = new Thickness(7, 4, 26, 0) };
+        clear = new Button { Content = "✕", Width = 22, HorizontalAlignment = HorizontalAlignment.Right, Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0) };
+        info = new Button { Content = "ⓘ", Width = 26, Margin = new Thickness(4, 0, 0, 0), Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0) };
+        preview = new TextBlock { Opacity = 0.7, FontSize = 11, Margin = new Thickness(0, 4, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
+        popupText = new StackPanel { Margin = new Thickness(12, 12, 12, 4), MaxWidth = 340 };
+        popup = new System.Windows.Controls.Primitives.Popup
+        {
+            PlacementTarget = info, StaysOpen = false,
+            Child = new Border { Child = popupText, Background = System.Windows.SystemColors.WindowBrush, BorderBrush = System.Windows.SystemColors.ActiveBorderBrush, BorderThickness = new Thickness(1) },
+        };
+        // The preview holds a time to the second, so it is read again every second while it shows.
+        tick = new System.Windows.Threading.DispatcherTimer { Interval = System.TimeSpan.FromSeconds(1) };
+        var line = new DockPanel();
+        DockPanel.SetDock(info, Dock.Right);
+        line.Children.Add(info);
+        line.Children.Add(new Grid { Children = { box, placeholder, clear } });
+        Children.Add(label);
+        Children.Add(line);
+        Children.Add(preview);
+        Children.Add(popup);
+        box.TextChanged += On_Changed;
+        box.LostKeyboardFocus += On_Blurred;
+        box.KeyDown += On_KeyDown;
+        clear.Click += On_Clear;
+        info.Click += On_Info;
+        tick.Tick += On_Tick;
+        IsVisibleChanged += On_Visibility;
+    }
+
     public string? Title => box.Text;
     public System.Func<string>? PreviewName { get; set; }
     public string Extension { get; set; } = "";
