@@ -95,3 +95,6 @@ public sealed class AreaFrame : Window {
         _ = Win32.SetWindowPos(hwnd, Win32.HWND_TOPMOST, selRect.Left, selRect.Top, selRect.Right - selRect.Left, selRect.Bottom - selRect.Top, Win32.SWP_NOACTIVATE | Win32.SWP_SHOWWINDOW);
     }
 }
+
+/// <summary>The frame's look: red while recording, amber while paused, white dashes as a preview of an armed area.</summary>
+public enum AreaLook { Recording, Paused, Preview }

@@ -401,14 +401,14 @@ public sealed class CameraLatencyRunner
     }
 
     /// <summary>
-    /// Value is a clap count for NotEnoughClaps, a spread in ms for NotRepeatable, and otherwise
+    /// Value is a clap count for TooFewClaps, a spread in ms for Inconsistent, and otherwise
     /// the rejected result in ms.
     /// </summary>
     public static string Describe(LatencyFailure f) => f.Kind switch
     {
-        LatencyFailureKind.FlashNotFound => Strings.L("Ekraani valgus ei paistnud kaamerapildis. Istu kaamera ette, hämarda tuba või mõõda plaksutades."),
-        LatencyFailureKind.NotEnoughClaps => Strings.Lf("Kuulsin ja nägin ainult %@ plaksu. Plaksuta 3 korda selgelt kaamera ees.", (int)f.Value),
-        LatencyFailureKind.NotRepeatable => Strings.Lf("Mõõtmised läksid liiga palju lahku (±%@ ms). Proovi uuesti.", (int)Math.Round(f.Value)),
+        LatencyFailureKind.FlashNotVisible => Strings.L("Ekraani valgus ei paistnud kaamerapildis. Istu kaamera ette, hämarda tuba või mõõda plaksutades."),
+        LatencyFailureKind.TooFewClaps => Strings.Lf("Kuulsin ja nägin ainult %@ plaksu. Plaksuta 3 korda selgelt kaamera ees.", (int)f.Value),
+        LatencyFailureKind.Inconsistent => Strings.Lf("Mõõtmised läksid liiga palju lahku (±%@ ms). Proovi uuesti.", (int)Math.Round(f.Value)),
         _ => Strings.Lf("Tulemus %@ ms ei ole usutav. Proovi uuesti.", (int)Math.Round(f.Value)),
     };
 
