@@ -27,7 +27,6 @@ public partial class MainWindow : Window, IScheduleHost
     private readonly HashSet<string> libraryExpandedTakes = new(StringComparer.OrdinalIgnoreCase);
     // Files ticked in the library, remembered by path so a rebuild keeps them ticked.
     private readonly HashSet<string> librarySelected = new(StringComparer.OrdinalIgnoreCase);
-    private RecoveryDecision[] libraryBroken = [];
     // Takes that the person asked to rescue. A take shows one percentage on screen;
     // per file would be five bars the person never sees at once.
     private readonly HashSet<string> libraryRepairing = new(StringComparer.OrdinalIgnoreCase);

@@ -19,20 +19,15 @@ namespace Priderel.Windows.Ui;
 public partial class MainWindow : Window, IScheduleHost
 {
     private Popup? appsPopup;
-    private readonly DispatcherTimer appSoundTimer = new();
     private AppSoundIssue keptAppSoundIssue;
     private AppSoundIssue shownAppSoundIssue;
     private bool appSoundRefreshQueued;
     private IReadOnlyList<string>? recordingChosenApps;
     private bool recordingChosenNotRunning;
-    private List<string>? otherAppsPlaying;
-    private readonly List<string> otherPlayedInTake = [];
-    private DateTime lastPlayingLook;
     private bool playingLookBusy;
     private bool areaArmed;
     private AreaBar? areaBar;
     private bool bubbleFilling;
-    private readonly DispatcherTimer diskTimer = new();
     private string? diskWarning;
     private static readonly long? TestFreeBytes;
     private BackupInfo? lastBackup;
@@ -45,10 +40,7 @@ public partial class MainWindow : Window, IScheduleHost
     // With an app chosen, the file follows that app.
     private FileNameRow? videoName, pictureName;
     private bool restoringNames;
-    private string languageNote = "";
     private const int LibraryShortList = 6;
-    private List<LibraryItem> libraryItems = [];
-    private readonly HashSet<string> libraryExpandedTakes = [];
     private bool libraryShowAll;
     private string? libraryRenaming;
 
@@ -59,22 +51,9 @@ public partial class MainWindow : Window, IScheduleHost
     /// </summary>
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, double?> libraryLengths = new(StringComparer.OrdinalIgnoreCase);
 
-    // Finished library files ticked with the box, remembered by path (UIA uses
-    // names as well, so equal titles are told apart by where they are saved).
-    private readonly HashSet<string> librarySelected = new(StringComparer.OrdinalIgnoreCase);
 
     // ---------- manage the library (recovery.md §9–§12) ----------
     private IReadOnlyList<RecoveryDecision> libraryBroken = [];
-    /// <summary>
-    /// Paths are compared ignoring case, so the same file under different casing counts as one
-    /// repair.
-    /// </summary>
-    private readonly HashSet<string> libraryRepairing = new(StringComparer.OrdinalIgnoreCase);
-    // rescue.md — keyed by what the repair says: WindowsRepair tells each
-    // step apart as it runs, so the panel follows along instead of sitting
-    // still the whole time one file takes.
-    private readonly Dictionary<string, double> libraryRescue = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, System.Windows.Controls.TextBlock> libraryRescueLabels = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Keyed with case-sensitive comparison, unlike the path maps around it, so two keys differing
     /// only in case are held as two entries.
@@ -110,35 +89,12 @@ public partial class MainWindow : Window, IScheduleHost
     private System.Windows.Threading.DispatcherTimer? displayChangeTimer;
     private bool applyingPin;
 
-    private readonly PictureCountdown countdown = new(PictureCountdownActions.Live);
 
-    private readonly System.Windows.Threading.DispatcherTimer countdownTimer = new()
-    {
-        // Only "In 3… 2… 1…" has to tick each second; the start, the fifth,
-        // the lead and the finish come when they came out.
-        Interval = TimeSpan.FromMilliseconds(250),
-    };
-    private readonly System.Windows.Threading.DispatcherTimer seriesTimer = new()
-    {
-        // A rounder number holds about this interval: the time waited is
-        // measured against a stopwatch, each beat plans the next one from
-        // where its own start came out, and a start landing a little past
-        // its plan is put forward the next time — so one beat can be
-        // undercut by this much, and the number becomes a pace, not a
-        // floor. The naming tests need measurements long enough to round,
-        // hence the bound in NameSeries.cs (docs/picture-series.md §2.1).
-        Interval = TimeSpan.FromMilliseconds(400),
-    };
     // A floor only ever has the stopwatch beneath it: planning each beat off
     // the previous plan instead (PlanNextStart) is what drifted over an hour
     // on the computer that asked for this clock. A capture running this
     // long is a week at the slowest beat.
     private static readonly System.Diagnostics.Stopwatch seriesClock = System.Diagnostics.Stopwatch.StartNew();
-    /// <summary>
-    /// The series takes its starting time from seriesClock, which is static and started once, so
-    /// every series measures against the same zero.
-    /// </summary>
-    private readonly PictureSeries series = new(PictureSeriesActions.Live, seriesClock.ElapsedMilliseconds);
     private CountdownOverlay? overlay;
     // Where the current series's beats were saved to — kept while a countdown
     // is counting down and not kept up yet, so the notice and the folder
@@ -149,7 +105,6 @@ public partial class MainWindow : Window, IScheduleHost
     // backing out of a series and the window coming back down.
     private bool restoringPictureSettings;
 
-    private readonly List<MarkupEditor> markupEditors = [];
     private bool panelBackAfterMarkup;
     // What was kept awake this recording, so a wrong choice is not written
     // again on every beat.
@@ -194,26 +149,15 @@ public partial class MainWindow : Window, IScheduleHost
     private const int WM_QUERYENDSESSION = 0x0011, WM_ENDSESSION = 0x0016;
 
     private ScheduleRunner? schedule;
-    /// <summary>
-    /// The schedule is looked at once a second, so a planned start or stop can land up to about a
-    /// second late.
-    /// </summary>
-    private readonly DispatcherTimer scheduleTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private bool scheduleTicking, scheduleOverride;
     private SavedChoices savedChoices;
     private bool? temporarySystemAudio;
     private static (double Left, double Top, SettingsTab Tab)? reopenSettingsWindow;
     private SettingsWindow? settingsWindow;
 
-    private List<MicCandidate>? mics;
     private MicCandidate? autoChoice;
     private bool autoPickRunning, autoPickDone, micBoxFilling;
-    private List<string> micIds = [];
     private MicPreview? micPreview;
-    /// <summary>
-    /// 150 ms gives close to seven level updates a second.
-    /// </summary>
-    private readonly DispatcherTimer levelTimer = new() { Interval = TimeSpan.FromMilliseconds(150) };
     private SoundWatch? soundWatch;
     private int levelTicks;
 
@@ -222,7 +166,6 @@ public partial class MainWindow : Window, IScheduleHost
     // Wins where the setting underneath changed since (record-time-only.md §6).
     private (bool system, bool mic, string systemApps, string micDevice) soundRec;
 
-    private PanelState lastSoundState = PanelState.Idle;
 
     // Which window the recording was started on — kept apart from
     // `watch.Window`, which gets emptied when the window closes (PanelState.cs).
@@ -235,23 +178,13 @@ public partial class MainWindow : Window, IScheduleHost
     private static readonly System.Windows.Media.Brush BarRed =
         new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xe6, 0x3a, 0x3a));
 
-    private readonly Dictionary<string, TextBlock> librarySubsLabels = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, TextBlock> libraryEmbedLabels = new(StringComparer.Ordinal);
-    private string subtitleJobsShown = "";
-    private readonly Dictionary<string, SubtitleWindow> subtitleWindows = [];
 
     private static readonly Guid FileOneId = Guid.Empty;
     private static readonly Guid CameraId = Guid.Parse("00000000-0000-0000-0000-00000000CAFE");
-    private readonly List<TakeSource> extraCards = [];
-    // The window behind each more-window card, taken when the chosen ones are
-    // fixed and put in the file name (multi-take.md §3.4).
-    private readonly Dictionary<Guid, string> cardWindowTitles = [];
-    private readonly List<AreaFrame> takeFrames = [];
     // One-off guards, same idea as none of the user's toggles: set while the
     // cards are in place so the rebuild's own goes do not ask the guide.
     private bool buildingCards;
 
-    private string takeFileOneLabel = "";
 
     private TrayIcon? tray;
     private TrayMark? trayMark;
@@ -263,12 +196,7 @@ public partial class MainWindow : Window, IScheduleHost
     private bool videoHooked;
     private static bool? hevcEncoderPresent;
 
-    private readonly AppFolders folders = new();
-    private readonly PanelStateMachine panel = new();
 
-    private readonly ObservableCollection<string> rescueLines = new();
-    private readonly HashSet<string> rescueNews = [];
-    private readonly DispatcherTimer clock = new() { Interval = TimeSpan.FromSeconds(1) };
 
     private RecorderEngine? engine;
     private string? deliveredPath;
