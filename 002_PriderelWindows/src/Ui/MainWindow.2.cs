@@ -12,8 +12,6 @@ using Priderel.Windows.Licensing;
 using Priderel.Windows.Localization;
 using Priderel.Windows.Native;
 using Priderel.Windows.Rescue;
-using Priderel.Windows.Stats;
-using Priderel.Windows.Stop;
 
 namespace Priderel.Windows.Ui;
 
@@ -392,7 +390,7 @@ public partial class MainWindow
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
-                string msg = FriendlyError(ex, windowPick: target.Window != nint.Zero);
+                string msg = FriendlyError(ex, windowMode: target.Window != nint.Zero);
                 Error(msg);
                 ShotToast.ShowError(MonitorFor(target), msg);
             }
@@ -594,7 +592,7 @@ public partial class MainWindow
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Returns before the panel, keep-awake and timer change, so nothing needs restoring.
-            Error(FriendlyError(ex, windowPick: false));
+            Error(FriendlyError(ex, windowMode: false));
 
             return;
         }
@@ -645,7 +643,7 @@ public partial class MainWindow
     static string Pictures(int n) => n == 1 ? Strings.L("1 pilt") : Strings.Lf("%@ pilti", n);
 
     // The series' own stop button.
-    void OnStopSeries(object sender, RoutedEventArgs e) => series.Stop(SeriesEnd.Stopped);
+    void OnStopSeries(object sender, RoutedEventArgs e) => series.Stop(SeriesEnd.User);
 
     void OnOpenSeriesFolder(object sender, RoutedEventArgs e) => OpenInExplorer(series.Folder);
 
@@ -660,13 +658,13 @@ public partial class MainWindow
         // The default covers every other end, including a failed write.
         string reason = why switch
         {
-            SeriesEnd.Stopped => Strings.L("lõpetasid ise"),
-            SeriesEnd.Finished => Strings.L("kõik pildid on tehtud"),
-            SeriesEnd.TimeUp => Strings.L("aeg sai täis"),
-            SeriesEnd.FolderFull => Strings.L("kettal sai ruum otsa"),
+            SeriesEnd.User => Strings.L("lõpetasid ise"),
+            SeriesEnd.Count => Strings.L("kõik pildid on tehtud"),
+            SeriesEnd.Minutes => Strings.L("aeg sai täis"),
+            SeriesEnd.DiskFull => Strings.L("kettal sai ruum otsa"),
             SeriesEnd.WindowGone => Strings.L("valitud aken suleti"),
-            SeriesEnd.Locked => Strings.L("ekraani salvestamise luba puudub"),
-            SeriesEnd.RepeatedFailures => Strings.L("pildistamine ebaõnnestus mitu korda järjest"),
+            SeriesEnd.NoPermission => Strings.L("ekraani salvestamise luba puudub"),
+            SeriesEnd.Failures => Strings.L("pildistamine ebaõnnestus mitu korda järjest"),
             _ => Strings.L("kausta ei saanud kirjutada")
         };
 
@@ -686,7 +684,7 @@ public partial class MainWindow
         PictureOpenFolder.Visibility = folder != null ? Visibility.Visible : Visibility.Collapsed;
         Show(panel.State);
 
-        if (why != SeriesEnd.Stopped)
+        if (why != SeriesEnd.User)
         {
             // A series that ended on its own brings the window forward.
             Activate();

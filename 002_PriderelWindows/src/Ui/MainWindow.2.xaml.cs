@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -21,7 +22,7 @@ public partial class MainWindow : Window, IScheduleHost
         if (steps.Length == 0) return true;
         var cts = new System.Threading.CancellationTokenSource();
         recordCountdownCts = cts;
-        var badge = new CountdownOverlay(MonitorFor(target), recordStyle: true);
+        var badge = new CountdownOverlay(MonitorFor(target), video: true);
         AppLog.Write($"record countdown: {steps.Length} s");
         try
         {

@@ -230,7 +230,7 @@ public partial class MainWindow
         switch (id)
         {
             case "menu.stopSeries":
-                series.Stop(SeriesEnd.Stopped);
+                series.Stop(SeriesEnd.User);
                 return;
             case "menu.photoArea":
                 TrayCaptureArea(false);
@@ -522,7 +522,7 @@ public partial class MainWindow
     {
         // Quality and frame rate are set together and saved once, so the preset is never half
         // applied.
-        settings.Quality = Priderel.Core.VideoQualities.Key(Core.VideoQuality.Light);
+        settings.Quality = Priderel.Core.VideoQualities.Key(Core.VideoQuality.Tiny);
         settings.Fps = 15;
         SaveSettings();
         AppLog.Write("video: long-recording preset (tiny, 15 fps, H.264)");
@@ -586,7 +586,7 @@ public partial class MainWindow
             var pill = new RadioButton { Content = Strings.L(Priderel.Core.VideoQualities.LabelKey(qc)), Tag = Priderel.Core.VideoQualities.Key(qc), GroupName = "vquality", Style = (Style)FindResource("Pill"), MinWidth = 150, HorizontalContentAlignment = HorizontalAlignment.Center };
             AutomationProperties.SetAutomationId(pill, "VideoQuality_" + Priderel.Core.VideoQualities.Key(qc));
             pill.Checked += OnVideoQuality;
-            (qc is Core.VideoQuality.Light or Core.VideoQuality.Standard ? VideoQualityRow1 : VideoQualityRow2).Children.Add(pill);
+            (qc is Core.VideoQuality.Tiny or Core.VideoQuality.Normal ? VideoQualityRow1 : VideoQualityRow2).Children.Add(pill);
         }
         VideoFpsPills.Children.Clear();
         foreach (var fps in Priderel.Core.FrameRate.Choices)

@@ -11,14 +11,13 @@ using Priderel.Windows.Localization;
 using Priderel.Windows.Native;
 using Priderel.Windows.Recording;
 using Priderel.Windows.Rescue;
-using Priderel.Windows.Settings;
 using Windows.Security.Authorization.AppCapabilityAccess;
 using Window = System.Windows.Window;
 
 namespace Priderel.Windows.Ui;
 
 /// <summary>The main window: the recording source, microphone and camera, and the recovery of interrupted takes.</summary>
-public partial class MainWindow : Window, IScheduleHost, System.Windows.Markup.IComponentConnector
+public partial class MainWindow : Window, IScheduleHost
 {
     /// <summary>Watches the window being recorded and the windows on the cards while a take runs or is paused. Minimised ones are named on the error line; the line clears once they come back.</summary>
     private void WatchWindow()
@@ -263,16 +262,16 @@ public partial class MainWindow : Window, IScheduleHost, System.Windows.Markup.I
     /// <summary>The microphone delay for the take about to start: the latency learned for the chosen camera (settings → CameraLatency), used as CameraLatency.BubbleRecorded decides for this mode, the bubble and the camera file.</summary>
     private double MicDelayForRecording(RecordMode mode) => CameraLatency.MicDelaySeconds(settings.CameraId != null && settings.CameraLatency.TryGetValue(settings.CameraId, out var entry) && entry != null ? entry.Ms : null, CameraLatency.BubbleRecorded(camera != null, mode switch
             {
-                RecordMode.Display => "display",
+                RecordMode.Screen => "display",
                 RecordMode.Area => "area",
-                RecordMode.CameraCapture => "camera",
+                RecordMode.Camera => "camera",
                 _ => "other"
             }, CameraForFile() != null));
 
     /// <summary>What the activity log follows in this mode while it is on (settings → ActivityLog); nothing for the other modes.</summary>
     private string? ActivityModeFor(RecordMode mode) => !settings.ActivityLog ? null : mode switch
     {
-        RecordMode.Display => "display",
+        RecordMode.Screen => "display",
         RecordMode.Area => "area",
         RecordMode.Window => "window",
         _ => null
@@ -397,7 +396,7 @@ public partial class MainWindow : Window, IScheduleHost, System.Windows.Markup.I
         // Mode.
         bool windowMode = ModeBox.SelectedIndex == 1;
         // The monitor choice shows only with more than one monitor.
-        MonitorBox.Visibility = (Mode is RecordMode.Display or RecordMode.Area) && monitors.Count > 1
+        MonitorBox.Visibility = (Mode is RecordMode.Screen or RecordMode.Area) && monitors.Count > 1
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         ShowModeLine();
         ShowCameraFileRows();

@@ -159,7 +159,7 @@ public partial class MainWindow : Window, IScheduleHost
         var sound = MicBox.IsChecked == true || SystemBox.IsChecked == true;
         // 600 is seconds, so the estimate covers 10 minutes. Picture mode is estimated with no
         // frame size.
-        if (Mode == RecordMode.Picture) return Strings.Lf("kuni %@ / 10 min", SizeEstimate.Text(SizeEstimate.Bytes(600, 0, true), Strings.LanguageCode));
+        if (Mode == RecordMode.Sound) return Strings.Lf("kuni %@ / 10 min", SizeEstimate.Text(SizeEstimate.Bytes(600, 0, true), Strings.LanguageCode));
         // Uses the output size after scaling, not the captured size. Sound is counted when either
         // the mic or computer sound is on.
         return Strings.Lf("kuni %@ / 10 min", SizeEstimate.Text(SizeEstimate.Bytes(600, ow, oh, EffectiveFps, q, sound), Strings.LanguageCode));
@@ -419,7 +419,7 @@ public partial class MainWindow : Window, IScheduleHost
         var boxed = w != null && (WindowBox.ItemsSource as IEnumerable<WindowList.Entry>)?.Any(e => e.Handle == w.Handle) == true;
         switch (WindowRules.AtStart(boxed, w != null && WindowsShell.Exists(w.Handle), w != null && WindowsShell.Minimised(w.Handle)))
         {
-            case WindowProblem.NotChosen: return Strings.L("Vali enne aken, mida salvestada.");
+            case WindowProblem.NoWindow: return Strings.L("Vali enne aken, mida salvestada.");
             case WindowProblem.Gone:
                 // IntPtr.Zero refreshes the list and drops the closed window as the choice.
                 LoadWindows(IntPtr.Zero);

@@ -151,7 +151,7 @@ public partial class MainWindow : Window, IScheduleHost
                 Strings.L("(kaamera)"),
                 takePlan,
                 mode == RecordMode.Camera ? camera : null,
-                mode == RecordMode.AudioOnly,
+                mode == RecordMode.Sound,
                 CameraForFile() is not null && CameraFileMicWanted,
                 mic?.Id,
                 settings.KeepSeparateTracks && ProAccess.Allows(ProFeature.SeparateTracks),

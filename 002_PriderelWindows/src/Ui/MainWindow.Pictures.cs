@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Media;
 using System.Windows;
 using System.Windows.Automation;
@@ -7,7 +8,6 @@ using Priderel.Core;
 using Priderel.Windows.Capture;
 using Priderel.Windows.Licensing;
 using Priderel.Windows.Localization;
-using Priderel.Windows.Markup;
 using Priderel.Windows.Rescue;
 using Wpf = System.Windows.Controls;
 
@@ -130,8 +130,8 @@ public partial class MainWindow
         // With nothing selected the index is -1, which counts as stopping by hand.
         int stop = Math.Max(0, SeriesStopBox.SelectedIndex);
         SeriesLimitBox.Visibility = SeriesLimitUnit.Visibility = stop == 0 ? Visibility.Collapsed : Visibility.Visible;
-        SeriesLimitBox.Text = (stop == (int)SeriesStop.ByTime ? settings.SeriesMinutes : settings.SeriesCount).ToString(CultureInfo.InvariantCulture);
-        // Index 2 is the by-time entry, the same one checked as SeriesStop.ByTime above.
+        SeriesLimitBox.Text = (stop == (int)SeriesStop.Minutes ? settings.SeriesMinutes : settings.SeriesCount).ToString(CultureInfo.InvariantCulture);
+        // Index 2 is the by-time entry, the same one checked as SeriesStop.Minutes above.
         SeriesLimitUnit.Text = stop == 2 ? "min" : Strings.L("pilti").Trim();
         SeriesSentence.Text = SeriesSentenceText();
     }
@@ -147,8 +147,8 @@ public partial class MainWindow
             : Strings.Lf("Esimene pilt kohe, siis iga %@ järel.", (object)SeriesPlan.Duration(plan.Interval));
         string end = plan.Stop switch
         {
-            SeriesStop.ByCount => Strings.Lf("Lõpp pärast %@ salvestatud pilti.", (object)plan.Count),
-            SeriesStop.ByTime => Strings.Lf("Lõpp %@ min pärast.", (object)plan.Minutes),
+            SeriesStop.Count => Strings.Lf("Lõpp pärast %@ salvestatud pilti.", (object)plan.Count),
+            SeriesStop.Minutes => Strings.Lf("Lõpp %@ min pärast.", (object)plan.Minutes),
             _ => Strings.L("Lõpetad ise.")
         };
         return first + " " + end;

@@ -357,13 +357,13 @@ public partial class MainWindow : Window, IScheduleHost
         if (target != null)
         {
             var kind = ScheduleOpen.Kind(target);
-            if (kind == ScheduleKind.Link)
+            if (kind == ScheduleKind.Zoom)
             {
                 notes.Add(Strings.L("Zoom: lülita sisse „Automatically join audio by computer“ (Settings → Audio) ja välja „Always show video preview dialog“ (Settings → Video). Muidu jääb Zoom klõpsu ootama."));
                 if (!WindowsShell.ZoomAppInstalled()) notes.Add(Strings.L("Zoomi rakendust selles arvutis ei ole: link avaneb brauseris ja võib jääda klõpsu ootama."));
             }
             if (kind is ScheduleKind.Meet or ScheduleKind.Teams) notes.Add(Strings.L("Meet ja Teams võivad enne liitumist oodata „Liitu“ klõpsu. Proovi enne lahkumist, kas link viib sind otse koosolekule."));
-            if (kind is ScheduleKind.YouTube or ScheduleKind.Portal) notes.Add(Strings.L("YouTube ja brauser: kui sa pole seda saiti varem kasutanud, ei pruugi brauser heliga videot ise käivitada. Pane see enne korraks mängima."));
+            if (kind is ScheduleKind.YouTube or ScheduleKind.Web) notes.Add(Strings.L("YouTube ja brauser: kui sa pole seda saiti varem kasutanud, ei pruugi brauser heliga videot ise käivitada. Pane see enne korraks mängima."));
             if (kind == ScheduleKind.File) notes.Add(Strings.L("Fail avaneb oma rakenduses; video ei pruugi ise mängima hakata."));
         }
         SchedulePreflight.Text = string.Join("\n", notes);

@@ -164,7 +164,7 @@ public partial class MainWindow : Window, IScheduleHost
     // Applied on Store to the recording in progress only — never saved: microphone,
     // system sound, app restriction. Cleared when the next recording begins.
     // Wins where the setting underneath changed since (record-time-only.md §6).
-    private (bool system, bool mic, string systemApps, string micDevice) soundRec;
+    private (bool Mic, bool System, string SystemApps, string MicDevice) soundRec;
 
 
     // Which window the recording was started on — kept apart from

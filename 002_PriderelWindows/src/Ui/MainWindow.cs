@@ -55,8 +55,8 @@ public partial class MainWindow
 		// A separate camera file needs both the box and the Pro feature. Otherwise the mode
 		// decides between on screen and combined.
 		var feeding = CameraFileBox.IsChecked == true && ProAccess.Allows(ProFeature.DualCamera)
-			? CameraBubbleLook.Where.FileSeparate
-			: Mode == RecordMode.ScreenAndCamera ? CameraBubbleLook.Where.OnScreen : CameraBubbleLook.Where.FileCombined;
+			? CameraBubbleLook.Where.OwnFile
+			: Mode == RecordMode.Area ? CameraBubbleLook.Where.InVideoIfInArea : CameraBubbleLook.Where.InVideo;
 		CameraWhyLine.Text = CameraBubbleLook.Line(LookShape, LookSize, settings.BubbleMirror, feeding, Strings.L("(kaamera)"), Strings.L, (k, a) => Strings.Lf(k, a));
 	}
 
@@ -110,7 +110,7 @@ public partial class MainWindow
 		}
 		// Either audio source counts as having sound.
 		bool hasMic = MicBox.IsChecked == true || SystemBox.IsChecked == true;
-		if (Mode == RecordMode.Dictation) return SizeEstimate.Bytes(seconds, 0, true);
+		if (Mode == RecordMode.Sound) return SizeEstimate.Bytes(seconds, 0, true);
 		var (w, h) = ExpectedOutputSize();
 		return SizeEstimate.Bytes(seconds, w, h, EffectiveFps, ChosenQuality, hasMic);
 	}
@@ -165,7 +165,7 @@ public partial class MainWindow
 				volumes.Add(new DiskGuard.Volume(DriveName(path), fakeFree, holdsParts));
 			}
 			bool splitWanted = settings.KeepSeparateTracks && ProAccess.Allows(ProFeature.SeparateTracks)
-				&& Mode != RecordMode.Dictation;
+				&& Mode != RecordMode.Sound;
 			(long biggest, IReadOnlyList<DiskGuard.Volume> unhappy) = DiskGuard.PreStart(need, volumes, splitWanted);
 			if (unhappy.Count > 0)
 			{

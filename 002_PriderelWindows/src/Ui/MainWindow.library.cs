@@ -333,7 +333,7 @@ public partial class MainWindow
             text.Children.Add(meta);
             // Clicking a row opens the recording only outside rename mode, so clicks in the rename
             // box don't open the file.
-            grid.MouseLeftButtonDown += (_, _) => Open(item);
+            grid.MouseLeftButtonDown += (_, _) => OpenLibraryItem(item);
         }
 
         grid.Children.Add(text);

@@ -35,7 +35,7 @@ public partial class MainWindow : Window, IScheduleHost
     {
         if (!IsInitialized) return;
         var windowApp = ModeBox.SelectedIndex == 1 && AppOnlyBox.IsChecked == true;
-        AppsRow.Visibility = SystemBox.IsChecked == true && !windowApp && Mode != RecordMode.Split
+        AppsRow.Visibility = SystemBox.IsChecked == true && !windowApp
             ? Visibility.Visible : Visibility.Collapsed;
         var chosen = settings.SystemAudioApps;
         AppsButton.Content = (chosen.Count == 0 ? S.L("Kõik rakendused") : S.L("Ainult valitud rakendused") + ": "
@@ -198,7 +198,7 @@ public partial class MainWindow : Window, IScheduleHost
     /// windows show in the chosen area.
     List<string> AppsInPicture()
     {
-        if (Mode == RecordMode.AppWindow && WindowBox.SelectedItem is WindowList.Entry w)
+        if (Mode == RecordMode.Window && WindowBox.SelectedItem is WindowList.Entry w)
         {
             var exe = WindowsShell.ProcessExe(w.ProcessId);
             // An app with an empty label is not counted as in the picture.
@@ -414,7 +414,7 @@ public partial class MainWindow : Window, IScheduleHost
             BubbleSizeLabel.Text = S.L("Suurus");
             // Item order must follow the enum values, since the selected index below is the enum
             // cast to int.
-            BubbleShapeBox.ItemsSource = new[] { BubbleShape.Round, BubbleShape.Square }
+            BubbleShapeBox.ItemsSource = new[] { BubbleShape.Circle, BubbleShape.Square }
                 .Select(s => S.L(CameraBubbleLook.Label(s))).ToList();
             BubbleSizeBox.ItemsSource = new[] { BubbleSize.Small, BubbleSize.Medium, BubbleSize.Large }
                 .Select(s => S.L(CameraBubbleLook.Label(s))).ToList();
