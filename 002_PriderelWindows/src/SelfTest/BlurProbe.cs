@@ -171,6 +171,42 @@ public static partial class BlurProbe
     }
 
     /// <summary>
+    /// Writes the synthetic source: six seconds of one still picture, a grey checkerboard of 8-pixel
+    /// squares, so every region has detail to lose. No sound.
+    /// </summary>
+    private static void WriteSource(string path)
+    {
+        using var attrs = MediaFactory.MFCreateAttributes(1);
+        attrs.Set(TranscodeAttributeKeys.TranscodeContainertype, TranscodeContainerTypeGuids.Mpeg4).CheckError();
+        using var writer = MediaFactory.MFCreateSinkWriterFromURL(path, null, attrs);
+        using var output = Media(VideoFormatGuids.H264);
+        output.Set(MediaTypeAttributeKeys.AvgBitrate, 4_000_000u).CheckError();
+        var stream = writer.AddStream(output);
+        using var input = Media(VideoFormatGuids.Rgb32);
+        input.Set(MediaTypeAttributeKeys.DefaultStride, (uint)W * 4).CheckError();
+        writer.SetInputMediaType(stream, input, null);
+        writer.BeginWriting();
+        var picture = new byte[W * H * 4];
+        for (int y = 0; y < H; y++)
+            for (int x = 0; x < W; x++)
+                picture.AsSpan((y * W + x) * 4, 4).Fill((x / 8 + y / 8) % 2 == 0 ? (byte)40 : (byte)215);
+        for (int i = 0; i < Frames; i++)
+        {
+            using var buffer = MediaFactory.MFCreateMemoryBuffer(picture.Length);
+            buffer.Lock(out var ptr, out _, out _);
+            System.Runtime.InteropServices.Marshal.Copy(picture, 0, ptr, picture.Length);
+            buffer.Unlock();
+            buffer.CurrentLength = picture.Length;
+            using var sample = MediaFactory.MFCreateSample();
+            sample.AddBuffer(buffer);
+            sample.SampleTime = i * 10_000_000L / Fps;
+            sample.SampleDuration = 10_000_000L / Fps;
+            writer.WriteSample(stream, sample);
+        }
+        writer.Finalize();
+    }
+
+    /// <summary>
     /// `--probe-copies` [dir] [recording.mp4 …] — copies each recording into the
     /// directory, runs the blur export on the copy, then burns two subtitles into
     /// it and logs the sizes.

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using Priderel.Core;
 using Priderel.Windows.Encoding;
 using Priderel.Windows.Rescue;

@@ -1,7 +1,9 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Security;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
+using Priderel.Core;
 using Priderel.Windows.Encoding;
 using Vortice.DXGI;
 
@@ -113,7 +115,7 @@ internal static class MachineInfo
             or DllNotFoundException or EntryPointNotFoundException)
         {
             report.Warn($"{what} not readable: {error.GetType().Name} 0x{error.HResult:X08} {error.Message}");
-            report.AddException("environment:" + what, error, required: false);
+            report.AddException("environment:" + what, error, fatal: false);
         }
     }
 }

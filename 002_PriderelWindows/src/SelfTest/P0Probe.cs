@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Runtime.InteropServices;
 using Priderel.Core;
 using Priderel.Windows.Encoding;
@@ -354,7 +355,7 @@ public static class P0Probe
             using var wake = new AutoResetEvent(false);
             // Only the first notification time is kept. Setting the event cuts the 50 ms poll
             // short.
-            void Notification(object? ctx, IAudioSessionControl ctrl) { notifiedAt ??= Since(); wake.Set(); }
+            void Notification(object? ctx, AudioSessionControl ctrl) { notifiedAt ??= Since(); wake.Set(); }
             double Since() => (HostClock.Now() - t0) / 1e7;
             var mgr = dev.AudioSessionManager;
             mgr.OnSessionCreated += Notification;

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Runtime;
 using System.Text;
 using Priderel.Core;
@@ -78,7 +79,7 @@ public sealed class SelfTestHost
         if (request is null)
         {
             // A bad command line is a required failure, so the exit code is 1.
-            host.report.AddException("command-line", new ArgumentException(diagnostic), required: true);
+            host.report.AddException("command-line", new ArgumentException(diagnostic), fatal: true);
             return host.Finish();
         }
         return host.Run();
@@ -94,13 +95,13 @@ public sealed class SelfTestHost
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
         {
             var ex = e.ExceptionObject as Exception ?? new InvalidOperationException(e.ExceptionObject?.ToString() ?? "unknown");
-            report.AddException("unhandled:" + (report.CurrentStep ?? "between steps"), ex, required: true);
+            report.AddException("unhandled:" + (report.CurrentStep ?? "between steps"), ex, fatal: true);
             log.Line("UNHANDLED " + ex);
             Abort("unhandled exception: " + ex.Message);
         };
         TaskScheduler.UnobservedTaskException += (_, e) =>
         {
-            report.AddException("unobserved-task", e.Exception, required: false);
+            report.AddException("unobserved-task", e.Exception, fatal: false);
             log.Line("unobserved task exception: " + e.Exception);
             // Marking it observed keeps a stray faulted task out of the process's own handling. It
             // is only a warning here.
@@ -131,7 +132,7 @@ public sealed class SelfTestHost
         catch (Exception ex)
         {
             // An exception thrown outside any Step.
-            report.AddException("top-level:" + (report.CurrentStep ?? "between steps"), ex, required: true);
+            report.AddException("top-level:" + (report.CurrentStep ?? "between steps"), ex, fatal: true);
             log.Line("EXCEPTION " + ex);
         }
         return Finish();
@@ -210,7 +211,7 @@ public sealed class SelfTestHost
         catch (Exception ex)
         {
             report.EndStep(name, false, clock.Elapsed.TotalSeconds, ex.Message);
-            report.AddException(name, ex, required: true);
+            report.AddException(name, ex, fatal: true);
             log.Line(string.Create(CultureInfo.InvariantCulture, $"< {name} FAILED: {ex}"));
             Save();
             // The failure is already recorded, so the wrapper tells the catch in Run not to record
@@ -314,8 +315,8 @@ public sealed class SelfTestHost
         report.SetInfo("gpuVideoSupport", engine.GpuVideoSupport is true ? "yes" : "no (device made without D3D11 video support)");
         if (engine.FrameSize is { } frame)
         {
-            report.SetNumber("frameWidth", frame.Width);
-            report.SetNumber("frameHeight", frame.Height);
+            report.SetNumber("frameWidth", frame.width);
+            report.SetNumber("frameHeight", frame.height);
         }
         report.SetInfo("sessionDir", engine.SessionDir);
         // Joins the sources that are present, for example "microphone+system". An empty join
@@ -339,9 +340,9 @@ public sealed class SelfTestHost
         try
         {
             engine.StartAsync(new RecordOptions(
-                CaptureTarget.PrimaryMonitor(), microphone, systemAudio, PreviewEnabled: false,
-                FramesPerSecond: 30, Quality: VideoQuality.Standard, TrimSilence: true, Camera: null,
-                CameraDeviceName: "(camera)", TakePlan: null, SecondCamera: null)).GetAwaiter().GetResult();
+                CaptureTarget.PrimaryMonitor(), microphone, systemAudio, OnlyWindowAppAudio: false,
+                Fps: 30, Quality: VideoQuality.Normal, ShowCursor: true, CameraFile: null,
+                CameraSuffix: "(camera)", Take: null, CameraPicture: null)).GetAwaiter().GetResult();
             return engine;
         }
         catch
@@ -376,7 +377,7 @@ public sealed class SelfTestHost
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             report.Warn("the test tone could not be played, the audio track may be silent: " + ex.Message);
-            report.AddException("test-tone", ex, required: false);
+            report.AddException("test-tone", ex, fatal: false);
             log.Line("test tone failed: " + ex);
             return null;
         }

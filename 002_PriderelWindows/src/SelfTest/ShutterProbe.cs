@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using Priderel.Windows.Native;
 using NAudio.CoreAudioApi;
