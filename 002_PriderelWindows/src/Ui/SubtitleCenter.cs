@@ -106,10 +106,10 @@ public static class SubtitleCenter
 
     public static string DownloadFailure(ModelDownloadException e) => e.Kind switch
     {
-        ModelDownloadError.Network => Priderel.Windows.Localization.Strings.L("Kõnemudelit ei saanud alla laadida: internetiühendus puudub või server ei vasta. Proovi hiljem uuesti."),
-        ModelDownloadError.HttpStatus => Priderel.Windows.Localization.Strings.Lf("Kõnemudelit ei saanud alla laadida: server vastas veaga %@.", e.Detail),
-        ModelDownloadError.Corrupt => Priderel.Windows.Localization.Strings.L("Allalaaditud kõnemudel ei läbinud kontrolli ja kustutati. Proovi uuesti."),
-        ModelDownloadError.DiskFull => Priderel.Windows.Localization.Strings.Lf("Kõnemudeli jaoks pole kettal ruumi: vaja on umbes %@ vaba ruumi.", LibraryText.Size(554710831L, Priderel.Windows.Localization.Strings.LanguageCode)),
+        ModelDownloadError.Offline => Priderel.Windows.Localization.Strings.L("Kõnemudelit ei saanud alla laadida: internetiühendus puudub või server ei vasta. Proovi hiljem uuesti."),
+        ModelDownloadError.Server => Priderel.Windows.Localization.Strings.Lf("Kõnemudelit ei saanud alla laadida: server vastas veaga %@.", e.Detail),
+        ModelDownloadError.WrongFile => Priderel.Windows.Localization.Strings.L("Allalaaditud kõnemudel ei läbinud kontrolli ja kustutati. Proovi uuesti."),
+        ModelDownloadError.NoSpace => Priderel.Windows.Localization.Strings.Lf("Kõnemudeli jaoks pole kettal ruumi: vaja on umbes %@ vaba ruumi.", LibraryText.Size(554710831L, Priderel.Windows.Localization.Strings.LanguageCode)),
         ModelDownloadError.Cancelled => Priderel.Windows.Localization.Strings.L("Kõnemudeli allalaadimine katkestati."),
         _ => Priderel.Windows.Localization.Strings.Lf("Kõnemudelit ei saanud kettale salvestada (%@).", e.Detail),
     };
@@ -189,7 +189,7 @@ public static class SubtitleCenter
         ? Priderel.Windows.Localization.Strings.Lf("Heli lugemine ebaõnnestus: %@", read.Detail)
         : e is TranscribeException { Problem: TranscribeProblem.ModelMissing }
         ? Priderel.Windows.Localization.Strings.Lf("Keele „%@“ mudel pole veel alla laaditud.", "whisper small")
-        : e is TranscribeException { Problem: TranscribeProblem.EngineMissing } ? Priderel.Windows.Localization.Strings.L("Kõnetuvastus ei käivitunud selles arvutis: puudub Microsofti „Visual C++ Redistributable“ või protsessor ei sobi. Paigalda „Visual C++ Redistributable“ Microsofti lehelt (x64 või ARM64) ja proovi uuesti.") : (e is TranscribeException other ? other.Detail : e.Message);
+        : e is TranscribeException { Problem: TranscribeProblem.LibraryMissing } ? Priderel.Windows.Localization.Strings.L("Kõnetuvastus ei käivitunud selles arvutis: puudub Microsofti „Visual C++ Redistributable“ või protsessor ei sobi. Paigalda „Visual C++ Redistributable“ Microsofti lehelt (x64 või ARM64) ja proovi uuesti.") : (e is TranscribeException other ? other.Detail : e.Message);
 
     public static void Cancel(string path)
     {
