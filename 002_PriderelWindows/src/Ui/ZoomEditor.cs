@@ -208,7 +208,10 @@ public sealed class ZoomEditor : Window
         AutomationProperties.SetName(box, Strings.L(key));
         void Commit()
         {
-            if (Seconds(box.Text) is { } t && Math.Abs(t - seconds) > 0.05) Change(apply(t));
+            // The box also loses focus when the rows are rebuilt: a time already taken is not taken twice.
+            if (Seconds(box.Text) is not { } t || Math.Abs(t - seconds) <= 0.05) return;
+            seconds = t;
+            Change(apply(t));
         }
         box.LostFocus += (_, _) => Commit();
         box.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) Commit(); };
