@@ -199,6 +199,7 @@ public partial class MainWindow : Window, IScheduleHost
         // series is readonly, so it is built here. The clock lambda is only read later, when the
         // series runs.
         series = new PictureSeries(() => seriesClock.Elapsed.TotalSeconds, FreeBytes);
+        settings = AppSettings.Load(folders.SessionsRoot);
         PanelLook.Apply(PanelThemes.Parse(settings.Theme));
         InitializeComponent();
         InitSettingsWindow();
@@ -380,6 +381,21 @@ public partial class MainWindow : Window, IScheduleHost
     // stop all end in Show, so the button follows the panel state — but a countdown runs in
     // place, with no panel change — so it re-checks here.
     bool CanRecordNow => panel.Can(PanelCommand.Start) && engine == null && !series.IsRunning && !countdown.IsRunning && recordCountdownLeft == null;
+
+    void UpdateRecordEnabled()
+    {
+        var can = WindowRules.RecordButtonEnabled(CanRecordNow, WindowMode, WindowChosen());
+        RecordButton.IsEnabled = can && TakeReadyNow;
+        ShotButton.IsEnabled = StartSeriesButton.IsEnabled = can;
+        // Under the button: the record countdown, or why the button is off.
+        RecordHint.Text = recordCountdownLeft is { } left ? Strings.Lf("Salvestus algab %@ s pärast · Esc tühistab", left)
+            : WindowMode && !WindowChosen() ? Strings.L("Vali enne aken, mida salvestada.")
+            : !TakeReadyNow ? Strings.L("Vali kõigepealt pilt: ala, aken või kogu ekraan")
+            : "";
+        RecordHint.Visibility = RecordHint.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    void ShowRecordCountdown() => UpdateRecordEnabled();
 
     // Lists the visible application windows, keeping the chosen one.
     void LoadWindows(IntPtr keep)

@@ -433,6 +433,17 @@ public partial class MainWindow : Window, IScheduleHost
         ShowScheduleState();
     }
 
+    /// <summary>The computer and the display stay awake while a take records or waits: a recording,
+    /// an armed schedule, a series that asks for it, or an end time.</summary>
+    private void UpdateKeepAwake()
+    {
+        var on = RecordingNow || schedule?.IsScheduled == true || series.IsRunning && settings.SeriesKeepAwake || endAt != null;
+        WindowsShell.KeepAwake(on);
+        if (keepAwakeLogged == on) return;
+        keepAwakeLogged = on;
+        AppLog.Write("keep awake " + (on ? "on" : "off"));
+    }
+
     /* Gives up the scheduled start. */
     private void OnCancelSchedule(object sender, RoutedEventArgs e)
     {

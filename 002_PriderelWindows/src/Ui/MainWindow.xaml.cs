@@ -109,8 +109,8 @@ public partial class MainWindow : Window, IScheduleHost
                                      Tag = exe, Margin = new Thickness(0, 2, 0, 2),
                                      IsChecked = chosen.Contains(exe, StringComparer.OrdinalIgnoreCase) };
             AutomationProperties.SetAutomationId(box, "AppsApp_" + exe);
-            box.Checked += (_, _) => { if (live) OptionsChanged(); };
-            box.Unchecked += (_, _) => { if (filling) return; all.IsChecked = false; if (live) OptionsChanged(); };
+            box.Checked += (_, _) => { if (filling) return; all.IsChecked = false; if (live) OptionsChanged(); };
+            box.Unchecked += (_, _) => { if (live) OptionsChanged(); };
             boxes.Add(box);
             column.Children.Add(box);
         }
@@ -135,7 +135,7 @@ public partial class MainWindow : Window, IScheduleHost
         };
         done.Click += (_, _) =>
         {
-            // While filling is set, unticking a box neither clears All nor raises a change; Done
+            // While filling is set, ticking a box neither clears All nor raises a change; Done
             // raises one change itself afterwards.
             filling = true;
             // An empty list means all apps, as the apps row reads it.
@@ -154,6 +154,14 @@ public partial class MainWindow : Window, IScheduleHost
         appsPopup = popup;
         popup.IsOpen = true;
         done.Focus();
+    }
+
+    /// A sound option changed: the apps row, the takes and the record button follow it.
+    void OptionsChanged()
+    {
+        UpdateAppsRow();
+        RefreshTakesLater();
+        UpdateRecordEnabled();
     }
 
     /// Sound check under Record: refreshed every two seconds while the window
@@ -380,6 +388,58 @@ public partial class MainWindow : Window, IScheduleHost
     {
         areaArmed = true;
         RefreshAreaHud();
+    }
+
+    /// The picked area's frame and its bar: armed, a preview frame with "● Salvesta" and ✕;
+    /// while the area records, the clock, Paus and Lõpeta; otherwise the bar goes.
+    void RefreshAreaHud()
+    {
+        var live = RecordingNow && areaFrame != null;
+        var armed = !live && areaArmed && panel.State == PanelState.Ready && ModeBox.SelectedIndex == 2 && area != null;
+        if (!live && !armed)
+        {
+            CloseAreaBar();
+            if (panel.State == PanelState.Ready) { areaFrame?.Close(); areaFrame = null; }
+            return;
+        }
+        if (armed && areaFrame == null && monitors.FirstOrDefault(m => m.Handle == areaMonitor) is { } monitor)
+        {
+            areaFrame = new AreaFrame(monitor, area!.Value);
+            areaFrame.Show();
+        }
+        areaFrame?.SetLook(armed ? AreaLook.Preview : panel.State == PanelState.Paused ? AreaLook.Paused : AreaLook.Recording);
+        if (areaBar == null)
+        {
+            areaBar = new AreaBar
+            {
+                OnRecord = () => OnRecord(this, new RoutedEventArgs()),
+                OnDismiss = () => { areaArmed = false; RefreshAreaHud(); },
+                OnPause = () => OnPauseResume(this, new RoutedEventArgs()),
+                OnStop = () => OnStop(this, new RoutedEventArgs()),
+            };
+            areaBar.Show();
+        }
+        areaBar.Set(armed, engine?.RecordedSeconds ?? 0, panel.State == PanelState.Paused);
+        if (areaFrame != null) areaBar.PlaceAt(areaFrame.AreaOnScreen, WorkAreaOf(areaMonitor, areaFrame.AreaOnScreen));
+    }
+
+    /// The area picker on the chosen monitor, the panel out of its way. A picked area is kept,
+    /// shown and armed; false when nothing was picked.
+    bool PickArea()
+    {
+        if (SelectedMonitor is not { } m) return false;
+        var panelShown = PanelShown;
+        if (panelShown) HidePanel("area picker");
+        var picker = new AreaPicker(m, areaMonitor == m.Handle ? area : null);
+        picker.ShowDialog();
+        if (panelShown) ShowPanel();
+        if (picker.Result is not { } r) return false;
+        area = r;
+        areaMonitor = m.Handle;
+        SaveSettings();
+        ShowArea();
+        ArmArea();
+        return true;
     }
 
     void CloseAreaBar()
