@@ -22,4 +22,21 @@ public static class LoginStart
         run.DeleteValue(LegacyName.Legacy, false);
         AppLog.Write("start at login moved to " + command);
     }
+
+    /// <summary>Whether the app's value is under the Run key; setting it writes or removes that value.</summary>
+    public static bool Enabled
+    {
+        get
+        {
+            using var run = Registry.CurrentUser.OpenSubKey(RunKey);
+            return run?.GetValue(LegacyName.Product) is string;
+        }
+        set
+        {
+            using var run = Registry.CurrentUser.CreateSubKey(RunKey);
+            if (value && Environment.ProcessPath is { } exe) run.SetValue(LegacyName.Product, LoginItem.Command(exe));
+            else run.DeleteValue(LegacyName.Product, false);
+            AppLog.Write("start at login " + (value ? "on" : "off"));
+        }
+    }
 }
