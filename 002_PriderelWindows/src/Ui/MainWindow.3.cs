@@ -41,6 +41,28 @@ public partial class MainWindow : Window, IScheduleHost
 
     void IScheduleHost.RestoreChoices() => RestoreScheduleChoices();
 
+    // A scheduled start. For a window or the whole screen the person's choices are set aside
+    // (RestoreChoices puts them back) and the meeting is recorded with the computer's sound.
+    async Task<ScheduleStart> IScheduleHost.StartAsync(ScheduleWindow? window, bool wholeScreen)
+    {
+        if (window != null || wholeScreen)
+        {
+            savedChoices ??= new SavedChoices(ModeBox.SelectedIndex, (WindowBox.SelectedItem as WindowList.Entry)?.Handle ?? 0,
+                SystemBox.IsChecked == true, AppOnlyBox.IsChecked == true);
+            // The settings keep the person's own sound choice, not this temporary one.
+            temporarySystemAudio = savedChoices.SystemAudio;
+            scheduleOverride = true;
+            ModeBox.SelectedIndex = window == null ? 0 : 1;
+            if (window != null) LoadWindows((nint)window.Id);
+            SystemBox.IsChecked = true;
+            AppOnlyBox.IsChecked = window != null;
+        }
+        var error = await StartRecordingAsync();
+        // No error and no engine: the record countdown was cancelled.
+        return new ScheduleStart(error, Cancelled: error == null && engine == null,
+            RecordsScreen: RecordModes.IsScreen(Mode) && Mode != RecordMode.Window);
+    }
+
     void RestoreScheduleChoices()
     {
         // Cleared before the override check, so a restore happens at most once.

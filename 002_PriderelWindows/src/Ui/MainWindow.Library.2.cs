@@ -363,6 +363,29 @@ public partial class MainWindow : Window, IScheduleHost
         ReloadLibrary();
     }
 
+    /// <summary>The row's "⋯" menu: what can be done with the file.</summary>
+    private void ShowLibraryMenu(LibraryItem item, Button anchor, int n)
+    {
+        var menu = new ContextMenu { PlacementTarget = anchor };
+        MenuItem Add(string title, string id, Action run)
+        {
+            var entry = new MenuItem { Header = title };
+            AutomationProperties.SetAutomationId(entry, $"LibraryMenu{id}{n}");
+            entry.Click += (_, _) => run();
+            menu.Items.Add(entry);
+            return entry;
+        }
+        Add(Strings.L("Ava"), "Open", () => OpenLibraryItem(item));
+        Add(Strings.L("Näita Exploreris"), "Reveal", () => OpenInExplorer(item.Path));
+        Add(Strings.L("Nimeta ümber"), "Rename", () => { libraryRenaming = item.Id; ShowLibrary(); });
+        AddSubtitleMenuItems(item, Add);
+        if (CanZoom(item)) Add(Strings.L(ZoomTexts.Menu), "Zoom", () => OpenZoomEditor(item));
+        if (CanBlur(item)) Add(Strings.L("Udusta…"), "Blur", () => OpenBlurEditor(item));
+        Add(Strings.L("Vii prügikasti"), "Trash", () => TrashLibraryItem(item, false));
+        if (item.TakeFolder != null) Add(Strings.L("Vii kogu võte prügikasti"), "TrashTake", () => TrashLibraryItem(item, true));
+        menu.IsOpen = true;
+    }
+
     private void OpenZoomEditor(LibraryItem item)
     {
         AppLog.Write("zoom editor " + item.Path);

@@ -63,7 +63,8 @@ public partial class MainWindow
         libraryWindow = window;
         window.Show();
         LibraryNote(null);
-        ReloadLibrary();
+        // The window counts as open once it has loaded, so the first reload waits for that.
+        window.Loaded += (_, _) => ReloadLibrary();
         window.Activate();
         AppLog.Write("recordings window opened");
     }
@@ -166,6 +167,36 @@ public partial class MainWindow
     /// </summary>
     private static string LengthKey(LibraryItem i) => $"{i.Path}|{i.Bytes}|{i.Date.Ticks}";
 
+    /// <summary>
+    /// The rows: the broken sessions, then the files, a take's further files only while the take
+    /// is opened; the short list unless all were asked for.
+    /// </summary>
+    private void ShowLibrary()
+    {
+        if (!LibraryOpen)
+        {
+            return;
+        }
+
+        LibraryRows.Children.Clear();
+        var n = 0;
+        foreach (var d in libraryBroken)
+        {
+            LibraryRows.Children.Add(BrokenRow(d, n++));
+        }
+
+        var shown = libraryItems.Where(i => i.TakeFolder is not { } take || libraryExpandedTakes.Contains(take)
+            || RecordingLibrary.TakeHead(libraryItems, i) is not null).ToList();
+        foreach (var item in libraryShowAll ? shown : shown.Take(LibraryShortList))
+        {
+            LibraryRows.Children.Add(LibraryRow(item, n++));
+        }
+
+        LibraryEmpty.Visibility = n == 0 ? Visibility.Visible : Visibility.Collapsed;
+        LibraryMoreButton.Visibility = shown.Count > LibraryShortList ? Visibility.Visible : Visibility.Collapsed;
+        LibraryMoreButton.Content = libraryShowAll ? Strings.L("Näita vähem") : Strings.Lf("Näita kõiki (%@)", shown.Count);
+    }
+
     private void LibraryNote(string? text)
     {
         LibraryNotice.Text = text ?? "";
@@ -235,14 +266,14 @@ public partial class MainWindow
         }
         if (libraryRenaming == item.Id)
         {
-            var box = new TextBox { Text = item.Name, MinWidth = 220, Margin = new Thickness(0, 0, 0, 3) };
+            var box = new TextBox { Text = item.TakeFolder ?? item.Name, MinWidth = 220, Margin = new Thickness(0, 0, 0, 3) };
             AutomationProperties.SetAutomationId(box, "LibraryRenameBox");
             AutomationProperties.SetName(box, Strings.L("Nimi"));
             var save = new Button { Content = Strings.L("Salvesta nimi"), Padding = new Thickness(8, 1, 8, 1), Margin = new Thickness(0, 0, 6, 0) };
             var cancel = new Button { Content = Strings.L("Tühista"), Padding = new Thickness(8, 1, 8, 1) };
             AutomationProperties.SetAutomationId(save, "LibraryRenameSave");
             AutomationProperties.SetAutomationId(cancel, "LibraryRenameCancel");
-            save.Click += (_, _) => libraryRenaming = box.Text;
+            save.Click += (_, _) => RenameLibraryItem(item, box.Text);
             cancel.Click += (_, _) =>
             {
                 libraryRenaming = null;
@@ -252,7 +283,7 @@ public partial class MainWindow
             {
                 if (key.Key == System.Windows.Input.Key.Enter)
                 {
-                    libraryRenaming = box.Text;
+                    RenameLibraryItem(item, box.Text);
                 }
             };
             text.Children.Add(box);
