@@ -254,9 +254,9 @@ public partial class MainWindow
         }
         else StopPreview();
 
-        // The timer also runs while recording or saving, to drive the live bars when there is no
+        // The timer also runs while recording, paused or saving, to drive the live bars when there is no
         // preview.
-        if (micPreview != null || panel.State is PanelState.Recording or PanelState.Saving)
+        if (micPreview != null || panel.State is PanelState.Recording or PanelState.Paused or PanelState.Saving)
             levelTimer.Start();
         else
         {
@@ -275,7 +275,7 @@ public partial class MainWindow
 
     void ShowSound(PanelState s)
     {
-        bool recording = s is PanelState.Recording or PanelState.Saving;
+        bool recording = s is PanelState.Recording or PanelState.Paused or PanelState.Saving;
         // Only on the first step into Recording or Saving, so Recording to Saving keeps the same
         // wave.
         if (recording && soundWatch == null)

@@ -138,7 +138,7 @@ public partial class MainWindow : Window, IScheduleHost
     private bool quitAfterStart;
     private nint shutdownBlockedOn;
 
-    private string pendingRepair = "";
+    private string? pendingRepair;
 
     private const string EndTimeHintKey = "Fail pannakse kokku nagu Lõpeta-nupuga. Kuni selle ajani ei jää arvuti ega ekraan magama.";
 
@@ -221,7 +221,7 @@ public partial class MainWindow : Window, IScheduleHost
     private const int ModeSound = 4;
     private readonly AppSettings settings;
     private GlobalHotkeys? hotkeys;
-    private readonly DispatcherTimer watchTimer = new();
+    private readonly DispatcherTimer watchTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private WindowWatch? watch;
     private double watchStart;
     private WindowList.Entry? recordingWindow;
