@@ -23,12 +23,21 @@ public sealed class MicPreview : IDisposable
     /// <summary>The last packet's peak, 0..1.</summary>
     public float Level => level;
 
-    public static MicPreview Open(string id)
+    /// <summary>Null when the microphone does not open.</summary>
+    public static MicPreview? Open(string id)
     {
-        var preview = new MicPreview(id);
-        try { preview.source.Start(); }
-        catch { preview.Dispose(); throw; }
-        return preview;
+        MicPreview? preview = null;
+        try
+        {
+            preview = new MicPreview(id);
+            preview.source.Start();
+            return preview;
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            preview?.Dispose();
+            return null;
+        }
     }
 
     public void Dispose() => source.Dispose();
