@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using Priderel.Core;
 using Priderel.Windows.SelfTest;
 
@@ -19,5 +21,16 @@ public static class App
         if (P0Probe.IsTone(args)) return P0Probe.Tone(args);
         if (SelfTestCli.IsSelfTest(args)) return SelfTestHost.Run(args);
         return new Application().Run();
+    }
+
+    /// <summary>The application with the one style the windows look up by name: "Pill", a radio button drawn as a toggle button.</summary>
+    static Application NewApplication()
+    {
+        var app = new Application();
+        app.Resources["Pill"] = new Style(typeof(ToggleButton), (Style)app.FindResource(typeof(ToggleButton)))
+        {
+            Setters = { new Setter(Control.PaddingProperty, new Thickness(10, 3, 10, 3)), new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 4, 4)) }
+        };
+        return app;
     }
 }

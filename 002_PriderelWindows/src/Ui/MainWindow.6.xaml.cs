@@ -1,7 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
 using Priderel.Core;
+using Priderel.Windows.Localization;
 
 namespace Priderel.Windows.Ui;
 
@@ -463,5 +465,111 @@ public partial class MainWindow : Window, IScheduleHost
 
         RepairNowButton.Click += OnRepairNow;
         RepairLaterButton.Click += OnRepairLater;
+        PlaceControls();
+    }
+
+    /// <summary>
+    /// Puts the controls into the window in the order of the groups above, with what markup would
+    /// set: the pills' groups and the Tag values their handlers parse, the texts no other piece
+    /// sets, the parts hidden until used. Content is set last because it marks the window
+    /// initialized, so changes raised while the tree is built still find IsInitialized false.
+    /// </summary>
+    private void PlaceControls()
+    {
+        Width = 400;
+        Height = 760;
+        SetResourceReference(BackgroundProperty, "PanelBg");
+        foreach (var (group, pills) in new[] { ("reccount", new[] { RecCount0, RecCount3, RecCount5 }), ("format", new[] { FormatPng, FormatJpg }),
+            ("delay", new[] { Delay0, Delay3, Delay5, Delay10, DelayCustom }) })
+            foreach (var pill in pills) { pill.GroupName = group; pill.SetResourceReference(StyleProperty, "Pill"); }
+        (RecCount0.Tag, RecCount3.Tag, RecCount5.Tag, FormatPng.Tag, FormatJpg.Tag) = ("0", "3", "5", "png", "jpg");
+        (Delay0.Tag, Delay3.Tag, Delay5.Tag, Delay10.Tag, DelayCustom.Tag) = ("0", "3", "5", "10", "custom");
+        (SeriesQuick5.Tag, SeriesQuick10.Tag, SeriesQuick30.Tag, SeriesQuick60.Tag) = ("5", "10", "30", "60");
+        (CustomDelayDown.Tag, CustomDelayUp.Tag, CustomDelayDown.Content, CustomDelayUp.Content) = ("-1", "1", "−", "+");
+        // The constructor calls this before InitLanguage, so only texts that read the same in every
+        // language are set here; the icon buttons get their names from code.
+        foreach (var seconds in new ContentControl[] { RecCount3, RecCount5, Delay3, Delay5, Delay10, SeriesQuick5, SeriesQuick10, SeriesQuick30, SeriesQuick60 })
+            seconds.Content = Strings.Lf("%@ s", seconds.Tag);
+        (FormatPng.Content, FormatJpg.Content, ShareButton.Content) = ("PNG", "JPG", "\uE72D");
+        foreach (var icon in new Control[] { ThemeButton, PinButton, ShareButton }) icon.FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
+        // SetBar gives the level as a fraction of 1.
+        foreach (var bar in new[] { MicLevelBar, LiveMicBar, LiveSystemBar }) { bar.Maximum = 1; bar.Height = 6; }
+        foreach (var field in new[] { CustomDelayBox, SeriesIntervalBox, SeriesLimitBox, AutoStopHoursBox, AutoStopMinutesBox, ScheduleTimeBox, ScheduleEndTimeBox }) field.MinWidth = 44;
+        foreach (var hidden in new UIElement[] { CountdownRow, EndTimeBox, PictureResult, PictureOpenFolder, AutoStopProblemText, ErrorLine, RepairButtons, LibraryParking })
+            hidden.Visibility = Visibility.Collapsed;
+
+        RescueBox.Child = Put(new StackPanel(), RescueBusy, RescueLines, RescueClose);
+        ScheduleNoteBox.Child = Put(new StackPanel(), ScheduleNoteText, ScheduleNoteClose);
+        Put(SeriesPanel, SeriesTitle, SeriesStatus, SeriesFolderLine, Put(new WrapPanel(), StopSeriesButton, SeriesOpenButton));
+
+        Put(AreaRow, AreaButton, AreaLabel);
+        Put(AppsRow, AppsButton, AppsWhy);
+        Put(BubbleRow, BubbleShapeLabel, BubbleShapeBox, BubbleSizeLabel, BubbleSizeBox, BubbleMirrorBox);
+        Put(TakeSection, TakeFileOneLine, TakeCardsHost, TakeCameraLine, AddTakeButton, TakeNotices, TakeSummary);
+        VideoExpander.Content = Put(new StackPanel(), VideoLongButton, VideoResLabel, VideoResValue, VideoResPills, VideoQualityLabel, VideoQualityValue,
+            VideoQualityRow1, VideoQualityRow2, VideoFpsLabel, VideoFpsValue, VideoFpsPills, VideoCodecLabel, VideoCodecValue, VideoCodecPills, VideoCodecNote,
+            VideoCursorBox, VideoSizeLine);
+        Put(RecordCountdownRow, RecordCountdownLabel, RecCount0, RecCount3, RecCount5);
+        Put(AppSoundBox, AppSoundText, Put(new WrapPanel(), AppSoundAll, AppSoundKeep));
+        Put(PictureFormatRow, PictureFormatLabel, FormatPng, FormatJpg, PictureFormatHint);
+        Put(DelayPills, Delay0, Delay3, Delay5, Delay10, DelayCustom);
+        Put(CustomDelayRow, CustomDelayBefore, CustomDelayBox, CustomDelayDown, CustomDelayUp, CustomDelayAfter);
+        Put(PictureMarkupRow, MarkupLabel, MarkupBox);
+        Put(SeriesOptions, Put(new WrapPanel(), SeriesEveryLabel, SeriesIntervalBox, SeriesSecondsLabel, SeriesQuick5, SeriesQuick10, SeriesQuick30, SeriesQuick60),
+            Put(new WrapPanel(), SeriesEndLabel, SeriesStopBox, SeriesLimitBox, SeriesLimitUnit), KeepAwakeBox, SeriesSentence);
+        Put(CountdownRow, CountdownText, CountdownCancel);
+        AutoStopExpander.Content = Put(new StackPanel(), AutoStopHint, AutoStopPills,
+            Put(AutoStopCustomRow, AutoStopHoursBox, AutoStopHoursUnit, AutoStopMinutesBox, AutoStopMinutesUnit, AutoStopSetButton), AutoStopProblemText);
+        OverlayExpander.Content = Put(new StackPanel(), ShowClicksBox, ShowClicksWhy, ShowKeysBox, ShowKeysWhy, DrawingBarBox, DrawingBarWhy, OverlayModeWarning);
+        Put(ScheduleForm, ScheduleTimeLabel, Put(new WrapPanel(), ScheduleTimeBox, ScheduleDayBox), Put(new WrapPanel(), ScheduleEndBox, ScheduleEndTimeBox),
+            ScheduleLinkLabel, ScheduleLinkBox, ScheduleFileButton, Put(ScheduleLinkOptions, ScheduleLeadLabel, ScheduleLeadBox, ScheduleWindowBox, ScheduleWindowHint),
+            SchedulePreflight, ScheduleButton);
+        Put(ScheduleArmed, ScheduleArmedText, ScheduleArmedEnd, ScheduleArmedMore, CancelScheduleButton);
+        ScheduleExpander.Content = Put(new StackPanel(), ScheduleForm, ScheduleArmed);
+        // The library window borrows this content; it is parked here, out of sight, while no window has it.
+        LibraryParking.Content = Put(LibraryContent, LibraryFolderLine, LibraryNotice, Put(new WrapPanel(), LibraryRefreshButton, LibraryFolderButton, LibraryTrashSelected),
+            LibraryEmpty, LibraryRows, LibraryMoreButton);
+        Put(ReadyPanel, ModeBox, ModeLine, MonitorBox, WindowBox, AreaRow, MicBox, MicDeviceBox, MicLevelBar, MicWhyLine, SystemBox, AppOnlyBox, AppsRow,
+            CameraLabel, CameraBox, BubbleRow, CameraWhyLine, CameraFileBox, CameraMicBox, TakeSection, VideoExpander, RecordCountdownRow, VideoNameHost,
+            DiskWarningLine, AppSoundBox, RecordButton, RecordHint, ProtectedLine,
+            PictureHeader, PictureNameHost, PictureFormatRow, TimerLabel, DelayPills, CustomDelayRow, DelayHint, PictureMarkupRow, Put(new WrapPanel(), ShutterLabel, ShutterBox),
+            SeriesBox, SeriesOptions, Put(new WrapPanel(), ShotButton, StartSeriesButton), CountdownRow, PictureResult, PictureOpenFolder,
+            AutoStopExpander, OverlayExpander, ScheduleExpander, Put(new WrapPanel(), LibraryButton, SettingsButton), LibraryParking);
+
+        EndTimeBox.Child = Put(new StackPanel(), EndTimeHeader, EndTimePresets, Put(new WrapPanel(), EndTimeClockLabel, EndTimeHourBox, EndTimeMinuteBox, EndTimeApply),
+            EndTimeHint, EndTimeClear);
+        Put(LiveLevels, Put(new StackPanel(), Put(new Grid(), LiveMicLabel, LiveMicText, LiveMicBar), Put(new Grid(), LiveSystemLabel, LiveSystemText, LiveSystemBar)));
+        Put(LivePanel, LiveStatus, Put(new WrapPanel(), DurationLabel, DurationValue), LevelWave, LiveLevels, LiveSoundWarning, LiveMicBack,
+            Put(new WrapPanel(), AutoStopLiveLabel, AutoStopLiveValue, EndTimeButton), EndTimeBox, LiveDiskLine, LiveCameraLine, LiveTakeLines,
+            Put(LiveToolChips, ChipClicks, ChipKeys, ChipBar), Put(new WrapPanel(), PauseButton, StopButton), PausedLine);
+        Put(SavingPanel, SavingText);
+        Put(DonePanel, DoneTitle, DoneStopReason, DoneFile, DoneCameraFile, DoneTracksFile, DoneTakeFiles, DoneNotes, DoneAllApps, DoneDuration,
+            Put(new WrapPanel(), OpenButton, ShareButton, RevealButton), NewButton, DoneLibraryLink);
+        Put(RepairButtons, RepairNowButton, RepairLaterButton);
+
+        Content = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = Put(new StackPanel { Margin = new Thickness(12) }, Put(new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right }, ThemeButton, PinButton),
+                RescueBox, ScheduleNoteBox, SeriesPanel, ReadyPanel, LivePanel, SavingPanel, DonePanel, ErrorLine, RepairButtons)
+        };
+    }
+
+    /// <summary>Adds the children in order, a little apart, texts wrapping; in a Grid each takes a column, the last one the rest of the width.</summary>
+    static T Put<T>(T panel, params FrameworkElement[] children) where T : Panel
+    {
+        foreach (var child in children)
+        {
+            child.Margin = new Thickness(0, 0, 6, 4);
+            child.VerticalAlignment = VerticalAlignment.Center;
+            if (child is TextBlock text) text.TextWrapping = TextWrapping.Wrap;
+            if (panel is Grid grid)
+            {
+                Grid.SetColumn(child, grid.ColumnDefinitions.Count);
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = child == children[^1] ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
+            }
+            panel.Children.Add(child);
+        }
+        return panel;
     }
 }
