@@ -20,7 +20,8 @@ public static class App
         if (P0Probe.Is(args)) return P0Probe.Run(args);
         if (P0Probe.IsTone(args)) return P0Probe.Tone(args);
         if (SelfTestCli.IsSelfTest(args)) return SelfTestHost.Run(args);
-        return new Application().Run();
+        // Otherwise the panel, with its tray icon.
+        return NewApplication().Run(new Ui.MainWindow());
     }
 
     /// <summary>The application with the one style the windows look up by name: "Pill", a radio button drawn as a toggle button.</summary>

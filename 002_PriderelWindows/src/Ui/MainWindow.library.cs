@@ -80,6 +80,7 @@ public partial class MainWindow
 
         LibraryRefreshButton.Content = Strings.L("Värskenda");
         LibraryFolderButton.Content = Strings.L("Ava kaust");
+        LibraryTrashSelected.Content = Strings.L("Vii valitud prügikasti");
         LibraryEmpty.Text = Strings.L("Siin pole veel midagi.");
         AutomationProperties.SetAutomationId(LibraryButton, "LibraryButton");
         AutomationProperties.SetAutomationId(LibraryTrashSelected, "LibraryTrashSelected");
