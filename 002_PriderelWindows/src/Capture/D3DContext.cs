@@ -36,7 +36,7 @@ public sealed class D3DContext : IDisposable
         Device = device;
         Immediate = immediate;
         // Capture, still pictures and the encoder use the one immediate context from their own threads.
-        using (var multithread = Device.QueryInterface<ID3D11Multithread>()) multithread.SetMultithreadProtected(true);
+        using (var multithread = Immediate.QueryInterface<ID3D11Multithread>()) multithread.SetMultithreadProtected(true);
         using var dxgi = Device.QueryInterface<IDXGIDevice>();
         using (var adapter = dxgi.GetAdapter()) AdapterName = adapter.Description.Description;
         Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out var inspectable));
