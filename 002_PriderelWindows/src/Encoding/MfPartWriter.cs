@@ -208,9 +208,10 @@ public sealed class MfPartWriter : IPartWriter
         }
     }
 
-    /// <summary>The sink writer's counters for the video stream; null when it gives none.</summary>
+    /// <summary>The sink writer's counters for the video stream; null when it gives none, as after Dispose.</summary>
     public VideoStatistics? Statistics()
     {
+        if (writer.NativePointer == 0) return null;
         try
         {
             var s = writer.GetStatistics(videoStream);
