@@ -90,6 +90,8 @@ public sealed class SelfTestHost
         // Written before a step, not after: a step that dies inside a native call yields nothing.
         Save();
         log.Line("Wholetake self-test: mode " + report.Mode + ", output " + outDir + ", process " + Environment.ProcessId);
+        // The recorder's own log lines go into this log, not into an app log of their own.
+        AppLog.Forward = log.Line;
 
         // Whatever fails from here on still ends with a written report and a truthful exit code.
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
