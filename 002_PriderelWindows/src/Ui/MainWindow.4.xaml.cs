@@ -152,7 +152,7 @@ public partial class MainWindow : Window, IScheduleHost
     private void OnHotkeyRecordOrStop()
     {
         // While a series runs, the hotkey only brings the window forward. In any state other than
-        // Choose, Recording or Paused it does nothing.
+        // Ready, Recording or Paused it does nothing.
         if (series.IsRunning) { Activate(); }
         else if (panel.State == PanelState.Ready) { OnRecord(this, new System.Windows.RoutedEventArgs()); }
         else if (panel.State is PanelState.Recording or PanelState.Paused) { OnStop(this, new System.Windows.RoutedEventArgs()); }
