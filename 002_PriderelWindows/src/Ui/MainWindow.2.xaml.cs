@@ -465,6 +465,8 @@ public partial class MainWindow : Window, IScheduleHost
         LiveDiskLine.Visibility = Visibility.Collapsed;
         EndTimeBox.Visibility = Visibility.Collapsed;
         ShowEndTime();
+        // The take keeps the computer and the display awake; SafeguardsAfterStop lets them sleep again.
+        UpdateKeepAwake();
     }
 
     /// <summary>Runs on the Stopped page after the flow's own reset: no future promise may outlive the recording.</summary>
