@@ -201,7 +201,7 @@ public partial class MainWindow : Window, IScheduleHost
     private RecorderEngine? engine;
     private string? deliveredPath;
 
-    private IReadOnlyList<CameraDevice>? cameras;
+    private IReadOnlyList<CameraDevice> cameras = [];
     private CameraCapture? camera;
     private CameraBubble? bubble;
     private int cameraGeneration;
