@@ -375,6 +375,8 @@ public partial class MainWindow : Window, IScheduleHost
         // selected, drops it.
         if (SelectedMonitor?.Handle != areaMonitor) { area = null; }
         ShowArea();
+        // A dropped area takes its armed frame and bar with it.
+        RefreshAreaHud();
     }
 
     private void ShowArea()

@@ -438,6 +438,9 @@ public partial class MainWindow : Window, IScheduleHost
         areaMonitor = m.Handle;
         SaveSettings();
         ShowArea();
+        // A frame already up shows the area picked before; the armed one is drawn anew.
+        areaFrame?.Close();
+        areaFrame = null;
         ArmArea();
         return true;
     }
