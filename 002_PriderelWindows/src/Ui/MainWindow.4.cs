@@ -204,6 +204,9 @@ public partial class MainWindow
         // Only clears the field when it still holds this menu, so an older menu closing late
         // cannot drop the newer one.
         menu.Closed += (_, _) => { if (trayMenu == menu) { trayMenu = null; } };
+        // A menu in the background never hears of a click beside it and stays open: the click on the
+        // icon lets this process take the foreground.
+        menu.Opened += (_, _) => { if (PresentationSource.FromVisual(menu) is System.Windows.Interop.HwndSource popup) Win32.SetForegroundWindow(popup.Handle); };
         trayMenu = menu;
         menu.IsOpen = true;
     }
