@@ -484,7 +484,9 @@ public partial class MainWindow
 	private bool CanSwitchLanguage => panel.State == PanelState.Ready
 		&& !series.IsRunning
 		&& schedule?.IsScheduled != true
-		&& recordCountdownLeft == null;
+		&& recordCountdownLeft == null
+		// The old panel goes through Close, which a start or a repair still running holds back.
+		&& QuitDecisionFor(QuitReason.UserQuit) == QuitDecision.QuitNow;
 
 	/// <summary>Applies a picked language: saves it and rebuilds the panel; true when the panel is rebuilt.
 	/// Refused when the code is not a language, is the current one, or something is going on.</summary>
