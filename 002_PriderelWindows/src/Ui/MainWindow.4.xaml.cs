@@ -167,6 +167,8 @@ public partial class MainWindow : Window, IScheduleHost
         var idx = cameras.ToList().FindIndex(c => c.Id == settings.CameraId);
         // A saved camera that is not connected, or none saved, selects the placeholder.
         CameraBox.SelectedIndex = idx >= 0 ? idx + 1 : 0;
+        // A settings window opened before the list came in shows it now.
+        RefreshSettingsWindow();
     }
 
     /// <summary>Turns the camera preview on or off when CameraBox changes.</summary>
