@@ -3,19 +3,17 @@ using System.Text.Json;
 namespace Priderel.Core;
 
 /// <summary>
-/// The app's settings, kept as JSON in <see cref="FileName"/> in the app's folder. A first start,
-/// or a file that cannot be read, gets the defaults below.
+/// The app's settings, kept as JSON in <see cref="LibraryBackup.SettingsFile"/> in the app's folder.
+/// A first start, or a file that cannot be read, gets the defaults below.
 /// </summary>
 public sealed class AppSettings
 {
-    public const string FileName = LibraryBackup.SettingsFile;
-
     /// <summary>The file Save writes; Load sets it.</summary>
     static string? file;
 
     public static AppSettings Load(string folder)
     {
-        file = Path.Combine(folder, FileName);
+        file = Path.Combine(folder, LibraryBackup.SettingsFile);
         try { return JsonSerializer.Deserialize<AppSettings>(File.ReadAllBytes(file)) ?? new(); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return new(); }
     }

@@ -20,7 +20,7 @@ public class SettingsTests
         Assert.Equal([1, 2, 3, 4], again.Area);
         Assert.Equal(new CameraDelay(120, "clap"), again.CameraLatency["cam"]);
         // A file that cannot be read starts from the defaults again.
-        File.WriteAllText(Path.Combine(dir, AppSettings.FileName), "{not json");
+        File.WriteAllText(Path.Combine(dir, LibraryBackup.SettingsFile), "{not json");
         Assert.Null(AppSettings.Load(dir).Language);
         Directory.Delete(dir, true);
     }
