@@ -22,10 +22,9 @@ public sealed class StopDelivery(IPartProbe probe, ISessionAssembler assembler)
     public static Result FailForTest(string sessionDir, string error) => Fail(sessionDir, error);
 
     /// <param name="fileName">The delivered name without extension; null keeps the session folder's name.</param>
-    public Result Deliver(string sessionDir, string saveRoot, string? fileName, ISoundExporter? exporter = null,
+    public Result Deliver(string dir, string saveRoot, string? fileName, ISoundExporter? exporter = null,
         IStemEncoder? encoder = null, string tracksSuffix = "(separate tracks)")
     {
-        var dir = sessionDir;
         PartRepair.RepairParts(dir);
         var m = ManifestStore.Load(dir);
         if (m == null) return Fail(dir, "no readable manifest");
