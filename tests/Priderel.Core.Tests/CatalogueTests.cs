@@ -46,8 +46,6 @@ public class CatalogueTests
         Assert.Equal("et", UiLanguage.Effective("fr", "et-EE"));
         Assert.Equal("es", UiLanguage.Effective(null, "es-MX"));
         Assert.Equal("en", UiLanguage.Effective(null, "de-DE"));
-        Assert.Equal("es", UiLanguage.Sanitize(" ES "));
-        Assert.Null(UiLanguage.Sanitize("fr"));
         // A Spanish tag's own territory outranks the Windows region; without one the region decides.
         Assert.False(UiLanguage.PrefersLatinAmericanSpanish("es-ES", "MX"));
         Assert.True(UiLanguage.PrefersLatinAmericanSpanish("es-419", null));

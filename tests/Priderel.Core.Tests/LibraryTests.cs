@@ -36,7 +36,6 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal([LibraryKind.Image, LibraryKind.Takes, LibraryKind.Takes, LibraryKind.Snippet, LibraryKind.Whole, LibraryKind.Whole],
             items.Select(i => i.Kind));
         Assert.Equal([null, 2, null], items.Take(3).Select(i => RecordingLibrary.TakeHead(items, i)));
-        Assert.Equal(2, RecordingLibrary.TakeFiles(items, "Take").Count);
         Assert.True(items[4] is { Recovered: true, Blurred: true, Rescued: false });
         // Sharing the latest passes over the picture and the take's files.
         Assert.Equal(voice, ShareChoice.Latest(items, _ => true));

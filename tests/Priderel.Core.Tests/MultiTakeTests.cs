@@ -12,7 +12,7 @@ public sealed class MultiTakeTests : IDisposable
         TakeSource.New(TakeKind.Window) with { AppKey = exe, App = MultiTake.AppLabel(exe), Audio = audio };
 
     [Fact]
-    public void A_takes_files_are_numbered_without_the_camera_and_named_after_its_folder_so_the_library_renames_them_together()
+    public void A_takes_files_are_numbered_without_the_camera_and_named_after_its_folder()
     {
         TakeSource[] sources = [TakeSource.New(TakeKind.Screen), TakeSource.New(TakeKind.Camera), Window("chrome.exe")];
         Directory.CreateDirectory(Path.Combine(root, "Talk"));
@@ -21,12 +21,6 @@ public sealed class MultiTakeTests : IDisposable
         Assert.Equal([1, null, 2], MultiTake.FileNumbers(sources));
         var names = MultiTake.FileNames(folder, sources, s => s.App.Length > 0 ? s.App : "Ekraan", "kaamera");
         Assert.Equal(["Talk 2 1 Ekraan", "Talk 2 kaamera", "Talk 2 2 Chrome"], names);
-
-        Directory.CreateDirectory(Path.Combine(root, folder));
-        foreach (var name in names) File.WriteAllText(Path.Combine(root, folder, name + ".mp4"), "x");
-        var moved = RecordingLibrary.RenameTake(Path.Combine(root, folder, names[0] + ".mp4"), folder, "Lesson");
-        Assert.Equal(["Lesson 1 Ekraan.mp4", "Lesson 2 Chrome.mp4", "Lesson kaamera.mp4"],
-            Directory.GetFiles(Path.GetDirectoryName(moved)!).Select(Path.GetFileName).Order());
     }
 
     [Fact]

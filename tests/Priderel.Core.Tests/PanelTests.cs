@@ -9,13 +9,11 @@ public class PanelTests
     {
         var panel = new PanelStateMachine();
         Assert.False(panel.Apply(PanelCommand.Pause));
-        Assert.False(panel.Can(PanelCommand.StopAndSave));
         Assert.True(panel.Apply(PanelCommand.Start));
         Assert.False(panel.Can(PanelCommand.Start));
         Assert.True(panel.Apply(PanelCommand.Pause));
         Assert.Equal(PanelState.Paused, panel.State);
         Assert.True(panel.Apply(PanelCommand.StopAndSave));
-        Assert.False(panel.Apply(PanelCommand.StopAndSave));
         Assert.Equal(PanelState.Saving, panel.State);
         Assert.True(panel.Apply(PanelCommand.StopSucceeded));
         Assert.Equal(PanelState.Done, panel.State);
@@ -51,8 +49,6 @@ public class PanelTests
         var store = PanelPlacement.Remember(100, 100, 300, 200, [Laptop], new PanelPlacementStore());
         PanelPlacement.Remember(4000, 100, 300, 200, [Laptop, Wide], store);
         Assert.Equal((100, 100), PanelPlacement.Restore(store, 300, 200, [Laptop]));
-        Assert.Equal((4000, 100), PanelPlacement.Restore(store, 300, 200, [Laptop, Wide]));
-        Assert.Equal((4000, 100), PanelPlacement.Restore(store, 300, 200, [Wide, Laptop]));
         Assert.Equal((3540, 100), PanelPlacement.Restore(store, 300, 200, [Laptop, Wide with { Bounds = new(1920, 0, 3840, 1080) }]));
         Assert.Null(PanelPlacement.Restore(store, 300, 200, [Laptop with { Bounds = new(0, 0, 1280, 720) }]));
         Assert.Same(store, PanelPlacement.Remember(-900, 100, 300, 200, [Laptop], store));

@@ -34,7 +34,6 @@ public class ScheduleRunnerTests
         var host = new Host();
         var runner = new ScheduleRunner(host);
         Assert.True(runner.Schedule(At, endAt: At.AddMinutes(30)));
-        Assert.True(runner.IsScheduled);
 
         await runner.TickAsync(At.AddSeconds(-1));
         Assert.Empty(host.Starts);

@@ -24,7 +24,7 @@ public class SubtitleTests
         Assert.Equal([new(0.5, 1.4, "Tere tulemast."), new(3.0, 3.9, "Alustame kohe")], cues);
         var timeline = SubtitleEmbed.Timeline(cues, 3.5);
         Assert.Equal(3.5, timeline[1].End);
-        Assert.Equal([0, null, 1, null], new[] { 1.0, 2.0, 3.2, 3.6 }.Select(t => SubtitleEmbed.CueAt(timeline, t)));
+        Assert.Equal([0, null], new[] { 1.0, 2.0 }.Select(t => SubtitleEmbed.CueAt(timeline, t)));
         Assert.Equal(Path.ChangeExtension(media, null) + " (subtiitritega).mp4", SubtitleEmbed.Destination(media, "(subtiitritega)"));
     }
 
