@@ -31,7 +31,7 @@ public partial class MainWindow : Window, IScheduleHost
             {
                 recordCountdownLeft = left;
                 badge.Set(left);
-                ShowRecordCountdown();
+                UpdateRecordEnabled();
                 // Each number stays up for a full second, including the last, so recording begins
                 // one second after the final number appears. Cancelling makes the delay throw,
                 // which returns false.
@@ -53,7 +53,7 @@ public partial class MainWindow : Window, IScheduleHost
             // Disposing is safe because the field no longer points here, so a later cancel cannot
             // reach this source.
             cts.Dispose();
-            ShowRecordCountdown();
+            UpdateRecordEnabled();
         }
     }
 
@@ -67,7 +67,7 @@ public partial class MainWindow : Window, IScheduleHost
         recordCountdownLeft = null;
         cts.Cancel();
         AppLog.Write("record countdown: cancelled");
-        ShowRecordCountdown();
+        UpdateRecordEnabled();
         return true;
     }
 

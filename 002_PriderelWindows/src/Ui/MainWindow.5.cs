@@ -395,8 +395,6 @@ public partial class MainWindow : Window, IScheduleHost
         RecordHint.Visibility = RecordHint.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    void ShowRecordCountdown() => UpdateRecordEnabled();
-
     // Lists the visible application windows, keeping the chosen one.
     void LoadWindows(IntPtr keep)
     {
