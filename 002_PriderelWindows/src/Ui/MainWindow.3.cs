@@ -60,7 +60,7 @@ public partial class MainWindow : Window, IScheduleHost
         var error = await StartRecordingAsync();
         // No error and no engine: the record countdown was cancelled.
         return new ScheduleStart(error, Cancelled: error == null && engine == null,
-            RecordsScreen: RecordModes.IsScreen(Mode) && Mode != RecordMode.Window);
+            RecordsScreen: Mode is RecordMode.Screen or RecordMode.Area);
     }
 
     void RestoreScheduleChoices()
