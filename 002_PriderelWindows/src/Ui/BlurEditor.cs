@@ -118,7 +118,7 @@ public sealed class BlurEditor : Window
         export.Click += (_, _) => Export();
         cancel.Click += (_, _) => working?.Cancel();
         open.Click += (_, _) => Process.Start(new ProcessStartInfo(done!) { UseShellExecute = true });
-        reveal.Click += (_, _) => Process.Start("explorer.exe", $"/select,\"{done}\"");
+        reveal.Click += (_, _) => MainWindow.OpenInExplorer(done);
         close.Click += (_, _) => Close();
         find.IsEnabled = export.IsEnabled = false;
         coverAll.Visibility = cancel.Visibility = open.Visibility = reveal.Visibility = Visibility.Collapsed;

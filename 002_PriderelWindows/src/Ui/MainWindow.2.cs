@@ -519,7 +519,7 @@ public partial class MainWindow
     void OnOpenPictureFolder(object sender, RoutedEventArgs e) => OpenInExplorer(lastPictureFolder);
 
     // A picture's path selects the file in Explorer, a series' folder opens that folder — the shared part of both "open" buttons.
-    static void OpenInExplorer(string? path)
+    internal static void OpenInExplorer(string? path)
     {
         if (path == null)
         {

@@ -78,7 +78,7 @@ public sealed class ZoomEditor : Window
         export.Click += (_, _) => Export();
         cancel.Click += (_, _) => exporting?.Cancel();
         play.Click += (_, _) => Process.Start(new ProcessStartInfo(done!) { UseShellExecute = true });
-        reveal.Click += (_, _) => Process.Start("explorer.exe", $"/select,\"{done}\"");
+        reveal.Click += (_, _) => MainWindow.OpenInExplorer(done);
         close.Click += (_, _) => Close();
         export.IsEnabled = false;
         cancel.Visibility = play.Visibility = reveal.Visibility = Visibility.Collapsed;
