@@ -51,7 +51,6 @@ public partial class MainWindow : Window, IScheduleHost
     /// </summary>
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, double?> libraryLengths = new(StringComparer.OrdinalIgnoreCase);
 
-
     // ---------- manage the library (recovery.md §9–§12) ----------
     private IReadOnlyList<RecoveryDecision> libraryBroken = [];
     /// <summary>
@@ -88,7 +87,6 @@ public partial class MainWindow : Window, IScheduleHost
 
     private System.Windows.Threading.DispatcherTimer? displayChangeTimer;
     private bool applyingPin;
-
 
     // A floor only ever has the stopwatch beneath it: planning each beat off
     // the previous plan instead (PlanNextStart) is what drifted over an hour
@@ -166,7 +164,6 @@ public partial class MainWindow : Window, IScheduleHost
     // Wins where the setting underneath changed since (record-time-only.md §6).
     private (bool Mic, bool System, string SystemApps, string MicDevice) soundRec;
 
-
     // Which window the recording was started on — kept apart from
     // `watch.Window`, which gets emptied when the window closes (PanelState.cs).
     private WindowList.Entry? recordingWindowForSound;
@@ -178,13 +175,11 @@ public partial class MainWindow : Window, IScheduleHost
     private static readonly System.Windows.Media.Brush BarRed =
         new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xe6, 0x3a, 0x3a));
 
-
     private static readonly Guid FileOneId = Guid.Empty;
     private static readonly Guid CameraId = Guid.Parse("00000000-0000-0000-0000-00000000CAFE");
     // One-off guards, same idea as none of the user's toggles: set while the
     // cards are in place so the rebuild's own goes do not ask the guide.
     private bool buildingCards;
-
 
     private TrayIcon? tray;
     private TrayMark? trayMark;
@@ -195,8 +190,6 @@ public partial class MainWindow : Window, IScheduleHost
     private bool restoringVideo;
     private bool videoHooked;
     private static bool? hevcEncoderPresent;
-
-
 
     private RecorderEngine? engine;
     private string? deliveredPath;
