@@ -6,7 +6,7 @@ namespace Priderel.Windows.Recording;
 /// <summary>The take helper's wire: one <see cref="HelperMessage"/> a line, as JSON, over its stdin and stdout.</summary>
 public static class HelperProtocol
 {
-    /// <summary>A recording helper silent this long is taken for hung; it beats five times a second.</summary>
+    /// <summary>A recording helper silent this long is taken for hung; it beats ten times a second.</summary>
     public static readonly TimeSpan HangTimeout = TimeSpan.FromSeconds(10);
     /// <summary>How long opening the capture, the encoder and the sound may take.</summary>
     public static readonly TimeSpan OpenTimeout = TimeSpan.FromSeconds(20);
