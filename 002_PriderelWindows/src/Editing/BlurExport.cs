@@ -231,7 +231,7 @@ public static class BlurExport
         return type;
     }
 
-    static void WriteFrame(IMFSinkWriter writer, int stream, byte[] bgra, long time, long duration)
+    internal static void WriteFrame(IMFSinkWriter writer, int stream, byte[] bgra, long time, long duration)
     {
         using var buffer = MediaFactory.MFCreateMemoryBuffer(bgra.Length)!;
         buffer.Lock(out IntPtr data, out _, out _);

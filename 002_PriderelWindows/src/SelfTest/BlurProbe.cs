@@ -190,19 +190,7 @@ public static partial class BlurProbe
         for (int y = 0; y < H; y++)
             for (int x = 0; x < W; x++)
                 picture.AsSpan((y * W + x) * 4, 4).Fill((x / 8 + y / 8) % 2 == 0 ? (byte)40 : (byte)215);
-        for (int i = 0; i < Frames; i++)
-        {
-            using var buffer = MediaFactory.MFCreateMemoryBuffer(picture.Length);
-            buffer.Lock(out var ptr, out _, out _);
-            System.Runtime.InteropServices.Marshal.Copy(picture, 0, ptr, picture.Length);
-            buffer.Unlock();
-            buffer.CurrentLength = picture.Length;
-            using var sample = MediaFactory.MFCreateSample();
-            sample.AddBuffer(buffer);
-            sample.SampleTime = i * 10_000_000L / Fps;
-            sample.SampleDuration = 10_000_000L / Fps;
-            writer.WriteSample(stream, sample);
-        }
+        for (int i = 0; i < Frames; i++) BlurExport.WriteFrame(writer, stream, picture, i * 10_000_000L / Fps, 10_000_000L / Fps);
         writer.Finalize();
     }
 
