@@ -50,7 +50,7 @@ public static partial class Strings
 
     static UiCatalog Load()
     {
-        using var json = typeof(Strings).Assembly.GetManifestResourceStream("Priderel.Windows.Localization.catalog.json");
-        return json == null ? new UiCatalog() : UiCatalog.Load(json);
+        using var json = typeof(Strings).Assembly.GetManifestResourceStream("Priderel.Windows.Localization.catalog.json")!;
+        return UiCatalog.Load(json);
     }
 }
