@@ -20,18 +20,13 @@ public static class App
         if (P0Probe.Is(args)) return P0Probe.Run(args);
         if (P0Probe.IsTone(args)) return P0Probe.Tone(args);
         if (SelfTestCli.IsSelfTest(args)) return SelfTestHost.Run(args);
-        // Otherwise the panel, with its tray icon.
-        return NewApplication().Run(new Ui.MainWindow());
-    }
-
-    /// <summary>The application with the one style the windows look up by name: "Pill", a radio button drawn as a toggle button.</summary>
-    static Application NewApplication()
-    {
+        // Otherwise the panel, with its tray icon. The one style the windows look up by name is "Pill", a radio
+        // button drawn as a toggle button.
         var app = new Application();
         app.Resources["Pill"] = new Style(typeof(ToggleButton), (Style)app.FindResource(typeof(ToggleButton)))
         {
             Setters = { new Setter(Control.PaddingProperty, new Thickness(10, 3, 10, 3)), new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 4, 4)) }
         };
-        return app;
+        return app.Run(new Ui.MainWindow());
     }
 }
