@@ -39,15 +39,12 @@ public sealed class D3DContext : IDisposable
         using (var multithread = Immediate.QueryInterface<ID3D11Multithread>()) multithread.SetMultithreadProtected(true);
         using var dxgi = Device.QueryInterface<IDXGIDevice>();
         using (var adapter = dxgi.GetAdapter()) AdapterName = adapter.Description.Description;
-        Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out var inspectable));
+        D3D11.CreateDirect3D11DeviceFromDXGIDevice(dxgi, out nint inspectable).CheckError();
         try { WinRtDevice = MarshalInterface<IDirect3DDevice>.FromAbi(inspectable); }
         finally { Marshal.Release(inspectable); }
         DeviceManager = MediaFactory.MFCreateDXGIDeviceManager();
         DeviceManager.ResetDevice(Device).CheckError();
     }
-
-    [DllImport("d3d11.dll")]
-    private static extern int CreateDirect3D11DeviceFromDXGIDevice(nint dxgiDevice, out nint graphicsDevice);
 
     /// <summary>BGRA textures, usable as render target and shader resource.</summary>
     public ID3D11Texture2D CreateFrameTexture(int width, int height)
