@@ -18,9 +18,7 @@ namespace Priderel.Windows.Recording;
 /// </summary>
 public static class TakeHelper
 {
-    public const string Flag = "--take-helper";
-
-    public static bool Is(IReadOnlyList<string> args) => args.Count > 0 && args[0] == Flag;
+    public static bool Is(IReadOnlyList<string> args) => args.Count > 0 && args[0] == "--take-helper";
 
     public static int Run(IReadOnlyList<string> args)
     {
