@@ -12,7 +12,7 @@ public static class App
     [STAThread]
     public static int Main(string[] args)
     {
-        if (Recording.TakeHelper.Is(args)) return Recording.TakeHelper.Run(args);
+        if (Recording.TakeHelper.Is(args)) return Recording.TakeHelper.Run();
         if (ForeignProbe.Is(args)) return ForeignProbe.Run(args);
         if (ShutterProbe.Is(args)) return ShutterProbe.Run(args);
         if (TailProbe.Is(args)) return TailProbe.Run(args);

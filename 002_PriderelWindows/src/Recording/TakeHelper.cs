@@ -20,7 +20,7 @@ public static class TakeHelper
 {
     public static bool Is(IReadOnlyList<string> args) => args.Count > 0 && args[0] == "--take-helper";
 
-    public static int Run(IReadOnlyList<string> args)
+    public static int Run()
     {
         var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
         void Send(HelperMessage m)
