@@ -18,11 +18,9 @@ namespace Priderel.Windows.Recording;
 /// </summary>
 public static class TakeHelper
 {
-    public const string Flag = "--take-helper";
+    public static bool Is(IReadOnlyList<string> args) => args.Count > 0 && args[0] == "--take-helper";
 
-    public static bool Is(IReadOnlyList<string> args) => args.Count > 0 && args[0] == Flag;
-
-    public static int Run(IReadOnlyList<string> args)
+    public static int Run()
     {
         var output = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
         void Send(HelperMessage m)
