@@ -49,9 +49,9 @@ public static partial class ForeignRepair
         (long Pos, long Len)? Vcl(VideoFrame f)
         {
             long po = f.Offset;
-            // Only the first 64 bytes are scanned, so the wanted NAL's length prefix must start
-            // within them.
-            int end = (int)Math.Min((long)f.Length, 64);
+            // Each step reads one length prefix and jumps over that NAL, so the walk goes on to the
+            // frame's end: an encoder's SEI ahead of the slice is passed over.
+            long end = f.Length;
             for (int ns = 0; ns + ps.NalLengthSize <= end;)
             {
                 int ln = 0;
