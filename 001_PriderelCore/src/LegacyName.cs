@@ -11,8 +11,8 @@ namespace Priderel.Core;
 /// </summary>
 public static class LegacyName
 {
-    /// <summary>What the app is called now.</summary>
-    public const string Product = "Solvetra";
+    /// <summary>What the app is called now: the name its texts show.</summary>
+    public const string Product = UiCatalog.ProductName;
 
     /// <summary>What the app, its folder and its exe were called before.</summary>
     public const string Legacy = "Priderel";
@@ -23,7 +23,7 @@ public static class LegacyName
     public const string MacLockName = ".lock";
 
     /// <summary>The folder used instead when the wanted one belongs to the Mac app.</summary>
-    public const string SharedWithMacName = "Solvetra Windows";
+    public const string SharedWithMacName = Product + " Windows";
 
     /// <summary>How recent a write counts as a recorder still using an old folder.</summary>
     public const int QuietSeconds = 30;

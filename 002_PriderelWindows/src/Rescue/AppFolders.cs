@@ -24,7 +24,7 @@ public sealed class AppFolders
             var videos = Environment.GetEnvironmentVariable("WHOLETAKE_TEST_SAVE_ROOT") is { Length: > 0 } test
                 ? test
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos),
-                    "Wholetake");
+                    LegacyName.Product);
             LegacyRoot = LegacyName.LegacySibling(videos);
             videos = LegacyName.WindowsRoot(videos);
             if (LegacyRoot is not null)
