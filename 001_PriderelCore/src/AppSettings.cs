@@ -64,7 +64,7 @@ public sealed class AppSettings
     public bool ShowCursor { get; set; } = true;
     public string? SaveFolder { get; set; }
     public string? FilePrefix { get; set; }
-    public string? RecordingTitle { get; set; }
+    public string RecordingTitle { get; set; } = "";
 
     // The camera
     public string? CameraId { get; set; }
@@ -85,7 +85,7 @@ public sealed class AppSettings
 
     // Pictures and series
     public string? PictureFormat { get; set; }
-    public string? PictureTitle { get; set; }
+    public string PictureTitle { get; set; } = "";
     public int PictureDelay { get; set; }
     public int PictureCustomDelay { get; set; } = Core.PictureDelay.DefaultCustom;
     public bool PictureMarkup { get; set; }

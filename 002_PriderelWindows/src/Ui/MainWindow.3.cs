@@ -82,6 +82,14 @@ public partial class MainWindow : Window, IScheduleHost
         UpdateRecordEnabled();
     }
 
+    // The person's own change of the mode, the window or the sound while a scheduled take has
+    // set their choices aside, so it stands at the end. A box clicked, or a list picked from with
+    // the mouse or the keys, is the person's; what code sets (StartAsync, a list's refresh) is not.
+    void OnPersonChoice(object sender, RoutedEventArgs e)
+    {
+        if (sender is not ComboBox box || box.IsDropDownOpen || box.IsKeyboardFocused) scheduleOverride = false;
+    }
+
     // The screen this window records, with its size.
     string IScheduleHost.ScreenName
         => SelectedMonitor is { } m ? $"{Strings.Lf("Ekraan %@", m.Number)} ({m.Width} × {m.Height})" : null;

@@ -182,6 +182,7 @@ public partial class MainWindow : Window, IScheduleHost
         ShowCameraFileRows();
         ShowModeLine();
         if (idx < 0 || idx >= cameras.Count) { Error(null); return; }
+        settings.CameraId = cameras[idx].Id; // the take's camera delay is looked up by this pick
         var cam = new CameraCapture(cameras[idx].Id);
         try { await cam.StartAsync(); }
         catch (CameraException ex) 

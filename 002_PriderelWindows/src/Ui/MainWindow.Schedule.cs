@@ -184,6 +184,10 @@ public partial class MainWindow : Window, IScheduleHost
     {
         schedule = new ScheduleRunner(this);
         schedule.Log += AppLog.Write;
+        ModeBox.SelectionChanged += OnPersonChoice;
+        WindowBox.SelectionChanged += OnPersonChoice;
+        SystemBox.Click += OnPersonChoice;
+        AppOnlyBox.Click += OnPersonChoice;
         // When a run ends, the form comes back and its note is shown.
         schedule.Finished += () => Dispatcher.BeginInvoke(new Action(() =>
         {
