@@ -108,9 +108,9 @@ public static partial class ForeignRepair
                 for (long scan = from + 1; scan + 8 <= size; scan++)
                 {
                     var head = BoxAt(scan);
-                    if (head is null || head.Value.RawSize < 8)
-                        return null; // the rest is undersized or unreadable: nothing to land on
-                    if (KnownBoxes.Contains(head.Value.Tag))
+                    if (head is null)
+                        return null; // the rest is unreadable: nothing to land on
+                    if (head.Value.RawSize >= 8 && KnownBoxes.Contains(head.Value.Tag))
                         return scan;
                 }
                 return null;
