@@ -249,7 +249,7 @@ public static class MarkupKeys
     public static MarkupKey Decide(int vk, bool ctrl, bool hasSelection, bool selectedIsText) =>
         vk switch
         {
-            VkBack or VkDelete when !ctrl => hasSelection ? MarkupKey.Delete : MarkupKey.Undo,
+            VkBack or VkDelete when !ctrl => hasSelection ? MarkupKey.Delete : MarkupKey.Pass,
             VkEscape => MarkupKey.Deselect,
             VkReturn when selectedIsText && !ctrl => MarkupKey.EditSelectedText,
             VkZ when ctrl => MarkupKey.Undo,

@@ -75,6 +75,7 @@ public class OverlayTests
         Assert.Equal(new MPoint(100, 100), doc.Items[0].Start);
 
         Assert.Equal(MarkupKey.Delete, MarkupKeys.Decide(MarkupKeys.VkDelete, false, hasSelection: true, selectedIsText: false));
+        Assert.Equal(MarkupKey.Pass, MarkupKeys.Decide(MarkupKeys.VkBack, false, hasSelection: false, selectedIsText: false));
         Assert.Equal(MarkupKey.EditSelectedText, MarkupKeys.Decide(MarkupKeys.VkReturn, false, true, selectedIsText: true));
         Assert.Equal(MarkupKey.Pass, MarkupKeys.Decide(MarkupKeys.VkReturn, false, true, selectedIsText: false));
         Assert.Equal(MarkupEnd.KeepOriginal, MarkupFlow.OnDone(0));
