@@ -229,7 +229,7 @@ public static class Mp4Inspector
 								if (!v1 && track.HeaderDuration == uint.MaxValue) track.HeaderDuration = 0;
 								break;
 							case "hdlr":
-								track.Handler = Encoding.Latin1.GetString(b, s + 8, 4); break;
+								Need(s + 8, 1, 4, b.Length); track.Handler = Encoding.Latin1.GetString(b, s + 8, 4); break;
 							case "minf":
 								foreach (var (x, s2, e2) in Children(b, s, e).ToList())
 									if (x == "stbl") ParseSampleTable(b, s2, e2, track, mdats, validEnd, problems);
@@ -258,7 +258,7 @@ public static class Mp4Inspector
 			{
 				case "stsd":
 					// first sample entry
-					if (U32(b, at + 4) > 0) t.Codec = Encoding.Latin1.GetString(b, at + 12, 4);
+					if (U32(b, at + 4) > 0) { Need(at + 12, 1, 4, b.Length); t.Codec = Encoding.Latin1.GetString(b, at + 12, 4); }
 					break;
 				case "stts":
 					{
