@@ -90,9 +90,9 @@ public sealed class RecordingSession
     {
         lock (gate)
         {
-            // Any fps of 1 or more turns the grid on and guards the division in WriteSlot. A value
-            // of 0 means frames keep their own times.
-            cfrFps = Math.Max(1, fps);
+            // Any fps of 1 or more turns the grid on. A value of 0 means frames keep their own
+            // times, and WriteSlot's division is only reached with the grid on.
+            cfrFps = Math.Max(0, fps);
             writer.Manifest.Notes.Add($"video: constant {cfrFps} fps grid");
             writer.Save();
         }
