@@ -221,10 +221,12 @@ public sealed record ZoomExportPlan
         {
             // The cheap prefix test skips non-video notes before any regex runs.
             if (!n.StartsWith("video", StringComparison.Ordinal)) continue;
-            var m = System.Text.RegularExpressions.Regex.Match(n, @"^video:? .*?(\d+) fps\b");
-            // NumberStyles.None accepts digits only. Only the "video: constant ..." and "video WxH
-            // ..." forms are accepted.
-            if (m.Success && int.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int fps) && fps > 0
+            var m = System.Text.RegularExpressions.Regex.Match(n, @"^video:? .*?(\d+(?:\.\d+)?) fps\b");
+            // NumberStyles.AllowDecimalPoint accepts digits and one decimal point; a rate such as
+            // 29.97 is rounded away from zero. Only the "video: constant ..." and "video WxH ..."
+            // forms are accepted.
+            if (m.Success && double.TryParse(m.Groups[1].Value, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out double rate)
+                && (int)Math.Round(rate, MidpointRounding.AwayFromZero) is int fps && fps > 0
                 && (n.StartsWith("video: constant ", StringComparison.Ordinal) || System.Text.RegularExpressions.Regex.IsMatch(n, @"^video \d+x\d+ ")))
                 return fps;
         }
