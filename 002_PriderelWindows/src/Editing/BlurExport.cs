@@ -394,6 +394,7 @@ public static class BlurExport
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException
                                  or NotSupportedException or UnauthorizedAccessException
+                                 or FormatException
                                  or System.Runtime.InteropServices.ExternalException)
         {
             TryDelete(partial);
