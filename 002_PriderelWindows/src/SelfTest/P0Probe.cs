@@ -198,7 +198,7 @@ public static class P0Probe
         Process? child = null;
         try
         {
-            child = StartTone(440, 12);
+            child = StartTone(440, 16);
             // Unlike #20, a missing session ends this phase as a failure.
             var session = FindSession(dev, child.Id) ?? throw new InvalidOperationException("A's audio session not found");
             log.Line(FormattableString.Invariant($"A pid {child.Id}: session found"));
@@ -361,6 +361,8 @@ public static class P0Probe
             mgr.OnSessionCreated += Notification;
             // The 3 s wait keeps D out of the 0.5–2.5 s window used for A, B and C.
             Thread.Sleep(3000);
+            mgr.RefreshSessions();
+            for (var i = 0; i < mgr.Sessions.Count; i++) known.Add((int)mgr.Sessions[i].GetProcessID);
             var d = StartTone(2200, 5);
             children.Add(d);
             var dStart = Since();
