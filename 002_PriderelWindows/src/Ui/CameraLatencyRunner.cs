@@ -48,8 +48,8 @@ public sealed class CameraLatencyRunner
     /// <summary>Esc pressed on any cover: nothing is measured, no movie is started.</summary>
     public void Cancel()
     {
-        // The run's own cancel path returns without teardown, so this Teardown is the only cleanup
-        // of a cancelled run.
+        // A run cancelled during its waits returns without teardown, so this Teardown is its only
+        // cleanup.
         if (!IsRunning) return;
         cts?.Cancel();   // the run tears itself down and writes nothing
         Teardown();
@@ -137,6 +137,7 @@ public sealed class CameraLatencyRunner
 
         Set(PhaseKind.Running, Strings.L("Vaata kaamerasse. Ekraan läheb mustaks ja vilgub 6 korda valgelt (Esc katkestab)."));
         var camErr = await StartCamera(cameraId, running);
+        if (token.IsCancellationRequested) { Teardown(); return; }
         if (camErr is not null) { Set(PhaseKind.Failed, camErr); return; }
 
         // One full-screen black cover per display, each with the note; the flash is painted
@@ -353,6 +354,7 @@ public sealed class CameraLatencyRunner
         }
 
         var camErr = await StartCamera(cameraId, running);
+        if (token.IsCancellationRequested) { Teardown(); return; }
         if (camErr is not null) { Teardown(); Set(PhaseKind.Failed, camErr); return; }
 
         try
