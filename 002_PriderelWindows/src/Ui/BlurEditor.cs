@@ -182,7 +182,7 @@ public sealed class BlurEditor : Window
             }
         }
         catch (Exception e) when (e is SharpGenException or COMException or IOException or InvalidOperationException
-            or NotSupportedException or UnauthorizedAccessException)
+            or NotSupportedException or UnauthorizedAccessException or FormatException)
         {
             AppLog.Write("blur editor: " + e.Message);
             message.Text = Strings.L("Seda faili ei õnnestunud avada.");
