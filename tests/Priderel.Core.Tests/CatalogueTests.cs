@@ -11,7 +11,7 @@ public class CatalogueTests
     /// <summary>The repository's root: the folder above the test assembly that holds Priderel.sln.</summary>
     private static string Root(string dir) => File.Exists(Path.Combine(dir, "Priderel.sln")) ? dir : Root(Path.GetDirectoryName(dir)!);
 
-    private static readonly string Windows = Path.Combine(Root(AppContext.BaseDirectory), "002_PriderelWindows", "src");
+    private static readonly string Windows = Path.Combine(Root(AppContext.BaseDirectory), "Priderel.Windows", "src");
 
     private static string Tokens(string text) => string.Join(" ", Placeholder.Matches(text).Select(m => m.Value).Order());
 
