@@ -48,7 +48,7 @@ public sealed class KeyCaption
         // A pause longer than Gap starts a new line or resets the repeat count. Example: presses
         // at 10.0 s and 11.5 s are 1.5 s apart, which is more than 1.4, so a new line starts.
         // lastAt begins at negative infinity, so the first press always counts as new.
-        bool more = t - lastAt > Gap;
+        bool afterPause = t - lastAt > Gap;
         lastAt = t;
 
         // name stays null for any key not in Special, which marks it as an ordinary character key.
@@ -78,7 +78,7 @@ public sealed class KeyCaption
             if (piece.Length == 0) return Text;
 
             // The line restarts after a combo or after a pause.
-            if (!typing || more) typed = "";
+            if (!typing || afterPause) typed = "";
             typing = true;
             // Forgetting the last combo means a repeat after some typing counts from 1 again.
             lastCombo = "";
@@ -107,7 +107,7 @@ public sealed class KeyCaption
 
         string combo = string.Join(" + ", parts);
         // Example: Ctrl+C pressed three times, each less than 1.4 s apart, shows "Ctrl + C  ×3".
-        repeatCount = combo == lastCombo && !more ? repeatCount + 1 : 1;
+        repeatCount = combo == lastCombo && !afterPause ? repeatCount + 1 : 1;
         lastCombo = combo;
         Text = repeatCount > 1 ? $"{combo}  ×{repeatCount}" : combo;
         return Text;

@@ -73,8 +73,8 @@ public sealed class MicWatch
             var wasSilent = elapsed - lastHeard > BackNoticeSeconds;
             if (level > LevelMeter.SilenceFloor) lastHeard = elapsed;
 
-            var delta = Feed.Interpret(level, signal);
-            if (delta < MicLevelDelta.MinChangedPeak || lastBuffer < 0 || level != lastBuffer)
+            var fedLevel = Feed.Interpret(level, signal);
+            if (fedLevel < MicLevelDelta.MinChangedPeak || lastBuffer < 0 || level != lastBuffer)
                 lastNonZero = elapsed;
             lastBuffer = level;
             lastElapsed = elapsed;

@@ -391,15 +391,15 @@ public static class RedactNames
         var stem = Path.GetFileNameWithoutExtension(source);
         // Only one marker is stripped. A marker followed by a number is a copy
         // that was numbered to avoid a clash, so the number goes with it.
-        var again = Regex.Match(stem, @"^(.*?)( \d+)$");
+        var numbered = Regex.Match(stem, @"^(.*?)( \d+)$");
         foreach (var s in Suffixes)
         {
             // Any known marker is stripped, not only the one being added, so a copy named with the
             // other marker is renamed to this one.
             if (stem.EndsWith(s, StringComparison.Ordinal)) { stem = stem[..^s.Length]; break; }
-            if (again.Success && again.Groups[1].Value.EndsWith(s, StringComparison.Ordinal))
+            if (numbered.Success && numbered.Groups[1].Value.EndsWith(s, StringComparison.Ordinal))
             {
-                stem = again.Groups[1].Value[..^s.Length];
+                stem = numbered.Groups[1].Value[..^s.Length];
                 break;
             }
         }

@@ -12,7 +12,7 @@ public static class ZoomEditing
     {
         // The level is clamped to 1.0–2.0 (2.5 becomes 2.0), and the centre is re-clamped for that
         // level. Marking the block Manual lets the planner keep it.
-        double l = Math.Min(2.0, Math.Max(1.0, level));
+        double l = Math.Min(ZoomPolicy.MaxLevel, Math.Max(1.0, level));
         return b with { Level = l, Centre = ZoomCamera.ClampCentre(b.Centre, l),
             Source = ZoomBlock.Kind.Manual };
     }
@@ -52,7 +52,7 @@ public static class ZoomEditing
     /// seconds, above that whole minutes. The key is one phrase for any count, and `umbes`
     /// keeps the rough thing true.
     /// </summary>
-    public static (string Key, int Minutes) RemainingText(double s)
+    public static (string Key, int Count) RemainingText(double s)
     {
         // 0.2 gives 1 and 3.2 gives 4, never 0.
         if (s < 10) return ("umbes %@ s", Math.Max(1, (int)Math.Ceiling(s)));
@@ -63,7 +63,7 @@ public static class ZoomEditing
     }
 
     /// <summary>The sheet's time line under the bar. Project-level, because it spans whichever segments are pending.</summary>
-    public static (string Key, (string Key, int Minutes)? Remaining)
+    public static (string Key, (string Key, int Count)? Remaining)
         EtaText(double? remaining, bool finishing, int pass = 1)
     {
         if (finishing) return ("Lõpetan faili…", null);

@@ -297,6 +297,6 @@ public sealed class ZoomEditor : Window
         bar.Value = p.Fraction;
         var (key, remaining) = ZoomEditing.EtaText(p.Remaining, p.Finishing, p.Pass);
         eta.Text = Strings.Lf(ZoomTexts.Percent, (int)(p.Fraction * 100)) + "   "
-            + (remaining is { } r ? Strings.Lf(key, Strings.Lf(r.Key, r.Minutes)) : Strings.L(key));
+            + (remaining is { } r ? Strings.Lf(key, Strings.Lf(r.Key, r.Count)) : Strings.L(key));
     }
 }
