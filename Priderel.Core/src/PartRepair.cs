@@ -23,8 +23,7 @@ public static class PartRepair
         {
             // Others may keep reading the part while its box types are rewritten.
             using var fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
-            var length = fs.Length;
-            var top = Children(fs, 0, length);
+            var top = Children(fs, 0, fs.Length);
             if (top == null) return null;
             var moov = top.FirstOrDefault(b => b.Type == "moov");
             // A default Box has a null Type, which means no top-level moov was found.

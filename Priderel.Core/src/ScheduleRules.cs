@@ -6,7 +6,7 @@ using System.Globalization;
 /// <summary>
 /// Deciding a schedule entry's end: a clock hour becomes a time on the entry's
 /// own start day, a finished entry defaults to one hour, and an end is only
-/// useful after its start. Pure, dependency-free (add to Solvetra.Core.cs).
+/// useful after its start. Pure, dependency-free.
 /// </summary>
 public static class ScheduleEnd
 {
@@ -24,8 +24,7 @@ public static class ScheduleEnd
         }
         // The result is always on the start's own calendar day. An hour earlier than the start
         // therefore gives an end at or before it, which Problem then reports.
-        var day = start.Date;
-        return day.AddHours(hour).AddMinutes(minute);
+        return start.Date.AddHours(hour).AddMinutes(minute);
     }
 
     /// <summary>

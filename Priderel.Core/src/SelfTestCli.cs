@@ -7,7 +7,7 @@ using System.Collections.Generic;
 /// The three self-test command lines: --selftest records, --selftest-crash
 /// records and is killed, --selftest-recover finishes a killed folder. Each
 /// takes an output folder, nothing else; parsing is checked against exactly
-/// those strings. Dependency-free (add to Solvetra.Core.cs).
+/// those strings. Dependency-free.
 /// </summary>
 public static class SelfTestCli
 {

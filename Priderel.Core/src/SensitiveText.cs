@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Priderel.Core;
 
 /// <summary>
-/// Pure half of cleanup Phase 1: what to search for, what to suggest, how to ration it.
+/// Pure half: what to search for, what to suggest, how to ration it.
 /// No pixels, no OCR, no media — those live with the recognizer — so what gets suggested
 /// is testable without an OCR binary.
 ///
@@ -197,8 +197,7 @@ public static partial class SensitiveText
         => Iou(a.X, a.Y, a.W, a.H, b.X, b.Y, b.W, b.H);
 
     /// <summary>
-    /// One suggestion per thing on screen, ranked, capped. `Redact cannot survive a 90-second
-    /// clip made of choices'; the checklist is the whole point of Phase 1.
+    /// One suggestion per thing on screen, ranked, capped.
     /// </summary>
     public static (List<SensitiveHit> Hits, int Hidden) Merge(
         IEnumerable<SensitiveHit> hits, double step, double duration)

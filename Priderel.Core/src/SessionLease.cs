@@ -30,8 +30,7 @@ public sealed class SessionLease : IDisposable
             var f = new FileStream(Path.Combine(dir, FileName), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             // Any process id left by an earlier holder is truncated away.
             f.SetLength(0);
-            var b = Encoding.ASCII.GetBytes(Environment.ProcessId + "\n");
-            f.Write(b);
+            f.Write(Encoding.ASCII.GetBytes(Environment.ProcessId + "\n"));
             f.Flush();
             return new SessionLease(f);
         }

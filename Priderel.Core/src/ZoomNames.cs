@@ -65,8 +65,8 @@ public static class ZoomNames
 
     /// <summary>
     /// Fixed hidden name inside the destination's own folder. Exporting straight to
-    /// `talk 13_05 (suumiga).mp4` left a real-looking .mp4 in the library for hours, and it
-    /// took over as the source if you recorded again before it finished. The suffix stays on
+    /// `talk 13_05 (suumiga).mp4` would leave a real-looking .mp4 in the library until it
+    /// finished, and it would take over as the source on a new recording meanwhile. The suffix stays on
     /// the extension (`.talk.partial.mp4`): the engine picks its container from it.
     /// </summary>
     public static string PartialPath(string destination)
@@ -86,7 +86,7 @@ public static class ZoomNames
     /// <summary>
     /// A zoomed file's original, so an existing render opens in the zoom editor.
     /// They share the folder: stripping the suffix gives the recording's name, and
-    /// the recording may be in any container (.mov recordings looked unfindable here).
+    /// the recording may be in any container.
     /// </summary>
     public static string? Original(string zoomed, Func<string, bool>? exists = null)
     {
