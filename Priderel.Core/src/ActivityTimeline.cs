@@ -63,7 +63,7 @@ public sealed class ActivityTimeline
         if (manifest is not null)
         {
             // 10,000,000 ticks per second (100 ns), the same scale the log path below uses.
-            var m = PauseLedger.FromManifest(manifest, timescale: 10_000_000);
+            var m = PauseLedger.FromManifest(manifest, timescale: HostTime.WindowsTimescale);
             if (m is not null)
                 return new ActivityTimeline(m, manifest.HostEnd?.ToTicks(m.Timescale), Origin.Manifest);
         }
@@ -71,7 +71,7 @@ public sealed class ActivityTimeline
         var h = log?.Header;
         if (h is null) return null;
 
-        var ledger = new PauseLedger(timescale: 10_000_000);
+        var ledger = new PauseLedger(timescale: HostTime.WindowsTimescale);
         // Event T is in milliseconds after HostT0 seconds. HostT0 100.0 with T 2500 gives 102.5 s,
         // or 1,025,000,000 ticks.
         long Host(int t) => (long)Math.Round((h.HostT0 + t / 1000.0) * ledger.Timescale, MidpointRounding.AwayFromZero);

@@ -126,7 +126,7 @@ public static partial class Mp4Writer
 
   private static byte[] Ftyp() => new Boxes().Begin("ftyp").Ascii("mp42").U32(0).Ascii("mp42").Ascii("mp41").Ascii("isom").End().ToArray();
 
-  private static long ToMovie(long ticks, uint timescale) => (long)Math.Round(ticks * 1000.0 / timescale);
+  private static long ToMovie(long ticks, uint timescale) => (long)Math.Round(ticks * (double)MovieTimescale / timescale);
 
   private static Boxes Matrix(Boxes b) =>
     b.U32(0x00010000).U32(0).U32(0).U32(0).U32(0x00010000).U32(0).U32(0).U32(0).U32(0x40000000);

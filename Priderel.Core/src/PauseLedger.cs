@@ -13,7 +13,7 @@ public sealed class PauseLedger
     /// <summary>
     /// Ticks per second; RecordedSeconds divides by it, so the default counts in units of 100 ns.
     /// </summary>
-    public PauseLedger(int timescale = 10_000_000) => this.Timescale = timescale;
+    public PauseLedger(int timescale = HostTime.WindowsTimescale) => this.Timescale = timescale;
 
     public int Timescale { get; }
 
@@ -166,7 +166,7 @@ public sealed class PauseLedger
     }
 
     /// <summary>Rebuilds a ledger from a manifest's origin and pauses; null when the manifest has no origin.</summary>
-    public static PauseLedger? FromManifest(Manifest m, int timescale = 10_000_000)
+    public static PauseLedger? FromManifest(Manifest m, int timescale = HostTime.WindowsTimescale)
     {
         if (m.HostOrigin is not HostTime origin)
         {

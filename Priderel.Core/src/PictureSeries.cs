@@ -19,7 +19,7 @@ public enum SeriesCaptureFailure { WindowGone, NoPermission, ScreenLocked, Windo
 
 public sealed record SeriesPlan
 {
-    public static Int32 ClampInterval(Int32 s) => Math.Min(IntervalMax, Math.Max(1, s));
+    public static Int32 ClampInterval(Int32 s) => Math.Min(IntervalMax, Math.Max(IntervalMin, s));
 
     public const Int32 IntervalMin = 1, IntervalMax = 3600;
 

@@ -806,7 +806,7 @@ public static class AutoStop
         // Computed in long so capped hours cannot overflow. "1" and "30" give 90. Empty fields
         // count as 0, so two empty fields give 0 and null.
         long total = (long)h * 60 + m;
-        return total is > 0 and <= 24 * 60 ? (int)total : null;
+        return total is > 0 and <= MaxMinutes ? (int)total : null;
     }
 
     /// <summary>Why the entered time cannot be used.</summary>

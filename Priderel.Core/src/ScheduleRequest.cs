@@ -13,7 +13,7 @@ public sealed record ScheduleTarget(Uri? Link, string? AppPath)
 
 public sealed record SchedulePlan(
     ScheduleTarget Target,
-    double Lead = 60,
+    double Lead = ScheduleOpen.DefaultLead,
     bool RecordWindow = true)
 {
     /// <summary>

@@ -301,7 +301,7 @@ public sealed partial class ScheduleRunner
         // closing starts a new search. Only a window is watched, never the
         // whole screen.
         if (start.Error is null && window is not null && ctx is not null && Host.IsRecording)
-            settle = new Settle(window.Id, ScheduleOpen.Label(window), now.AddSeconds(10), 0, ctx);
+            settle = new Settle(window.Id, ScheduleOpen.Label(window), now.AddSeconds(ScheduleOpen.SettleSeconds), 0, ctx);
         Finished?.Invoke();
     }
 
@@ -352,7 +352,7 @@ public sealed partial class ScheduleRunner
         { settle = watched with { Misses = 0 }; return; }
         settle = watched with { Misses = watched.Misses + 1 };
         // The first miss is only counted, since a single answer can drop the window for a moment.
-        if (settle.Misses < 2) return;
+        if (settle.Misses < ScheduleOpen.SettleMisses) return;
 
         settle = null;
         Log?.Invoke($"schedule: window {watched.Id} gone after the start, stopping and searching again");

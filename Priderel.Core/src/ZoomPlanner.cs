@@ -130,7 +130,7 @@ public static class ZoomPlanner {
 		public double Start;
 		public double HoldEnd;
 		public double End;
-		public double Level = 1.5;
+		public double Level = ZoomPolicy.DefaultLevel;
 		public ZPoint Centre = new(0.5, 0.5);
 		public bool Pan;
 
@@ -221,7 +221,7 @@ public static class ZoomPlanner {
 
 	/// <summary>Turns the input into zoom blocks at the given density, never
 	/// deeper than <paramref name="maxLevel"/>.</summary>
-	public static List<ZoomBlock> Plan(Input input, Density density = Density.Few, double level = 1.5, double maxLevel = 2.0, double ramp = 0.6) {
+	public static List<ZoomBlock> Plan(Input input, Density density = Density.Few, double level = ZoomPolicy.DefaultLevel, double maxLevel = ZoomPolicy.MaxLevel, double ramp = ZoomCamera.DefaultRamp) {
 		double dur = input.Duration;
 		if (!double.IsFinite(dur) || dur <= 0.0) {
 			return [];
