@@ -34,7 +34,7 @@ public partial class MainWindow : Window, IScheduleHost
     void UpdateAppsRow()
     {
         if (!IsInitialized) return;
-        var windowApp = ModeBox.SelectedIndex == 1 && AppOnlyBox.IsChecked == true;
+        var windowApp = ModeBox.SelectedIndex == ModeWindow && AppOnlyBox.IsChecked == true;
         AppsRow.Visibility = SystemBox.IsChecked == true && !windowApp
             ? Visibility.Visible : Visibility.Collapsed;
         var chosen = settings.SystemAudioApps;
@@ -395,7 +395,7 @@ public partial class MainWindow : Window, IScheduleHost
     void RefreshAreaHud()
     {
         var live = RecordingNow && areaFrame != null;
-        var armed = !live && areaArmed && panel.State == PanelState.Ready && ModeBox.SelectedIndex == 2 && area != null;
+        var armed = !live && areaArmed && panel.State == PanelState.Ready && ModeBox.SelectedIndex == ModeArea && area != null;
         if (!live && !armed)
         {
             CloseAreaBar();

@@ -399,16 +399,16 @@ public partial class MainWindow : Window, IScheduleHost
     {
         // SelectedIndex 1 is window mode and 2 is area mode here, while the other checks read
         // Mode.
-        bool windowMode = ModeBox.SelectedIndex == 1;
+        bool windowMode = ModeBox.SelectedIndex == ModeWindow;
         // The monitor choice shows only with more than one monitor.
         MonitorBox.Visibility = (Mode is RecordMode.Screen or RecordMode.Area) && monitors.Count > 1
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         ShowModeLine();
         ShowCameraFileRows();
-        AreaRow.Visibility = ModeBox.SelectedIndex == 2 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        AreaRow.Visibility = ModeBox.SelectedIndex == ModeArea ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         ShowArea();
         // Leaving area mode disarms the area.
-        if (ModeBox.SelectedIndex != 2) { areaArmed = false; RefreshAreaHud(); }
+        if (ModeBox.SelectedIndex != ModeArea) { areaArmed = false; RefreshAreaHud(); }
         WindowBox.Visibility = AppOnlyBox.Visibility = windowMode ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         if (windowMode)
         {

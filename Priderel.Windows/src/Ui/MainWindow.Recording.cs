@@ -27,7 +27,7 @@ public partial class MainWindow : Window, IScheduleHost
     /// </summary>
     private (CaptureTarget? Target, string? Problem) CurrentTarget(bool pickAreaIfNone)
     {
-        if (ModeBox.SelectedIndex == 1)
+        if (ModeBox.SelectedIndex == ModeWindow)
         {
             if (WindowProblemText() is { } problem)
             {
@@ -35,7 +35,7 @@ public partial class MainWindow : Window, IScheduleHost
             }
             return (CaptureTarget.ForWindow(((WindowList.Entry)WindowBox.SelectedItem).Handle), null);
         }
-        if (ModeBox.SelectedIndex == 2)
+        if (ModeBox.SelectedIndex == ModeArea)
         {
             if (area is null && (!pickAreaIfNone || !PickArea()))
             {
@@ -66,7 +66,7 @@ public partial class MainWindow : Window, IScheduleHost
         {
             target = SelectedMonitor is { } shownMonitor ? CaptureTarget.ForMonitor(shownMonitor.Handle) : CaptureTarget.PrimaryMonitor();
         }
-        else if (ModeBox.SelectedIndex == 1)
+        else if (ModeBox.SelectedIndex == ModeWindow)
         {
             if (WindowProblemText() is { } windowProblem)
             {
@@ -75,7 +75,7 @@ public partial class MainWindow : Window, IScheduleHost
             }
             target = CaptureTarget.ForWindow(((WindowList.Entry)WindowBox.SelectedItem).Handle);
         }
-        else if (ModeBox.SelectedIndex == 2)
+        else if (ModeBox.SelectedIndex == ModeArea)
         {
             if (area is null && !PickArea())
             {
@@ -102,7 +102,7 @@ public partial class MainWindow : Window, IScheduleHost
             {
                 return null;
             }
-            if (ModeBox.SelectedIndex == 1 && WindowProblemText() is { } afterCountdown)
+            if (ModeBox.SelectedIndex == ModeWindow && WindowProblemText() is { } afterCountdown)
             {
                 UpdateRecordEnabled();
                 return afterCountdown;
@@ -143,7 +143,7 @@ public partial class MainWindow : Window, IScheduleHost
                 target,
                 MicBox.IsChecked == true && mic is not null,
                 SystemBox.IsChecked == true,
-                AppOnlyBox.IsChecked == true && ModeBox.SelectedIndex == 1,
+                AppOnlyBox.IsChecked == true && ModeBox.SelectedIndex == ModeWindow,
                 EffectiveFps,
                 ChosenQuality,
                 settings.ShowCursor,
@@ -163,7 +163,7 @@ public partial class MainWindow : Window, IScheduleHost
                 FileOneApps.Count > 0 ? PidsForApps(FileOneApps) : null);
             // Set before the start, while recordingWindow is set only after the start has
             // succeeded.
-            recordingWindowForSound = ModeBox.SelectedIndex == 1 ? WindowBox.SelectedItem as WindowList.Entry : null;
+            recordingWindowForSound = ModeBox.SelectedIndex == ModeWindow ? WindowBox.SelectedItem as WindowList.Entry : null;
             NoteSoundAtStart(options);
             if (mic is not null)
             {
@@ -195,7 +195,7 @@ public partial class MainWindow : Window, IScheduleHost
         {
             engine.Dispose();
             engine = null;
-            var windowMode = ModeBox.SelectedIndex == 1;
+            var windowMode = ModeBox.SelectedIndex == ModeWindow;
             if (windowMode && WindowBox.SelectedItem is WindowList.Entry chosenWindow && !WindowsShell.Exists(chosenWindow.Handle))
             {
                 LoadWindows(IntPtr.Zero);
@@ -215,7 +215,7 @@ public partial class MainWindow : Window, IScheduleHost
         SaveSettings();
         // The frame is drawn only if the area's monitor is still in the list; any earlier frame is
         // closed first.
-        if (ModeBox.SelectedIndex == 2 && area is { } rect && monitors.FirstOrDefault(m => m.Handle == areaMonitor) is { } frameMonitor)
+        if (ModeBox.SelectedIndex == ModeArea && area is { } rect && monitors.FirstOrDefault(m => m.Handle == areaMonitor) is { } frameMonitor)
         {
             areaFrame?.Close();
             areaFrame = new AreaFrame(frameMonitor, rect);
@@ -236,7 +236,7 @@ public partial class MainWindow : Window, IScheduleHost
                 .Select(x => Strings.Lf("Lisavideo salvestamine ei alanud (%1$@ · %2$@); teiste failide salvestamine jätkub.", x[0], x[1]))));
         }
 
-        recordingWindow = ModeBox.SelectedIndex == 1 ? WindowBox.SelectedItem as WindowList.Entry : null;
+        recordingWindow = ModeBox.SelectedIndex == ModeWindow ? WindowBox.SelectedItem as WindowList.Entry : null;
         watch = recordingWindow is null ? null : new WindowWatch();
         // Watches exist only with a take plan, and only for window cards with a nonzero handle.
         // The name comes from the title map, then the card's app, then the localized "Aken".

@@ -52,7 +52,7 @@ public partial class MainWindow : Window, IScheduleHost
             // The settings keep the person's own sound choice, not this temporary one.
             temporarySystemAudio = savedChoices.SystemAudio;
             scheduleOverride = true;
-            ModeBox.SelectedIndex = window == null ? 0 : 1;
+            ModeBox.SelectedIndex = window == null ? ModeScreen : ModeWindow;
             if (window != null) LoadWindows((nint)window.Id);
             SystemBox.IsChecked = true;
             AppOnlyBox.IsChecked = window != null;
@@ -77,7 +77,7 @@ public partial class MainWindow : Window, IScheduleHost
         ModeBox.SelectedIndex = c.Mode;
         SystemBox.IsChecked = c.SystemAudio;
         AppOnlyBox.IsChecked = c.AppOnly;
-        if (c.Mode == 1)
+        if (c.Mode == ModeWindow)
             LoadWindows(WindowsShell.Exists(c.Window) ? c.Window : 0);
         UpdateRecordEnabled();
     }

@@ -182,10 +182,10 @@ public partial class MainWindow : Window, IScheduleHost
         }
         // Index 1 is window mode. A window whose size cannot be read falls through to the monitor
         // size.
-        if (ModeBox.SelectedIndex == 1 && WindowBox.SelectedItem is WindowList.Entry w && WindowsShell.WindowSize(w.Handle) is (var ww, var wh)) return (ww, wh);
+        if (ModeBox.SelectedIndex == ModeWindow && WindowBox.SelectedItem is WindowList.Entry w && WindowsShell.WindowSize(w.Handle) is (var ww, var wh)) return (ww, wh);
         // Index 2 is area mode. An empty or inverted area is ignored and the monitor size is used
         // instead.
-        if (ModeBox.SelectedIndex == 2 && area is { } a && a.Right > a.Left && a.Bottom > a.Top) return (a.Right - a.Left, a.Bottom - a.Top);
+        if (ModeBox.SelectedIndex == ModeArea && area is { } a && a.Right > a.Left && a.Bottom > a.Top) return (a.Right - a.Left, a.Bottom - a.Top);
         var m = SelectedMonitor ?? monitors.FirstOrDefault();
         // With no monitor known at all, 1920×1080 keeps the estimate from dividing by or showing
         // zero.
@@ -365,7 +365,7 @@ public partial class MainWindow : Window, IScheduleHost
         RefreshAppSoundCheckLater();
     }
 
-    bool WindowMode => ModeBox.SelectedIndex == 1;
+    bool WindowMode => ModeBox.SelectedIndex == ModeWindow;
 
     bool WindowChosen()
     {

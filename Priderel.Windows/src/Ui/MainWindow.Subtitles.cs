@@ -352,7 +352,7 @@ public partial class MainWindow : Window, IScheduleHost
         bool mic = MicBox.IsChecked == true;
         int mode = ModeBox.SelectedIndex;
 
-        if (mode == 1)
+        if (mode == ModeWindow)
         {
             if (WindowBox.SelectedItem is not WindowList.Entry window)
             {
@@ -377,7 +377,7 @@ public partial class MainWindow : Window, IScheduleHost
             : FileOneApps.Count > 0 ? TakeAudio.Only(FileOneApps.ToArray())
             : TakeAudio.Automatic;
 
-        if (mode == 2)
+        if (mode == ModeArea)
         {
             // With no area chosen the rect is null.
             TakeRect? rect = area is { } r ? new TakeRect(r.Left, r.Top, r.Right, r.Bottom) : null;

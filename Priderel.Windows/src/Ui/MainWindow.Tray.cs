@@ -414,7 +414,7 @@ public partial class MainWindow
             }
             area = r.Value;
             areaMonitor = m.Handle;
-            ModeBox.SelectedIndex = 2;
+            ModeBox.SelectedIndex = ModeArea;
             SaveSettings();
             ShowArea();
             if (panelShown) { ShowPanel(); }
