@@ -31,22 +31,22 @@ public partial class MainWindow : Window, IScheduleHost
             watched.Add((recordingWindow.Handle, WindowName(recordingWindow), watch));
         }
         watched.AddRange(cardWatches);
-        bool minimised = false, hidden = false;
+        bool minimised = false, cameBack = false;
         foreach (var (handle, _, state2) in watched) {
             // A window that no longer exists counts as not minimised here.
             bool isMinimised = WindowsShell.Exists(handle) && WindowsShell.Minimised(handle);
             // Read before Look, which may change HiddenNow. A window hidden before this pass and
             // no longer minimised is one that came back.
             bool wasHidden = state2.HiddenNow;
-            if (state2.Look(now, isMinimised)) { minimised = true; } else if (wasHidden && !isMinimised) { hidden = true; }
+            if (state2.Look(now, isMinimised)) { minimised = true; } else if (wasHidden && !isMinimised) { cameBack = true; }
         }
         // Taken after every Look, so the names match the states just updated.
         var hiddenNames = watched.Where(x => x.State.HiddenNow).Select(x => x.Name).ToList();
         // If any Look returns true, or a window came back while others stay hidden, the line lists
         // every window still hidden, one per line. When the last one is back the line is cleared.
         // Otherwise the error line is left as it is.
-        if (minimised || (hidden && hiddenNames.Count > 0)) { Error(string.Join("\n", hiddenNames.Select(n => Strings.Lf("Aken „%@“ on minimeeritud: failis on praegu must pilt. Too aken ette.", n)))); }
-        else if (hidden) { Error(null); }
+        if (minimised || (cameBack && hiddenNames.Count > 0)) { Error(string.Join("\n", hiddenNames.Select(n => Strings.Lf("Aken „%@“ on minimeeritud: failis on praegu must pilt. Too aken ette.", n)))); }
+        else if (cameBack) { Error(null); }
     }
 
     /// <summary>The sentence the panel shows for an error a take failed with, by its kind. The raw text goes to the log.</summary>

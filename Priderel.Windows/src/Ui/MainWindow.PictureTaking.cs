@@ -104,7 +104,7 @@ public partial class MainWindow
     {
         // An unreadable interval keeps the stored one. The write-back below then replaces the
         // typed text with it, so "abc" shows the last good interval again.
-        int? v = PictureDelayDigits(SeriesIntervalBox.Text);
+        int? v = NumberBoxDigits(SeriesIntervalBox.Text);
 
         if (v is { } iv)
         {
@@ -118,7 +118,7 @@ public partial class MainWindow
 
         if (stop != 0)
         {
-            v = PictureDelayDigits(SeriesLimitBox.Text);
+            v = NumberBoxDigits(SeriesLimitBox.Text);
 
             if (v is { } limit)
             {
@@ -141,7 +141,7 @@ public partial class MainWindow
     }
 
     // What a tolerant number box holds: the digits before any decimal separator, null if none; a long run caps at 999999.
-    static int? PictureDelayDigits(string text)
+    static int? NumberBoxDigits(string text)
     {
         // Only the text before the first comma or period counts, and every non-digit is dropped.
         // So "2.9" gives 2 (truncated, not rounded), "1 500" gives 1500 and "-5" gives 5.

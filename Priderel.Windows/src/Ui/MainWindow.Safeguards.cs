@@ -211,9 +211,9 @@ public partial class MainWindow : Window, IScheduleHost
     {
         pendingRepair = dir;
         var free = AssemblyFreeBytes();
-        var where = free is { } f ? " " + Localization.Strings.Lf("Vaba ruumi on %@.", LibraryText.Size(f, Localization.Strings.LanguageCode)) : "";
+        var freeSpaceNote = free is { } f ? " " + Localization.Strings.Lf("Vaba ruumi on %@.", LibraryText.Size(f, Localization.Strings.LanguageCode)) : "";
         AppLog.Write("delivery failed; parts kept for repair: " + dir);
-        Error(Localization.Strings.Lf("Valmis faili ei õnnestunud kokku panna.%1$@ Salvestus on alles ja ohutu kaustas %2$@. Kui ruumi on rohkem, vajuta „Taasta kohe“ (hiljem: teavitusala ikooni menüüs „Taasta katkenud salvestus…“ või Salvestused → „Paranda“).", where, dir));
+        Error(Localization.Strings.Lf("Valmis faili ei õnnestunud kokku panna.%1$@ Salvestus on alles ja ohutu kaustas %2$@. Kui ruumi on rohkem, vajuta „Taasta kohe“ (hiljem: teavitusala ikooni menüüs „Taasta katkenud salvestus…“ või Salvestused → „Paranda“).", freeSpaceNote, dir));
         ShowRepairButtons();
     }
 
@@ -415,10 +415,10 @@ public partial class MainWindow : Window, IScheduleHost
         var stage = Environment.GetEnvironmentVariable("WHOLETAKE_TEST_SAVE_ROOT");
         if (!string.IsNullOrEmpty(stage))
         {
-            var say = Environment.GetEnvironmentVariable("WHOLETAKE_TEST_FREE_BYTES_FILE");
+            var freeBytesFile = Environment.GetEnvironmentVariable("WHOLETAKE_TEST_FREE_BYTES_FILE");
             // The override applies only when the test save root is set. An unreadable or
             // unparsable file falls back to the real free space.
-            if (!string.IsNullOrEmpty(say)) try { if (long.TryParse(File.ReadAllText(say).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)) return n; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            if (!string.IsNullOrEmpty(freeBytesFile)) try { if (long.TryParse(File.ReadAllText(freeBytesFile).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)) return n; } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
         return Native.WindowsShell.FreeBytes(folders.SessionsRoot);
     }

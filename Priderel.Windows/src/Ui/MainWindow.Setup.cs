@@ -334,9 +334,9 @@ public partial class MainWindow : Window, IScheduleHost
     private void Show(PanelState s)
     {
         // A running picture series hides the ready panel whatever s is.
-        var series = this.series.IsRunning;
-        ReadyPanel.Visibility = s == PanelState.Ready && !series ? Visibility.Visible : Visibility.Collapsed;
-        SeriesPanel.Visibility = series ? Visibility.Visible : Visibility.Collapsed;
+        var seriesRunning = this.series.IsRunning;
+        ReadyPanel.Visibility = s == PanelState.Ready && !seriesRunning ? Visibility.Visible : Visibility.Collapsed;
+        SeriesPanel.Visibility = seriesRunning ? Visibility.Visible : Visibility.Collapsed;
         LivePanel.Visibility = s is PanelState.Recording or PanelState.Paused ? Visibility.Visible : Visibility.Collapsed;
         SavingPanel.Visibility = s == PanelState.Saving ? Visibility.Visible : Visibility.Collapsed;
         DonePanel.Visibility = s == PanelState.Done ? Visibility.Visible : Visibility.Collapsed;

@@ -29,7 +29,7 @@ public partial class MainWindow : Window, IScheduleHost
 
         bool paused = panel.State == PanelState.Paused;
         var (mic, system) = engine.Levels();
-        var (micOn, systemOn, inOne, _) = soundRec;
+        var (micOn, systemOn, systemApps, _) = soundRec;
         SetBar(LiveMicBar, mic, micOn);
         SetBar(LiveSystemBar, system, systemOn);
         // While paused the wave gets a zero and the paused flag, so the pause shows as a flat
@@ -46,7 +46,7 @@ public partial class MainWindow : Window, IScheduleHost
             // System sound is numbered as file 1 only when extra takes exist; with a single file
             // it carries no file number.
             int? file = extras.Count > 0 ? 1 : null;
-            sources.Add((file, system, inOne));
+            sources.Add((file, system, systemApps));
         }
         foreach (var (file, _, level) in extras)
             sources.Add((file, level, null));
@@ -60,7 +60,7 @@ public partial class MainWindow : Window, IScheduleHost
         // swapped for the other-playing text, and only if that silent warning is actually present.
         if (systemOn && extras.Count == 0 && recordingChosenApps is { Count: > 0 })
         {
-            var silent = SoundWatch.SilentFileText(null, inOne);
+            var silent = SoundWatch.SilentFileText(null, systemApps);
             int at = warnings.FindIndex(w => w.Key == silent.Key);
             string? other = OtherPlayingWarning(at >= 0);
             if (other != null && at >= 0)
