@@ -133,7 +133,7 @@ public sealed class AreaPicker : Window
         // Bounds are physical pixels, so the window covers the monitor exactly whatever its DPI.
         // Canvas coordinates are therefore relative to the monitor's top-left corner.
         Win32.SetWindowPos(hwnd, Win32.HWND_TOPMOST, monitor.Bounds.Left, monitor.Bounds.Top,
-            monitor.Bounds.Right - monitor.Bounds.Left, monitor.Bounds.Bottom - monitor.Bounds.Top, 0x0040u);
+            monitor.Bounds.Right - monitor.Bounds.Left, monitor.Bounds.Bottom - monitor.Bounds.Top, Win32.SWP_SHOWWINDOW);
         // Keeps the overlay out of any capture, including the recording itself.
         Win32.SetWindowDisplayAffinity(hwnd, Win32.WDA_EXCLUDEFROMCAPTURE);
     }

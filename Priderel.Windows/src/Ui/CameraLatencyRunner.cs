@@ -153,10 +153,9 @@ public sealed class CameraLatencyRunner
                 VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
                 Margin = new Thickness(0, 0, 0, 60),
             };
-            var r = m.Bounds;
             // Only the first cover is shown activated, so the displays don't take focus from each
             // other. Every cover handles Esc.
-            var cover = Cover(r, new Grid { Children = { note } }, Brushes.Black, activate: windows.Count == 0);
+            var cover = Cover(m.Bounds, new Grid { Children = { note } }, Brushes.Black, activate: windows.Count == 0);
             AutomationProperties.SetAutomationId(cover, "LatencyFlash");
             cover.KeyDown += (_, e) => { if (e.Key == Key.Escape) Cancel(); };
         }
@@ -203,7 +202,7 @@ public sealed class CameraLatencyRunner
         Application.Current.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Render);
         // This uses 100-ns host ticks, the same scale as the microphone packet times. 15,000,000
         // ticks is 1.5 s.
-        return HostClock.Now() / 10_000_000.0;
+        return Units.Seconds(HostClock.Now());
     }
 
     /// <summary>Covers a rectangle with a topmost borderless window; it is activated only
@@ -376,9 +375,9 @@ public sealed class CameraLatencyRunner
         }
         catch (TaskCanceledException) { return; }
 
-        List<FrameSample> soft;
+        List<FrameSample> motionSamples;
         List<(long Host, float[] Mono)> packs;
-        lock (gate) { soft = [.. motion]; packs = [.. packets]; }
+        lock (gate) { motionSamples = [.. motion]; packs = [.. packets]; }
         Teardown();
 
         // Without any packet there is no origin to align the audio against.
@@ -395,10 +394,10 @@ public sealed class CameraLatencyRunner
 
         // Hop k is placed at origin + k × 0.010 s, so hop 250 is 2.5 s after the first packet
         // arrived.
-        var origin = packs[0].Host / 10_000_000.0;
+        var origin = Units.Seconds(packs[0].Host);
         // AudioOnsets is called here only for the log count. The estimate computes its own.
-        AppLog.Write($"camera delay (clap): {soft.Count} camera frames, {env.Db.Count} audio hops, onsets {CameraLatency.AudioOnsets(origin, 0.010, env.Db).Count}");
-        var (est, fail) = CameraLatency.EstimateClaps(origin, 0.010, env.Db, soft);
+        AppLog.Write($"camera delay (clap): {motionSamples.Count} camera frames, {env.Db.Count} audio hops, onsets {CameraLatency.AudioOnsets(origin, 0.010, env.Db).Count}");
+        var (est, fail) = CameraLatency.EstimateClaps(origin, 0.010, env.Db, motionSamples);
         Finish(est, fail, "clap", cameraId);
     }
 

@@ -133,9 +133,8 @@ public sealed class DrawBar : Window
         {
             foreach (var d in DrawTools.All)
             {
-                var tool = d;
                 row.Children.Add(IconButton(DrawTools.Glyph(d), Priderel.Windows.Localization.Strings.L(DrawTools.LabelKey(d)),
-                    "draw." + DrawTools.Raw(d), () => center.SetTool(tool), selected: center.Tool == d));
+                    "draw." + DrawTools.Raw(d), () => center.SetTool(d), selected: center.Tool == d));
             }
 
             row.Children.Add(Sep());

@@ -154,11 +154,11 @@ public partial class MainWindow
         var busy = Busy;
         var seriesRunning = series.IsRunning;
         var saved = series.Saved;
-        var schedule = ScheduleText();
+        var scheduleText = ScheduleText();
         var shareable = LatestToShare() != null;
         // The menu is built from a snapshot taken now and does not update while it is open. Repair
         // is offered only when nothing is recording and nothing is busy.
-        var state = new TrayState(recording, paused, busy, seriesRunning, saved, schedule, PanelShown,
+        var state = new TrayState(recording, paused, busy, seriesRunning, saved, scheduleText, PanelShown,
             !recording && !busy && Repairable(),
             shareable,
             recording && screenOverlay is { Active: true },
@@ -392,12 +392,12 @@ public partial class MainWindow
         if (panelShown) { HidePanel("area picker"); }   // the screen must be free
         // The last area is offered again only for video, and only when it was drawn on this same
         // monitor.
-        var picked = new AreaPicker(m, video && area != null && areaMonitor == m.Handle ? area : null,
+        var picker = new AreaPicker(m, video && area != null && areaMonitor == m.Handle ? area : null,
             video ? Strings.L("Lohista hiirega ala, mida videosse salvestada · Esc tühistab") : Strings.L("Lohista hiirega ala — pilt tehakse, kui hiirenupu lahti lased · Esc tühistab"),
             video ? Strings.L("Salvesta video") : Strings.L("Pildista"),
             !video);
-        picked.ShowDialog();
-        var r = picked.Result;
+        picker.ShowDialog();
+        var r = picker.Result;
         if (r == null)
         {
             if (panelShown) { ShowPanel(); }
@@ -526,7 +526,7 @@ public partial class MainWindow
         // Quality and frame rate are set together and saved once, so the preset is never half
         // applied.
         settings.Quality = Priderel.Core.VideoQualities.Key(Core.VideoQuality.Tiny);
-        settings.Fps = 15;
+        settings.Fps = Core.LongRecording.Fps;
         SaveSettings();
         AppLog.Write("video: long-recording preset (tiny, 15 fps, H.264)");
         ShowVideoOptions();
@@ -595,7 +595,7 @@ public partial class MainWindow
         foreach (var fps in Priderel.Core.FrameRate.Choices)
         {
             // Above 30 fps needs Pro; 30 itself does not.
-            var locked = !HighQualityAllowed && fps > 30;
+            var locked = !HighQualityAllowed && fps > FrameRate.FreeMax;
             var pill = new RadioButton
             {
                 Content = locked ? $"{fps} Pro" : fps.ToString(CultureInfo.InvariantCulture),
