@@ -252,7 +252,7 @@ public partial class MainWindow
         select.Unchecked += (_, _) => librarySelected.Remove(item.Id);
         grid.Children.Add(select);
 
-        var thumb = Thumb(item.Kind, libraryThumbs.TryGetValue(LengthKey(item), out var fram) ? fram : null, n, "LibraryThumb");
+        var thumb = Thumb(item.Kind, libraryThumbs.TryGetValue(LengthKey(item), out var cached) ? cached : null, n, "LibraryThumb");
         Grid.SetColumn(thumb, 1);
         grid.Children.Add(thumb);
 

@@ -40,7 +40,7 @@ public partial class MainWindow
 
         // Where the window and its messages can be reached only once it has a handle.
         SourceInitialized += (_, _) =>
-            (HwndSource.FromHwnd(PanelHwnd) as HwndSource)?.AddHook(PlacementHook);
+            HwndSource.FromHwnd(PanelHwnd)?.AddHook(PlacementHook);
 
         // After a rebuild for a language change, the window keeps the place it already has instead
         // of jumping to a remembered one. The flag is cleared so only that one rebuild skips the
@@ -80,15 +80,15 @@ public partial class MainWindow
     {
         switch (msg)
         {
-            case 0x0231:   // WM_ENTERSIZEMOVE
+            case WM_ENTERSIZEMOVE:
                 userMoving = true;
                 break;
-            case 0x0232:   // WM_EXITSIZEMOVE
+            case WM_EXITSIZEMOVE:
                 // An exit without a matching enter is ignored, so only a move or size the hook saw
                 // begin is remembered.
                 if (userMoving) { userMoving = false; RememberPlace(); }
                 break;
-            case 0x007E:   // WM_DISPLAYCHANGE
+            case WM_DISPLAYCHANGE:
                 displayChangeTimer ??= NewDisplayTimer();
                 // Stop then Start restarts the 700 ms wait. A burst of display messages ends in
                 // one ScreensChanged, 700 ms after the last message.
@@ -117,46 +117,46 @@ public partial class MainWindow
     {
         PanelPlacementStore? store = settings.PanelPlacement;
         // With nothing remembered, or no handle or size yet, the panel stays where Windows put it.
-        if (store == null || !PanelRect(out RECT owr)) return;
+        if (store == null || !PanelRect(out RECT rect)) return;
         var screens = PanelPlace.Screens();
-        if (PanelPlacement.Restore(store, owr.Right - owr.Left, owr.Bottom - owr.Top, screens) is { } at)
+        if (PanelPlacement.Restore(store, rect.Right - rect.Left, rect.Bottom - rect.Top, screens) is { } at)
         { PanelPlace.Move(PanelHwnd, at.x, at.y); AppLog.Write($"panel placed where it was dragged: {at.x},{at.y} ({screens.Count} display(s))"); }
         else AppLog.Write($"panel: no remembered place for these {screens.Count} display(s); where Windows put it");
     }
 
     private void RememberPlace()
     {
-        if (!PanelRect(out RECT owr)) return;
+        if (!PanelRect(out RECT rect)) return;
         var screens = PanelPlace.Screens();
         // The first finished drag creates the store.
         var store = settings.PanelPlacement ?? new PanelPlacementStore();
-        settings.PanelPlacement = PanelPlacement.Remember(owr.Left, owr.Top, owr.Right - owr.Left, owr.Bottom - owr.Top, screens, store);
+        settings.PanelPlacement = PanelPlacement.Remember(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top, screens, store);
         SaveSettings();
         var last = settings.PanelPlacement.Last;
-        AppLog.Write($"panel place remembered: {owr.Left},{owr.Top} = {last?.Dx},{last?.Dy} on {last?.ScreenId} ({settings.PanelPlacement.ByArrangement.Count} arrangement(s))");
+        AppLog.Write($"panel place remembered: {rect.Left},{rect.Top} = {last?.Dx},{last?.Dy} on {last?.ScreenId} ({settings.PanelPlacement.ByArrangement.Count} arrangement(s))");
     }
 
     private void ScreensChanged()
     {
-        if (!PanelRect(out RECT owr)) return;
+        if (!PanelRect(out RECT rect)) return;
         var screens = PanelPlace.Screens();
         // A fresh store is passed but not written into the settings, so a display change alone
         // never creates a saved placement.
         if (PanelPlacement.AfterDisplayChange(settings.PanelPlacement ?? new(),
-                owr.Left, owr.Top, owr.Right - owr.Left, owr.Bottom - owr.Top, screens, PanelPlace.NearestWork(PanelHwnd)) is { } at)
-        { PanelPlace.Move(PanelHwnd, at.x, at.y); AppLog.Write($"panel after display change: {owr.Left},{owr.Top} -> {at.x},{at.y} ({screens.Count} display(s))"); }
-        else AppLog.Write($"panel after display change: stays at {owr.Left},{owr.Top} ({screens.Count} display(s))");
+                rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top, screens, PanelPlace.NearestWork(PanelHwnd)) is { } at)
+        { PanelPlace.Move(PanelHwnd, at.x, at.y); AppLog.Write($"panel after display change: {rect.Left},{rect.Top} -> {at.x},{at.y} ({screens.Count} display(s))"); }
+        else AppLog.Write($"panel after display change: stays at {rect.Left},{rect.Top} ({screens.Count} display(s))");
     }
 
     private void KeepReachable(string why)
     {
-        if (!PanelRect(out RECT owr)) return;
+        if (!PanelRect(out RECT rect)) return;
         var screens = PanelPlace.Screens();
         // A panel that is already visible is left where it is.
-        if (PanelPlacement.IsOnScreen(owr.Left, owr.Top, owr.Right - owr.Left, screens)) return;
+        if (PanelPlacement.IsOnScreen(rect.Left, rect.Top, rect.Right - rect.Left, screens)) return;
         // An off-screen panel is pulled into the work area of the nearest display.
-        var at = PanelPlacement.Clamp(owr.Left, owr.Top, owr.Right - owr.Left, owr.Bottom - owr.Top, PanelPlace.NearestWork(PanelHwnd));
+        var at = PanelPlacement.Clamp(rect.Left, rect.Top, rect.Right - rect.Left, rect.Bottom - rect.Top, PanelPlace.NearestWork(PanelHwnd));
         PanelPlace.Move(PanelHwnd, at.x, at.y);
-        AppLog.Write($"panel brought back on screen ({why}): {owr.Left},{owr.Top} -> {at.x},{at.y}");
+        AppLog.Write($"panel brought back on screen ({why}): {rect.Left},{rect.Top} -> {at.x},{at.y}");
     }
 }

@@ -59,8 +59,8 @@ namespace Priderel.Windows.Ui
 
         private ComboBox SoundBox(TakeSource s, int n)
         {
-            bool writers = s.Kind == TakeKind.Window;
-            List<Choice> items = new() { new Choice(writers ? Strings.L("Automaatne (akna äpp)") : Strings.L("Automaatne (ülejäänud äpid)"), () => ReplaceCard(s.Id, c => c with { Audio = TakeAudio.Automatic })) };
+            bool windowSource = s.Kind == TakeKind.Window;
+            List<Choice> items = new() { new Choice(windowSource ? Strings.L("Automaatne (akna äpp)") : Strings.L("Automaatne (ülejäänud äpid)"), () => ReplaceCard(s.Id, c => c with { Audio = TakeAudio.Automatic })) };
             // Automatic is always the first entry, index 0. Every other mode leaves -1 until a
             // later match.
             int sel = s.Sound.Mode == TakeAudioMode.Automatic ? 0 : -1;
@@ -114,8 +114,8 @@ namespace Priderel.Windows.Ui
             {
                 // A window source prefers its own window's PID, but only while that window still
                 // maps to the same app key.
-                WindowList.Entry? psana = windows.FirstOrDefault(w => w.Handle.ToInt64() == s.Handle);
-                if (psana != null && string.Equals(AppKeyOf(psana.ProcessId), key, StringComparison.OrdinalIgnoreCase)) return psana.ProcessId;
+                WindowList.Entry? ownWindow = windows.FirstOrDefault(w => w.Handle.ToInt64() == s.Handle);
+                if (ownWindow != null && string.Equals(AppKeyOf(ownWindow.ProcessId), key, StringComparison.OrdinalIgnoreCase)) return ownWindow.ProcessId;
             }
             return windows.FirstOrDefault(w => string.Equals(AppKeyOf(w.ProcessId), key, StringComparison.OrdinalIgnoreCase))?.ProcessId ?? 0;
         }
@@ -250,11 +250,11 @@ namespace Priderel.Windows.Ui
             foreach ((int? number, string kind, int w, int h, string _) in engine.ExtraFiles)
                 lines.Add(number + " · " + kind + " " + w + " × " + h + " · " + (lost.Any(l => l.Number == number) ? Strings.L("peatus") : Strings.L("salvestab")));
             // pictures that failed to start read as stopped too
-            foreach (string backout in engine.ExtraStartErrors)
+            foreach (string startError in engine.ExtraStartErrors)
             {
                 // Each entry reads "number|kind|…". The limit of 3 keeps any further '|' inside
                 // the third part, which is not shown.
-                string[] part = backout.Split('|', 3);
+                string[] part = startError.Split('|', 3);
                 lines.Add(part[0] + " · " + part[1] + " · " + Strings.L("peatus"));
             }
             if (engine.RecordsCameraFile)
