@@ -34,7 +34,7 @@ public partial class MainWindow : Window, IScheduleHost
     private bool skipSaveOnClose;
     private static string? pendingBackupMessage;
 
-    // ---------------- apps for one-file (multi-take.md §1.2) -----------
+    // ---------------- apps for one-file -----------
     //
     // An empty settings value means every app (AppSettings.SystemAudioApps).
     // With an app chosen, the file follows that app.
@@ -51,14 +51,14 @@ public partial class MainWindow : Window, IScheduleHost
     /// </summary>
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, double?> libraryLengths = new(StringComparer.OrdinalIgnoreCase);
 
-    // ---------- manage the library (recovery.md §9–§12) ----------
+    // ---------- manage the library ----------
     private IReadOnlyList<RecoveryDecision> libraryBroken = [];
     /// <summary>
     /// Keyed with case-sensitive comparison, unlike the path maps around it, so two keys differing
     /// only in case are held as two entries.
     /// </summary>
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Windows.Media.Imaging.BitmapSource?> libraryThumbs = new(StringComparer.Ordinal);
-    private static System.Collections.Concurrent.BlockingCollection<(string Dir, string Name)> thumbQueue;
+    private static System.Collections.Concurrent.BlockingCollection<(string Key, string Path)> thumbQueue;
     /// <summary>
     /// Used as a set of what is already queued. The byte stored is never read; only whether the key
     /// is there counts.
@@ -88,9 +88,7 @@ public partial class MainWindow : Window, IScheduleHost
     private System.Windows.Threading.DispatcherTimer? displayChangeTimer;
     private bool applyingPin;
 
-    // A floor only ever has the stopwatch beneath it: planning each beat off
-    // the previous plan instead (PlanNextStart) is what drifted over an hour
-    // on the computer that asked for this clock. A capture running this
+    // A floor only ever has the stopwatch beneath it. A capture running this
     // long is a week at the slowest beat.
     private static readonly System.Diagnostics.Stopwatch seriesClock = System.Diagnostics.Stopwatch.StartNew();
     private CountdownOverlay? overlay;
@@ -107,7 +105,7 @@ public partial class MainWindow : Window, IScheduleHost
     // What was kept awake this recording, so a wrong choice is not written
     // again on every beat.
     private bool? keepAwakeLogged;
-    // The countdown before the video capture begins (record-countdown.md).
+    // The countdown before the video capture begins.
     private int? recordCountdownLeft;
     private System.Threading.CancellationTokenSource? recordCountdownCts;
     private bool autoStopped;
@@ -120,14 +118,14 @@ public partial class MainWindow : Window, IScheduleHost
     // The end time is one deadline over every kind of sound — not per track,
     // so a system track running on beyond the microphone and its limit still
     // stops the examinee — and stays when a mode or device change restarts
-    // the recording (panel-states.md §5.2).
+    // the recording.
     private DateTime? endAt;
     private bool lowDisk;
     private DateTime? lastDiskCheck;
     private bool? lastDiskVerdictLogged;
 
-    // What got the recording stopped — shown once, cleared with the rest
-    // (panel-states.md §3.7); the reasons say why, so the guide does not have
+    // What got the recording stopped — shown once, cleared with the rest;
+    // the reasons say why, so the guide does not have
     // to know the screen underneath can vanish.
     private string? stopNotice;
     private bool recovering;
@@ -161,7 +159,7 @@ public partial class MainWindow : Window, IScheduleHost
 
     // Applied on Store to the recording in progress only — never saved: microphone,
     // system sound, app restriction. Cleared when the next recording begins.
-    // Wins where the setting underneath changed since (record-time-only.md §6).
+    // Wins where the setting underneath changed since.
     private (bool Mic, bool System, string SystemApps, string MicDevice) soundRec;
 
     // Which window the recording was started on — kept apart from
@@ -282,7 +280,7 @@ public partial class MainWindow : Window, IScheduleHost
 
     /// <summary>What the picture, video and pinned-window card captures should
     /// hear — the apps ticked, or none at all while system sound is off or only
-    /// the recorded window's app is heard (multi-take.md §1.2). The empty apps
+    /// the recorded window's app is heard. The empty apps
     /// list is itself the recorder's "every app except this one" meaning.</summary>
     private IReadOnlyList<string> FileOneApps =>
         SystemBox.IsChecked == true && (ModeBox.SelectedIndex != ModeWindow || AppOnlyBox.IsChecked != true)
