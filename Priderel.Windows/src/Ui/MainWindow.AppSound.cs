@@ -81,7 +81,7 @@ public partial class MainWindow : Window, IScheduleHost
             if (!running.Contains(k, StringComparer.OrdinalIgnoreCase)) running.Add(k);
         // This second read leaves out the chosen apps added above, so those show with "(ei
         // tööta)".
-        var playing = RunningAppKeys();
+        var runningNow = RunningAppKeys();
         var column = new StackPanel { Margin = new Thickness(12, 10, 12, 10), MinWidth = 240 };
         var top = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
         var done = new Button { Content = S.L("Valmis"), Padding = new Thickness(12, 2, 12, 2) };
@@ -103,9 +103,9 @@ public partial class MainWindow : Window, IScheduleHost
         var filling = false;
         foreach (var exe in running)
         {
-            var isPlaying = playing.Contains(exe, StringComparer.OrdinalIgnoreCase);
+            var isRunning = runningNow.Contains(exe, StringComparer.OrdinalIgnoreCase);
             var exeLbl = MultiTake.AppLabel(exe);
-            var box = new CheckBox { Content = isPlaying ? exeLbl : S.Lf("%@ (ei tööta)", exeLbl),
+            var box = new CheckBox { Content = isRunning ? exeLbl : S.Lf("%@ (ei tööta)", exeLbl),
                                      Tag = exe, Margin = new Thickness(0, 2, 0, 2),
                                      IsChecked = chosen.Contains(exe, StringComparer.OrdinalIgnoreCase) };
             AutomationProperties.SetAutomationId(box, "AppsApp_" + exe);
@@ -332,7 +332,7 @@ public partial class MainWindow : Window, IScheduleHost
         }
         // At most one look runs at a time, and a new one starts at least 3 s after the last; in
         // between, the last result is reused.
-        if (!playingLookBusy && (DateTime.UtcNow - lastPlayingLook).TotalSeconds >= 3)
+        if (!playingLookBusy && (DateTime.UtcNow - lastPlayingLook).TotalSeconds >= AppSoundCheck.PlayingLookSeconds)
         {
             lastPlayingLook = DateTime.UtcNow; playingLookBusy = true;
             System.Threading.Tasks.Task.Run(() =>

@@ -29,7 +29,7 @@ public partial class MainWindow
         hotkeys = new GlobalHotkeys(PanelHwnd);
         hotkeys.RecordOrStop += OnHotkeyRecordOrStop;
         // The pause shortcut does nothing unless a recording is running or paused.
-        hotkeys.PauseOrResume += () => { var s = panel.State; if (s is PanelState.Recording or PanelState.Paused) OnPauseResume(this, new RoutedEventArgs()); };
+        hotkeys.PauseOrResume += () => { if (panel.State is PanelState.Recording or PanelState.Paused) OnPauseResume(this, new RoutedEventArgs()); };
         hotkeys.Draw += ToggleDrawingFromAnywhere;
         ApplyHotkeys();
     }

@@ -132,7 +132,7 @@ public partial class MainWindow
         SeriesLimitBox.Visibility = SeriesLimitUnit.Visibility = stop == 0 ? Visibility.Collapsed : Visibility.Visible;
         SeriesLimitBox.Text = (stop == (int)SeriesStop.Minutes ? settings.SeriesMinutes : settings.SeriesCount).ToString(CultureInfo.InvariantCulture);
         // Index 2 is the by-time entry, the same one checked as SeriesStop.Minutes above.
-        SeriesLimitUnit.Text = stop == 2 ? "min" : Strings.L("pilti").Trim();
+        SeriesLimitUnit.Text = stop == (int)SeriesStop.Minutes ? "min" : Strings.L("pilti").Trim();
         SeriesSentence.Text = SeriesSentenceText();
     }
 

@@ -237,7 +237,7 @@ public partial class MainWindow : Window, IScheduleHost
                 if (target != null)
                 {
                     var lead = p.Length > 3 && double.TryParse(p[3], NumberStyles.Float,
-                                   CultureInfo.InvariantCulture, out var s) ? s : 60;
+                                   CultureInfo.InvariantCulture, out var s) ? s : ScheduleOpen.DefaultLead;
                     // The window is recorded unless the third field is exactly "0".
                     var plan = new SchedulePlan(target, lead, p.Length <= 2 || p[2] != "0");
                     AppLog.Write($"schedule test: {ScheduleOpen.Describe(target)} in {secs:F0} s, lead {lead:F0} s");

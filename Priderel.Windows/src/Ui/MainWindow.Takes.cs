@@ -218,7 +218,7 @@ public partial class MainWindow
             // both.
             if (routes[i].SystemAudio || routes[i].Mic)
             {
-                bitrate += 192000;
+                bitrate += SizeEstimate.MixedAudioBitrate;
             }
             total += (long)(bitrate * 600 / 8);
         }

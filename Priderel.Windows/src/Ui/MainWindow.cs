@@ -104,15 +104,15 @@ public partial class MainWindow
 	{
 		if (TakeActive)
 		{
-			var took = TakeSources();
-			if (took is { Count: > 1 })
-				return (long)(TakeBytesPer10Min(took, MultiTake.Routes(took, AppName).Item1) * (seconds / 600.0));
+			var sources = TakeSources();
+			if (sources is { Count: > 1 })
+				return (long)(TakeBytesPer10Min(sources, MultiTake.Routes(sources, AppName).Item1) * (seconds / 600.0));
 		}
 		// Either audio source counts as having sound.
-		bool hasMic = MicBox.IsChecked == true || SystemBox.IsChecked == true;
+		bool hasAudio = MicBox.IsChecked == true || SystemBox.IsChecked == true;
 		if (Mode == RecordMode.Sound) return SizeEstimate.Bytes(seconds, 0, true);
 		var (w, h) = ExpectedOutputSize();
-		return SizeEstimate.Bytes(seconds, w, h, EffectiveFps, ChosenQuality, hasMic);
+		return SizeEstimate.Bytes(seconds, w, h, EffectiveFps, ChosenQuality, hasAudio);
 	}
 
 	/// <summary>Names the disk for the warning: its label and letter, or the share root.</summary>
@@ -142,7 +142,7 @@ public partial class MainWindow
 		if (panel.State == PanelState.Ready && !series.IsRunning)
 		{
 			// Without an auto-stop the check assumes three hours.
-			double seconds = settings.AutoStopMinutes is > 0 ? settings.AutoStopMinutes.Value * 60.0 : 3.0 * 3600;
+			double seconds = settings.AutoStopMinutes is > 0 ? settings.AutoStopMinutes.Value * 60.0 : DiskGuard.AssumedSeconds;
 			long need = EstimateBytes(seconds);
 			var volumes = new List<DiskGuard.Volume>();
 			// Sessions root comes first, so when both folders share a disk the one volume kept is
@@ -156,13 +156,13 @@ public partial class MainWindow
 				catch (Exception e) when (e is ArgumentException or NotSupportedException) { root = path; }
 				if (!roots.Add(root)) continue; // the save folder and the library one on the same disk: one volume, not two warnings
 				// When TestFreeBytes is set, it stands for every volume and the disk is not asked.
-				if (TestFreeBytes is not long fakeFree)
+				if (TestFreeBytes is not long volumeFree)
 				{
 					// A disk whose free space cannot be read is left out and never warned about.
 					if (WindowsShell.FreeBytes(path) is not long free) continue;
-					fakeFree = free;
+					volumeFree = free;
 				}
-				volumes.Add(new DiskGuard.Volume(DriveName(path), fakeFree, holdsParts));
+				volumes.Add(new DiskGuard.Volume(DriveName(path), volumeFree, holdsParts));
 			}
 			bool splitWanted = settings.KeepSeparateTracks && ProAccess.Allows(ProFeature.SeparateTracks)
 				&& Mode != RecordMode.Sound;
@@ -173,7 +173,7 @@ public partial class MainWindow
 				warning = Strings.Lf("Ruumi võib jääda väheks: %1$@ salvestus vajab lõpetamisel kuni %2$@ (salvestuse tükid ja valmis fail on siis korraga kettal), aga %3$@.",
 					DiskGuard.Length(seconds), SizeEstimate.Text(biggest, Strings.LanguageCode), names);
 				if (unhappy.Any(v => v.HoldsParts))
-					warning += " " + Strings.Lf("Salvestus peatub ise ja salvestab kõik, kui vaba ruumi jääb alla %@.", SizeEstimate.Text(1_500_000_000L, Strings.LanguageCode));
+					warning += " " + Strings.Lf("Salvestus peatub ise ja salvestab kõik, kui vaba ruumi jääb alla %@.", SizeEstimate.Text(DiskGuard.StopBelow, Strings.LanguageCode));
 				if (unhappy.Any(v => !v.HoldsParts)) warning += " " + Strings.L("Kui valmis fail salvestuste kausta ei mahu, jääb salvestus alles ja selle saab hiljem kokku panna (Salvestused → Paranda).");
 			}
 		}
@@ -327,9 +327,9 @@ public partial class MainWindow
 		// change.
 		if (!CanSwitchLanguage) { System.Media.SystemSounds.Beep.Play(); return; } // not while something is going on
 		var parts = new List<string>();
-		// This local hides the settings field in this method. The field keeps the old settings,
-		// and restored.Save writes the restored ones straight to the file.
-		bool settings = false;
+		// The settings field keeps the old settings, and restored.Save writes the restored ones
+		// straight to the file.
+		bool settingsRestored = false;
 		if (LibraryBackup.Settings(snapshot) is { } data)
 		{
 			try
@@ -345,7 +345,7 @@ public partial class MainWindow
 				{
 					restored.Save();
 					parts.Add(Strings.Lf("%@ seadet", seen));
-					settings = true;
+					settingsRestored = true;
 				}
 			}
 			catch (System.Text.Json.JsonException e) { AppLog.Write("backup restore: settings unreadable " + e.Message); }
@@ -354,12 +354,12 @@ public partial class MainWindow
 		var written = LibraryBackup.RestoreManifests(snapshot, folders.SessionsRoot);
 		parts.Add(Strings.Lf("%@ salvestuse märkmed", written.Count));
 		string message = Strings.Lf("Taastatud varukoopiast: %@. Videofaile varukoopia ei puuduta.", string.Join(", ", parts));
-		AppLog.Write($"backup restore {snapshot}: settings {settings}, manifests {written.Count}");
+		AppLog.Write($"backup restore {snapshot}: settings {settingsRestored}, manifests {written.Count}");
 		// Kept for the rebuilt panel, where InitBackup shows it once.
 		pendingBackupMessage = message;
 		// skipSaveOnClose stops the closing window from writing its old in-memory settings over
 		// the file just restored.
-		if (settings) { skipSaveOnClose = true; RebuildPanel(); }
+		if (settingsRestored) { skipSaveOnClose = true; RebuildPanel(); }
 		else
 		{
 			BackupMessage = message;

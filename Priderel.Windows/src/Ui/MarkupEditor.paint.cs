@@ -240,7 +240,7 @@ public sealed partial class MarkupEditor
         var p = ToImage(v);
         // The hit tolerance is 8 view points turned into picture pixels. At scale 0.5 that is 16
         // picture pixels. The scale is floored at 0.1, so it never exceeds 80.
-        var slop = 8 / Math.Max(0.1, Fit.Scale);
+        var slop = MarkupLook.HitTolerance / Math.Max(0.1, Fit.Scale);
         if (Doc.Hit(p, slop, Measure) is { } id && Doc.Items.FirstOrDefault(i => i.Id == id) is { } item)
         {
             if (item.Tool == MarkupTool.Text && (clicks >= 2 || tool == MarkupTool.Text))
@@ -361,7 +361,7 @@ public sealed partial class MarkupEditor
             CaretBrush = Frozen(ToColor(colour)),
             FontFamily = MarkupPaint.Face.FontFamily,
             FontWeight = FontWeights.SemiBold,
-            FontSize = 30 * s,
+            FontSize = MarkupLook.TextSize * s,
             FocusVisualStyle = null,
             AcceptsReturn = false,
             VerticalContentAlignment = VerticalAlignment.Top
@@ -370,7 +370,7 @@ public sealed partial class MarkupEditor
         AutomationProperties.SetName(tb, Strings.L("Tekst"));
 
         // The field says what it is for while it is empty.
-        var ph = new TextBlock
+        var placeholderBlock = new TextBlock
         {
             Text = Strings.L("Tekst"),
             FontFamily = tb.FontFamily,
@@ -382,7 +382,7 @@ public sealed partial class MarkupEditor
         };
         tb.TextChanged += (_, _) =>
         {
-            ph.Visibility = tb.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+            placeholderBlock.Visibility = tb.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             LayoutField();        // grows with what is typed
             Refresh();
         };
@@ -393,10 +393,10 @@ public sealed partial class MarkupEditor
         };
 
         // The placeholder goes in first, so it lies under the box.
-        fieldLayer.Children.Add(ph);
+        fieldLayer.Children.Add(placeholderBlock);
         fieldLayer.Children.Add(tb);
         field = tb;
-        placeholder = ph;
+        placeholder = placeholderBlock;
         LayoutField();
         // The caret starts at the end of an existing note's text.
         tb.CaretIndex = tb.Text.Length;
@@ -425,7 +425,7 @@ public sealed partial class MarkupEditor
     {
         if (field is null || editing is not { Origin: var origin }) return;
         var s = Fit.Scale;
-        field.FontSize = 30 * s;
+        field.FontSize = MarkupLook.TextSize * s;
         if (placeholder is not null) placeholder.FontSize = field.FontSize;
         var (tw, th) = Measure(field.Text.Length == 0 ? Strings.L("Tekst") : field.Text);
         var p = ToView(origin);
@@ -579,16 +579,16 @@ public sealed partial class MarkupEditor
     {
         if (m is null)
         {
-            var pw = SystemParameters.WorkArea;
-            return (pw.Width, pw.Height, null);
+            var primaryWork = SystemParameters.WorkArea;
+            return (primaryWork.Width, primaryWork.Height, null);
         }
 
         // The work area comes in physical pixels. A 2880-pixel width at 150% is 1920 points.
         var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
         if (!GetMonitorInfoW(m.Handle, ref info))
         {
-            var pw = SystemParameters.WorkArea;
-            return (pw.Width, pw.Height, null);
+            var primaryWork = SystemParameters.WorkArea;
+            return (primaryWork.Width, primaryWork.Height, null);
         }
 
         var scale = MonitorScale(m.Handle);
@@ -639,13 +639,13 @@ public sealed partial class MarkupEditor
             // flags keep its size, z-order and activation. A 1000-pixel window in a 1920-pixel
             // area starts 460 in.
             SetWindowPos(h, nint.Zero, r.Left + (r.Right - r.Left - w) / 2,
-                r.Top + (r.Bottom - r.Top - ht) / 2, 0, 0, 0x0001 | 0x0004 | 0x0010);
+                r.Top + (r.Bottom - r.Top - ht) / 2, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
         }
         else
         {
-            var pw = SystemParameters.WorkArea;
-            Left = pw.Left + (pw.Width - Width) / 2;
-            Top = pw.Top + (pw.Height - Height) / 2;
+            var primaryWork = SystemParameters.WorkArea;
+            Left = primaryWork.Left + (primaryWork.Width - Width) / 2;
+            Top = primaryWork.Top + (primaryWork.Height - Height) / 2;
         }
     }
 

@@ -24,7 +24,7 @@ public static class SubtitleCenter
 
     public static string ModelDir => WhisperModel.DefaultDirectory;
     public static bool ModelReady => WhisperModel.IsInstalled(ModelDir);
-    public static string ModelSizeText => LibraryText.Size(487601967L, Priderel.Windows.Localization.Strings.LanguageCode);
+    public static string ModelSizeText => LibraryText.Size(WhisperModel.Size, Priderel.Windows.Localization.Strings.LanguageCode);
 
     /// The last chosen speech language; the app's language as a default.
     public static string PreferredLanguage => SpeechLanguages.Default(Settings?.SubtitleLanguage, Priderel.Windows.Localization.Strings.LanguageCode);
@@ -109,7 +109,7 @@ public static class SubtitleCenter
         ModelDownloadError.Offline => Priderel.Windows.Localization.Strings.L("Kõnemudelit ei saanud alla laadida: internetiühendus puudub või server ei vasta. Proovi hiljem uuesti."),
         ModelDownloadError.Server => Priderel.Windows.Localization.Strings.Lf("Kõnemudelit ei saanud alla laadida: server vastas veaga %@.", e.Detail),
         ModelDownloadError.WrongFile => Priderel.Windows.Localization.Strings.L("Allalaaditud kõnemudel ei läbinud kontrolli ja kustutati. Proovi uuesti."),
-        ModelDownloadError.NoSpace => Priderel.Windows.Localization.Strings.Lf("Kõnemudeli jaoks pole kettal ruumi: vaja on umbes %@ vaba ruumi.", LibraryText.Size(554710831L, Priderel.Windows.Localization.Strings.LanguageCode)),
+        ModelDownloadError.NoSpace => Priderel.Windows.Localization.Strings.Lf("Kõnemudeli jaoks pole kettal ruumi: vaja on umbes %@ vaba ruumi.", LibraryText.Size(WhisperModel.Size + WhisperModel.SpareBytes, Priderel.Windows.Localization.Strings.LanguageCode)),
         ModelDownloadError.Cancelled => Priderel.Windows.Localization.Strings.L("Kõnemudeli allalaadimine katkestati."),
         _ => Priderel.Windows.Localization.Strings.Lf("Kõnemudelit ei saanud kettale salvestada (%@).", e.Detail),
     };
@@ -167,8 +167,8 @@ public static class SubtitleCenter
                 changed = true;
                 // A missing or zero-length first file is reported as "no speech", yet the run
                 // still counts as a media change.
-                var file = File.Exists(outputs[0]) && new FileInfo(outputs[0]).Length > 0;
-                message = file
+                var hasSpeech = File.Exists(outputs[0]) && new FileInfo(outputs[0]).Length > 0;
+                message = hasSpeech
                     ? Priderel.Windows.Localization.Strings.Lf("Subtiitrid valmis (%@). Failid on kaustas: %@", string.Join(", ", outputs.Select(static f => Path.GetExtension(f)))!, Path.GetDirectoryName(outputs[0]) ?? "")
                     : Priderel.Windows.Localization.Strings.Lf("Kõnet ei leitud. Fail „%@“ on tühi.", Path.GetFileName(outputs[0])!);
             }
