@@ -48,29 +48,29 @@ public static partial class ForeignRepair
 
         (long Pos, long Len)? Vcl(VideoFrame f)
         {
-            long po = f.Offset;
+            long frameStart = f.Offset;
             // Each step reads one length prefix and jumps over that NAL, so the walk goes on to the
             // frame's end: an encoder's SEI ahead of the slice is passed over.
             long end = f.Length;
-            for (int ns = 0; ns + ps.NalLengthSize <= end;)
+            for (int pos = 0; pos + ps.NalLengthSize <= end;)
             {
-                int ln = 0;
+                int nalLength = 0;
                 for (int jj = 0; jj < ps.NalLengthSize; jj++)
                 {
-                    ln = (ln << 8) | d[po + ns + jj];
+                    nalLength = (nalLength << 8) | d[frameStart + pos + jj];
                 }
-                ns += ps.NalLengthSize;
-                // ln <= 0 also catches a 4-byte length whose top bit wraps the int negative.
-                if (ln <= 0 || ns + ln > f.Length)
+                pos += ps.NalLengthSize;
+                // nalLength <= 0 also catches a 4-byte length whose top bit wraps the int negative.
+                if (nalLength <= 0 || pos + nalLength > f.Length)
                 {
                     return null;
                 }
-                long nh = po + ns;
-                if (codec == Codec.H264 ? (d[nh] & 0x1F) is 1 or 5 : (d[nh] >> 1 & 0x3F) is <= 9 or (>= 16 and <= 21))
+                long nalStart = frameStart + pos;
+                if (codec == Codec.H264 ? (d[nalStart] & 0x1F) is 1 or 5 : (d[nalStart] >> 1 & 0x3F) is <= 9 or (>= 16 and <= 21))
                 {
-                    return (nh, ln);
+                    return (nalStart, nalLength);
                 }
-                ns += ln;
+                pos += nalLength;
             }
             return null;
         }
@@ -80,105 +80,105 @@ public static partial class ForeignRepair
 
         if (codec == Codec.H264)
         {
-            var sps2 = new BitReader(Rbsp(sps, 1, 256));
-            if (sps2.Bits(8) is not int pkey || sps2.Bits(16) is null || sps2.Ue() is not int pid)
+            var spsBits = new BitReader(Rbsp(sps, 1, 256));
+            if (spsBits.Bits(8) is not int profile || spsBits.Bits(16) is null || spsBits.Ue() is not int spsId)
             {
                 return null;
             }
-            int ex = 0;
-            if (Array.IndexOf(HighProfiles, pkey) >= 0)
+            int separateColourPlane = 0;
+            if (Array.IndexOf(HighProfiles, profile) >= 0)
             {
-                if (sps2.Ue() is not int cf)
+                if (spsBits.Ue() is not int chromaFormat)
                 {
                     return null;
                 }
-                if (cf == 3 && sps2.Bit() is int ep)
+                if (chromaFormat == 3 && spsBits.Bit() is int colourPlaneFlag)
                 {
-                    ex = ep;
+                    separateColourPlane = colourPlaneFlag;
                 }
-                if (sps2.Ue() is null || sps2.Ue() is null || sps2.Bit() is not int t0 || sps2.Bit() is not int em)
+                if (spsBits.Ue() is null || spsBits.Ue() is null || spsBits.Bit() is not int transformBypass || spsBits.Bit() is not int scalingMatrix)
                 {
                     return null;
                 }
                 // A scaling matrix would have to be skipped before the next fields, so such
                 // streams are not handled.
-                if (em == 1)
+                if (scalingMatrix == 1)
                 {
                     return null;
                 }
             }
-            if (sps2.Ue() is not int pl || sps2.Ue() is not int po3)
+            if (spsBits.Ue() is not int log2MaxFrameNumMinus4 || spsBits.Ue() is not int pocType)
             {
                 return null;
             }
             // Only POC type 0 is handled; the other types carry no LSB in the slice header.
-            if (po3 != 0)
+            if (pocType != 0)
             {
                 return null;
             }
-            if (sps2.Ue() is not int pm || sps2.Ue() is null || sps2.Bit() is null || sps2.Ue() is null || sps2.Ue() is null || sps2.Bit() is not int mf)
+            if (spsBits.Ue() is not int log2MaxPocLsbMinus4 || spsBits.Ue() is null || spsBits.Bit() is null || spsBits.Ue() is null || spsBits.Ue() is null || spsBits.Bit() is not int frameMbsOnly)
             {
                 return null;
             }
-            // pp is the frame_num width, pq the POC LSB width, rr the LSB range; ss and tt hold
-            // the previous reference picture's MSB and LSB.
-            int pp = pl + 4, pq = pm + 4, rr = 1 << pq, ss = 0, tt = 0;
+            // frameNumBits is the frame_num width, pocLsbBits the POC LSB width, maxPocLsb the LSB
+            // range; prevPocMsb and prevPocLsb hold the previous reference picture's MSB and LSB.
+            int frameNumBits = log2MaxFrameNumMinus4 + 4, pocLsbBits = log2MaxPocLsbMinus4 + 4, maxPocLsb = 1 << pocLsbBits, prevPocMsb = 0, prevPocLsb = 0;
             foreach (var f in frames)
             {
-                if (Vcl(f) is not (long po4, long nalLen))
+                if (Vcl(f) is not (long nalAt, long nalLen))
                 {
                     return null;
                 }
-                bool zz = (d[po4] & 0x1F) == 5, ag = (d[po4] >> 5 & 3) != 0;
-                var nr = new BitReader(Rbsp(d + po4 + 1, nalLen - 1, 40));
-                if (nr.Ue() is null || nr.Ue() is null || nr.Ue() is null)
+                bool idr = (d[nalAt] & 0x1F) == 5, isReference = (d[nalAt] >> 5 & 3) != 0;
+                var slice = new BitReader(Rbsp(d + nalAt + 1, nalLen - 1, 40));
+                if (slice.Ue() is null || slice.Ue() is null || slice.Ue() is null)
                 {
                     return null;
                 }
                 // With separate colour planes the slice header carries a 2-bit colour_plane_id.
-                if (ex == 1)
+                if (separateColourPlane == 1)
                 {
-                    nr.Bits(2);
+                    slice.Bits(2);
                 }
-                if (nr.Bits(pp) is null)
+                if (slice.Bits(frameNumBits) is null)
                 {
                     return null;
                 }
                 // Without frame_mbs_only a field_pic_flag follows, and a bottom_field_flag only if
                 // it is set.
-                if (mf == 0 && nr.Bit() is int mk && mk == 1)
+                if (frameMbsOnly == 0 && slice.Bit() is int fieldPic && fieldPic == 1)
                 {
-                    nr.Bit();
+                    slice.Bit();
                 }
-                if (zz && nr.Ue() is null)
-                {
-                    return null;
-                }
-                if (nr.Bits(pq) is not int ol)
+                if (idr && slice.Ue() is null)
                 {
                     return null;
                 }
-                if (zz)
+                if (slice.Bits(pocLsbBits) is not int pocLsb)
                 {
-                    ss = 0; tt = 0;
+                    return null;
                 }
-                int ql = ss;
-                // MSB wrap per the H.264 rule: with rr = 16, previous LSB 14 and new LSB 1 differ
-                // by 13 ≥ 8, so the MSB rises by 16 and the POC is 17.
-                if (ol < tt && tt - ol >= rr / 2)
+                if (idr)
                 {
-                    ql = ss + rr;
+                    prevPocMsb = 0; prevPocLsb = 0;
                 }
-                else if (ol > tt && ol - tt > rr / 2)
+                int pocMsb = prevPocMsb;
+                // MSB wrap per the H.264 rule: with maxPocLsb = 16, previous LSB 14 and new LSB 1
+                // differ by 13 ≥ 8, so the MSB rises by 16 and the POC is 17.
+                if (pocLsb < prevPocLsb && prevPocLsb - pocLsb >= maxPocLsb / 2)
                 {
-                    ql = ss - rr;
+                    pocMsb = prevPocMsb + maxPocLsb;
                 }
-                pocs.Add(ql + ol);
+                else if (pocLsb > prevPocLsb && pocLsb - prevPocLsb > maxPocLsb / 2)
+                {
+                    pocMsb = prevPocMsb - maxPocLsb;
+                }
+                pocs.Add(pocMsb + pocLsb);
                 // Only pictures with nal_ref_idc != 0 become the base for the next POC;
-                // non-reference pictures leave ss and tt alone.
-                if (ag)
+                // non-reference pictures leave prevPocMsb and prevPocLsb alone.
+                if (isReference)
                 {
-                    ss = ql; tt = ol;
+                    prevPocMsb = pocMsb; prevPocLsb = pocLsb;
                 }
             }
             // For H.264 the reset points come from the frames' closed-GOP flags, not from the
@@ -187,123 +187,123 @@ public static partial class ForeignRepair
         }
         else
         {
-            var sp = new BitReader(Rbsp(sps, 2, 256));
-            if (sp.Bits(4) is null || sp.Bits(3) is not int max || sp.Bit() is null)
+            var spsBits = new BitReader(Rbsp(sps, 2, 256));
+            if (spsBits.Bits(4) is null || spsBits.Bits(3) is not int maxSubLayersMinus1 || spsBits.Bit() is null)
             {
                 return null;
             }
-            if (sp.Bits(88) is null || sp.Bits(8) is null)
+            if (spsBits.Bits(88) is null || spsBits.Bits(8) is null)
             {
                 return null;
             }
-            List<int> ox = new(), op = new();
-            for (int i = 0; i < max; i++)
+            List<int> profilePresent = new(), levelPresent = new();
+            for (int i = 0; i < maxSubLayersMinus1; i++)
             {
-                ox.Add(sp.Bit() ?? 0);
-                op.Add(sp.Bit() ?? 0);
+                profilePresent.Add(spsBits.Bit() ?? 0);
+                levelPresent.Add(spsBits.Bit() ?? 0);
             }
-            if (max > 0)
+            if (maxSubLayersMinus1 > 0)
             {
                 // With sub-layers present, the flag pairs are padded with 2 bits each up to 8
                 // entries.
-                for (int i = max; i < 8; i++) { sp.Bits(2); }
+                for (int i = maxSubLayersMinus1; i < 8; i++) { spsBits.Bits(2); }
             }
-            for (int i = 0; i < max; i++)
+            for (int i = 0; i < maxSubLayersMinus1; i++)
             {
-                if (ox[i] == 1)
+                if (profilePresent[i] == 1)
                 {
-                    sp.Bits(88);
+                    spsBits.Bits(88);
                 }
-                if (op[i] == 1)
+                if (levelPresent[i] == 1)
                 {
-                    sp.Bits(8);
+                    spsBits.Bits(8);
                 }
             }
-            if (sp.Ue() is not int tx || sp.Ue() is not int cg)
+            if (spsBits.Ue() is not int spsId || spsBits.Ue() is not int chromaFormat)
             {
                 return null;
             }
-            int ch = 0;
-            if (cg == 3 && sp.Bit() is int cf)
+            int separateColourPlane = 0;
+            if (chromaFormat == 3 && spsBits.Bit() is int colourPlaneFlag)
             {
-                ch = cf;
+                separateColourPlane = colourPlaneFlag;
             }
-            if (sp.Ue() is null || sp.Ue() is null || sp.Bit() is not int cm)
+            if (spsBits.Ue() is null || spsBits.Ue() is null || spsBits.Bit() is not int conformanceWindow)
             {
                 return null;
             }
-            if (cm == 1)
+            if (conformanceWindow == 1)
             {
                 for (int i = 0; i < 4; i++)
                 {
-                    sp.Ue();
+                    spsBits.Ue();
                 }
             }
-            if (sp.Ue() is null || sp.Ue() is null || sp.Ue() is not int sx)
+            if (spsBits.Ue() is null || spsBits.Ue() is null || spsBits.Ue() is not int log2MaxPocLsbMinus4)
             {
                 return null;
             }
-            var pp = new BitReader(Rbsp(pps, 2, 64));
-            if (pp.Ue() is null || pp.Ue() is null || pp.Bit() is not int cd || pp.Bit() is not int tr || pp.Bits(3) is not int cr)
+            var ppsBits = new BitReader(Rbsp(pps, 2, 64));
+            if (ppsBits.Ue() is null || ppsBits.Ue() is null || ppsBits.Bit() is not int dependentSlices || ppsBits.Bit() is not int outputFlagPresent || ppsBits.Bits(3) is not int extraSliceHeaderBits)
             {
                 return null;
             }
-            int cu = sx + 4, cv = 1 << cu, df = 0, dg = 0;
+            int pocLsbBits = log2MaxPocLsbMinus4 + 4, maxPocLsb = 1 << pocLsbBits, prevPocMsb = 0, prevPocLsb = 0;
             idrs = new List<bool>();
             foreach (var f in frames)
             {
-                if (Vcl(f) is not (long po5, long nalLen))
+                if (Vcl(f) is not (long nalAt, long nalLen))
                 {
                     return null;
                 }
-                int type = d[po5] >> 1 & 0x3F, layer = (d[po5 + 1] & 7) - 1;
+                int type = d[nalAt] >> 1 & 0x3F, layer = (d[nalAt + 1] & 7) - 1;
                 idrs.Add(type is 19 or 20);
-                var nr = new BitReader(Rbsp(d + po5 + 2, nalLen - 2, 40));
+                var slice = new BitReader(Rbsp(d + nalAt + 2, nalLen - 2, 40));
                 // Only the first slice segment of a picture is accepted, so no slice address
                 // follows.
-                if (nr.Bit() is not 1)
+                if (slice.Bit() is not 1)
                 {
                     return null;
                 }
-                if (type >= 16) { nr.Bit(); }
-                if (nr.Ue() is null) { return null; }
-                if (cr > 0) { nr.Bits(cr); }
-                if (nr.Ue() is null) { return null; }
-                if (tr == 1) { nr.Bit(); }
-                if (ch == 1) { nr.Bits(2); }
+                if (type >= 16) { slice.Bit(); }
+                if (slice.Ue() is null) { return null; }
+                if (extraSliceHeaderBits > 0) { slice.Bits(extraSliceHeaderBits); }
+                if (slice.Ue() is null) { return null; }
+                if (outputFlagPresent == 1) { slice.Bit(); }
+                if (separateColourPlane == 1) { slice.Bits(2); }
                 // IDR pictures (19, 20) carry no POC LSB and reset the POC to 0.
                 if (type is 19 or 20)
                 {
                     pocs.Add(0);
-                    df = 0; dg = 0;
+                    prevPocMsb = 0; prevPocLsb = 0;
                     continue;
                 }
-                if (nr.Bits(cu) is not int ol)
+                if (slice.Bits(pocLsbBits) is not int pocLsb)
                 {
                     return null;
                 }
-                int qm = df;
+                int pocMsb = prevPocMsb;
                 // BLA pictures (16-18) restart the POC MSB at 0.
                 if (type >= 16 && type <= 18)
                 {
-                    qm = 0;
+                    pocMsb = 0;
                 }
-                else if (ol < dg && dg - ol >= cv / 2)
+                else if (pocLsb < prevPocLsb && prevPocLsb - pocLsb >= maxPocLsb / 2)
                 {
-                    qm = df + cv;
+                    pocMsb = prevPocMsb + maxPocLsb;
                 }
-                else if (ol > dg && ol - dg > cv / 2)
+                else if (pocLsb > prevPocLsb && pocLsb - prevPocLsb > maxPocLsb / 2)
                 {
-                    qm = df - cv;
+                    pocMsb = prevPocMsb - maxPocLsb;
                 }
-                int poc = qm + ol;
+                int poc = pocMsb + pocLsb;
                 // Even NAL types up to 14 are sub-layer non-reference pictures.
-                bool ref_ = type <= 14 && type % 2 == 0;
+                bool subLayerNonRef = type <= 14 && type % 2 == 0;
                 // Only temporal-layer-0 pictures that are not RADL/RASL (6-9) and not sub-layer
                 // non-reference become the wrap base, as HEVC requires.
-                if (layer == 0 && !(type is >= 6 and <= 9) && !ref_)
+                if (layer == 0 && !(type is >= 6 and <= 9) && !subLayerNonRef)
                 {
-                    df = qm; dg = ol;
+                    prevPocMsb = pocMsb; prevPocLsb = pocLsb;
                 }
                 pocs.Add(poc);
             }
