@@ -47,13 +47,13 @@ public static partial class ForeignRepair
                 // smaller length.
                 var lengths = track.Chunks.GroupBy(c => c.Length).OrderByDescending(g => g.Count())
                     .ThenBy(g => g.Key).Select(g => g.Key).Take(16).ToList();
-                var coreLengths = new List<byte>();
+                var prefix = new List<byte>();
                 // Each byte at the chunk head that at least 95% of the probed chunks share
                 // extends the prefix; the first byte they disagree on ends it.
                 var probes = track.Chunks.Take(400).Where(c => c.Offset + 8 <= size && c.Length >= 1).ToList();
                 if (probes.Count > 0)
                 {
-                    var liveBytes = probes.Select(c =>
+                    var probeHeads = probes.Select(c =>
                     {
                         fs.Position = c.Offset;
                         fs.ReadExactly(head);
@@ -71,7 +71,7 @@ public static partial class ForeignRepair
                             if (probes[ci].Length <= k)
                                 continue;
                             present++;
-                            tally[liveBytes[ci][k]] = tally.GetValueOrDefault(liveBytes[ci][k]) + 1;
+                            tally[probeHeads[ci][k]] = tally.GetValueOrDefault(probeHeads[ci][k]) + 1;
                         }
                         // The prefix may not outrun the shortest probed chunk. Once any probe is k
                         // bytes or shorter, the scan stops.
@@ -80,16 +80,16 @@ public static partial class ForeignRepair
                         var dominant = tally.MaxBy(x => x.Value);
                         if (dominant.Value < 0.95 * probes.Count)
                             break;
-                        coreLengths.Add(dominant.Key);
+                        prefix.Add(dominant.Key);
                     }
                 }
                 // A prefix of nothing but 0x00 or 0xFF says nothing about a chunk.
-                if (coreLengths.All(x => x == 0) || coreLengths.All(x => x == 255))
-                    coreLengths.Clear();
+                if (prefix.All(x => x == 0) || prefix.All(x => x == 255))
+                    prefix.Clear();
                 blocks.Add(new BlockKind
                 {
                     Format = track.Format,
-                    Prefix = coreLengths.ToArray(),
+                    Prefix = prefix.ToArray(),
                     Lengths = lengths,
                     PcmTrack = track.PcmBytesPerFrame > 0 ? ti : null,
                 });

@@ -105,7 +105,7 @@ public static partial class ForeignRepair
 
         // Whether any codec's scan found frames, and whether the stream carries its own
         // parameter sets that could not be proven without a decoder.
-        var better = false;
+        var anyFrames = false;
         var againstOwn = false;
 
         // Every candidate this file is repaired from, in preference order.
@@ -120,7 +120,7 @@ public static partial class ForeignRepair
             // With fewer than two frames, the file is not taken to be in this codec.
             if (scanner.Frames.Count < 2) continue;
 
-            better = true;
+            anyFrames = true;
             if (decoder != null)
             {
                 // Decoding has to start at a key frame. When the probe holds no key frame, this
@@ -153,15 +153,15 @@ public static partial class ForeignRepair
 
                 // The picture size is searched for through the scan's own frames, once for each
                 // distinct set of parameters among the references, at most three.
-                var widths = new List<byte[]>();
+                var searchedPps = new List<byte[]>();
                 foreach (var r in refs.Where(r => r.Codec == codec))
                 {
                     if (r.Params.Pps.Count == 0) continue;
                     // Parameter sets already searched are recognised by their first PPS bytes and
                     // are not searched twice.
-                    if (widths.Any(w => w.AsSpan().SequenceEqual(r.Params.Pps[0]))) continue;
-                    if (widths.Count >= 3) break;
-                    widths.Add(r.Params.Pps[0]);
+                    if (searchedPps.Any(w => w.AsSpan().SequenceEqual(r.Params.Pps[0]))) continue;
+                    if (searchedPps.Count >= 3) break;
+                    searchedPps.Add(r.Params.Pps[0]);
                     var found = SearchSize(d, broken, frames, r.Params, codec, decoder, 10);
                     if (found == null) continue;
                     var (refWidth, refHeight) = EntrySize(r.VideoEntry);
@@ -194,7 +194,7 @@ public static partial class ForeignRepair
         {
             // If no codec's scan found frames, the codec is unsupported. Otherwise the cause is a
             // missing or mismatching reference.
-            if (!better)
+            if (!anyFrames)
                 throw new Failure(FailureKind.UnsupportedCodec, "", 0);
             if (againstOwn)
                 notes.Add("the stream carries its own parameter sets, but no decoder was given to prove them");
@@ -352,7 +352,7 @@ public static partial class ForeignRepair
     {
         // The token keeps work-file names from one run apart from another's.
         var token = Guid.NewGuid().ToString("N");
-        var encoders = new List<string>();
+        var mixSources = new List<string>();
         try
         {
             if (audio.Count > 0)
@@ -363,7 +363,7 @@ public static partial class ForeignRepair
                 work.Add(source);
                 Mp4Writer.Write(source, new[] { broken },
                     audio.Select(a => AudioTrack((a.Track, a.Packets))).ToList());
-                encoders.Add(source);
+                mixSources.Add(source);
             }
             for (int i = 0; i < pcm.Count; i++)
             {
@@ -373,11 +373,11 @@ public static partial class ForeignRepair
                 // A PCM track whose format cannot be read is left out, and the other tracks are
                 // still mixed.
                 if (WritePcmWav(d, track.Entry, track.PcmBytesPerFrame, packets, wav))
-                    encoders.Add(wav);
+                    mixSources.Add(wav);
                 else notes.Add($"PCM track {i + 1}: its format could not be read");
             }
             // With nothing to encode there is nothing to mix.
-            if (encoders.Count == 0)
+            if (mixSources.Count == 0)
             {
                 notes.Add("mix failed (nothing to mix), separate audio tracks kept");
                 return null;
@@ -389,13 +389,13 @@ public static partial class ForeignRepair
             return null;
         }
 
-        var mixedWav = Path.Combine(dir, ".wholetake-paastmine-mix-" + token + ".m4a");
-        work.Add(mixedWav);
+        var mixedPath = Path.Combine(dir, ".wholetake-paastmine-mix-" + token + ".m4a");
+        work.Add(mixedPath);
         bool encoded;
         try
         {
             // Mixing reports into 0.90–0.95 of progress, and verification into 0.95–1.0.
-            encoded = mixer(encoders, mixedWav, x => progress?.Invoke(0.90 + 0.05 * x));
+            encoded = mixer(mixSources, mixedPath, x => progress?.Invoke(0.90 + 0.05 * x));
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
@@ -403,7 +403,7 @@ public static partial class ForeignRepair
         }
         Mp4MediaTrack? encodedSamples = null;
         if (encoded)
-            try { encodedSamples = Mp4Reader.Read(mixedWav).Audio.FirstOrDefault(); }
+            try { encodedSamples = Mp4Reader.Read(mixedPath).Audio.FirstOrDefault(); }
             catch (Exception ex) when (ex is IOException or InvalidDataException) { }
         if (encodedSamples == null || encodedSamples.Descriptions.Count == 0)
         {
@@ -416,13 +416,13 @@ public static partial class ForeignRepair
             mixed.Samples.Add(new Mp4OutSample(1, s.Offset, s.Size,
                 s.DecodeTicks - encodedSamples.FirstTicks, s.Duration, 0, true, s.Description));
         // A positive edit offset of the mixed file is carried over to the new track.
-        if (EditMediaTimesOf(mixedWav).TryGetValue(encodedSamples.Id, out var editOffset) && editOffset > 0)
+        if (EditMediaTimesOf(mixedPath).TryGetValue(encodedSamples.Id, out var editOffset) && editOffset > 0)
             mixed.EditMediaTime = editOffset;
 
         var output = Path.Combine(dir, ".wholetake-paastmine-final-" + token + ".mp4");
         work.Add(output);
         // The list of separate audio tracks is empty, so the mixed track is the only audio.
-        try { Write(broken, output, pick, video, pts, delay, new(), mixed, mixedWav); }
+        try { Write(broken, output, pick, video, pts, delay, new(), mixed, mixedPath); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
         {
             notes.Add("mix failed (" + ex.Message + "), separate audio tracks kept");
@@ -525,20 +525,20 @@ public static partial class ForeignRepair
             var scanner = new Scanner(d, r.Codec, r.Params.NalLengthSize, r.Params.PpsIds, r.Audio, ref_layout);
             scanner.Scan(lay!.Payloads, false);
             var inv = System.Globalization.CultureInfo.InvariantCulture;
-            var how = new List<string>();
-            how.Add($"# scan skipped {scanner.Skipped}, chunks {scanner.Chunks.Count}, aac parses [{string.Join(", ", scanner.Sizers.Select(static x => x.Parses))}]");
+            var lines = new List<string>();
+            lines.Add($"# scan skipped {scanner.Skipped}, chunks {scanner.Chunks.Count}, aac parses [{string.Join(", ", scanner.Sizers.Select(static x => x.Parses))}]");
             // Each line is tab-separated: kind, track, offset, length and key flag.
             foreach (var f in scanner.Frames)
-                how.Add($"v\t0\t{f.Offset}\t{f.Length}\t{(f.Key ? 1 : 0)}");
+                lines.Add($"v\t0\t{f.Offset}\t{f.Length}\t{(f.Key ? 1 : 0)}");
             for (int i = 0; i < scanner.Packets.Length; i++)
                 foreach (var p in scanner.Packets[i])
-                    how.Add($"a\t{i}\t{p.Offset}\t{p.Length}\t0");
+                    lines.Add($"a\t{i}\t{p.Offset}\t{p.Length}\t0");
             var times = FrameTimes(scanner, r.Fps, ref_layout?.ConstantFrameDuration, ref_layout?.VideoChunkDuration);
             foreach (var (i, l) in scanner.Pcm)
                 foreach (var p in l)
-                    how.Add($"p\t{i}\t{p.Offset}\t{p.Length}\t0");
-            how.AddRange(times.Select(x => "t\t" + x.ToString("F6", inv)));
-            return string.Join("\n", how);
+                    lines.Add($"p\t{i}\t{p.Offset}\t{p.Length}\t0");
+            lines.AddRange(times.Select(x => "t\t" + x.ToString("F6", inv)));
+            return string.Join("\n", lines);
         }
     }
 }

@@ -30,7 +30,7 @@ public static partial class ForeignRepair
         private readonly Dictionary<int, List<int>> groups = new();
         public readonly AacFrameParser[] Sizers;
         public readonly AudioTrackRef[] AudioRefs;
-        private long largestNal;
+        private long largestFrame;
         public readonly List<AudioPacket>[] Packets;
         public readonly List<VideoFrame> Frames = new();
         public readonly List<VideoChunk> Chunks = new();
@@ -53,7 +53,7 @@ public static partial class ForeignRepair
         /// MiB and 12 MiB. For example, a 100 KiB largest frame gives 4 MiB, 1 MiB gives 8 MiB, and
         /// 2 MiB is clamped to 12 MiB.
         /// </summary>
-        private long MaxNal => Math.Min(12L << 20, Math.Max(4L << 20, largestNal * 8));
+        private long MaxNal => Math.Min(12L << 20, Math.Max(4L << 20, largestFrame * 8));
 
         public Scanner(byte* d, Codec codec, int lenSize, HashSet<int> ppsIds, IReadOnlyList<AudioTrackRef> audio, LayoutModel? model = null)
         {
@@ -149,7 +149,7 @@ public static partial class ForeignRepair
 
         public Run? VideoRun(long p0, long end)
         {
-            long p = p0, start = -1, au = 0;
+            long p = p0, start = -1, largestSlice = 0;
             int n = 0, n0 = 0, firstMb = -1;
             bool begun = false, key = false;
             List<VideoFrame> fr = new();
@@ -166,16 +166,16 @@ public static partial class ForeignRepair
                 else if (begun && (nal.StartsAU || nal.Vcl && nal.FirstInPic))
                 {
                     fr.Add(new VideoFrame(start, p - start, key)); start = p; begun = key = false; n0 = 0;
-                    firstMb = -1; au = 0;
+                    firstMb = -1; largestSlice = 0;
                 }
                 if (nal.Vcl)
                 {
                     // The run ends on a continuation slice with no picture started, or a
                     // non-increasing H.264 first_mb. It also ends on a slice larger than twice the
                     // biggest slice so far plus 64 KiB.
-                    if (!begun && !nal.FirstInPic || begun && (codec == Codec.H264 && nal.FirstMb <= firstMb || nal.Total > 2 * au + 65536)) break;
+                    if (!begun && !nal.FirstInPic || begun && (codec == Codec.H264 && nal.FirstMb <= firstMb || nal.Total > 2 * largestSlice + 65536)) break;
                     firstMb = nal.FirstMb;
-                    au = Math.Max(au, nal.Total);
+                    largestSlice = Math.Max(largestSlice, nal.Total);
                     begun = true;
                     key |= nal.Key;
                 }
@@ -385,7 +385,7 @@ public static partial class ForeignRepair
         private void Commit(Run v)
         {
             // Grows with whole-frame length, which raises MaxNal for later NALs.
-            foreach (var f in v.Frames) largestNal = Math.Max(largestNal, f.Length);
+            foreach (var f in v.Frames) largestFrame = Math.Max(largestFrame, f.Length);
             // AudioBefore holds each track's packet count before this chunk's frames.
             Chunks.Add(new(Frames.Count, v.Frames.Count, Packets.Select(x => x.Count).ToArray()));
             Frames.AddRange(v.Frames);

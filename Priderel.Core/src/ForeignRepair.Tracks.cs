@@ -24,14 +24,14 @@ public static partial class ForeignRepair
         if (b.Bits(88) is not { } || b.Bits(8) is not { })
             return null;
         // Per sub-layer, whether a profile and a level are present; the flags are padded out to eight entries.
-        var pp = new List<int>();
-        var pl = new List<int>();
+        var profilePresent = new List<int>();
+        var levelPresent = new List<int>();
         for (var i = 0; i < sub; i++)
         {
             if (b.Bit() is not { } p || b.Bit() is not { } l)
                 return null;
-            pp.Add(p);
-            pl.Add(l);
+            profilePresent.Add(p);
+            levelPresent.Add(l);
         }
         if (sub > 0)
             for (var i = sub; i < 8; i++)
@@ -39,9 +39,9 @@ public static partial class ForeignRepair
                     return null;
         for (var i = 0; i < sub; i++)
         {
-            if (pp[i] == 1 && b.Bits(88) is not { })
+            if (profilePresent[i] == 1 && b.Bits(88) is not { })
                 return null;
-            if (pl[i] == 1 && b.Bits(8) is not { })
+            if (levelPresent[i] == 1 && b.Bits(8) is not { })
                 return null;
         }
         if (b.Ue() is not { } || b.Ue() is not { } chroma)
@@ -64,11 +64,11 @@ public static partial class ForeignRepair
         g.RestFrom = b.Pos;
         // bit_depth_luma/chroma, then ``log2_max_pic_order_cnt_lsb``; the ordering-info flag decides how many layer entries
         // there are, which is why parsing them as a single value reads the next field wrong.
-        if (b.Ue() is not { } bl || b.Ue() is not { } bc || b.Ue() is not { } || b.Bit() is not { } info)
+        if (b.Ue() is not { } depthLuma || b.Ue() is not { } depthChroma || b.Ue() is not { } || b.Bit() is not { } orderingInfo)
             return null;
-        g.BitDepthLuma = bl + 8;
-        g.BitDepthChroma = bc + 8;
-        for (var i = info == 1 ? 0 : sub; i <= sub; i++)
+        g.BitDepthLuma = depthLuma + 8;
+        g.BitDepthChroma = depthChroma + 8;
+        for (var i = orderingInfo == 1 ? 0 : sub; i <= sub; i++)
             if (b.Ue() is not { } || b.Ue() is not { } || b.Ue() is not { })
                 return null;
         // With the prefix settled, the coding block sizes the picture grid is derived from.
@@ -104,8 +104,7 @@ public static partial class ForeignRepair
         {
             // The four offsets in the order left, right, top, bottom.
             w.Put(1, 1);
-            int[] offs = [0, confRight, 0, confBottom];
-            foreach (var o in offs)
+            foreach (var o in new[] { 0, confRight, 0, confBottom })
                 w.Ue(o);
         }
         w.Copy(g.Raw, g.RestFrom, g.Raw.Length * 8);
@@ -314,9 +313,9 @@ public static partial class ForeignRepair
                     va.SafeMemoryMappedViewHandle.AcquirePointer(ref basePtr);
                     try
                     {
-                        var d = basePtr + (long)va.PointerOffset;
+                        var d = basePtr + va.PointerOffset;
                         var poc = PictureOrder(d, frames.Select(f => new VideoFrame(f.Offset, f.Length, f.Key)).ToList(), ps, kind);
-                        if (poc is { } && poc.Length is var plen && plen == count)
+                        if (poc is { } && poc.Length == count)
                         {
                             // Rank of each index by (poc, index), so equal counts keep index order.
                             var byPoc = Enumerable.Range(0, count).OrderBy(i => poc[i]).ThenBy(i => i).ToList();
@@ -370,7 +369,7 @@ public static partial class ForeignRepair
         double rate = BinaryPrimitives.ReadUInt32BigEndian(e.AsSpan(32)) >> 16;
         var float32 = format is "fl32" or "fl64";
         var big = format != "sowt";
-        var right = format == "raw ";
+        var unsigned8 = format == "raw ";
         if (version == 2 && e.Length >= 64)
         {
             // A version-2 entry carries the real rate and layout here; the 16-bit fields before them are placeholders.
@@ -382,7 +381,7 @@ public static partial class ForeignRepair
             {
                 float32 = (flags & 0x1) != 0;
                 big = (flags & 0x2) != 0;
-                right = (flags & 0x4) == 0 && !float32 && s == 8;
+                unsigned8 = (flags & 0x4) == 0 && !float32 && s == 8;
             }
         }
         for (var i = 36; i + 10 <= e.Length; i++)
@@ -406,7 +405,7 @@ public static partial class ForeignRepair
         if (bytes is not 1 and not 2 and not 3 and not 4 and not 8
             || float32 && bytes != 4 && bytes != 8)
             return null;
-        return new PcmFormat(c, rate, bytes, float32, big, bytes == 1 && (right || format == "raw "));
+        return new PcmFormat(c, rate, bytes, float32, big, bytes == 1 && (unsigned8 || format == "raw "));
     }
 
     /// <summary>
