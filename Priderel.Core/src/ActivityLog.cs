@@ -292,7 +292,7 @@ public static class ActivityLog
 
 	public sealed record Header(string Id, string App, string Created, double HostT0, double UptimeMinusHost, Geometry Geometry, bool CursorBaked, bool ClicksBaked, Signals Signals)
 	{
-		public int V { get; init; } = 1;
+		public int V { get; init; } = Version;
 		public string KindValue { get; init; } = Kind;
 	}
 
@@ -434,7 +434,7 @@ public static class ActivityLog
 					{
 						// A newer header stops reading at once: nothing after it is parsed, and
 						// Usable turns false.
-						if (o.TryGetProperty("v", out var v) && v.TryGetInt32(out var ver) && ver > 1) { r.UnsupportedVersion = ver; return r; }
+						if (o.TryGetProperty("v", out var v) && v.TryGetInt32(out var ver) && ver > Version) { r.UnsupportedVersion = ver; return r; }
 						r.Header = ParseHeader(o);
 						// A header that fails to parse leaves Header null, so a later line with
 						// the right `kind` can still become the header.

@@ -38,8 +38,8 @@ public sealed class AudioResampler
             var s = x * cutoff;
             var sinc = Math.Abs(s) < 1e-9 ? 1.0 : Math.Sin(Math.PI * s) / (Math.PI * s);
             var w = (x + half) / (2.0 * half);
-            var hann = w <= 0 || w >= 1 ? 0.0 : 0.42 - 0.5 * Math.Cos(2 * Math.PI * w) + 0.08 * Math.Cos(4 * Math.PI * w);
-            table[i] = sinc * hann;
+            var blackman = w <= 0 || w >= 1 ? 0.0 : 0.42 - 0.5 * Math.Cos(2 * Math.PI * w) + 0.08 * Math.Cos(4 * Math.PI * w);
+            table[i] = sinc * blackman;
         }
     }
 

@@ -19,7 +19,7 @@ public static class DrawingKeys
             ? DrawingKey.CancelText
             : DrawingKey.ClearAndLeave;
         // During text editing Ctrl+Z gives Pass, so no mark is removed mid-edit.
-        if (ctrl && vk == 0x5A && !editingText) return DrawingKey.Undo;
+        if (ctrl && vk == MarkupKeys.VkZ && !editingText) return DrawingKey.Undo;
         return DrawingKey.Pass;
     }
 }
