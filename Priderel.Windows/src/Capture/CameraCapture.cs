@@ -65,10 +65,10 @@ public sealed class CameraCapture(string deviceId) : IDisposable
                 output.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.Rgb32).CheckError();
                 reader.SetCurrentMediaType(SourceReaderIndex.FirstVideoStream, output);
             }
-            using (var now = reader.GetCurrentMediaType(SourceReaderIndex.FirstVideoStream))
+            using (var current = reader.GetCurrentMediaType(SourceReaderIndex.FirstVideoStream))
             {
-                var size = now.GetUInt64(MediaTypeAttributeKeys.FrameSize);
-                var rate = now.GetUInt64(MediaTypeAttributeKeys.FrameRate);
+                var size = current.GetUInt64(MediaTypeAttributeKeys.FrameSize);
+                var rate = current.GetUInt64(MediaTypeAttributeKeys.FrameRate);
                 Width = (int)(size >> 32);
                 Height = (int)(uint)size;
                 // For example 30000/1001 gives 30.

@@ -66,7 +66,7 @@ public static class BlurExport
 
                 using IMFMediaType outputType = VideoType(VideoFormatGuids.H264, width, height, plan.Rate)!;
                 outputType.Set(MediaTypeAttributeKeys.AvgBitrate, rate).CheckError();
-                outputType.Set(MfGuids.Mpeg2Profile, 100u).CheckError();
+                outputType.Set(MfGuids.Mpeg2Profile, MfGuids.H264ProfileHigh).CheckError();
                 int videoIndex = writer.AddStream(outputType);
 
                 using IMFMediaType inputType = VideoType(VideoFormatGuids.Rgb32, width, height, plan.Rate)!;
@@ -144,10 +144,10 @@ public static class BlurExport
                         // Times are in 100 ns units. Each slot lasts until the next slot starts,
                         // and the last one runs to the grid's end. For example, slots at 1.000 s
                         // and 1.040 s give a length of 400000.
-                        long at = (long)Math.Round(time * 1e7);
+                        long at = (long)Math.Round(time * Units.PerSecond);
                         long length = slot + 1 < plan.SlotTimes.Count
-                            ? (long)Math.Round(plan.SlotTimes[slot + 1] * 1e7) - at
-                            : (long)Math.Round((grid.Duration - time) * 1e7);
+                            ? (long)Math.Round(plan.SlotTimes[slot + 1] * Units.PerSecond) - at
+                            : (long)Math.Round((grid.Duration - time) * Units.PerSecond);
                         // Max keeps the duration positive when the last slot starts at or after
                         // the grid duration.
                         WriteFrame(writer, videoIndex, bgra, at, Math.Max(1, length));
@@ -223,7 +223,7 @@ public static class BlurExport
         IMFMediaType type = MediaFactory.MFCreateMediaType()!;
         type.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
         type.Set(MediaTypeAttributeKeys.Subtype, subtype).CheckError();
-        type.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)2 /* progressive */).CheckError();
+        type.Set(MediaTypeAttributeKeys.InterlaceMode, MfGuids.ProgressiveInterlace).CheckError();
         type.Set(MediaTypeAttributeKeys.FrameSize, MfGuids.Pack((uint)w, (uint)h)).CheckError();
         // The denominator is forced to at least 1 so the frame rate is never divided by zero.
         type.Set(MediaTypeAttributeKeys.FrameRate, MfGuids.Pack(rate.Item1, Math.Max(1u, rate.Item2))).CheckError();
@@ -316,9 +316,9 @@ public static class BlurExport
                 byte[]? copy_has = copy.Frame(slot);
                 if (source_has is null || copy_has is null)
                     return $"frame {index} could not be read back";
-                PixelRect square = region.Pixels(original.Width, original.Height);
-                if (RedactCheck.Measure(source_has, original.Width * 4, square) is { } had &&
-                    RedactCheck.Measure(copy_has, copy.Width * 4, square) is { } has)
+                PixelRect area = region.Pixels(original.Width, original.Height);
+                if (RedactCheck.Measure(source_has, original.Width * 4, area) is { } had &&
+                    RedactCheck.Measure(copy_has, copy.Width * 4, area) is { } has)
                 {
                     double t = original.Grid.TimeOf(index);
                     // Pixels of every area active at this time are excluded, because overlapping
@@ -359,11 +359,11 @@ public static class BlurExport
             Redactor.Apply(pixels, width, height, width * 4, regions);
 
             var bitmap = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, pixels, width * 4);
-            var encoded = new PngBitmapEncoder();
-            encoded.Frames.Add(BitmapFrame.Create(bitmap));
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
             // Flush(true) forces the bytes to disk before the file is read back.
             using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write))
-            { encoded.Save(file); file.Flush(true); }
+            { encoder.Save(file); file.Flush(true); }
 
             // The check measures the file as written, not the in-memory pixels.
             var (back, backWidth, backHeight) = LoadPicture(partial);
@@ -372,9 +372,9 @@ public static class BlurExport
             for (int i = 0; i < regions.Count; i++)
             {
                 RedactRegion region = regions[i];
-                var square = region.Pixels(width, height);
-                if (RedactCheck.Measure(original, width * 4, square) is { } had &&
-                    RedactCheck.Measure(back, width * 4, square) is { } has)
+                var area = region.Pixels(width, height);
+                if (RedactCheck.Measure(original, width * 4, area) is { } had &&
+                    RedactCheck.Measure(back, width * 4, area) is { } has)
                 {
                     Note($"region {i + 1} ({region.Style}): detail {had.Detail:F1} -> {has.Detail:F1}");
                     if (RedactCheck.Judge(region.Style, had, has) is { } problem)

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using Priderel.Core;
 using Priderel.Windows.Encoding;
 using Vortice.MediaFoundation;
-using Wm = Vortice.MediaFoundation.MediaFactory;
+using Mf = Vortice.MediaFoundation.MediaFactory;
 
 namespace Priderel.Windows.Editing;
 
@@ -78,12 +78,12 @@ public static class SubtitleBurn
                 // the name.
                 if (File.Exists(intermediate)) File.Delete(intermediate);
                 int written = 0;
-                using (var attrs = Wm.MFCreateAttributes(3))
+                using (var attrs = Mf.MFCreateAttributes(3))
                 {
                     attrs.Set(TranscodeAttributeKeys.TranscodeContainertype, TranscodeContainerTypeGuids.Mpeg4).CheckError();
                     attrs.Set(SinkWriterAttributeKeys.ReadwriteEnableHardwareTransforms, 1u).CheckError();
                     attrs.Set(SinkWriterAttributeKeys.DisableThrottling, 1u).CheckError();
-                    using var writer = Wm.MFCreateSinkWriterFromURL(intermediate, null, attrs);
+                    using var writer = Mf.MFCreateSinkWriterFromURL(intermediate, null, attrs);
 
                     // At least 0.1 s, so a zero-length grid never reaches the bitrate division.
                     double duration = Math.Max(.1, grid.Duration);
@@ -92,7 +92,7 @@ public static class SubtitleBurn
                     using (var outType = VideoType(VideoFormatGuids.H264, width, height, plan.Rate))
                     {
                         outType.Set(MediaTypeAttributeKeys.AvgBitrate, bitrate).CheckError();
-                        outType.Set(MfGuids.Mpeg2Profile, 100u).CheckError();
+                        outType.Set(MfGuids.Mpeg2Profile, MfGuids.H264ProfileHigh).CheckError();
                         videoStream = writer.AddStream(outType);
                     }
                     // The input is 32-bit BGRA, four bytes per pixel.
@@ -101,7 +101,7 @@ public static class SubtitleBurn
                         // The stride is width·4 bytes with no row padding, which is the same
                         // layout as the decoded frames.
                         inType.Set(MediaTypeAttributeKeys.DefaultStride, (uint)(width * 4)).CheckError();
-                        using var enc = Wm.MFCreateAttributes(2);
+                        using var enc = Mf.MFCreateAttributes(2);
                         // With no B-pictures the encoder does not reorder, so pictures leave it in
                         // the order they are written.
                         enc.Set(MfGuids.BPictureCount, 0u).CheckError();
@@ -113,20 +113,20 @@ public static class SubtitleBurn
                         writer.SetInputMediaType(videoStream, inType, enc);
                     }
 
-                    using var source_ = audio.Count > 0 ? Wm.MFCreateSourceReaderFromURL(source, null) : null;
+                    using var audioReader = audio.Count > 0 ? Mf.MFCreateSourceReaderFromURL(source, null) : null;
                     var audioStream = new Dictionary<int, int>();
-                    if (source_ is not null)
+                    if (audioReader is not null)
                     {
                         // Everything is deselected first, so this reader yields only the audio
                         // streams chosen below, not the video.
-                        source_.SetStreamSelection(SourceReaderIndex.AllStreams, false);
+                        audioReader.SetStreamSelection(SourceReaderIndex.AllStreams, false);
                         foreach (int a in audio)
                         {
-                            using var t = source_.GetNativeMediaType(a, 0);
+                            using var t = audioReader.GetNativeMediaType(a, 0);
                             int s = writer.AddStream(t);
                             writer.SetInputMediaType(s, t, null);
                             audioStream[a] = s;
-                            source_.SetStreamSelection(a, true);
+                            audioReader.SetStreamSelection(a, true);
                         }
                     }
                     writer.BeginWriting();
@@ -135,7 +135,7 @@ public static class SubtitleBurn
                     long audioOut = 0;
                     // Audio is read first, from the start, and everything it holds is written as it is read. The
                     // pictures follow, each stamped with its slot's time and duration.
-                    if (source_ is not null)
+                    if (audioReader is not null)
                     {
                         var endedAudio = new HashSet<int>();
                         // Reading continues until every selected audio stream has reported end of
@@ -143,7 +143,7 @@ public static class SubtitleBurn
                         while (endedAudio.Count < audioStream.Count)
                         {
                             cancel.ThrowIfCancellationRequested();
-                            using var sample = source_.ReadSample(SourceReaderIndex.AllStreams,
+                            using var sample = audioReader.ReadSample(SourceReaderIndex.AllStreams,
                                 SourceReaderControlFlag.None, out int si, out var flags, out _);
                             if ((flags & SourceReaderFlag.Error) != 0) throw new InvalidOperationException("audio read error");
                             if (sample is not null && audioStream.TryGetValue(si, out int os))
@@ -169,11 +169,11 @@ public static class SubtitleBurn
                             Blend(bgra, width, height, im);
                             written++;
                         }
-                        long start = (long)Math.Round(t * 1e7);
+                        long start = (long)Math.Round(t * Units.PerSecond);
                         // Each picture lasts until the next slot starts, and the last one until
                         // the end of the grid. For example, slots at 2.00 s and 2.04 s give a
                         // length of 400,000 units of 100 ns.
-                        long length = k + 1 < plan.SlotTimes.Count ? (long)Math.Round(plan.SlotTimes[k + 1] * 1e7) - start : (long)Math.Round((grid.Duration - t) * 1e7);
+                        long length = k + 1 < plan.SlotTimes.Count ? (long)Math.Round(plan.SlotTimes[k + 1] * Units.PerSecond) - start : (long)Math.Round((grid.Duration - t) * Units.PerSecond);
                         // Math.Max keeps the duration positive when the last slot sits at or past
                         // the grid's end.
                         WriteFrame(writer, videoStream, bgra, start, Math.Max(1, length));
@@ -352,7 +352,7 @@ public static class SubtitleBurn
     static List<int> AudioStreams(string path)
     {
         var list = new List<int>();
-        using var src = Wm.MFCreateSourceReaderFromURL(path, null);
+        using var src = Mf.MFCreateSourceReaderFromURL(path, null);
         // Stream indices are probed upward until the reader throws, which marks the end of the
         // list.
         for (int i = 0; ; i++)
@@ -366,11 +366,11 @@ public static class SubtitleBurn
 
     static IMFMediaType VideoType(Guid subtype, int w, int h, (uint Num, uint Den) rate)
     {
-        var t = Wm.MFCreateMediaType();
+        var t = Mf.MFCreateMediaType();
         t.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
         t.Set(MediaTypeAttributeKeys.Subtype, subtype).CheckError();
         // A plain progressive picture.
-        t.Set(MediaTypeAttributeKeys.InterlaceMode, 2u).CheckError();
+        t.Set(MediaTypeAttributeKeys.InterlaceMode, MfGuids.ProgressiveInterlace).CheckError();
         t.Set(MediaTypeAttributeKeys.FrameSize, MfGuids.Pack((uint)w, (uint)h)).CheckError();
         // Math.Max keeps a zero denominator out of the frame rate.
         t.Set(MediaTypeAttributeKeys.FrameRate, MfGuids.Pack(rate.Num, Math.Max(1, rate.Den))).CheckError();
@@ -381,13 +381,13 @@ public static class SubtitleBurn
 
     static void WriteFrame(IMFSinkWriter writer, int stream, byte[] bgra, long time, long duration)
     {
-        using var buffer = Wm.MFCreateMemoryBuffer(bgra.Length);
+        using var buffer = Mf.MFCreateMemoryBuffer(bgra.Length);
         buffer.Lock(out nint data, out _, out _);
         try { Marshal.Copy(bgra, 0, data, bgra.Length); } finally { buffer.Unlock(); }
         // CurrentLength marks the copied bytes as valid. The array must hold width·height·4 bytes
         // to match the declared stride.
         buffer.CurrentLength = bgra.Length;
-        using var sample = Wm.MFCreateSample();
+        using var sample = Mf.MFCreateSample();
         sample.AddBuffer(buffer);
         sample.SampleTime = time;
         sample.SampleDuration = duration;
@@ -409,7 +409,7 @@ public static class SubtitleBurn
 
         // The copy's picture times have to match the slots planned from the source's picture times.
         var plan = sv is null ? null : FramePlan.For(FrameMatch.Times(sv), (0u, 1u));
-        if (plan is not null && FrameMatch.Problem(plan.SlotTimes, FrameMatch.Times(dv)) is { } ques) return ques;
+        if (plan is not null && FrameMatch.Problem(plan.SlotTimes, FrameMatch.Times(dv)) is { } problem) return problem;
         // The end may differ by one average picture plus 2 ms. For example, 300 pictures over 10 s
         // allow 0.0353 s. With one picture or none, 1/30 s is used instead.
         double dur = sv is { Samples.Count: > 1 } ? (sv.EndSeconds - sv.StartSeconds) / sv.Samples.Count : 1d / 30;
@@ -464,7 +464,7 @@ public static class SubtitleBurn
             // pixels to count as present.
             if (inside < 0.04)
                 return $"no subtitle in the picture at {shownAt:F2} s";
-            if (outside > 6)
+            if (outside > BlurExport.OutsideLimit)
                 return $"the picture outside the subtitle changed at {shownAt:F2} s (difference {outside:F1})";
             ok++;
         }

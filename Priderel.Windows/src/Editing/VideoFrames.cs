@@ -83,11 +83,11 @@ public sealed class VideoFrames : IDisposable
             using (var native = listing.GetNativeMediaType(stream, 0))
             {
                 frame = VideoArea.Of(native); // what stands in the frame, and the frame's size
-                ulong nEnc = 0;
-                try { nEnc = native.GetUInt64(MediaTypeAttributeKeys.FrameRate); } catch (SharpGenException) { }
+                ulong packedRate = 0;
+                try { packedRate = native.GetUInt64(MediaTypeAttributeKeys.FrameRate); } catch (SharpGenException) { }
                 // The numerator sits in the high 32 bits and the denominator in the low, e.g.
                 // 30000/1001.
-                rate = nEnc == 0 ? (30u, 1u) : ((uint)(nEnc >> 32), (uint)(nEnc & 0xFFFFFFFFUL));
+                rate = packedRate == 0 ? (30u, 1u) : ((uint)(packedRate >> 32), (uint)(packedRate & 0xFFFFFFFFUL));
             }
 
             // With only the video stream selected, the reader delivers nothing else.
@@ -119,8 +119,8 @@ public sealed class VideoFrames : IDisposable
         this.VideoBytes = bytes;
         this.stream = stream;
         // The size of the picture, not of the frame the reader decodes.
-        this.Width = (int)frame.Width;
-        this.Height = (int)frame.Height;
+        this.Width = frame.Width;
+        this.Height = frame.Height;
         this.FrameRate = rate;
 
         // Frame period in seconds, e.g. 1001/30000 is about 0.0334. The last frame's step is the
@@ -152,12 +152,12 @@ public sealed class VideoFrames : IDisposable
             }
 
             // The size of the frame the reader decodes, and where the picture stands in it.
-            using (var now = reader.GetCurrentMediaType(stream))
+            using (var current = reader.GetCurrentMediaType(stream))
             {
-                ulong dim = now.GetUInt64(MediaTypeAttributeKeys.FrameSize);
+                ulong dim = current.GetUInt64(MediaTypeAttributeKeys.FrameSize);
                 decodedWidth = (int)(dim >> 32);
                 decodedHeight = (int)(dim & 0xFFFFFFFFUL);
-                (offsetX, offsetY) = VideoArea.Offset(now, frame, decodedWidth, decodedHeight);
+                (offsetX, offsetY) = VideoArea.Offset(current, frame, decodedWidth, decodedHeight);
             }
             this.Describe =
                 $"{Width}x{Height} display (coded {frame.CodedWidth}x{frame.CodedHeight}), " +
@@ -182,7 +182,7 @@ public sealed class VideoFrames : IDisposable
             // Tries run at 0, 1, 2 and 3 seconds back. A sample more than half a step after the
             // frame means the seek went past it, so the next try starts a second earlier. After
             // four such tries the answer is null.
-            for (long back = 0; back <= 30_000_000; back += 10_000_000) // 1 s steps, at most 3 s
+            for (long back = 0; back <= 30_000_000; back += Units.PerSecond) // 1 s steps, at most 3 s
             {
                 reader.SetCurrentPosition(Math.Max(0, times[index] - back));
                 byte[]? data = Next(out long ts);
@@ -196,7 +196,7 @@ public sealed class VideoFrames : IDisposable
     }
 
     /// <summary>Half a step of the grid, so a frame a few ticks early still counts.</summary>
-    private long HalfStep => Math.Max(1, (long)(Grid.Step * 1e7 / 2));
+    private long HalfStep => Math.Max(1, (long)(Grid.Step * Units.PerSecond / 2));
 
     /// <summary>Reads on from <paramref name="got"/> until the frame at the time of <paramref name="index"/>.</summary>
     private byte[]? Forward(int index, byte[] got, long ts)

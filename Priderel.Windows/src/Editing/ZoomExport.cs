@@ -28,7 +28,7 @@ public static class ZoomExport
         // The copy is written under a partial name and moved into place only after Check passes.
         // Every failure or cancel path deletes it.
         string partial = ZoomNames.PartialPath(destination);
-        var camera = new ZoomCamera(blocks, 0.6);
+        var camera = new ZoomCamera(blocks, ZoomCamera.DefaultRamp);
         long sizeSource;
         double srcSeconds;
         bool forced;
@@ -86,12 +86,12 @@ public static class ZoomExport
 
             progress?.Invoke(new ZoomProgress(1, 0, null, true, passes));
 
-            string? whole = Check(source, partial, plan, srcSeconds, Note);
-            if (whole != null)
+            string? problem = Check(source, partial, plan, srcSeconds, Note);
+            if (problem != null)
             {
                 TryDelete(partial);
-                Note($"CHECK FAILED: {whole}");
-                return new ZoomOutcome(null, whole, false, report);
+                Note($"CHECK FAILED: {problem}");
+                return new ZoomOutcome(null, problem, false, report);
             }
             // File.Move without overwrite throws if the target exists. A destination that appeared
             // during the export therefore gets a fresh name instead.
@@ -176,11 +176,11 @@ public static class ZoomExport
             using var writer = MediaFactory.MFCreateSinkWriterFromURL(output, null, attrs);
 
             int videoStream;
-            using (IMFMediaType vin = VideoType(VideoFormatGuids.H264, outW, outH, fps))
+            using (IMFMediaType outType = VideoType(VideoFormatGuids.H264, outW, outH, fps))
             {
-                vin.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)plan.VideoBitrate).CheckError();
-                vin.Set(MfGuids.Mpeg2Profile, 100u).CheckError(); // eAVEncH264VProfile_High
-                videoStream = writer.AddStream(vin);
+                outType.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)plan.VideoBitrate).CheckError();
+                outType.Set(MfGuids.Mpeg2Profile, MfGuids.H264ProfileHigh).CheckError();
+                videoStream = writer.AddStream(outType);
             }
             using (IMFMediaType vinType = VideoType(VideoFormatGuids.Rgb32, outW, outH, fps))
             {
@@ -325,7 +325,7 @@ public static class ZoomExport
         }
         attempts.Add(($"unconstrained VBR mean {bitrate}", a =>
         {
-            a.Set(MfGuids.RateControlMode, 2u).CheckError();          // eAVEncCommonRateControlMode_UnconstrainedVBR
+            a.Set(MfGuids.RateControlMode, MfGuids.UnconstrainedVbr).CheckError();
             a.Set(ZoomGuids.MeanBitRate, (uint)bitrate).CheckError();
         }));
         attempts.Add(("encoder default rate control", _ => { }));
@@ -392,7 +392,7 @@ public static class ZoomExport
         IMFMediaType t = MediaFactory.MFCreateMediaType();
         t.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
         t.Set(MediaTypeAttributeKeys.Subtype, subtype).CheckError();
-        t.Set(MediaTypeAttributeKeys.InterlaceMode, 2u).CheckError(); // progressive
+        t.Set(MediaTypeAttributeKeys.InterlaceMode, MfGuids.ProgressiveInterlace).CheckError();
         t.Set(MediaTypeAttributeKeys.FrameSize, MfGuids.Pack((uint)w, (uint)h)).CheckError();
         t.Set(MediaTypeAttributeKeys.FrameRate, MfGuids.Pack((uint)fps, 1)).CheckError();
         t.Set(MediaTypeAttributeKeys.PixelAspectRatio, MfGuids.Pack(1, 1)).CheckError();

@@ -17,7 +17,7 @@ internal static class MfGuids
   public	static readonly Guid Mpeg2Profile =
     new("ad76a80b-2d5c-4e0b-b375-64e520137036");
 
-  public	const uint PeakConstrainedVbr  = 2;
+  public	const uint UnconstrainedVbr    = 2;
   public	const uint H264ProfileHigh     = 100;
   public	const uint ProgressiveInterlace = (uint)VideoInterlaceMode.Progressive;
 

@@ -32,7 +32,7 @@ public sealed class MfPartWriter : IPartWriter
         this.settings = settings;
         // Sample duration in 100 ns units, e.g. 30 fps gives 333,333. The Max guard avoids
         // dividing by zero.
-        frameDuration = 10_000_000L / Math.Max(1, settings.Fps);
+        frameDuration = Units.PerSecond / Math.Max(1, settings.Fps);
 
         using var attributes = MediaFactory.MFCreateAttributes(4);
         attributes.Set(TranscodeAttributeKeys.TranscodeContainertype, TranscodeContainerTypeGuids.Fmpeg4).CheckError();
@@ -48,7 +48,7 @@ public sealed class MfPartWriter : IPartWriter
         using (var encodingParams = MediaFactory.MFCreateAttributes(3))
         {
             encodingParams.Set(MfGuids.GopSize, (uint)settings.GopFrames).CheckError();
-            encodingParams.Set(MfGuids.RateControlMode, 2u).CheckError();
+            encodingParams.Set(MfGuids.RateControlMode, MfGuids.UnconstrainedVbr).CheckError();
             encodingParams.Set(MfGuids.LowLatencyMode, 1u).CheckError();
             using var videoIn = VideoInput();
             // The encoder parameters take effect together with the input type, so they must be set
@@ -80,7 +80,7 @@ public sealed class MfPartWriter : IPartWriter
         type.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
         type.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264).CheckError();
         type.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)settings.VideoBitrate).CheckError();
-        type.Set(MfGuids.Mpeg2Profile, 100u).CheckError(); // H264 high profile as reported by eAVEncH264VProfile_High
+        type.Set(MfGuids.Mpeg2Profile, MfGuids.H264ProfileHigh).CheckError(); // H264 high profile as reported by eAVEncH264VProfile_High
         SetFrame(type);
         return type;
     }
@@ -199,7 +199,7 @@ public sealed class MfPartWriter : IPartWriter
             sample.SampleTime = time100ns;
             // The samples are interleaved stereo, so pairs are frames, e.g. 960 shorts gives 480
             // frames, which is 100,000 (10 ms). Integer division truncates.
-            sample.SampleDuration = pcm.Length / 2 * 10_000_000L / WasapiRate;
+            sample.SampleDuration = pcm.Length / 2 * Units.PerSecond / WasapiRate;
             writer.WriteSample(audioStream, sample);
         }
         finally
