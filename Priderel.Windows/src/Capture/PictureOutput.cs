@@ -25,7 +25,7 @@ public static class PictureOutput
         var decoded = Decode(png);
         // JPEG carries no alpha, so other formats are first converted to 24-bit BGR.
         var bgr = decoded.Format == PixelFormats.Bgr24 ? decoded : new FormatConvertedBitmap(decoded, PixelFormats.Bgr24, null, 0);
-        var encoder = new JpegBitmapEncoder { QualityLevel = 90 };
+        var encoder = new JpegBitmapEncoder { QualityLevel = Core.FileNames.JpegQuality };
         encoder.Frames.Add(BitmapFrame.Create(bgr));
         using var bytes = new MemoryStream();
         encoder.Save(bytes);
@@ -119,7 +119,7 @@ public sealed class ScreenCapture : IVideoFeed
         this.target = target;
         // The interval is in 100 ns ticks; for example, 30 fps gives 333,333. Max guards against a
         // zero or negative fps.
-        frameInterval = 10_000_000 / Math.Max(1, fps);
+        frameInterval = Core.Units.PerSecond / Math.Max(1, fps);
         item = target.CreateItem();
         poolSize = item.Size;
         // The area's size, or the whole item, is fixed here for the feed's lifetime.
@@ -293,9 +293,9 @@ public static class StillCapture
                 // using block stops the capture.
                 got.TrySetCanceled();
                 // No picture in time: the window gone, or else taken as minimised.
-                var slept = target.Window != 0 && !WindowsShell.Exists(target.Window)
+                var failure = target.Window != 0 && !WindowsShell.Exists(target.Window)
                     ? Core.SeriesCaptureFailure.WindowGone: Core.SeriesCaptureFailure.WindowMinimised;
-                throw new Core.SeriesCaptureException(slept, "no picture within " + timeoutMs + " ms");
+                throw new Core.SeriesCaptureException(failure, "no picture within " + timeoutMs + " ms");
             }
         }
         // The capture is stopped by this point, and the frame is owned here.
@@ -308,10 +308,9 @@ public static class StillCapture
         var desc = texture.Description; // size as captured (the target's area, or the whole frame)
         var width = (int)desc.Width;
         var height = (int)desc.Height;
-        var device = d3d.Device;
         // A GPU default texture cannot be mapped, so the picture goes through a CPU-readable
         // staging copy of the same size and format.
-        var staging = device.CreateTexture2D(new Vortice.Direct3D11.Texture2DDescription(
+        var staging = d3d.Device.CreateTexture2D(new Vortice.Direct3D11.Texture2DDescription(
             Vortice.DXGI.Format.B8G8R8A8_UNorm, (uint)width, (uint)height, 1, 1,
             BindFlags.None, ResourceUsage.Staging, CpuAccessFlags.Read));
         try
@@ -436,10 +435,10 @@ public sealed class BlankFeed : IVideoFeed
     public event Action<TextureFrame, long>? Frame;
     public event Action? Closed { add { } remove { } } // it has nothing that could end
 
-    public BlankFeed(D3DContext d3d, int side = 128, int fps = 30)
+    public BlankFeed(D3DContext d3d, int side = Core.RecordModes.SoundPictureSide, int fps = Core.RecordModes.SoundPictureFps)
     {
         Width = Height = side;
-        interval = 10_000_000 / Math.Max(1, fps);
+        interval = Core.Units.PerSecond / Math.Max(1, fps);
         black = d3d.CreateFrameTexture(side, side);
         var pixels = new byte[side * side * 4];
         // The zeroed bytes already give black, so only alpha needs setting: BGRA 00 00 00 FF.

@@ -31,7 +31,7 @@ public static class EncoderProbe
             {
                 using IMFActivateCollection activates = MediaFactory.MFTEnumEx(
                     TransformCategoryGuids.VideoEncoder,
-                    (uint)((hardware ? EnumHardware : (EnumSync | EnumAsync)) | EnumSortAndFilter),
+                    (hardware ? EnumHardware : (EnumSync | EnumAsync)) | EnumSortAndFilter,
                     null,
                     output);
 

@@ -61,11 +61,9 @@ public static class HevcSupport
       catch (SharpGen.Runtime.SharpGenException) { }
     }
 
-    var found = list;
+    cached = list;
 
-    cached = found;
-
-    return found;
+    return list;
   }
 
   /// <summary>
@@ -227,7 +225,7 @@ public static class HevcSupport
         Array.Fill(frame, (byte)128);
         // Units are 100 ns. 30 fps gives 333,333 per frame, and an fps of zero or less counts as
         // 1.
-        var duration = 10_000_000L / Math.Max(1, fps);
+        var duration = Core.Units.PerSecond / Math.Max(1, fps);
 
         for (var i = 0; i < 2; i++)
         {
@@ -364,7 +362,7 @@ public static class HevcSupport
     var frame = new byte[frameBytes];
 
     Array.Fill(frame, (byte)128);
-    var duration = 10_000_000L / Math.Max(1, fps);
+    var duration = Core.Units.PerSecond / Math.Max(1, fps);
     var found = new Dictionary<int, byte[]>();
 
     for (var i = 0; i < 30; i++)

@@ -7,5 +7,5 @@ namespace Priderel.Windows.Native;
 public static class HostClock
 {
     /// <summary>Int128 keeps the counter times 10,000,000 from overflowing.</summary>
-    public static long Now() => (long)((Int128)Stopwatch.GetTimestamp() * 10_000_000 / Stopwatch.Frequency);
+    public static long Now() => (long)((Int128)Stopwatch.GetTimestamp() * Core.Units.PerSecond / Stopwatch.Frequency);
 }

@@ -113,12 +113,12 @@ public sealed class AudioFeed : IDisposable
                 // All the apps except a few: one source per attributable
                 // stream, added as streams come and go; the named processes
                 // are left out.
-                rest = new RestAudio(except, (src, pid, key) =>
+                rest = new RestAudio(except, (src, pid, name) =>
                 {
                     // A stream that appears mid-recording gets its own track,
                     // and is started at once if the recording is running.
                     Wire(src, $"app-{pid}");
-                    AppLog.Write($"rest of the apps: {key} ({pid}) added{(started ? " while recording" : "")}");
+                    AppLog.Write($"rest of the apps: {name} ({pid}) added{(started ? " while recording" : "")}");
                     // Sources wired before Start are started by Start; one wired after it starts
                     // here.
                     if (started)
@@ -126,7 +126,7 @@ public sealed class AudioFeed : IDisposable
                         catch (Exception e) when (e is InvalidOperationException or
                             System.Runtime.InteropServices.COMException)
                         {
-                            AppLog.Write($"rest of the apps: {key} did not start: {e.Message}");
+                            AppLog.Write($"rest of the apps: {name} did not start: {e.Message}");
                         }
                 });
                 var existing = await Task.Run(rest.Scan).ConfigureAwait(false);
@@ -227,10 +227,10 @@ public sealed class AudioFeed : IDisposable
     /// while nothing plays; a microphone always sends, so one that stops keeps its last
     /// level, and the level that no longer changes is what tells a stalled feed.
     /// </summary>
-    public (float System, float Apps) Levels()
+    public (float Mic, float System) Levels()
     {
         long now = Environment.TickCount64;
-        float sys = 0, apps = 0;
+        float mic = 0, system = 0;
         (AudioSourceKind kind, Recent r)[] sample;
         // Under the same gate Wire appends under.
         lock (sourcesGate) sample = recent.ToArray();
@@ -239,10 +239,10 @@ public sealed class AudioFeed : IDisposable
             // For example, At = 1000 and now = 1350 is 350 ms, more than 300 ms, so the source is
             // skipped unless it is a microphone.
             if (kind != AudioSourceKind.Microphone && now - System.Threading.Interlocked.Read(ref r.At) > RecentMs) continue;
-            if (kind == AudioSourceKind.Microphone) sys = Math.Max(sys, r.Peak);
-            else apps = Math.Max(apps, r.Peak);
+            if (kind == AudioSourceKind.Microphone) mic = Math.Max(mic, r.Peak);
+            else system = Math.Max(system, r.Peak);
         }
-        return (sys, apps);
+        return (mic, system);
     }
 
     /// <summary>The microphone's verdict NOW, for the Setup listing.</summary>

@@ -12,7 +12,7 @@ public sealed record RecordOptions(
     bool Microphone,
     bool SystemAudio,
     bool OnlyWindowAppAudio,
-    int Fps = 30,
+    int Fps = FrameRate.Default,
     VideoQuality Quality = VideoQuality.Normal,
     bool ShowCursor = true,
     CameraCapture? CameraFile = null,

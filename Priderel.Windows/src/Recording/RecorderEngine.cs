@@ -129,7 +129,7 @@ public sealed class RecorderEngine : IDisposable
     public IReadOnlyDictionary<AudioSourceKind, float> SourcePeaks =>
         primary?.SourcePeaks ?? new Dictionary<AudioSourceKind, float>();
     /// <summary>Recording levels of the primary file, 0..1.</summary>
-    public (float loudest, float quietest) Levels() => primary?.Levels() ?? (0, 0);
+    public (float mic, float system) Levels() => primary?.Levels() ?? (0, 0);
     /// <summary>The process ids of the take's helper processes.</summary>
     public IReadOnlyList<int> HelperProcessIds =>
         extras.Select(x => x.rec).OfType<TakeHelperClient>().Select(c => c.ProcessId).ToList();
@@ -141,7 +141,7 @@ public sealed class RecorderEngine : IDisposable
     /// <summary>
     /// The second item holds the part's label.
     /// </summary>
-    public IReadOnlyList<(int? number, string path, double atSeconds)> ExtraLost =>
+    public IReadOnlyList<(int? number, string label, double atSeconds)> ExtraLost =>
         extras.Where(x => x.rec.LostAt is not null)
             .Select(x => (x.m.File.Number, x.m.Label, x.rec.LostAt!.Value)).ToList();
 
@@ -184,8 +184,8 @@ public sealed class RecorderEngine : IDisposable
         {
             // Sound only always uses 30 fps, Normal quality and the 1080p cap, whatever the
             // options say.
-            fps = 30;
-            primary = new ScreenFileRecorder(dir, ctx, () => new BlankFeed(ctx, 128, 30), plan, fps,
+            fps = RecordModes.SoundPictureFps;
+            primary = new ScreenFileRecorder(dir, ctx, () => new BlankFeed(ctx, RecordModes.SoundPictureSide, RecordModes.SoundPictureFps), plan, fps,
                 VideoQuality.Normal, false, VideoResolution.P1080);
         }
         else if (o.CameraPicture is { } cp)
@@ -369,11 +369,11 @@ public sealed class RecorderEngine : IDisposable
     /// <summary>The level of each part that listens to system audio.</summary>
     public IReadOnlyList<(int? number, string label, float peak)> ExtraLevels =>
         extras.Where(x => x.m.Audio.All || x.m.Audio.IncludePids.Count > 0)
-            .Select(x => (x.m.File.Number, x.m.Label, x.rec.Levels().Item2)).ToList();
+            .Select(x => (x.m.File.Number, x.m.Label, x.rec.Levels().system)).ToList();
 
     /// <summary>What every part of a take is putting in each source, per file.</summary>
     public IReadOnlyList<(int? number, string label, IReadOnlyDictionary<AudioSourceKind, float> peaks, bool systemAudio)>
-        ExtraPeaks => extras.Select(x => ((int?)x.m.File.Number, x.m.Label, x.rec.SourcePeaks,
+        ExtraPeaks => extras.Select(x => (x.m.File.Number, x.m.Label, x.rec.SourcePeaks,
             x.m.Audio.All || x.m.Audio.IncludePids.Count > 0)).ToList();
 
     /// <summary>

@@ -90,7 +90,7 @@ public sealed class ScreenFileRecorder : ITakeRecorder
 		// the capture has not been started yet.
 		audioFeed = new AudioFeed(session, audio);
 		audioFeed.Problem += text => Problem?.Invoke(text);
-		capture.Frame += (frame, host) => session.DeliverVideo((IVideoFrame)frame, host);
+		capture.Frame += (frame, host) => session.DeliverVideo(frame, host);
 		capture.Closed += () => Problem?.Invoke("capture target closed");
 	}
 
