@@ -60,7 +60,7 @@ public static class MfAudioMixer
             }
             var ok = new MfStemEncoder().Encode(interleavedFile, destination, Rate, 2);
             progress?.Invoke(1.0);
-            AppLog.Write($"rescue mix: {streams} streams from {sources.Count} files, {frames / 48_000.0:F2} s → {(ok ? "ok" : "failed")}");
+            AppLog.Write($"rescue mix: {streams} streams from {sources.Count} files, {frames / (double)Rate:F2} s → {(ok ? "ok" : "failed")}");
             return ok;
         }
         catch (Exception e) when (e is SharpGen.Runtime.SharpGenException or System.Runtime.InteropServices.COMException
@@ -82,7 +82,7 @@ public static class MfAudioMixer
     {
         List<int> streams;
         using (var probe = MediaFactory.MFCreateSourceReaderFromURL(path, null))
-            streams = MfPartProbe.Streams(probe).Where(s => !s.Item2).Select(s => s.Item1).ToList();
+            streams = MfPartProbe.Streams(probe).Where(s => !s.Video).Select(s => s.Index).ToList();
 
         var decoded = 0;
         foreach (var stream in streams)
@@ -129,7 +129,7 @@ public static class MfAudioMixer
                     return -1;
                 if (sample is not null)
                 {
-                    if (nextAt < 0) nextAt = Math.Max(0, (long)Math.Round(at / 10_000_000d * Rate));
+                    if (nextAt < 0) nextAt = Math.Max(0, (long)Math.Round(Units.Seconds(at) * Rate));
                     using var buffer = sample.ConvertToContiguousBuffer();
                     buffer.Lock(out var data, out _, out var cur);
                     float[] floats;

@@ -48,10 +48,10 @@ public static class MfFrameDecoder
                 // Finds the row where the UV plane starts when the decoder pads the height. For
                 // example, stride 1920 and current 3133440 (1920*1088*3/2) give 1088, so chroma
                 // starts at 1920*1088 and not at 1920*1080.
-                int height2 = Math.Max(height, current * 2 / 3 / stride);
+                int paddedHeight = Math.Max(height, current * 2 / 3 / stride);
                 // Checks that both planes fit inside the locked bytes before copying. The products
                 // are taken in long so a large frame cannot wrap.
-                if ((long)stride * height2 + (long)stride * (height / 2) > current)
+                if ((long)stride * paddedHeight + (long)stride * (height / 2) > current)
                 {
                     return null;
                 }
@@ -60,7 +60,7 @@ public static class MfFrameDecoder
                 var luma = new byte[stride * height];
                 var chroma = new byte[stride * (height / 2)];
                 Marshal.Copy(data, luma, 0, luma.Length);
-                Marshal.Copy(data + stride * height2, chroma, 0, chroma.Length);
+                Marshal.Copy(data + stride * paddedHeight, chroma, 0, chroma.Length);
                 // The NV12 chroma plane interleaves U and V at half height, so each row holds
                 // width/2 pairs.
                 return new Nv12Picture(luma, stride, width, height, chroma, stride, width / 2, height / 2);

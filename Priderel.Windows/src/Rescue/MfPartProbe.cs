@@ -208,7 +208,7 @@ public sealed class MfPartProbe : IPartProbe
             {
                 continue;
             }
-            double end = (stamp + sample.SampleDuration) / 10_000_000.0;
+            double end = Units.Seconds(stamp + sample.SampleDuration);
             if (end > ends.GetValueOrDefault(index))
             {
                 ends[index] = end;
@@ -229,7 +229,7 @@ public sealed class MfPartProbe : IPartProbe
             out _, out SourceReaderFlag flags, out long stamp);
         if (sample is not null && (flags & SourceReaderFlag.EndOfStream) == 0)
         {
-            return stamp / 10_000_000.0;
+            return Units.Seconds(stamp);
         }
         return null;
     }

@@ -106,14 +106,14 @@ public static class MfRepairVerifier
                     if (sample is not null)
                     {
                         firsts.TryAdd(index, stamp);
-                        double end = (stamp + sample.SampleDuration) / 10_000_000.0;
+                        double end = Units.Seconds(stamp + sample.SampleDuration);
                         if (index == video)
                         {
                             if (frames == 0)
                             {
                                 // The video span runs from the first frame's stamp, so a leading
                                 // offset is not counted.
-                                start = stamp / 10_000_000.0;
+                                start = Units.Seconds(stamp);
                             }
                             frames++;
                             last = Math.Max(last, end);
@@ -126,7 +126,7 @@ public static class MfRepairVerifier
                         }
                         else if (ends.ContainsKey(index))
                         {
-                            ends[index] += sample.SampleDuration / 10_000_000.0;
+                            ends[index] += Units.Seconds(sample.SampleDuration);
                         }
                     }
                     if ((flags & SourceReaderFlag.EndOfStream) != 0)

@@ -100,7 +100,7 @@ public sealed class MfSessionAssembler : ISessionAssembler
             if ((flags & SourceReaderFlag.Error) != 0) throw new InvalidOperationException($"{part}: read error on stream {idx}");
             // End-of-stream reads can come with no sample.
             if (sample is null || !map.TryGetValue(idx, out int key) || !outStream.TryGetValue(key, out int wIdx)) continue;
-            double t = ts / 1e7;
+            double t = Units.Seconds(ts);
             // A 1e-6 s slack keeps a sample sitting on SourceStart; the exclusive end stops two
             // adjacent pieces both claiming one sample. Example: SourceStart 2.0, Duration 3.0, At
             // 10.0, ts 25,000,000 → t = 2.5 → placed at 10.5 s.

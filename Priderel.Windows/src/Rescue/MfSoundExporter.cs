@@ -31,8 +31,7 @@ public sealed class MfSoundExporter : ISoundExporter
                 // The native type serves as both output and input, which makes this a copy of the
                 // same AAC samples.
                 using var mt = reader.GetNativeMediaType(audio, 0);
-                int o = writer.AddStream(mt);
-                writer.SetInputMediaType(o, mt, null);
+                writer.SetInputMediaType(writer.AddStream(mt), mt, null);
             }
             reader.SetStreamSelection(unchecked((int)SourceReaderIndex.AllStreams), false);
             reader.SetStreamSelection(audio, true);

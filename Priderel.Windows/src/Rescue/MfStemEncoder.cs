@@ -80,10 +80,10 @@ public sealed class MfStemEncoder : IStemEncoder
                     int fr = n / frameBytes;
                     // Times come from the running frame total, not from summed rounded durations,
                     // so they never drift. At 44.1 kHz: 0, 1088435, 2176870, 3265306.
-                    sample.SampleTime = frames * 10_000_000L / sampleRate;
+                    sample.SampleTime = frames * Units.PerSecond / sampleRate;
                     // Duration is the gap to the next start, so samples abut exactly (1088435,
                     // then 1088436).
-                    sample.SampleDuration = (frames + fr) * 10_000_000L / sampleRate - sample.SampleTime;
+                    sample.SampleDuration = (frames + fr) * Units.PerSecond / sampleRate - sample.SampleTime;
                     writer.WriteSample(stream, sample);
                     frames += fr;
                 }

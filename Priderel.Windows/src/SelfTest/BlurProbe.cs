@@ -163,7 +163,7 @@ public static partial class BlurProbe
         t.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
         t.Set(MediaTypeAttributeKeys.Subtype, sub).CheckError();
         // In Media Foundation's interlace mode values, 2 means progressive.
-        t.Set(MediaTypeAttributeKeys.InterlaceMode, 2u).CheckError();
+        t.Set(MediaTypeAttributeKeys.InterlaceMode, MfGuids.ProgressiveInterlace).CheckError();
         t.Set(MediaTypeAttributeKeys.FrameSize, MfGuids.Pack(W, H)).CheckError();
         t.Set(MediaTypeAttributeKeys.FrameRate, MfGuids.Pack(Fps, 1)).CheckError();
         t.Set(MediaTypeAttributeKeys.PixelAspectRatio, MfGuids.Pack(1, 1)).CheckError();
@@ -190,7 +190,7 @@ public static partial class BlurProbe
         for (int y = 0; y < H; y++)
             for (int x = 0; x < W; x++)
                 picture.AsSpan((y * W + x) * 4, 4).Fill((x / 8 + y / 8) % 2 == 0 ? (byte)40 : (byte)215);
-        for (int i = 0; i < Frames; i++) BlurExport.WriteFrame(writer, stream, picture, i * 10_000_000L / Fps, 10_000_000L / Fps);
+        for (int i = 0; i < Frames; i++) BlurExport.WriteFrame(writer, stream, picture, i * Units.PerSecond / Fps, Units.PerSecond / Fps);
         writer.Finalize();
     }
 

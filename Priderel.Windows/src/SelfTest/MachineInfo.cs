@@ -12,8 +12,8 @@ namespace Priderel.Windows.SelfTest;
 internal static class MachineInfo
 {
     /// <summary>
-    /// Facts about the machine, each read inside its own guard. One failure used
-    /// to sit where the whole batch was and leave the file without a single line.
+    /// Facts about the machine, each read inside its own guard, so one failure costs only its own
+    /// line and not the whole batch.
     /// </summary>
     public static void Collect(SelfTestReport report, Action<string> log)
     {

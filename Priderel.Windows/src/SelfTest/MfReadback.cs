@@ -49,9 +49,9 @@ internal static class MfReadback
             // Decode to NV12 for video and PCM for audio.
             using (var want = MediaFactory.MFCreateMediaType())
             {
-                ((IMFAttributes)want).Set(MediaTypeAttributeKeys.MajorType,
+                want.Set(MediaTypeAttributeKeys.MajorType,
                     isVideo ? MediaTypeGuids.Video : MediaTypeGuids.Audio).CheckError();
-                ((IMFAttributes)want).Set(MediaTypeAttributeKeys.Subtype,
+                want.Set(MediaTypeAttributeKeys.Subtype,
                     isVideo ? VideoFormatGuids.NV12 : AudioFormatGuids.Pcm).CheckError();
                 reader.SetCurrentMediaType(index, want);
             }
@@ -61,17 +61,17 @@ internal static class MfReadback
             {
                 if (isVideo)
                 {
-                    var frame = ((IMFAttributes)have).GetUInt64(MediaTypeAttributeKeys.FrameSize);
+                    var frame = have.GetUInt64(MediaTypeAttributeKeys.FrameSize);
                     // FrameSize holds the width in the upper 32 bits and the height in the lower
                     // 32.
                     log($"stream {index}: video decodes to NV12 {(frame >> 32)}x{frame & 0xffff_ffff}");
                 }
                 else
                 {
-                    bits = ((IMFAttributes)have).GetUInt32(MediaTypeAttributeKeys.AudioBitsPerSample);
+                    bits = have.GetUInt32(MediaTypeAttributeKeys.AudioBitsPerSample);
                     log($"stream {index}: audio decodes to PCM "
-                        + $"{((IMFAttributes)have).GetUInt32(MediaTypeAttributeKeys.AudioSamplesPerSecond)} Hz, "
-                        + $"{((IMFAttributes)have).GetUInt32(MediaTypeAttributeKeys.AudioNumChannels)} ch, {bits} bit");
+                        + $"{have.GetUInt32(MediaTypeAttributeKeys.AudioSamplesPerSecond)} Hz, "
+                        + $"{have.GetUInt32(MediaTypeAttributeKeys.AudioNumChannels)} ch, {bits} bit");
                 }
             }
 
@@ -104,9 +104,9 @@ internal static class MfReadback
                     {
                         // Timestamps are in 100 ns units, so 25_000_000 is 2.5 s; adding a
                         // duration of 400_000 ends the sample at 2.54 s.
-                        firstT = timestamp / 10_000_000.0;
+                        firstT = Units.Seconds(timestamp);
                     }
-                    lastEnd = Math.Max(lastEnd, (timestamp + sample.SampleDuration) / 10_000_000.0);
+                    lastEnd = Math.Max(lastEnd, Units.Seconds(timestamp + sample.SampleDuration));
                     samples++;
 
                     // There is no PCM to measure in NV12.

@@ -216,9 +216,9 @@ public static class P0Probe
             {
                 set();
                 Thread.Sleep(300);
-                var from = (HostClock.Now() - t0) / 1e7;
+                var from = Units.Seconds(HostClock.Now() - t0);
                 Thread.Sleep(2000);
-                var to = (HostClock.Now() - t0) / 1e7;
+                var to = Units.Seconds(HostClock.Now() - t0);
                 marks.Add((name, from, to));
                 reset();
                 Thread.Sleep(300);
@@ -236,7 +236,7 @@ public static class P0Probe
             var scalar = dev.AudioEndpointVolume!.MasterVolumeLevelScalar;
             Mark("speaker endpoint volume 0", () => dev.AudioEndpointVolume!.MasterVolumeLevelScalar = 0, () => dev.AudioEndpointVolume!.MasterVolumeLevel = volDb);
             log.Line(FormattableString.Invariant($"endpoint volume before {scalar:F3} ({volDb:F2} dB), restored {dev.AudioEndpointVolume.MasterVolumeLevelScalar:F3}")); // #21 restoration
-            var end = (HostClock.Now() - t0) / 1e7;
+            var end = Units.Seconds(HostClock.Now() - t0);
             file.Source.Stop();
             speakers.Source.Stop();
 
@@ -284,7 +284,7 @@ public static class P0Probe
                     // Host times are in 100 ns ticks, so 5,000,000 ticks after t0 (0.5 s) lands at
                     // frame 24000. Every capture is placed on the same timeline, which lets one Db
                     // window compare streams.
-                    var at = (host - t0) * Rate / 10000000;
+                    var at = (host - t0) * Rate / Units.PerSecond;
                     for (var f = 0; f < s.Length / 2; f++)
                     {
                         var i = at + f;
@@ -356,7 +356,7 @@ public static class P0Probe
             // Only the first notification time is kept. Setting the event cuts the 50 ms poll
             // short.
             void Notification(object? ctx, AudioSessionControl ctrl) { notifiedAt ??= Since(); wake.Set(); }
-            double Since() => (HostClock.Now() - t0) / 1e7;
+            double Since() => Units.Seconds(HostClock.Now() - t0);
             var mgr = dev.AudioSessionManager;
             mgr.OnSessionCreated += Notification;
             // The 3 s wait keeps D out of the 0.5–2.5 s window used for A, B and C.
@@ -608,7 +608,7 @@ public static class P0Probe
             hevc.Set(MediaTypeAttributeKeys.FrameSize, MfGuids.Pack(1280, 720)).CheckError();
             hevc.Set(MediaTypeAttributeKeys.FrameRate, MfGuids.Pack(30, 1)).CheckError();
             hevc.Set(MediaTypeAttributeKeys.PixelAspectRatio, MfGuids.Pack(1, 1)).CheckError();
-            hevc.Set(new Guid("ad76a80b-2d5c-4e0b-b375-64e520137036"), 1u).CheckError(); // MF_MT_COMPRESSED_DATA
+            hevc.Set(MfGuids.Mpeg2Profile, 1u).CheckError();
             if (header != null) hevc.SetBlob(HevcSupport.SequenceHeader, header).CheckError();
             // && binds tighter than ||, so the sample description is attached only for labels
             // containing "stsd" or for the child, and only once stsd exists.
@@ -620,17 +620,17 @@ public static class P0Probe
             stage = "AddStream (HEVC output type)";
             var stream = writer.AddStream(hevc);
 
-            using var nv12 = MediaFactory.MFCreateMediaType();
-            nv12.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
-            nv12.Set(MediaTypeAttributeKeys.Subtype, input).CheckError();
+            using var inputType = MediaFactory.MFCreateMediaType();
+            inputType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video).CheckError();
+            inputType.Set(MediaTypeAttributeKeys.Subtype, input).CheckError();
             // 1280 pixels * 4 bytes = 5120 bytes per ARGB row.
-            if (argb) nv12.Set(MediaTypeAttributeKeys.DefaultStride, 1280u * 4).CheckError();
-            nv12.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive).CheckError();
-            nv12.Set(MediaTypeAttributeKeys.FrameSize, MfGuids.Pack(1280, 720)).CheckError();
-            nv12.Set(MediaTypeAttributeKeys.FrameRate, MfGuids.Pack(30, 1)).CheckError();
-            nv12.Set(MediaTypeAttributeKeys.PixelAspectRatio, MfGuids.Pack(1, 1)).CheckError();
+            if (argb) inputType.Set(MediaTypeAttributeKeys.DefaultStride, 1280u * 4).CheckError();
+            inputType.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive).CheckError();
+            inputType.Set(MediaTypeAttributeKeys.FrameSize, MfGuids.Pack(1280, 720)).CheckError();
+            inputType.Set(MediaTypeAttributeKeys.FrameRate, MfGuids.Pack(30, 1)).CheckError();
+            inputType.Set(MediaTypeAttributeKeys.PixelAspectRatio, MfGuids.Pack(1, 1)).CheckError();
             stage = "SetInputMediaType (NV12 input)";
-            writer.SetInputMediaType(stream, nv12, null);
+            writer.SetInputMediaType(stream, inputType, null);
             stage = "BeginWriting";
             writer.BeginWriting();
             log.Line($"RESULT69 [{label}] sink writer HEVC: accepted, chain {EncoderProbe.Describe(writer, stream).Chain}");
@@ -638,7 +638,7 @@ public static class P0Probe
             // NV12 is a 1280x720 luma plane plus half that again for chroma: 921600 + 460800 =
             // 1382400 bytes. ARGB32 is 1280*4*720 = 3686400 bytes.
             var frameBytes = argb ? 1280 * 4 * 720 : 1280 * 720 * 3 / 2;
-            var nv = new byte[frameBytes];
+            var pixels = new byte[frameBytes];
             var sw2 = Stopwatch.StartNew();
             for (var i = 0; i < count; i++)
             {
@@ -646,24 +646,24 @@ public static class P0Probe
                 // when ahead and never catches up by skipping.
                 if (realTime) { var due = i * 1000L / 30 - sw2.ElapsedMilliseconds; if (due > 0) Thread.Sleep((int)due); }
                 // Same shifting ramp in grey, with alpha fixed at 255.
-                if (argb) for (var k = 0; k < frameBytes; k += 4) { var v = (byte)((k/4 % 1280) + i * 8 & 255); nv[k]=v; nv[k+1]=v; nv[k+2]=v; nv[k+3]=255; }
+                if (argb) for (var k = 0; k < frameBytes; k += 4) { var v = (byte)((k/4 % 1280) + i * 8 & 255); pixels[k]=v; pixels[k+1]=v; pixels[k+2]=v; pixels[k+3]=255; }
                 else
                 {
                     for (var y = 0; y < 720; y++)
-                        for (var x = 0; x < 1280; x++) nv[y * 1280 + x] = (byte)(x + i * 8 & 255);
+                        for (var x = 0; x < 1280; x++) pixels[y * 1280 + x] = (byte)(x + i * 8 & 255);
                     // Chroma 128 is neutral, so the NV12 frame stays grey.
-                    for (var k = 1280 * 720; k < frameBytes; k++) nv[k] = 128;
+                    for (var k = 1280 * 720; k < frameBytes; k++) pixels[k] = 128;
                 }
                 using var buffer = MediaFactory.MFCreateMemoryBuffer(frameBytes);
                 buffer.Lock(out var ptr, out _, out _);
-                System.Runtime.InteropServices.Marshal.Copy(nv, 0, ptr, frameBytes);
+                System.Runtime.InteropServices.Marshal.Copy(pixels, 0, ptr, frameBytes);
                 buffer.Unlock();
                 // The written length must be set, or the sample carries no data.
                 buffer.CurrentLength = frameBytes;
                 using var sample = MediaFactory.MFCreateSample();
                 sample.AddBuffer(buffer);
                 // Times are in 100 ns units: frame 1 is at 333333, and 333333 is one 30 fps frame.
-                sample.SampleTime = i * 10000000L / 30;
+                sample.SampleTime = i * Units.PerSecond / 30;
                 sample.SampleDuration = 333333;
                 writer.WriteSample(stream, sample);
             }

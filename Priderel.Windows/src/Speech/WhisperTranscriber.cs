@@ -250,9 +250,9 @@ public static class WhisperTranscriber
 
             // This holds the decoding tracks that have not yet reported end of stream. The loop
             // ends when it is empty.
-            var finished = new HashSet<int>(tracks.Keys);
+            var pending = new HashSet<int>(tracks.Keys);
             var scratch = Array.Empty<float>();
-            while (finished.Count > 0)
+            while (pending.Count > 0)
             {
                 cancel.ThrowIfCancellationRequested();
                 using var sample = reader.ReadSample(
@@ -286,7 +286,7 @@ public static class WhisperTranscriber
                         // units: 5,000,000 is 0.5 s, which is 8000 samples. Later output is placed
                         // right after what the track has already emitted, not at each sample's own
                         // time.
-                        var offset = track.Offset ??= Math.Max(0, (long)Math.Round(time / 1e7 * SampleRate));
+                        var offset = track.Offset ??= Math.Max(0, (long)Math.Round(Units.Seconds(time) * SampleRate));
                         track.Resampler.Push(scratch.AsSpan(0, frames));
                         float[] drained = track.Resampler.Drain();
                         Place(offset + track.Emitted, drained);
@@ -296,7 +296,7 @@ public static class WhisperTranscriber
                         tracks[index] = track;
                         // The time and the duration are in 100 ns units and total is in seconds.
                         // With no known duration, no decoding progress is reported.
-                        if (total > 0) progress?.Invoke(Math.Min(1, (time + sample.SampleDuration) / 1e7 / total));
+                        if (total > 0) progress?.Invoke(Math.Min(1, Units.Seconds(time + sample.SampleDuration) / total));
                     }
                 }
 
@@ -310,11 +310,11 @@ public static class WhisperTranscriber
                     Place((track.Offset ?? 0) + track.Emitted, tail);
                     track.Emitted += tail.Length;
                     tracks[index] = track;
-                    finished.Remove(index);
+                    pending.Remove(index);
                 }
                 else if ((flags & SourceReaderFlag.EndOfStream) is not 0)
                 {
-                    finished.Remove(index);
+                    pending.Remove(index);
                 }
             }
         }
