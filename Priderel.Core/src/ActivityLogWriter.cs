@@ -41,7 +41,7 @@ public sealed class ActivityLogWriter : IDisposable
     public Action? OnCeiling { get; set; }
 
     /// <summary>Per-type totals, kept without re-reading the file. End.counts is the written
-    /// record; this is the source of it and of the draw's x-axis (TYPES, MODULES.md).</summary>
+    /// record; this is the source of it and of the draw's x-axis.</summary>
     public Dictionary<string, int> Counts { get; } = new();
 
     private readonly object gate = new();

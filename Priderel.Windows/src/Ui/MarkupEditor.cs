@@ -9,7 +9,6 @@ using System.Windows.Media.Imaging;
 using Priderel.Core;
 using Priderel.Windows.Native;
 
-using Resources = Priderel.Windows.Localization.Strings;
 
 namespace Priderel.Windows.Ui;
 
